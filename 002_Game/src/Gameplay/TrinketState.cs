@@ -1,0 +1,13 @@
+namespace Game.Gameplay
+{
+    /// <summary>
+    /// Disabled, active, or taken by the player or the ghost.
+    /// </summary>
+    internal enum TrinketState : byte
+    {
+        Disabled,
+        Enabled,
+        PlayerCollected,
+        GhostCollected,
+    }
+}

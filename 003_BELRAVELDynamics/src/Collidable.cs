@@ -1,0 +1,119 @@
+using System;
+using BELRAVEL.Common;
+using Microsoft.Xna.Framework;
+
+namespace BELRAVEL.Dynamics
+{
+    /// <summary>
+    /// A pooled polygon collider that lives in a scene's collidable container, so its container
+    /// index also indexes the per-collidable arrays and the pair table.
+    /// </summary>
+    public sealed class Collidable : ContainedObject
+    {
+        public const int MaximumPolygonPoints = 10;
+
+        public ushort mCollisionType;
+        public ushort mCollidesWithTypes;
+        public CollisionResponseType mResponseType;
+
+        /// <summary>
+        /// These three are borrowed from the scene's CollisionDataPool slot at the same container
+        /// index, so they are reused, never reallocated, when the slot is recycled.
+        /// </summary>
+        internal readonly CollisionData mCollisionData;
+        internal readonly CollisionData mTransformedData;
+        internal readonly Pile< Vector2 > mTransformedEdges;
+        internal BoundingBox2D mTransformedBoundingBox;
+        /// <summary>
+        /// Holds one entry for each quad tree leaf the bounding box was inserted into, so that
+        /// removal can undo every insertion.
+        /// </summary>
+        internal readonly Pile< QuadTreeNodeObject > mQuadTreeNodes;
+
+        internal Collidable( UInt16 _containerIndex, CollisionData _collisionData, CollisionData _transformedCollisionData, Pile< Vector2 > _transformedEdges )
+            : base( _containerIndex )
+        {
+            mCollisionData      = _collisionData;
+            mTransformedData    = _transformedCollisionData;
+            mTransformedEdges   = _transformedEdges;
+
+            mQuadTreeNodes  = new Pile< QuadTreeNodeObject >( 16 );
+        }
+
+        /// <summary>
+        /// Returns a fresh copy, so callers can change it without touching the stored polygon.
+        /// </summary>
+        public Vector2[] GetCollisionData()
+        {
+            Pile< Vector2 >     collisionArray = mCollisionData.mPolygon;
+            Vector2[]           copyArray = new Vector2[ collisionArray.Count ];
+
+            for ( Int32 index = 0; index < collisionArray.Count; ++index )
+            {
+                copyArray[ index ] = collisionArray[ index ];
+            }
+
+            return copyArray;
+        }
+
+        /// <summary>
+        /// Each node entry is unlinked from its leaf and the slot is nulled before the pile is
+        /// cleared, so no stale entry stays reachable. Calling this twice is harmless because the
+        /// second call finds an empty pile.
+        /// </summary>
+        internal void RemoveFromQuadTree()
+        {
+            Int32                   count = mQuadTreeNodes.Count;
+            QuadTreeNodeObject[]    objects = mQuadTreeNodes.mObjects;
+
+            for ( Int32 objectIndex = 0; objectIndex < count; ++objectIndex )
+            {
+                objects[ objectIndex ].Remove();
+                objects[ objectIndex ] = null;
+            }
+
+            mQuadTreeNodes.Clear();
+        }
+
+        /// <summary>
+        /// Replaces the untransformed polygon and recomputes its center. The pile is built with 10
+        /// slots, so a polygon longer than that goes past the pool's sizing.
+        /// </summary>
+        internal void SetCollisionData( Vector2[] _collisionData )
+        {
+            Pile< Vector2 > collisionArray = mCollisionData.mPolygon;
+            collisionArray.Clear();
+
+            for ( UInt32 index = 0; index < _collisionData.Length; ++index )
+            {
+                collisionArray.Push( ref _collisionData[ index ] );
+            }
+
+            PolygonCenter( collisionArray, out mCollisionData.mPolygonCenter );
+        }
+
+        /// <summary>
+        /// Gives the vertex average, not the area centroid. For example, (0,0),(4,0),(4,2) gives
+        /// (8/3, 2/3). An empty polygon divides 0 by 0 and gives NaN.
+        /// </summary>
+        private static unsafe void PolygonCenter( Pile< Vector2 > _polygon, out Vector2 _center )
+        {
+            fixed ( Vector2* polygonPtr = ( _polygon.mObjects ) )
+            {
+                Single polygonCenterX = 0.0f;
+                Single polygonCenterY = 0.0f;
+                Int32 count = _polygon.Count;
+
+                for ( Int32 index = 0; index < count; ++index )
+                {
+                    Vector2* vertexPtr = polygonPtr + index;
+                    polygonCenterX += vertexPtr->X;
+                    polygonCenterY += vertexPtr->Y;
+                }
+
+                Single countAsFloat = count;
+                _center = new Vector2( polygonCenterX / countAsFloat, polygonCenterY / countAsFloat );
+            }
+        }
+    }
+}
