@@ -18,7 +18,7 @@ namespace BELRAVEL
         /// Builds rotation plus translation only; mScale is ignored, which suits callers that want
         /// the pose without uniform scale.
         /// </summary>
-        public void ToMatrixNoScale(out Matrix _transform)
+        public void ToMatrixNoScale(ref Matrix _transform)
         {
             Matrix.CreateFromQuaternion(ref mOrientation, out _transform);
             _transform.M41 = mTranslation.X;
@@ -31,7 +31,7 @@ namespace BELRAVEL
         /// is written after so it stays unscaled. Example: scale 2, identity rotation gives M11 =
         /// M22 = M33 = 2.
         /// </summary>
-        public void ToMatrix(out Matrix _transform)
+        public void ToMatrix(ref Matrix _transform)
         {
             Matrix.CreateFromQuaternion(ref mOrientation, out _transform);
 			_transform.M11 *= mScale;
@@ -52,7 +52,7 @@ namespace BELRAVEL
 		/// Scale must be 1, not 0: a zero scale would collapse every combined child to the parent's
 		/// position.
 		/// </summary>
-		public static void GetIdentity(out Transform _transform)
+		public static void GetIdentity(ref Transform _transform)
 		{
 			_transform.mScale = 1.0f;
 			_transform.mTranslation = Vector3.Zero;
@@ -64,7 +64,7 @@ namespace BELRAVEL
 		/// rotated by the parent orientation, then offset. Example: local (1,0,0), parent scale 2
 		/// at (5,0,0) with no rotation gives (7,0,0).
 		/// </summary>
-		public static void Combine(ref Transform _local, ref Transform _parent, out Transform _out)
+		public static void Combine(ref Transform _local, ref Transform _parent, ref Transform _out)
 		{
 			Transform transform = new Transform();
 			Vector3 parentPositionScaled;
@@ -86,7 +86,7 @@ namespace BELRAVEL
         /// Uses the same scale, rotate, translate order as ToMatrix. The radius scales only by
         /// mScale, which holds because scale is uniform.
         /// </summary>
-        public static void Apply(ref BoundingSphere _boundingSphere, ref Transform _transform, out BoundingSphere _result)
+        public static void Apply(ref BoundingSphere _boundingSphere, ref Transform _transform, ref BoundingSphere _result)
         {
             Vector3 boundCenterScaled;
             boundCenterScaled.X = _boundingSphere.Center.X * _transform.mScale;

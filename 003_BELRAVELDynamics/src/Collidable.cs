@@ -93,6 +93,43 @@ namespace BELRAVEL.Dynamics
         }
 
         /// <summary>
+        /// Places the local polygon by _transform (scale, rotation, then translation; Z is
+        /// dropped) and rebuilds the transformed center, edges and bounding box from it.
+        /// </summary>
+        internal void UpdateCollisionData( ref Transform _transform )
+        {
+            Pile< Vector2 > polygon = mCollisionData.mPolygon;
+            Pile< Vector2 > transformedPolygon = mTransformedData.mPolygon;
+            transformedPolygon.Clear();
+            mTransformedEdges.Clear();
+            mTransformedBoundingBox.mMinPoint = new Vector2( Single.MaxValue );
+            mTransformedBoundingBox.mMaxPoint = new Vector2( Single.MinValue );
+
+            for ( Int32 index = 0; index < polygon.Count; ++index )
+            {
+                Vector2 point = TransformPoint( polygon[ index ], ref _transform );
+                transformedPolygon.Push( ref point );
+                Vector2.Min( ref mTransformedBoundingBox.mMinPoint, ref point, out mTransformedBoundingBox.mMinPoint );
+                Vector2.Max( ref mTransformedBoundingBox.mMaxPoint, ref point, out mTransformedBoundingBox.mMaxPoint );
+            }
+
+            for ( Int32 index = 0; index < transformedPolygon.Count; ++index )
+            {
+                Vector2 edge = transformedPolygon[ ( index + 1 ) % transformedPolygon.Count ] - transformedPolygon[ index ];
+                mTransformedEdges.Push( ref edge );
+            }
+
+            mTransformedData.mPolygonCenter = TransformPoint( mCollisionData.mPolygonCenter, ref _transform );
+        }
+
+        private static Vector2 TransformPoint( Vector2 _point, ref Transform _transform )
+        {
+            Vector3 point = new Vector3( _point.X * _transform.mScale, _point.Y * _transform.mScale, 0.0f );
+            Vector3.Transform( ref point, ref _transform.mOrientation, out point );
+            return new Vector2( point.X + _transform.mTranslation.X, point.Y + _transform.mTranslation.Y );
+        }
+
+        /// <summary>
         /// Gives the vertex average, not the area centroid. For example, (0,0),(4,0),(4,2) gives
         /// (8/3, 2/3). An empty polygon divides 0 by 0 and gives NaN.
         /// </summary>

@@ -8,5 +8,15 @@ namespace BELRAVEL.Dynamics
         Normal = 0,
         Static,
         NoResponse,
+
+        // Names the game code uses for the three responses above.
+        Bounce = Normal,
+        Collide = Normal,
+        Block = Static,
+        Immovable = Static,
+        Intersecting = NoResponse,
+        Passthrough = NoResponse,
+        Trigger = NoResponse,
+        LocalObject = NoResponse,
     }
 }

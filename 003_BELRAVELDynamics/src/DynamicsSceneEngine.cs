@@ -272,8 +272,8 @@ namespace BELRAVEL.Dynamics
                                 if ( !( *isPairCheckedMemberPtr ) )
                                 {
                                     // The push hands back a preallocated pair object through the
-                                    // ref, and its fields are then filled in.
-                                    collisionTestPairs.Push( ref collisionTestPair );
+                                    // out, and its fields are then filled in.
+                                    collisionTestPairs.Push( out collisionTestPair );
                                     collisionTestPair.mCollidableA = objectAIndex;
                                     collisionTestPair.mCollidableB = objectBIndex;
                                     *isPairCheckedMemberPtr = true;
@@ -315,18 +315,17 @@ namespace BELRAVEL.Dynamics
 
             /// <summary>
             /// Writes to _out whichever of *_in and *_out has the larger magnitude. It does this by
-            /// choosing a pointer arithmetically and truncating it to Int32, which assumes 32-bit
-            /// addresses.
+            /// choosing a pointer arithmetically, as a pointer-sized integer.
             /// </summary>
             private static unsafe void SetCollisionTranslationValue( Single* _in, Single* _out )
             {
                 Single inAbs = 0.0f, outAbs = 0.0f;
-                BELRAVELUtil.AbsoluteValue( _in, ref inAbs );
-                BELRAVELUtil.AbsoluteValue( _out, ref outAbs );
+                BELRAVELUtil.AbsoluteValue( _in, out inAbs );
+                BELRAVELUtil.AbsoluteValue( _out, out outAbs );
                 Single delta = inAbs - outAbs;
                 Int32 test = BELRAVELUtil.IsPositive( &delta );
-                Int32 inValue = test * (Int32) _in;
-                Int32 outValue = ( 1 - test ) * (Int32) _out;
+                nint  inValue = test * (nint) _in;
+                nint  outValue = ( 1 - test ) * (nint) _out;
                 *_out = *(Single*) ( inValue + outValue );
             }
         }
@@ -415,8 +414,8 @@ namespace BELRAVEL.Dynamics
             }
 
             /// <summary>
-            /// Chooses between velocities without branches, by selecting pointers truncated to
-            /// Int32, so it assumes 32-bit addresses. The new velocity is zeroed unless the old
+            /// Chooses between velocities without branches, by selecting pointers held as
+            /// pointer-sized integers. The new velocity is zeroed unless the old
             /// velocity is nonzero and has the same sign as the position delta. The smaller
             /// magnitude of the old and new velocities is then returned.
             /// </summary>
@@ -426,8 +425,8 @@ namespace BELRAVEL.Dynamics
                 Boolean hasVelocityChange = BELRAVELUtil.IsNotZero( _oldVelocity );
                 Boolean inputChanged = BELRAVELUtil.IsPositive( _positionDelta ) == BELRAVELUtil.IsPositive( _oldVelocity );
                 Int32 ifVelocityChanged = BELRAVELUtil.BoolToInt( &hasVelocityChange ) & BELRAVELUtil.BoolToInt( &inputChanged );
-                Int32 newVelocityMethodValue = ifVelocityChanged * (Int32) _newVelocity;
-                Int32 tempZeroMethodValue = ( 1 - ifVelocityChanged ) * ( (Int32) &tempZeroValue );
+                nint  newVelocityMethodValue = ifVelocityChanged * (nint) _newVelocity;
+                nint  tempZeroMethodValue = ( 1 - ifVelocityChanged ) * ( (nint) ( &tempZeroValue ) );
                 *_newVelocity = *(Single*) ( newVelocityMethodValue + tempZeroMethodValue );
 
                 Single oldVelocityAbs, newVelocityAbs;
@@ -435,18 +434,18 @@ namespace BELRAVEL.Dynamics
                 Single negativeOldVelocityAbs   = -*_oldVelocity;
                 Int32  newVelocityTest          = BELRAVELUtil.IsPositive( _newVelocity );
                 Single negativeNewVelocityAbs   = -*_newVelocity;
-                Int32 oldVelocityPositiveValue  = oldVelocityTest * (Int32) _oldVelocity;
-                Int32 oldVelocityNegativeValue  = ( 1 - oldVelocityTest ) * (Int32) ( &negativeOldVelocityAbs );
+                nint  oldVelocityPositiveValue  = oldVelocityTest * (nint) _oldVelocity;
+                nint  oldVelocityNegativeValue  = ( 1 - oldVelocityTest ) * (nint) ( &negativeOldVelocityAbs );
 
-                Int32 newVelocityPositiveValue  = newVelocityTest * (Int32) _newVelocity;
-                Int32 newVelocityNegativeValue  = ( 1 - newVelocityTest ) * (Int32) ( &negativeNewVelocityAbs );
+                nint  newVelocityPositiveValue  = newVelocityTest * (nint) _newVelocity;
+                nint  newVelocityNegativeValue  = ( 1 - newVelocityTest ) * (nint) ( &negativeNewVelocityAbs );
                 oldVelocityAbs = *(Single*) ( oldVelocityPositiveValue + oldVelocityNegativeValue );
                 newVelocityAbs = *(Single*) ( newVelocityPositiveValue + newVelocityNegativeValue );
 
                 Single velocityDelta            = newVelocityAbs - oldVelocityAbs;
                 Int32 velocityDeltaPositive     = BELRAVELUtil.IsPositive( &velocityDelta );
-                Int32 oldVelocityValue          = velocityDeltaPositive * (Int32) _oldVelocity;
-                Int32 newVelocityValue          = ( 1 - velocityDeltaPositive ) * (Int32) _newVelocity;
+                nint  oldVelocityValue          = velocityDeltaPositive * (nint) _oldVelocity;
+                nint  newVelocityValue          = ( 1 - velocityDeltaPositive ) * (nint) _newVelocity;
                 _velocity = *(Single*) ( oldVelocityValue + newVelocityValue );
             }
         }

@@ -24,7 +24,7 @@ namespace BELRAVEL.Dynamics
         /// <summary>
         /// Any previous contents are discarded.
         /// </summary>
-        public static void Zero( out Impulse _impulse )
+        public static void Zero( ref Impulse _impulse )
         {
             _impulse = new Impulse();
 
