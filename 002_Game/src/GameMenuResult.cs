@@ -8,5 +8,6 @@ namespace Game
         None,
         Confirm,
         Cancel,
+        Open = None,
     }
 }

@@ -8,5 +8,6 @@ namespace Game
         CollectTrinkets,
         DefeatEnemies,
         RaceGhost,
+        Collect = CollectTrinkets,
     }
 }

@@ -1,5 +1,3 @@
-using Game.TitleMenu;
-
 namespace Game
 {
     /// <summary>

@@ -42,6 +42,7 @@ namespace BELRAVEL.Graphics {
         private readonly BELRAVEL.Graphics.PostProcess.BloomRenderer mBloomRenderer;
         private readonly Microsoft.Xna.Framework.Graphics.Effect mFinalEffect;
         private readonly BELRAVEL.Graphics.PostProcess.GaussinBlurPairRenderer mShadowMapBlurRenderer;
+        private readonly SceneDebugRenderer mSceneDebugRenderer;
 
         #endregion
 
@@ -56,7 +57,7 @@ namespace BELRAVEL.Graphics {
                 this.mGraphicsDevice = _graphicsDevice;
                 // Both piles hold 6 entries to match MaxSceneRenderers and the six stencil states
                 // per table. More scenes than that would index past the state arrays.
-                this.mSceneRendererChannel = new DoubleBuffer<BELRAVEL.Graphics.Pile<BELRAVEL.Graphics.SceneRenderer>>(new BELRAVEL.Graphics.Pile<BELRAVEL.Graphics.SceneRenderer>(6), new BELRAVEL.Graphics.Pile<BELRAVEL.Graphics.SceneRenderer>(6));
+                this.mSceneRendererChannel = new DoubleBuffer<Pile<BELRAVEL.Graphics.SceneRenderer>>(new Pile<BELRAVEL.Graphics.SceneRenderer>(6), new Pile<BELRAVEL.Graphics.SceneRenderer>(6));
 
                 if (true) {
                     Microsoft.Xna.Framework.Graphics.PresentationParameters i = _graphicsDevice.PresentationParameters;
@@ -226,16 +227,17 @@ namespace BELRAVEL.Graphics {
                     e["ConsoleOpt2"].SetValue(new Microsoft.Xna.Framework.Vector4(8f / i, 8f / j, -4f / i, -4f / j));
                 }
                 this.mLightMapEffect = _assetManager.Load<Microsoft.Xna.Framework.Graphics.Effect>("BELRAVEL.Graphics.Content\\Effects\\Core\\LightMap", BELRAVEL.Content.Reading.AssetSession.Deferred);
+                this.mSceneDebugRenderer = new SceneDebugRenderer(_assetManager);
         }
 
         public void FlipBuffers() {
-            DoubleBuffer<BELRAVEL.Graphics.Pile<BELRAVEL.Graphics.SceneRenderer>> i = this.mSceneRendererChannel;
+            DoubleBuffer<Pile<BELRAVEL.Graphics.SceneRenderer>> i = this.mSceneRendererChannel;
             // The current read pile is emptied before the flip, so the pile that becomes the write
             // side starts with no scenes. Each scene's own channel is then flipped for the pile
             // that is now readable.
             i.ReadBuffer.Clear();
             i.Flip();
-            BELRAVEL.Graphics.Pile<BELRAVEL.Graphics.SceneRenderer> readBuffer = i.ReadBuffer;
+            Pile<BELRAVEL.Graphics.SceneRenderer> readBuffer = i.ReadBuffer;
             for (int count = readBuffer.Count, j = 0; j < count; ++j) {
                 readBuffer[j].mSceneChannel.Flip();
             }
@@ -264,6 +266,7 @@ namespace BELRAVEL.Graphics {
             this.MainPasses(b, c);
             this.mBloomRenderer.Render(this.mMainColorTargetA, this.mMainColorTargetB);
             this.FinalPass();
+            this.mSceneDebugRenderer.Update(this);
         }
 
         public void Dispose() {
@@ -286,6 +289,7 @@ namespace BELRAVEL.Graphics {
             this.mFinalEffect.Dispose();
             this.mLightMapEffect.Dispose();
             this.mBloomRenderer.Dispose();
+            this.mSceneDebugRenderer.Dispose();
         }
 
         public void SetBloomThreshold(float _threshold) {
@@ -542,7 +546,11 @@ namespace BELRAVEL.Graphics {
         GBuffer = 1,
         LightAccumulation = 2,
         MainOpaque = 4,
-        MainTransparent = 8
+        MainTransparent = 8,
+        ZOrStencilOnly = GBuffer,
+        LightTechiniqueOnly = LightAccumulation,
+        MainTransparentOpaque = MainOpaque,
+        MainTransparentOnly = MainTransparent
     }
 }
 

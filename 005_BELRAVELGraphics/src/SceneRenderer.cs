@@ -73,7 +73,7 @@ namespace BELRAVEL.Graphics
         ModelEntry mEntry = GetModelEntry(_renderedModel);
 
         ModelMeshPartEntry mmpEntry = new ModelMeshPartEntry();
-        mEntry.mModelMeshParts.Push(ref mmpEntry);
+        mEntry.mModelMeshParts.Push(out mmpEntry);
 
         mmpEntry.mMaterialRenderer = _materialRenderer;
         mmpEntry.mModelMeshPart = _modelMeshPart;
@@ -144,7 +144,7 @@ namespace BELRAVEL.Graphics
         }
 
         ModelEntry mmEntry = new ModelEntry();
-        pile.Push(ref mmEntry);
+        pile.Push(out mmEntry);
 
         // Push may hand back a pooled entry from an earlier frame in place of the new one, so its
         // part list is cleared before reuse.
@@ -509,8 +509,8 @@ namespace BELRAVEL.Graphics
 
         int end;
         {
-          int cmcIndex = (int)&casterModelCount,
-            cmnviIndex = (int)&casterModelNextViewportIndex;
+          nint cmcIndex = (nint)(&casterModelCount),
+            cmnviIndex = (nint)(&casterModelNextViewportIndex);
           end = *(int*)(cmcIndex * _cascadeViewPort + cmnviIndex * (1 - _cascadeViewPort));
         }
 

@@ -26,7 +26,13 @@ namespace BELRAVEL.Content
         AbsorbSphere = 1 << 12,
         InteractiveObject = 1 << 13,
         Ghost = 1 << 14,
-        UnsafeEnvironment = 1 << 15
+        UnsafeEnvironment = 1 << 15,
+
+        // Names the game code uses for the bits above.
+        RedEnergy = ProjectileRed,
+        CyanEnergy = ProjectileBlue,
+        Shield = AbsorbSphere,
+        AllHorizontalAndTop = Environment | UnsafeEnvironment
     }
 
     /// <summary>

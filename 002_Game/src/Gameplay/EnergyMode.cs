@@ -7,5 +7,6 @@ namespace Game.Gameplay
     {
         Red,
         Blue,
+        Type1 = Red,
     }
 }

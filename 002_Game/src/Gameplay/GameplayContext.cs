@@ -135,8 +135,8 @@ namespace Game.Gameplay
             Vector3 cameraPosition = default(Vector3);
             Quaternion cameraOrientation = default(Quaternion);
             SceneCamera camera = mWorldLayers[_worldLayer].mWorld.mGraphicsScene.mCamera;
-            camera.GetPosition(ref cameraPosition);
-            camera.GetOrientation(ref cameraOrientation);
+            camera.GetPosition(out cameraPosition);
+            camera.GetOrientation(out cameraOrientation);
             mSoundManager.Apply3DToCue(_cue, ref cameraPosition, ref cameraOrientation, ref _emmiterTransform.mTranslation, ref _emmiterTransform.mOrientation);
         }
 

@@ -11,5 +11,7 @@ namespace Game.Gameplay
         None = 0,
         ReplayFinished = 1,
         GhostFinished = 2,
+        PlayerPlaybackComplete = ReplayFinished,
+        GhostPlaybackComplete = GhostFinished,
     }
 }

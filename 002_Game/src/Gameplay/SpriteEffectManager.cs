@@ -140,7 +140,7 @@ namespace Game.Gameplay
             transform.mScale = _scale * animation.mCurrentScale;
             float roll = _orientationRoll + animation.mCurrentRoll;
             Vector3 actorPosition = Vector3.Zero;
-            graphicsScene.mCamera.GetPosition( ref actorPosition );
+            graphicsScene.mCamera.GetPosition( out actorPosition );
             // Orientation is set to face the camera from the start so the first frame is not drawn
             // edge-on.
             GetBillBoardOrientation( ref actorPosition, ref transform.mTranslation, ref roll, out transform.mOrientation );
@@ -174,7 +174,7 @@ namespace Game.Gameplay
         public unsafe void UpdateTransforms()
         {
             Vector3 actorPosition = Vector3.Zero;
-            mGameplayContext.GetWorld( "Main" ).mGraphicsScene.mCamera.GetPosition( ref actorPosition );
+            mGameplayContext.GetWorld( "Main" ).mGraphicsScene.mCamera.GetPosition( out actorPosition );
             
             SpriteEffect[] spriteEffects = mEffects.mObjects;
 

@@ -9,5 +9,7 @@ namespace Game.Gameplay
         Enabled,
         PlayerCollected,
         GhostCollected,
+        Idle = Disabled,
+        Inactive = Disabled,
     }
 }

@@ -9,6 +9,7 @@ using Game.Gameplay.Players;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.GamerServices;
+using PlayerClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Level
 {
@@ -140,7 +141,7 @@ namespace Game.Level
             if (mSubState == SubState.PlayWinSound)
             {
                 float progress = 0;
-                player.mAnimation.mMainClipState.GetProgress(ref progress);
+                player.mAnimation.mMainClipState.GetProgress(out progress);
                 // The win sound starts halfway through the celebrate clip.
                 if (progress > 0.5f)
                 {

@@ -15,6 +15,9 @@ namespace Game.Level
         /// <summary>
         /// Update All whenever a new flag is added.
         /// </summary>
-        All = UpdateEffects | UpdateCameras | ShowHUD
+        All = UpdateEffects | UpdateCameras | ShowHUD,
+        UpdateEnemies = UpdateEffects,
+        UpdateCamera = UpdateCameras,
+        UpdateGraphics = ShowHUD
     }
 }

@@ -1,4 +1,3 @@
-using BELRAVEL.Data;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using Game.Gameplay;
@@ -6,6 +5,7 @@ using Game.Gameplay.Players;
 using Game.Gameplay.Props;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
+using Vibration = Game.Gameplay.ControllerVibration;
 
 namespace Game.LevelSelect
 {

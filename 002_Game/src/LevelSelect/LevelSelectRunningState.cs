@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BELRAVEL.Data;
 using BELRAVEL.Dynamics;
-using BELRAVEL.Dynamics.Collisions;
-using BELRAVEL.Framework.Collections;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Input;
 using BELRAVEL.Framework.Worlds;
@@ -12,6 +9,7 @@ using Game.Gameplay.Players;
 using Game.Gameplay.Props;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
+using Vibration = Game.Gameplay.ControllerVibration;
 
 namespace Game.LevelSelect
 {

@@ -1,5 +1,4 @@
 using System;
-using BELRAVEL.Data;
 using BELRAVEL.Framework.Worlds;
 using Game.Gameplay;
 using Microsoft.Xna.Framework.GamerServices;

@@ -2,6 +2,7 @@ using BELRAVEL.Content.Reading;
 using Game.Gameplay;
 using Game.Level;
 using Microsoft.Xna.Framework.Audio;
+using Vibration = Game.Gameplay.ControllerVibration;
 
 namespace Game.LevelSelect
 {

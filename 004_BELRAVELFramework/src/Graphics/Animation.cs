@@ -96,7 +96,7 @@ namespace BELRAVEL.Framework.Graphics
             SetSkinningToIdentity();
         }
 
-        public void PlayClip(string _clipName, bool _loop, float _percentDelta, float _blendTime)
+        public void PlayClip(string _clipName, bool _loop, float _percentDelta = 0.0f, float _blendTime = 0.0f)
         {
             PlayClip(mAnimationData.GetClipIndex(_clipName), _loop, _percentDelta, _blendTime);
         }
@@ -105,7 +105,7 @@ namespace BELRAVEL.Framework.Graphics
         /// Asking for the clip that is already playing does nothing, even when loop or start
         /// position differ.
         /// </summary>
-        public unsafe void PlayClip(int _clip, bool _loop, float _percentDelta, float _blendTime)
+        public unsafe void PlayClip(int _clip, bool _loop, float _percentDelta, float _blendTime = 0.0f)
         {
             BELRAVEL.Content.AnimationClip requestedClip = mAnimationData.mClips[_clip];
             ClipState activeClipState = mMainClipState;

@@ -96,7 +96,7 @@ namespace BELRAVEL.Framework.Graphics
             }
         }
 
-        public void GetDistanceFromTargetSquared(out float _distanceFromTargetSquared)
+        public void GetDistanceFromTargetSquared(ref float _distanceFromTargetSquared)
         {
             _distanceFromTargetSquared = mDistanceFromTargetSquared;
         }

@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework.Content ;
 using BELRAVEL.Dynamics ;
 using BELRAVEL.Graphics ;
 using BELRAVEL.Graphics.Materials ;
+using BELRAVEL.Graphics.OctTree ;
 using BELRAVEL.Content ;
 using GraphicsDevice = Microsoft.Xna.Framework.Graphics.GraphicsDevice ;
 using ElementType = Microsoft.Xna.Framework.Graphics.VertexElementUsage ;
@@ -1324,8 +1325,8 @@ namespace BELRAVEL.Framework.Graphics
         while( currentTime > duration )
         {
           float thisFloat = currentTime - duration ;
-          int thisInt = looping * (int)(&thisFloat) ;
-          int thatInt = (1-looping) * (int)(&duration) ;
+          nint thisInt = looping * (nint)(&thisFloat) ;
+          nint thatInt = (1-looping) * (nint)(&duration) ;
           // Branch-free pick between the wrapped time and the clamped end: the pointer of the
           // chosen local survives, the other is multiplied by zero. This only holds if
           // mLoopEnabled is exactly 0 or 1; any other value produces an address that is neither

@@ -12,5 +12,21 @@ namespace BELRAVEL.Framework.Graphics
         None = 0,
         Visible = (1 << 0),
         CastShadow = (1 << 1),
+        // Names the game code uses for the options above.
+        Disabled = None,
+        Invisible = None,
+        SkippedRender = None,
+        Full = Visible | CastShadow,
+        Default = Visible | CastShadow,
+        InstancedModel = Visible | CastShadow,
+        ColorGrid = Visible,
+        ColorOverlay = CastShadow,
+        Render = Visible,
+        RenderToOpaqueRenderer = Visible,
+        Translucent = Visible,
+        TransparentModel = Visible,
+        DiscardMaterialPass = Visible,
+        NoFrustumCulling = Visible,
+        DependsOnBoundingVolume = Visible,
     }
 }

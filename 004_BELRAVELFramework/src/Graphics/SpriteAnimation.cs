@@ -70,7 +70,7 @@ namespace BELRAVEL.Framework.Graphics
         /// Gets the current clip state as a ratio of 1.0 being the duration of the clip.
         /// </summary>
         /// <param name="_clipPercent">The calculated clip state percentage.</param>
-        public void GetClipState(out float _clipPercent)
+        public void GetClipState(ref float _clipPercent)
         {
             // Needs a clip to be playing; calling this after the clip is cleared throws.
             _clipPercent = this.mDeltaTime / this.mClip.mDuration;
@@ -119,10 +119,10 @@ namespace BELRAVEL.Framework.Graphics
                 while (deltaTime > clipDuration)
                 {
                     float deltaTime2 = deltaTime - clipDuration;
-                    int clipDurationOrDeltaTime2 = (int) &deltaTime2;
-                    int clipDurationOrDeltaTime1 = (int) &clipDuration;
+                    nint clipDurationOrDeltaTime2 = (nint) (&deltaTime2);
+                    nint clipDurationOrDeltaTime1 = (nint) (&clipDuration);
                     // With the flag at 1 the address of the wrapped time is chosen, with 0 the
-                    // address of the duration. This relies on addresses fitting in an int.
+                    // address of the duration, held in pointer-sized integers.
                     deltaTime = *(float*) (clipDurationOrDeltaTime2 * (int) loopEnabled +
                                            clipDurationOrDeltaTime1 * (1 - (int) loopEnabled));
                 }

@@ -1,6 +1,4 @@
 using BELRAVEL.Common;
-using BELRAVEL.Content.MappedStreams;
-using BELRAVEL.Framework.Content;
 
 namespace BELRAVEL.Framework.Input
 {

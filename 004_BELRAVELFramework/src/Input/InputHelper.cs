@@ -84,5 +84,40 @@ namespace BELRAVEL.Framework.Input
 
 			return true;
 		}
+
+		/// <summary>
+		/// The same match over recorded entries, from _start up to but not including _limit.
+		/// </summary>
+		public static bool IsSequenceInBuffer( FrameInput[] _sequence, FrameInput[] _buffer, int _start, int _limit )
+		{
+			if( _start == _limit ) return false;
+
+			int bufferIndex = _start;
+			for( int sequenceIndex = 0; sequenceIndex < _sequence.Length; ++sequenceIndex )
+			{
+				bool foundInput = false;
+				Int32 localTimer = 0;
+				Int32 accumulatedTime = 0;
+				FrameInput currentInput = _sequence[sequenceIndex];
+
+				do
+				{
+					FrameInput sourceInput = _buffer[bufferIndex];
+					accumulatedTime += sourceInput.mElapsedMilliseconds * localTimer;
+					localTimer = 1;
+
+					if( sourceInput.Contains( currentInput.mInput ) )
+					{
+						foundInput = ( accumulatedTime <= currentInput.mElapsedMilliseconds );
+						break;
+					}
+				}
+				while( ++bufferIndex < _limit );
+
+				if( !foundInput ) return false;
+			}
+
+			return true;
+		}
 	}
 }

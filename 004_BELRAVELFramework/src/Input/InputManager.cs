@@ -40,7 +40,7 @@ namespace BELRAVEL.Framework.Input
 			return InputHelper.IsAnyInBuffer( _gameInput, mInputBuffers[_controllerIndex] );
 		}
 
-		public bool IsInBuffer( GameInputs _gameInput, Byte _controllerIndex )
+		public bool IsInBuffer( GameInputs _gameInput, Byte _controllerIndex = 0 )
 		{
 			return InputHelper.IsInBuffer( _gameInput, mInputBuffers[_controllerIndex] );
 		}

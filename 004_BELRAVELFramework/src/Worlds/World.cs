@@ -218,7 +218,7 @@ namespace BELRAVEL.Framework.Worlds
         }
 
         // Create asset requests from world definition.
-        public static void CreateAssetRequestsFromDefinition(World _world, WorldDefinition _definition, List<string> _extraMaterialLibraryUrls)
+        public static void CreateAssetRequestsFromDefinition(World _world, WorldDefinition _definition, List<string> _extraMaterialLibraryUrls = null)
         {
             CreateAssetRequestsFromDefinition(_world, _definition, _extraMaterialLibraryUrls, null, null, null);
         }

@@ -160,6 +160,42 @@ namespace Game.Gameplay.NPCs
         }
 
 
+        /// <summary>
+        /// The DefeatEnemies win test: true once no NPC that can be defeated is left.
+        /// </summary>
+        public bool AllDefeated()
+        {
+            float min = float.MinValue;
+            float max = float.MaxValue;
+            return !EnemyWithinPatrolRange( ref min, ref max );
+        }
+
+
+        /// <summary>
+        /// True while an NPC that can be defeated stands between the two X positions, in either
+        /// order.
+        /// </summary>
+        public bool EnemyWithinPatrolRange( ref float _patrolTargetA, ref float _patrolTargetB )
+        {
+            float min = MathHelper.Min( _patrolTargetA, _patrolTargetB );
+            float max = MathHelper.Max( _patrolTargetA, _patrolTargetB );
+            var npcs = this.mNPCs;
+            var objects = this.mNPCs.mObjects;
+
+            for( int index=0; index<objects.Length; ++index )
+                {
+                if( npcs.mUsedList[ index ] == false || objects[ index ].mCanBeDefeated == false )
+                    continue;
+
+                float x = objects[ index ].mDynamicObject.mInternalTransform.mTranslation.X;
+                if( x >= min && x <= max )
+                    return true;
+                }
+
+            return false;
+        }
+
+
         private NPC CreateNPC( ushort _containerIndex )
         {
             return new NPC( this.mGameplayContext, _containerIndex );

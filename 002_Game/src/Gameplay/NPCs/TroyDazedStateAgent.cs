@@ -66,10 +66,10 @@ namespace Game.Gameplay.NPCs
 					positionTransform.mOrientation = Quaternion.Identity;
 					positionTransform.mTranslation = new Vector3(0, 1, 0);
 					positionTransform.mScale = 0.6f;
-					Transform displayTransform;
+					Transform displayTransform = default(Transform);
 					// Offsets the explosion one unit up and scales it to 0.6 of the NPC's display
 					// transform before spawning it.
-					Transform.Combine(ref positionTransform, ref _npc.mDynamicObject.mDisplayTransform, out displayTransform);
+					Transform.Combine(ref positionTransform, ref _npc.mDynamicObject.mDisplayTransform, ref displayTransform);
 
 					ExplosionEffectManager explosionManager = gameplayContext.GetManager<ExplosionEffectManager>();
 					explosionManager.AddExplosion(ref displayTransform.mTranslation, ref displayTransform.mScale, 3);

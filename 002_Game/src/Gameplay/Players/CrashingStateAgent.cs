@@ -5,13 +5,11 @@ using BELRAVEL.Content;
 using BELRAVEL.Content.Reading;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework;
-using BELRAVEL.Input;
-using BELRAVEL.Input.Gestures;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
 using Microsoft.Xna.Framework.Input;
-
+using AnimationClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Gameplay.Players
 {

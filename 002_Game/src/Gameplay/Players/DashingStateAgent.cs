@@ -5,12 +5,10 @@ using BELRAVEL.Content;
 using BELRAVEL.Content.Reading;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework;
-using BELRAVEL.Input;
-using BELRAVEL.Input.Gestures;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
-
+using AnimationClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Gameplay.Players
 {

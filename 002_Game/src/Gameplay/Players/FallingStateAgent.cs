@@ -7,11 +7,9 @@ using BELRAVEL.Content;
 using BELRAVEL.Content.Reading;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework;
-using BELRAVEL.Input;
-using BELRAVEL.Input.Gestures;
 using BELRAVEL.Framework.Graphics;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
-
+using AnimationClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Gameplay.Players
 {
@@ -89,7 +87,7 @@ namespace Game.Gameplay.Players
                 _player.mState.mFalling.mMaxVelocityY = dynamicObject.mVelocity.Y;
 
             float velocityYMinMaxDelta = 0.0f;
-            _player.mVelocityYSampler.GetMinMaxDelta(ref velocityYMinMaxDelta);
+            _player.mVelocityYSampler.GetMinMaxDelta(out velocityYMinMaxDelta);
 
             // Lands when the sampled vertical speed changes by more than 0.05 or the speed is
             // exactly zero. This is why AddPlayer resets the samplers.

@@ -1,6 +1,4 @@
 using BELRAVEL.Dynamics;
-using BELRAVEL.Graphics.Effects;
-using BELRAVEL.Graphics.Effects.ParameterSets;
 using BELRAVEL.Framework.Graphics;
 namespace Game.Gameplay.Players
 {

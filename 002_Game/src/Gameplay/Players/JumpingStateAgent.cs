@@ -1,6 +1,4 @@
 using BELRAVEL.Dynamics;
-using BELRAVEL.Graphics.Effects;
-using BELRAVEL.Graphics.Effects.ParameterSets;
 using BELRAVEL.Framework.Graphics;
 using Microsoft.Xna.Framework;
 namespace Game.Gameplay.Players

@@ -1,8 +1,6 @@
 using Microsoft.Xna.Framework;
 using BELRAVEL;
 using BELRAVEL.Dynamics;
-using BELRAVEL.Graphics.Effects;
-using BELRAVEL.Graphics.Effects.ParameterSets;
 using BELRAVEL.Framework.Graphics;
 namespace Game.Gameplay.Players
 {

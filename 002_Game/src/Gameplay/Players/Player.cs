@@ -188,8 +188,8 @@ namespace Game.Gameplay.Players
 			posTransform.mTranslation = new Vector3(0, 1, 0);
 			posTransform.mOrientation = Quaternion.Identity;
 			posTransform.mScale = 6;
-			Transform displayTransform;
-			Transform.Combine(ref posTransform, ref obj.mDisplayTransform, out displayTransform);
+			Transform displayTransform = default(Transform);
+			Transform.Combine(ref posTransform, ref obj.mDisplayTransform, ref displayTransform);
 
 			// The light radius is 0.8 of the combined display scale; scale 6 on a unit display
 			// scale gives 4.8.

@@ -8,8 +8,6 @@ using BELRAVEL.Content;
 using BELRAVEL.Content.Reading;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework;
-using BELRAVEL.Input;
-using BELRAVEL.Input.Gestures;
 using BELRAVEL.Framework.Graphics;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
 using BELRAVEL.Framework.Worlds;
@@ -471,6 +469,21 @@ namespace Game.Gameplay.Players
 
             return
                 closestPlayer;
+        }
+
+        /// <summary>
+        /// Returns the first live player of the given type flags, or null.
+        /// </summary>
+        public Player GetPlayer(PlayerTypes _playerTypes)
+        {
+            var players = mPlayers;
+            var playerArray = players.mObjects;
+            for (int i = 0; i < playerArray.Length; ++i)
+                if (players.mUsedList[i] == true && (playerArray[i].mType & _playerTypes) != 0)
+                    return playerArray[i];
+
+            return
+                null;
         }
 
         private Player CreatePlayer(ushort _containerIndex)

@@ -24,6 +24,12 @@ namespace Game.Gameplay.Players
         DashRight = 64,
         Absorb = 128,
         Misc = 256,
+        Jumping = Jump,
+        ChangeEnergy = SwitchEnergyMode,
+        /// <summary>
+        /// Set while absorbing and cleared by a dash; no action's bit, so nothing re-enables it.
+        /// </summary>
+        NoMovement = 512,
     }
 
     internal enum Actions : byte
@@ -41,6 +47,9 @@ namespace Game.Gameplay.Players
         /// Marks the count of actions, usable as an array size; not an action itself.
         /// </summary>
         ActionsEnd,
+        ChangeEnergy = SwitchEnergyMode,
+        OnlyDash = Absorb,
+        Kill = Misc,
     }
 
     /// <summary>

@@ -4,6 +4,8 @@ namespace Game.Gameplay.Players
 {
 	internal sealed class QueueAnimationController : IAnimationController
 	{
+		public const float DontPlayAnimation = -1.0f;
+
 		private static QueueAnimationController mInstance = new QueueAnimationController();
 		
 		private QueueAnimationController()
@@ -14,7 +16,7 @@ namespace Game.Gameplay.Players
 		/// Stores the next clip's settings in the player's state, since this single shared
 		/// controller holds no data of its own.
 		/// </summary>
-		public static void Control(Player _player, ushort _clipIndex, bool _loop, float _percentDelta, float _blendInTime)
+		public static void Control(Player _player, ushort _clipIndex, bool _loop, float _percentDelta, float _blendInTime = 0.0f)
 		{
 			_player.mAnimationControllerState.mDelay.mClipIndex = _clipIndex;
 			_player.mAnimationControllerState.mDelay.mLoop = _loop;

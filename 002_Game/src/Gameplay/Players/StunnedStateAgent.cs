@@ -1,7 +1,5 @@
 using BELRAVEL;
 using BELRAVEL.Dynamics;
-using BELRAVEL.Graphics.Effects;
-using BELRAVEL.Graphics.Effects.ParameterSets;
 using BELRAVEL.Framework.Graphics;
 using Microsoft.Xna.Framework;
 namespace Game.Gameplay.Players
@@ -66,8 +64,8 @@ namespace Game.Gameplay.Players
 			// alpha below is 0.8 of the combined scale.
 			glowTransform.mScale = 6.0f;
 
-			Transform combinedGlowTransform;
-			Transform.Combine(ref glowTransform, ref dynamicObject.mDisplayTransform, out combinedGlowTransform);
+			Transform combinedGlowTransform = default(Transform);
+			Transform.Combine(ref glowTransform, ref dynamicObject.mDisplayTransform, ref combinedGlowTransform);
 
 			Vector4 diffuseColor = new Vector4(2.0f, 2.0f, 1.0f, combinedGlowTransform.mScale*0.8f);
 			Vector4 specularColor = new Vector4(0.0f, 0.0f, 0.0f, combinedGlowTransform.mScale*0.8f);
@@ -111,8 +109,8 @@ namespace Game.Gameplay.Players
 				transform.mTranslation = new Vector3(0.0f, 1.0f, 0.0f);
 				transform.mScale = 1.0f;
 
-				Transform combinedTransform;
-				Transform.Combine(ref transform, ref _player.mDynamicObject.mDisplayTransform, out combinedTransform);
+				Transform combinedTransform = default(Transform);
+				Transform.Combine(ref transform, ref _player.mDynamicObject.mDisplayTransform, ref combinedTransform);
 				gameplayContext.GetManager<ExplosionEffectManager>().AddExplosion(ref combinedTransform.mTranslation, ref combinedTransform.mScale, 5);
 
 				// Initiate screen shake and flash

@@ -1,5 +1,4 @@
 using BELRAVEL;
-using BELRAVEL.Graphics.Effects;
 using BELRAVEL.Framework.Graphics;
 namespace Game.Gameplay.Props
 {

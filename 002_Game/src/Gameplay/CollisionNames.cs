@@ -1,0 +1,45 @@
+using BELRAVEL.Content;
+
+namespace Game.Gameplay
+{
+    /// <summary>
+    /// The gameplay's names for collision bits. Each is a BELRAVEL.Content.CollisionTypes bit or a
+    /// union of them; CollisionType holds ushorts because its values are assigned uncast.
+    /// </summary>
+    internal static class CollisionType
+    {
+        public const ushort None = (ushort)CollisionTypes.None;
+        public const ushort Level = (ushort)CollisionTypes.Environment;
+        public const ushort Player = (ushort)(CollisionTypes.PlayerRed | CollisionTypes.PlayerBlue | CollisionTypes.PlayerNoColor |
+            CollisionTypes.PlayerAttackRed | CollisionTypes.PlayerAttackBlue);
+        public const ushort Enemy = (ushort)(CollisionTypes.EnemyRed | CollisionTypes.EnemyBlue | CollisionTypes.EnemyNoColor);
+        public const ushort Pickup = (ushort)CollisionTypes.InteractiveObject;
+        public const ushort RedPlayerProjectile = (ushort)CollisionTypes.ProjectileRed;
+        public const ushort BluePlayerProjectile = (ushort)CollisionTypes.ProjectileBlue;
+    }
+
+    internal static class CollidableType
+    {
+        public const CollisionTypes Danger = CollisionTypes.EnemyAttack;
+        public const CollisionTypes Terrain = CollisionTypes.Environment;
+        public const CollisionTypes Player = CollisionTypes.PlayerNoColor;
+        public const CollisionTypes Revolving = CollisionTypes.UnsafeEnvironment;
+    }
+
+    internal static class GameCollisionTypes
+    {
+        public const CollisionTypes Ghost = CollisionTypes.Ghost;
+        public const CollisionTypes TempInvisible = CollisionTypes.PlayerNoColor;
+        public const CollisionTypes Collectible = CollisionTypes.InteractiveObject;
+        public const CollisionTypes Static = CollisionTypes.Environment;
+        public const CollisionTypes SafePosition = CollisionTypes.UnsafeEnvironment;
+        public const CollisionTypes Enemy = CollisionTypes.EnemyRed | CollisionTypes.EnemyBlue;
+        public const CollisionTypes Floating = CollisionTypes.EnemyNoColor;
+        public const CollisionTypes Active = CollisionTypes.EnemyAttack;
+    }
+
+    internal static class CollisionLayers
+    {
+        public const CollisionTypes NPC = CollisionTypes.EnemyAttack;
+    }
+}
