@@ -37,15 +37,17 @@ namespace ContentBuilder
 			x.Obj(Xnb.Arr(Xnb.Own("BELRAVEL.Content.AnimationClip"))).Write((uint)sClips.Length);
 			foreach (string c in sClips)
 			{
-				// 1000 ms; keyframes grouped by bone, segment index i = bone i's first keyframe. Each
-				// of the 2 bones (bone 1 a child of bone 0) rises 0.1 at mid-clip and returns.
+				// 1000 ms; 2 bones (bone 1 a child of bone 0) each rise 0.1 at mid-clip and return.
+				// Key frames are sorted by time; segment index n is the first key frame at or after
+				// n 60 Hz samples (n * 16.666666 ms).
 				x.Obj(Xnb.Own("BELRAVEL.Content.AnimationClipReader"));
 				x.Obj(Xnb.Single).Write(1000f);
-				x.ValueArray(Xnb.UInt16T, Xnb.UInt16, 2).Write((ushort)0); x.W.Write((ushort)3);
+				x.ValueArray(Xnb.UInt16T, Xnb.UInt16, 61);
+				for (int n = 0; n <= 60; n++) { float t = n * 16.666666f; x.W.Write((ushort)(t <= 0 ? 0 : t <= 500 ? 2 : 4)); }
 				x.ValueArray(Xnb.Own("BELRAVEL.Content.Keyframe"), Xnb.Own("BELRAVEL.Content.KeyframeReader"), 6);
-				for (int b = 0; b < 6; b++) { x.Obj(Xnb.Single).Write(b % 3 * 500f); x.Obj(Xnb.UInt16).Write((ushort)(b / 3)); }
+				for (int k = 0; k < 6; k++) { x.Obj(Xnb.Single).Write(k / 2 * 500f); x.Obj(Xnb.UInt16).Write((ushort)(k % 2)); }
 				x.ValueArray(TransformT, Xnb.Own(Transform), 6);
-				for (int b = 0; b < 6; b++) { Pose(x, b % 3 == 1 ? 0.1f : 0); }
+				for (int k = 0; k < 6; k++) { Pose(x, k / 2 == 1 ? 0.1f : 0); }
 			}
 			x.ValueArray(TransformT, Xnb.Own(Transform), 2); Pose(x, 0); Pose(x, 0);
 			x.ValueArray(TransformT, Xnb.Own(Transform), 2); Pose(x, 0); Pose(x, 0);

@@ -24,13 +24,12 @@ namespace ContentBuilder
 		public static void Write(string _gameContent)
 		{
 			string dir = Path.Combine(_gameContent, "Audio");
-			Directory.CreateDirectory(dir);
-			File.WriteAllBytes(Path.Combine(dir, "Project.xgs"), Settings());
-			File.WriteAllBytes(Path.Combine(dir, "Effects.xsb"), SoundBank(sEffectCues, sLoopingEffectCues, 0));
-			File.WriteAllBytes(Path.Combine(dir, "Music.xsb"), SoundBank(new string[0], sMusicCues, 1));
-			File.WriteAllBytes(Path.Combine(dir, "Common.xwb"), WaveBank("Common", 1, false));
-			File.WriteAllBytes(Path.Combine(dir, "InGame.xwb"), WaveBank("InGame", 1, false));
-			File.WriteAllBytes(Path.Combine(dir, "Music.xwb"), WaveBank("Music", 0, true));
+			Xnb.WriteFile(Path.Combine(dir, "Project.xgs"), Settings());
+			Xnb.WriteFile(Path.Combine(dir, "Effects.xsb"), SoundBank(sEffectCues, sLoopingEffectCues, 0));
+			Xnb.WriteFile(Path.Combine(dir, "Music.xsb"), SoundBank(new string[0], sMusicCues, 1));
+			Xnb.WriteFile(Path.Combine(dir, "Common.xwb"), WaveBank("Common", 1, false));
+			Xnb.WriteFile(Path.Combine(dir, "InGame.xwb"), WaveBank("InGame", 1, false));
+			Xnb.WriteFile(Path.Combine(dir, "Music.xwb"), WaveBank("Music", 0, true));
 		}
 
 		/// <summary>.xgs: categories Default (0) and Music (1); the cue variables Apply3D sets.</summary>

@@ -10,7 +10,7 @@ namespace ContentBuilder
 	/// </summary>
 	static class Models
 	{
-		/// <summary>URL (under Game.Content\Models\ unless it holds a '\'), parts, polygon, size.</summary>
+		/// <summary>Name under Game.Content\Models\, parts in order, polygon or not, size X, Y, Z.</summary>
 		static readonly (string mUrl, string mParts, bool mPoly, float mX, float mY, float mZ)[] sModels =
 		{
 			("Aiden_Shield", "ABShield", true, 2.4f, 2.4f, 2.4f),
@@ -32,8 +32,7 @@ namespace ContentBuilder
 		{
 			foreach (var m in sModels)
 			{
-				string url = m.mUrl.Contains('\\') ? m.mUrl.Substring(m.mUrl.IndexOf('\\') + 1) : "Models\\" + m.mUrl;
-				Write(Xnb.PathOf(_gameContent, url), m.mParts.Split(','), m.mPoly, m.mX / 2, m.mY / 2, m.mZ / 2);
+				Write(Xnb.PathOf(_gameContent, "Models\\" + m.mUrl), m.mParts.Split(','), m.mPoly, m.mX / 2, m.mY / 2, m.mZ / 2);
 			}
 		}
 

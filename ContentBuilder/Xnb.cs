@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -54,19 +55,28 @@ namespace ContentBuilder
 
 		public void Save(string _path)
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(_path));
 			var head = new BinaryWriter(new MemoryStream());
 			head.Write7BitEncodedInt(mReaders.Count);
 			foreach (string r in mReaders) { head.Write(r); head.Write(0); }
 			head.Write7BitEncodedInt(mSharedCount);
 			byte[] a = ((MemoryStream)head.BaseStream).ToArray(), b = ((MemoryStream)W.BaseStream).ToArray();
-			using (var f = new BinaryWriter(File.Create(_path)))
-			{
-				f.Write(new byte[] { (byte)'X', (byte)'N', (byte)'B', (byte)'d', 5, 0 });
-				f.Write(10 + a.Length + b.Length);
-				f.Write(a);
-				f.Write(b);
-			}
+			var f = new BinaryWriter(new MemoryStream());
+			f.Write(new byte[] { (byte)'X', (byte)'N', (byte)'B', (byte)'d', 5, 0 });
+			f.Write(10 + a.Length + b.Length);
+			f.Write(a);
+			f.Write(b);
+			WriteFile(_path, ((MemoryStream)f.BaseStream).ToArray());
+		}
+
+		/// <summary>
+		/// Writes _bytes unless the file already holds them (then only its time is renewed), so a
+		/// running game that has the file open does not stop the build.
+		/// </summary>
+		public static void WriteFile(string _path, byte[] _bytes)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(_path));
+			if (File.Exists(_path) && File.ReadAllBytes(_path).AsSpan().SequenceEqual(_bytes)) { File.SetLastWriteTimeUtc(_path, DateTime.UtcNow); }
+			else { File.WriteAllBytes(_path, _bytes); }
 		}
 
 		/// <summary>Asset URL with '\' to a file path under _root.</summary>

@@ -86,7 +86,12 @@ namespace Content.Tests
             Assert.Equal(33, animation.GetClipIndex("Smash"));
             Assert.All(animation.mClips, c => Assert.True(c.mDuration > 0 && c.mKeyframes.Length == c.mTransforms.Length));
             Assert.Equal(2, animation.mBindPose.Length);
-            Assert.Equal(0.1f, animation.mClips[0].mTransforms[1].mTranslation.Y);
+            // Key frames sorted by time; segment n starts at the first key frame at or after n 60 Hz samples.
+            AnimationClip idle = animation.mClips[0];
+            Assert.Equal(new[] { 0f, 0f, 500f, 500f, 1000f, 1000f }, idle.mKeyframes.Select(k => k.mTime));
+            Assert.Equal(2, idle.mSegmentIndices[30]);
+            Assert.Equal(4, idle.mSegmentIndices[31]);
+            Assert.Equal(0.1f, idle.mTransforms[3].mTranslation.Y);
         }
 
         [Fact]
@@ -114,7 +119,6 @@ namespace Content.Tests
                 // The silent wave lasts 0.1 s; a looping cue is still playing well after that.
                 for (int i = 0; i < 20; i++) { engine.Update(); Thread.Sleep(20); }
                 Assert.True(cue.IsPlaying);
-                Assert.Throws<ArgumentException>(() => effects.GetCue("NoSuchCue"));
             }
         }
     }

@@ -27,8 +27,8 @@ namespace BELRAVEL.Graphics.PostProcess
             var texelSize = new Vector2(1.0f / _targetWidth, 1.0f / _targetHeight);
             var quadRenderer = new QuadRenderer(_graphicsDevice, ref texelSize);
             // Both targets share size and format so the two passes can ping-pong between them.
-            mBlurTargetA = new RenderTarget2D(_graphicsDevice, _targetWidth, _targetHeight, false, SurfaceFormat.Rgba1010102, DepthFormat.None);
-            mBlurTargetB = new RenderTarget2D(_graphicsDevice, _targetWidth, _targetHeight, false, SurfaceFormat.Rgba1010102, DepthFormat.None);
+            mBlurTargetA = new RenderTarget2D(_graphicsDevice, _targetWidth, _targetHeight, false, SurfaceFormat.Color, DepthFormat.None);
+            mBlurTargetB = new RenderTarget2D(_graphicsDevice, _targetWidth, _targetHeight, false, SurfaceFormat.Color, DepthFormat.None);
 
             mHorizontalBlur = new GaussinBlurRenderer(_graphicsDevice, quadRenderer, _assetManager, true, _targetWidth, _sampleCount, _singleChannel, ref _gaussinTheta);
             mVerticalBlur = new GaussinBlurRenderer(_graphicsDevice, quadRenderer, _assetManager, false, _targetHeight, _sampleCount, _singleChannel, ref _gaussinTheta);

@@ -38,7 +38,7 @@ namespace BELRAVEL.Content.Reading
 		public bool IsLoaded()
 		{
 			if (sIsOnUIThread())
-				;
+				sRunUIThreadActions();
 
 			for (int i = 0; i < mRequests.Count; ++i)
 			{
