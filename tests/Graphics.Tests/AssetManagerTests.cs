@@ -54,9 +54,10 @@ namespace Graphics.Tests
             WriteFile("GL.xnb", "gl");
         }
 
+        // The worker is a background thread and is left to end with the process: a test that
+        // fails while it waits for the main thread would otherwise hang in Dispose.
         public void Dispose()
         {
-            mWorker.Dispose();
             Directory.Delete(Path.Combine(AppContext.BaseDirectory, mRoot), true);
         }
 
@@ -83,24 +84,20 @@ namespace Graphics.Tests
             }
         }
 
-        private AssetRequestBatch FlushBatch(AssetSession _session, params ReferenceObject<TestAsset>[] _references)
-        {
-            var batch = new AssetRequestBatch(_session);
-            batch.AddItem(_references[0], "Models\\A");
-            if (_references.Length > 1)
-                batch.AddItem(_references[1], "B");
-            mAssetManager.AddRequestBatch(batch);
-            Assert.False(batch.IsLoaded());
-            mAssetManager.FlushRequestBatches(_session);
-            return batch;
-        }
-
         [Fact]
         public void BatchLoadsOnTheLoadingThreadOnceFlushed()
         {
+            AssetSession session = mAssetManager.GetNewSession();
             var a = new ReferenceObject<TestAsset>(null);
             var b = new ReferenceObject<TestAsset>(null);
-            AssetRequestBatch batch = FlushBatch(mAssetManager.GetNewSession(), a, b);
+            var batch = new AssetRequestBatch(session);
+            batch.AddItem(a, "Models\\A");
+            batch.AddItem(b, "B");
+            mAssetManager.AddRequestBatch(batch);
+            mWorker.Synchronize();
+            Assert.False(batch.IsLoaded());
+
+            mAssetManager.FlushRequestBatches(session);
             mWorker.Synchronize();
 
             Assert.True(batch.IsLoaded());

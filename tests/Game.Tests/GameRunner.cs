@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using BELRAVEL.Framework;
+using Game;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// Runs the game as Program does (BELRAVELGame with MainState.CreateInstance) on its own thread;
+    /// a test waits frame by frame for the state it expects and can drive a virtual SDL pad.
+    /// </summary>
+    public sealed class GameRunner : IDisposable
+    {
+        private const string Sdl = "libSDL2-2.0.so.0";
+        [DllImport(Sdl)] private static extern int SDL_JoystickAttachVirtual(int _type, int _axes, int _buttons, int _hats);
+        [DllImport(Sdl)] private static extern int SDL_JoystickDetachVirtual(int _index);
+        [DllImport(Sdl)] private static extern IntPtr SDL_JoystickOpen(int _index);
+        [DllImport(Sdl)] private static extern int SDL_JoystickSetVirtualButton(IntPtr _joystick, int _button, byte _value);
+        [DllImport(Sdl)] private static extern int SDL_JoystickSetVirtualAxis(IntPtr _joystick, int _axis, short _value);
+
+        // SDL_GameControllerButton numbers.
+        public const int A = 0, B = 1, X = 2, Y = 3, Back = 4, Start = 6, LeftShoulder = 9, RightShoulder = 10;
+        public const int LeftX = 0, LeftY = 1;
+
+        private readonly ConcurrentQueue<(Func<bool> mStep, TaskCompletionSource mDone)> mSteps = new();
+        /// <summary>MonoGame keeps the thread of its first game as the UI thread: every game runs on it.</summary>
+        private static readonly BlockingCollection<Action> sGameThreadWork = StartGameThread();
+        private readonly TaskCompletionSource mEnded = new();
+        private RunnerGame mGame;
+        private IntPtr mPad;
+        private int mPadIndex = -1;
+        internal MainState mMainState;
+        public int mExitCode = -1;
+
+        /// <summary>Saves go to a fresh folder of this run.</summary>
+        public static readonly string SaveRoot = Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
+
+        public GameRunner(params string[] _arguments)
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", SaveRoot);
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            var started = new TaskCompletionSource();
+            sGameThreadWork.Add(() =>
+            {
+                try
+                {
+                    using (mGame = new RunnerGame(this, _arguments))
+                    {
+                        mSteps.Enqueue((() => true, started));
+                        mGame.Run();
+                    }
+                    mEnded.TrySetResult();
+                }
+                catch (Exception exception)
+                {
+                    started.TrySetException(exception);
+                    mEnded.TrySetException(exception);
+                }
+            });
+            started.Task.Wait(TimeSpan.FromSeconds(120));
+            Assert.True(started.Task.IsCompletedSuccessfully, "the game did not start");
+        }
+
+        /// <summary>Runs _step on the game thread after each Update until it returns true.</summary>
+        public void RunUntil(Func<bool> _step, int _seconds = 60)
+        {
+            var done = new TaskCompletionSource();
+            mSteps.Enqueue((_step, done));
+            Task.WaitAny(done.Task, mEnded.Task, Task.Delay(TimeSpan.FromSeconds(_seconds)));
+            if (mEnded.Task.IsFaulted)
+                throw mEnded.Task.Exception.InnerException;
+            Assert.True(done.Task.IsCompleted, "timed out; states: " + string.Join(" > ", StateNames()));
+            done.Task.Wait();
+        }
+
+        /// <summary>Waits until a state of type T is current at some depth of the state tree.</summary>
+        public void WaitForState<T>(int _seconds = 60)
+        {
+            RunUntil(() => HasState(typeof(T)), _seconds);
+        }
+
+        public bool HasState(Type _type)
+        {
+            foreach (object state in States())
+                if (_type.IsInstanceOfType(state))
+                    return true;
+            return false;
+        }
+
+        /// <summary>The current state of each nested child state, outermost first.</summary>
+        public List<object> States()
+        {
+            var states = new List<object>();
+            object owner = mMainState;
+            while (owner != null)
+            {
+                object child = null;
+                foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    if (field.FieldType.IsGenericType && field.FieldType.Name.StartsWith("ChildGameState"))
+                    {
+                        object childState = field.GetValue(owner);
+                        child = childState == null ? null : childState.GetType().GetField("mCurrentState").GetValue(childState);
+                        break;
+                    }
+                }
+                if (child != null)
+                    states.Add(child);
+                owner = child;
+            }
+            return states;
+        }
+
+        public IEnumerable<string> StateNames()
+        {
+            foreach (object state in States())
+                yield return state.GetType().Name;
+        }
+
+        /// <summary>Presses a pad button for a few frames, then releases it.</summary>
+        public void Press(int _button)
+        {
+            Button(_button, true);
+            Frames(6);
+            Button(_button, false);
+            Frames(6);
+        }
+
+        public void Button(int _button, bool _down)
+        {
+            RunUntil(() => { SDL_JoystickSetVirtualButton(Pad(), _button, (byte)(_down ? 1 : 0)); return true; });
+        }
+
+        public void Axis(int _axis, short _value)
+        {
+            RunUntil(() => { SDL_JoystickSetVirtualAxis(Pad(), _axis, _value); return true; });
+        }
+
+        public void Frames(int _count)
+        {
+            int frames = 0;
+            RunUntil(() => ++frames >= _count);
+        }
+
+        /// <summary>Pad 0, a virtual SDL game controller attached on first use.</summary>
+        private IntPtr Pad()
+        {
+            if (mPad == IntPtr.Zero)
+            {
+                mPadIndex = SDL_JoystickAttachVirtual(1, 6, 21, 0);
+                mPad = SDL_JoystickOpen(mPadIndex);
+            }
+            return mPad;
+        }
+
+        /// <summary>Waits for the game to end by itself.</summary>
+        public bool WaitForExit(int _seconds = 30)
+        {
+            return mEnded.Task.Wait(TimeSpan.FromSeconds(_seconds));
+        }
+
+        public void Dispose()
+        {
+            if (!mEnded.Task.IsCompleted)
+            {
+                mSteps.Enqueue((() => { mGame.Exit(); return true; }, new TaskCompletionSource()));
+                mEnded.Task.Wait(TimeSpan.FromSeconds(30));
+            }
+        }
+
+        private static BlockingCollection<Action> StartGameThread()
+        {
+            var work = new BlockingCollection<Action>();
+            var thread = new Thread(() =>
+            {
+                foreach (Action action in work.GetConsumingEnumerable())
+                    action();
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return work;
+        }
+
+        private sealed class RunnerGame : BELRAVELGame
+        {
+            private readonly GameRunner mRunner;
+
+            public RunnerGame(GameRunner _runner, string[] _arguments)
+                : base((_game, _device, _coworker, _args) => _runner.mMainState = MainState.CreateInstance(_game, _device, _coworker, _args),
+                    BELRAVELSettings.ReadSettings(), string.Empty, _arguments)
+            {
+                mRunner = _runner;
+            }
+
+            protected override void Update(GameTime _gameTime)
+            {
+                base.Update(_gameTime);
+                if (mRunner.mSteps.TryPeek(out var step))
+                {
+                    try
+                    {
+                        if (!step.mStep())
+                            return;
+                        step.mDone.SetResult();
+                    }
+                    catch (Exception exception)
+                    {
+                        step.mDone.SetException(exception);
+                    }
+                    mRunner.mSteps.TryDequeue(out _);
+                }
+            }
+        }
+    }
+
+    /// <summary>Game tests share one display and one SDL: they run one at a time.</summary>
+    [CollectionDefinition("Game", DisableParallelization = true)]
+    public sealed class GameCollection
+    {
+    }
+}
