@@ -15,7 +15,7 @@ namespace Game
         private static string GetContentRoot()
         {
             // An empty root makes content paths such as "Game.Content\..." resolve relative to the
-            // working directory.
+            // application's directory.
             return string.Empty;
         }
     }
