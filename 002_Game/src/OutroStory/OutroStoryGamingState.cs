@@ -1,5 +1,7 @@
+using BELRAVEL;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework.Graphics;
+using BELRAVEL.Framework.Input;
 using Microsoft.Xna.Framework;
 
 namespace Game.OutroStory
@@ -63,6 +65,11 @@ namespace Game.OutroStory
                 mTelevisionLightInputs[0] = new Vector4(newColor.X, newColor.Y, newColor.Z, mTelevisionLightInputs[0].W);
             }
             mSwitchColorDeltaTime = switchColorDeltaTime;
+
+            // A Confirm press on any of the four pads ends the outro, read as the press-start screen does.
+            for (byte i = 0; i < 4; i++)
+                if (Singleton<InputManager>.GetInstance().IsAnyInBuffer(GameInputs.Global_Confirm, i))
+                    return new OutroStoryExitState();
 
             return this;
         }
