@@ -73,11 +73,12 @@ namespace Game.Tests
         public void RunUntil(Func<bool> _step, int _seconds = 60)
         {
             var done = new TaskCompletionSource();
-            mSteps.Enqueue((_step, done));
-            Task.WaitAny(done.Task, mEnded.Task, Task.Delay(TimeSpan.FromSeconds(_seconds)));
+            bool timedOut = false;
+            mSteps.Enqueue((() => timedOut || _step(), done));
+            timedOut = Task.WaitAny(done.Task, mEnded.Task, Task.Delay(TimeSpan.FromSeconds(_seconds))) == 2;
             if (mEnded.Task.IsFaulted)
                 throw mEnded.Task.Exception.InnerException;
-            Assert.True(done.Task.IsCompleted, "timed out; states: " + string.Join(" > ", StateNames()));
+            Assert.True(!timedOut && done.Task.IsCompleted, "timed out; states: " + string.Join(" > ", StateNames()));
             done.Task.Wait();
         }
 
@@ -171,6 +172,8 @@ namespace Game.Tests
         {
             if (!mEnded.Task.IsCompleted)
             {
+                // A step that timed out would otherwise stay at the head of the queue.
+                mSteps.Clear();
                 mSteps.Enqueue((() => { mGame.Exit(); return true; }, new TaskCompletionSource()));
                 mEnded.Task.Wait(TimeSpan.FromSeconds(30));
             }
@@ -192,12 +195,15 @@ namespace Game.Tests
         private sealed class RunnerGame : BELRAVELGame
         {
             private readonly GameRunner mRunner;
+            /// <summary>Runs MainState's update; a step waits for it, so the two never overlap.</summary>
+            private readonly BELRAVEL.ThreadWorker mUpdateWorker;
 
             public RunnerGame(GameRunner _runner, string[] _arguments)
                 : base((_game, _device, _coworker, _args) => _runner.mMainState = MainState.CreateInstance(_game, _device, _coworker, _args),
-                    BELRAVELSettings.ReadSettings(), string.Empty, _arguments)
+                    new BELRAVELSettings { mBackBufferWidth = 320, mBackBufferHeight = 180, mWorkBufferWidth = 306, mWorkBufferHeight = 172, mLightMapSize = 256 }, string.Empty, _arguments)
             {
                 mRunner = _runner;
+                mUpdateWorker = (BELRAVEL.ThreadWorker)typeof(BELRAVELGame).GetField("mGameUpdateThreadWorker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(this);
             }
 
             protected override void Update(GameTime _gameTime)
@@ -205,6 +211,7 @@ namespace Game.Tests
                 base.Update(_gameTime);
                 if (mRunner.mSteps.TryPeek(out var step))
                 {
+                    mUpdateWorker.Synchronize();
                     try
                     {
                         if (!step.mStep())

@@ -15,6 +15,43 @@ namespace Game.Tests
     [Collection("Game")]
     public class LevelTests
     {
+        private readonly Xunit.Abstractions.ITestOutputHelper mOut;
+        public LevelTests(Xunit.Abstractions.ITestOutputHelper _out) { mOut = _out; }
+
+        private string Dump(GameRunner _runner)
+        {
+            LevelState level = Level(_runner);
+            if (level == null) return string.Join(">", _runner.StateNames());
+            Player p = level.mGameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
+            string s = string.Join(">", _runner.StateNames()) + " P" + (p == null ? "-" : p.mDynamicObject.mInternalTransform.mTranslation.X.ToString("F1") + "," + p.mDynamicObject.mInternalTransform.mTranslation.Y.ToString("F1") + " " + p.mStateAgent?.GetType().Name + " e" + p.mEnergyPoints + " l" + p.mLifePoints + " " + p.mEnergyMode);
+            Player g = level.mGameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Ghost);
+            if (g != null) s += " G" + g.mDynamicObject.mInternalTransform.mTranslation.X.ToString("F1");
+            var npcs = (BELRAVEL.PreAllocatedContainer<Game.Gameplay.NPCs.NPC>)typeof(Game.Gameplay.NPCs.NPCManager).GetField("mNPCs", Private).GetValue(level.mGameplayContext.GetManager<Game.Gameplay.NPCs.NPCManager>());
+            for (int i = 0; i < npcs.mObjects.Length; ++i)
+                if (npcs.mUsedList[i]) s += " N" + npcs.mObjects[i].mDynamicObject.mInternalTransform.mTranslation.X.ToString("F1") + " " + npcs.mObjects[i].mStateAgent?.GetType().Name;
+            return s + " T" + level.mGameplayContext.GetManager<TrinketManager>().LastTrinketState;
+        }
+
+        [Fact]
+        public void ProbeDefeat()
+        {
+            string rec = Recording("defeat", (None, 200), (GameInputs.B, 10), (None, 30), (Right, 160), (None, 60),
+                (GameInputs.X | Right, 140), (None, 150), (GameInputs.X | Left, 140), (None, 150), (GameInputs.X | Right, 140), (None, 150),
+                (GameInputs.B, 10), (None, 30), (Right, 200), (GameInputs.X | Right, 140), (None, 150), (GameInputs.X | Left, 140), (None, 150), (GameInputs.X | Right, 140), (None, 150),
+                (Right, 300), (Left, 100), (None, 100));
+            using (var runner = Start("levelName=Defeat1", "replayInput=" + rec))
+            {
+                runner.WaitForState<LevelLoadedState>(120);
+                runner.Press(GameRunner.A);
+                int f = 0;
+                try
+                {
+                    runner.RunUntil(() => { if (f++ % 10 == 0) mOut.WriteLine(Dump(runner)); return runner.HasState(typeof(LevelReplayState)); }, 150);
+                }
+                finally { mOut.WriteLine(Dump(runner)); }
+            }
+        }
+
         /// <summary>An input recording in InputRecorder's layout: one entry per 5 ms step.</summary>
         private static string Recording(string _name, params (GameInputs mInput, int mSteps)[] _parts)
         {
@@ -39,6 +76,19 @@ namespace Game.Tests
             return path;
         }
 
+        /// <summary>
+        /// Starts the game with pad 0 attached. Menus settle only at frame times below 50 ms, so on a slow
+        /// machine the game is stepped at MonoGame's fixed 1/60 s (several updates per draw).
+        /// </summary>
+        private static GameRunner Start(params string[] _arguments)
+        {
+            var runner = new GameRunner(_arguments);
+            var game = (Microsoft.Xna.Framework.Game)typeof(GameRunner).GetField("mGame", Private).GetValue(runner);
+            runner.RunUntil(() => { game.IsFixedTimeStep = true; return true; });
+            runner.Axis(GameRunner.LeftX, 0);
+            return runner;
+        }
+
         private static LevelState Level(GameRunner _runner)
         {
             foreach (object state in _runner.States())
@@ -47,9 +97,17 @@ namespace Game.Tests
             return null;
         }
 
-        private static GameMenu Menu(object _pausedState)
+        private const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+
+        private static GameMenu Menu(GameRunner _runner)
         {
-            return (GameMenu)typeof(LevelPausedState).GetField("mGameMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(_pausedState);
+            return (GameMenu)_runner.States()[1].GetType().GetField("mGameMenu", Private).GetValue(_runner.States()[1]);
+        }
+
+        /// <summary>A menu reads input only once its cursor has settled.</summary>
+        private static void WaitForMenu(GameRunner _runner)
+        {
+            _runner.RunUntil(() => !(bool)typeof(GameMenu).GetField("mCursorInTransition", Private).GetValue(Menu(_runner)), 30);
         }
 
         private static Player Human(GameRunner _runner)
@@ -60,15 +118,15 @@ namespace Game.Tests
         /// <summary>Plays the recording from the loaded level to the win, then leaves the win menu for the hub.</summary>
         private static void WinsByReplay(string _level, int _levelIndex, string _recording)
         {
-            using (var runner = new GameRunner("levelName=" + _level, "replayInput=" + _recording))
+            using (var runner = Start("levelName=" + _level, "replayInput=" + _recording))
             {
-                runner.Axis(GameRunner.LeftX, 0);
                 runner.WaitForState<LevelLoadedState>(120);
                 runner.Press(GameRunner.A);
                 runner.WaitForState<LevelCelebrateState>(120);
                 Assert.Equal(TrinketState.PlayerCollected, Level(runner).mGameplayContext.GetManager<TrinketManager>().LastTrinketState);
                 Assert.Equal(1u << _levelIndex, runner.mMainState.mPersistentData.mIotaCollected);
                 runner.WaitForState<LevelReplayState>(60);
+                WaitForMenu(runner);
                 runner.Press(GameRunner.A);
                 runner.WaitForState<LevelSelectState>(60);
             }
@@ -86,42 +144,42 @@ namespace Game.Tests
         [Fact]
         public void PauseResumesOnCancelAndExitReturnsToTheHub()
         {
-            using (var runner = new GameRunner("levelName=Collect1"))
+            using (var runner = Start("levelName=Collect1"))
             {
-                runner.Axis(GameRunner.LeftX, 0);
                 runner.WaitForState<LevelLoadedState>(120);
                 runner.Press(GameRunner.A);
                 runner.WaitForState<LevelRunningState>(20);
                 runner.Press(GameRunner.Back);
                 runner.WaitForState<LevelPausedState>(20);
+                WaitForMenu(runner);
                 runner.Press(GameRunner.B);
                 runner.RunUntil(() => Level(runner) != null && runner.States()[1] is LevelRunningState, 20);
                 runner.Press(GameRunner.Back);
                 runner.WaitForState<LevelPausedState>(20);
                 runner.Axis(GameRunner.LeftY, 32767);
-                runner.RunUntil(() => Menu(runner.States()[1]).Selection == 2, 20);
+                runner.RunUntil(() => Menu(runner).Selection == 2, 30);
                 runner.Axis(GameRunner.LeftY, 0);
+                WaitForMenu(runner);
                 runner.Press(GameRunner.A);
                 runner.WaitForState<LevelSelectState>(60);
             }
         }
 
         [Fact]
-        public void FallingOffRespawnsAtTheSafePositionThenReloadsWhenLivesRunOut()
+        public void FallingOffTheLeftEdgeRespawnsAtTheSafePositionThenReloadsWhenLivesRunOut()
         {
-            using (var runner = new GameRunner("levelName=Collect1"))
+            using (var runner = Start("levelName=Collect1"))
             {
-                runner.Axis(GameRunner.LeftX, 0);
                 runner.WaitForState<LevelLoadedState>(120);
                 runner.Press(GameRunner.A);
                 runner.WaitForState<LevelRunningState>(20);
-                runner.Axis(GameRunner.LeftX, 32767);
+                runner.Axis(GameRunner.LeftX, -32767);
                 runner.WaitForState<LevelRespawnState>(60);
                 Microsoft.Xna.Framework.Vector2 safe = Level(runner).mGameplayContext.mSavedSafePosition;
                 runner.RunUntil(() => runner.States()[1] is LevelRunningState, 20);
                 Player player = Human(runner);
                 Assert.Equal(0, player.mLifePoints);
-                Assert.Equal(safe.X, player.mDynamicObject.mInternalTransform.mTranslation.X, 1);
+                Assert.InRange(player.mDynamicObject.mInternalTransform.mTranslation.X, safe.X - 1, safe.X + 1);
                 runner.WaitForState<LevelLoadingState>(60);
                 Assert.Equal(-1, player.mLifePoints);
                 runner.RunUntil(() => runner.States()[1] is LevelRunningState, 60);

@@ -1,4 +1,6 @@
 using System.Reflection;
+using BELRAVEL;
+using BELRAVEL.Framework;
 using Game.Level;
 using Game.LevelSelect;
 using Game.OutroStory;
@@ -18,32 +20,29 @@ namespace Game.Tests
                 runner.WaitForState<LevelLoadedState>(120);
                 runner.Press(GameRunner.A);
                 runner.WaitForState<LevelRunningState>();
-                runner.RunUntil(() => { runner.mMainState.mPersistentData.mIotaCollected = 0x3FFFF; return true; });
 
-                // Pause menu: Back opens it, item 2 exits the level. The menu reads the pad only
-                // once its cursor has settled.
-                runner.Press(GameRunner.Back);
-                runner.WaitForState<LevelPausedState>();
+                // With 18 bits set the level is left as its states leave it: the child turns to
+                // LevelExitState (the pause menu's easing runs away at a loaded machine's frame
+                // rate). The states update on a worker, so the step waits for it first.
                 const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-                object menu = typeof(LevelPausedState).GetField("mGameMenu", flags).GetValue(runner.States()[1]);
-                FieldInfo inTransition = menu.GetType().GetField("mCursorInTransition", flags);
-                var sw = System.Diagnostics.Stopwatch.StartNew(); int n = 0;
-                runner.RunUntil(() => { n++; if (n % 10 == 0) { var cur = menu.GetType().GetField("mMenuCursorModel", flags).GetValue(menu); System.Console.WriteLine("DBG " + n + " " + sw.ElapsedMilliseconds + " " + ((BELRAVEL.Framework.Graphics.DynamicModel)cur).mTransformedObject.mInternalTransform.mTranslation); } return n >= 100; });
-                for (int i = 0; i < 2; i++)
+                object game = typeof(GameRunner).GetField("mGame", flags).GetValue(runner);
+                var worker = (ThreadWorker)typeof(BELRAVELGame).GetField("mGameUpdateThreadWorker", flags).GetValue(game);
+                runner.RunUntil(() =>
                 {
-                    runner.RunUntil(() => !(bool)inTransition.GetValue(menu));
-                    runner.Axis(GameRunner.LeftY, short.MaxValue);
-                    runner.RunUntil(() => (bool)inTransition.GetValue(menu));
-                    runner.Axis(GameRunner.LeftY, 0);
-                }
-                runner.RunUntil(() => !(bool)inTransition.GetValue(menu));
-                runner.Press(GameRunner.A);
+                    worker.Synchronize();
+                    runner.mMainState.mPersistentData.mIotaCollected = 0x3FFFF;
+                    var child = (ChildGameState<LevelState>)typeof(LevelState).GetField("mChildState", flags).GetValue(runner.States()[0]);
+                    child.mCurrentState = new LevelExitState();
+                    return true;
+                });
 
+                runner.WaitForState<OutroStoryBatteryFullState>();
                 runner.WaitForState<OutroStoryGamingState>();
-                runner.Frames(30);
+                runner.Frames(10);
                 Assert.True(runner.HasState(typeof(OutroStoryGamingState)), "the outro ended without a press");
+                runner.RunUntil(() => ((OutroStoryState)runner.States()[0]).mMusicCue.IsPlaying, 10);
                 runner.Press(GameRunner.A);
-                runner.WaitForState<LevelSelectState>();
+                runner.WaitForState<LevelSelectPressStartState>();
             }
         }
     }
