@@ -154,6 +154,8 @@ namespace BELRAVEL.Framework
             // synchronize with background threads :
             // -render thread which may be reading from game update's buffers
             mGameUpdateThreadWorker.Synchronize();
+            // Sessions the update freed were still drawn by the last Draw; only now are they unused.
+            Singleton<AssetManager>.GetInstance().DisposeFreedSessions();
 
             // the player decided to exit the game, so don't update
             if (mGameUpdate.ShouldExit())

@@ -77,7 +77,7 @@ namespace Game.Tests
             mSteps.Enqueue((() => timedOut || _step(), done));
             timedOut = Task.WaitAny(done.Task, mEnded.Task, Task.Delay(TimeSpan.FromSeconds(_seconds))) == 2;
             if (mEnded.Task.IsFaulted)
-                throw mEnded.Task.Exception.InnerException;
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(mEnded.Task.Exception.InnerException);
             Assert.True(!timedOut && done.Task.IsCompleted, "timed out; states: " + string.Join(" > ", StateNames()));
             done.Task.Wait();
         }

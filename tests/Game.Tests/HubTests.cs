@@ -158,7 +158,6 @@ namespace Game.Tests
                 runner.WaitForState<LevelSelectWarpState>();
                 runner.WaitForState<LevelState>();
                 Assert.Equal("Defeat1", State<LevelState>(runner).mLevelInfo.mName);
-                runner.Frames(300); File.AppendAllText("/tmp/h7/dbg.txt", "\nafter 300 " + string.Join(" > ", runner.StateNames()));
             }
         }
 

@@ -76,17 +76,22 @@ namespace Game.Tests
             return path;
         }
 
-        /// <summary>
-        /// Starts the game with pad 0 attached. Menus settle only at frame times below 50 ms, so on a slow
-        /// machine the game is stepped at MonoGame's fixed 1/60 s (several updates per draw).
-        /// </summary>
+        /// <summary>Starts the game with pad 0 attached.</summary>
         private static GameRunner Start(params string[] _arguments)
         {
             var runner = new GameRunner(_arguments);
-            var game = (Microsoft.Xna.Framework.Game)typeof(GameRunner).GetField("mGame", Private).GetValue(runner);
-            runner.RunUntil(() => { game.IsFixedTimeStep = true; return true; });
             runner.Axis(GameRunner.LeftX, 0);
             return runner;
+        }
+
+        /// <summary>
+        /// A menu cursor settles only at frame times below 50 ms: on a slow machine menus are driven
+        /// with one update of 1/60 s per drawn frame.
+        /// </summary>
+        private static void ShortFrames(GameRunner _runner, bool _on)
+        {
+            var game = (Microsoft.Xna.Framework.Game)typeof(GameRunner).GetField("mGame", Private).GetValue(_runner);
+            _runner.RunUntil(() => { game.MaxElapsedTime = _on ? game.TargetElapsedTime : TimeSpan.FromMilliseconds(500); game.IsFixedTimeStep = _on; return true; });
         }
 
         private static LevelState Level(GameRunner _runner)
@@ -116,16 +121,18 @@ namespace Game.Tests
         }
 
         /// <summary>Plays the recording from the loaded level to the win, then leaves the win menu for the hub.</summary>
-        private static void WinsByReplay(string _level, int _levelIndex, string _recording)
+        private void WinsByReplay(string _level, int _levelIndex, string _recording)
         {
             using (var runner = Start("levelName=" + _level, "replayInput=" + _recording))
             {
                 runner.WaitForState<LevelLoadedState>(120);
                 runner.Press(GameRunner.A);
-                runner.WaitForState<LevelCelebrateState>(120);
+                int frame = 0;
+                runner.RunUntil(() => { if (frame++ % 15 == 0) mOut.WriteLine(Dump(runner)); return runner.HasState(typeof(LevelCelebrateState)); }, 150);
                 Assert.Equal(TrinketState.PlayerCollected, Level(runner).mGameplayContext.GetManager<TrinketManager>().LastTrinketState);
                 Assert.Equal(1u << _levelIndex, runner.mMainState.mPersistentData.mIotaCollected);
                 runner.WaitForState<LevelReplayState>(60);
+                ShortFrames(runner, true);
                 WaitForMenu(runner);
                 runner.Press(GameRunner.A);
                 runner.WaitForState<LevelSelectState>(60);
@@ -142,6 +149,38 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void DefeatEnemiesIsWonByDashingThroughEachEnemyInItsColour()
+        {
+            // Red (B) dashes over Herby's patrol, blue dashes over Troy's, then on to the last trinket (X 16).
+            WinsByReplay("Defeat1", 1, Recording("defeat", (None, 200), (GameInputs.B, 10), (None, 30), (Right, 160), (None, 60),
+                (GameInputs.X | Right, 140), (None, 150), (GameInputs.X | Left, 140), (None, 150), (GameInputs.X | Right, 140), (None, 150),
+                (GameInputs.B, 10), (None, 30), (GameInputs.X | Right, 140), (None, 150), (GameInputs.X | Right, 140), (None, 150), (Right, 800)));
+        }
+
+        [Fact]
+        public void RaceGhostIsWonByReachingTheLastTrinketFirst()
+        {
+            // Race2 has no ghost recording: its ghost stands still while the player walks over the trinket (X -2).
+            WinsByReplay("Race2", 5, Recording("race", (None, 100), (Right, 300), (Left, 150), (None, 100)));
+        }
+
+        [Fact]
+        public void TheGhostReachingTheLastTrinketFirstKillsThePlayer()
+        {
+            using (var runner = Start("levelName=Race1"))
+            {
+                runner.WaitForState<LevelLoadedState>(120);
+                runner.Press(GameRunner.A);
+                runner.RunUntil(() => Level(runner).mGameplayContext.GetManager<TrinketManager>().LastTrinketState == TrinketState.GhostCollected, 60);
+                Player player = Human(runner);
+                runner.WaitForState<LevelLoadingState>(60);
+                Assert.Equal(-1, player.mLifePoints);
+                runner.RunUntil(() => runner.States()[1] is LevelRunningState, 60);
+                Assert.Equal(TrinketState.Enabled, Level(runner).mGameplayContext.GetManager<TrinketManager>().LastTrinketState);
+            }
+        }
+
+        [Fact]
         public void PauseResumesOnCancelAndExitReturnsToTheHub()
         {
             using (var runner = Start("levelName=Collect1"))
@@ -149,6 +188,7 @@ namespace Game.Tests
                 runner.WaitForState<LevelLoadedState>(120);
                 runner.Press(GameRunner.A);
                 runner.WaitForState<LevelRunningState>(20);
+                ShortFrames(runner, true);
                 runner.Press(GameRunner.Back);
                 runner.WaitForState<LevelPausedState>(20);
                 WaitForMenu(runner);

@@ -117,6 +117,8 @@ namespace Graphics.Tests
             Assert.NotSame(mortal, immortal);
 
             mAssetManager.FreeSession(session);
+            Assert.False(mortal.mIsDisposed);
+            mAssetManager.DisposeFreedSessions();
 
             Assert.True(mortal.mIsDisposed);
             Assert.False(immortal.mIsDisposed);

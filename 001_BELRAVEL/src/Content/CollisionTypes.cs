@@ -32,7 +32,7 @@ namespace BELRAVEL.Content
         RedEnergy = ProjectileRed,
         CyanEnergy = ProjectileBlue,
         Shield = AbsorbSphere,
-        AllHorizontalAndTop = Environment | UnsafeEnvironment
+        AllHorizontalAndTop = UnsafeEnvironment
     }
 
     /// <summary>

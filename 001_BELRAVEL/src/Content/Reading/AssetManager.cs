@@ -17,6 +17,7 @@ namespace BELRAVEL.Content.Reading
 
 		private readonly Dictionary<AssetSession, ContentManager> mSessionContents;
 		private readonly List<AssetRequestBatch> mPendingBatches;
+		private readonly List<ContentManager> mFreedContents = new List<ContentManager>();
 		private int mActiveBatchCount;
 
 		public AssetManager(ThreadWorker _threadWorker, IServiceProvider _serviceProvider)
@@ -64,7 +65,20 @@ namespace BELRAVEL.Content.Reading
 				if (!mSessionContents.Remove(_session, out content))
 					return;
 			}
-			content.Dispose();
+			// The frame being drawn may still use the session's assets: they are disposed by the
+			// next DisposeFreedSessions, which the game calls before its next update.
+			lock (mFreedContents)
+				mFreedContents.Add(content);
+		}
+
+		public void DisposeFreedSessions()
+		{
+			lock (mFreedContents)
+			{
+				foreach (ContentManager content in mFreedContents)
+					content.Dispose();
+				mFreedContents.Clear();
+			}
 		}
 
 		/// <summary>
@@ -111,6 +125,7 @@ namespace BELRAVEL.Content.Reading
 					content.Dispose();
 				mSessionContents.Clear();
 			}
+			DisposeFreedSessions();
 			base.Unload();
 		}
 
