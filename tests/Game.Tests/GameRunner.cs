@@ -50,6 +50,12 @@ namespace Game.Tests
             var started = new TaskCompletionSource();
             sGameThreadWork.Add(() =>
             {
+                // MonoGame deletes an ended game's GL context in the next game's first frame, after SDL
+                // restarted, which crashes the process: that stale handle is dropped instead. Its audio,
+                // shut down with the ended game, is marked uninitialised so the next game starts it again.
+                ((System.Collections.IList)typeof(Microsoft.Xna.Framework.Graphics.GraphicsDevice).GetField("_disposeContexts", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+                FieldInfo audioState = typeof(Microsoft.Xna.Framework.Audio.SoundEffect).GetField("_systemState", BindingFlags.Static | BindingFlags.NonPublic);
+                audioState.SetValue(null, Enum.ToObject(audioState.FieldType, 0));
                 try
                 {
                     using (mGame = new RunnerGame(this, _arguments))
@@ -174,6 +180,13 @@ namespace Game.Tests
             {
                 // A step that timed out would otherwise stay at the head of the queue.
                 mSteps.Clear();
+                if (mPad != IntPtr.Zero)
+                {
+                    // Pad 0 leaves while the game runs, so MonoGame drops its controller before SDL quits
+                    // (a stale one makes the next game of the process crash).
+                    RunUntil(() => { SDL_JoystickDetachVirtual(mPadIndex); return true; }, 10);
+                    Frames(3);
+                }
                 mSteps.Enqueue((() => { mGame.Exit(); return true; }, new TaskCompletionSource()));
                 mEnded.Task.Wait(TimeSpan.FromSeconds(30));
             }

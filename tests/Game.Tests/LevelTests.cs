@@ -33,6 +33,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ProbeTwice()
+        {
+            for (int i = 0; i < 2; ++i)
+            {
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+                using (var runner = new GameRunner("levelName=Collect1"))
+                {
+                    mOut.WriteLine("started " + sw.ElapsedMilliseconds);
+                    runner.WaitForState<LevelLoadedState>(120);
+                    mOut.WriteLine("loaded " + sw.ElapsedMilliseconds);
+                }
+                mOut.WriteLine("disposed " + sw.ElapsedMilliseconds);
+            }
+        }
+
+        [Fact]
         public void ProbeDefeat()
         {
             string rec = Recording("defeat", (None, 200), (GameInputs.B, 10), (None, 30), (Right, 160), (None, 60),
