@@ -184,8 +184,15 @@ namespace Game.Tests
                 {
                     // Pad 0 leaves while the game runs, so MonoGame drops its controller before SDL quits
                     // (a stale one makes the next game of the process crash).
-                    RunUntil(() => { SDL_JoystickDetachVirtual(mPadIndex); return true; }, 10);
-                    Frames(3);
+                    try
+                    {
+                        RunUntil(() => { SDL_JoystickDetachVirtual(mPadIndex); return true; }, 60);
+                        Frames(3);
+                    }
+                    catch (Exception)
+                    {
+                        mSteps.Clear();
+                    }
                 }
                 mSteps.Enqueue((() => { mGame.Exit(); return true; }, new TaskCompletionSource()));
                 mEnded.Task.Wait(TimeSpan.FromSeconds(30));

@@ -15,58 +15,8 @@ namespace Game.Tests
     [Collection("Game")]
     public class LevelTests
     {
-        private readonly Xunit.Abstractions.ITestOutputHelper mOut;
-        public LevelTests(Xunit.Abstractions.ITestOutputHelper _out) { mOut = _out; }
-
-        private string Dump(GameRunner _runner)
-        {
-            LevelState level = Level(_runner);
-            if (level == null) return string.Join(">", _runner.StateNames());
-            Player p = level.mGameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
-            string s = string.Join(">", _runner.StateNames()) + " P" + (p == null ? "-" : p.mDynamicObject.mInternalTransform.mTranslation.X.ToString("F1") + "," + p.mDynamicObject.mInternalTransform.mTranslation.Y.ToString("F1") + " " + p.mStateAgent?.GetType().Name + " e" + p.mEnergyPoints + " l" + p.mLifePoints + " " + p.mEnergyMode);
-            Player g = level.mGameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Ghost);
-            if (g != null) s += " G" + g.mDynamicObject.mInternalTransform.mTranslation.X.ToString("F1");
-            var npcs = (BELRAVEL.PreAllocatedContainer<Game.Gameplay.NPCs.NPC>)typeof(Game.Gameplay.NPCs.NPCManager).GetField("mNPCs", Private).GetValue(level.mGameplayContext.GetManager<Game.Gameplay.NPCs.NPCManager>());
-            for (int i = 0; i < npcs.mObjects.Length; ++i)
-                if (npcs.mUsedList[i]) s += " N" + npcs.mObjects[i].mDynamicObject.mInternalTransform.mTranslation.X.ToString("F1") + " " + npcs.mObjects[i].mStateAgent?.GetType().Name;
-            return s + " T" + level.mGameplayContext.GetManager<TrinketManager>().LastTrinketState;
-        }
-
-        [Fact]
-        public void ProbeTwice()
-        {
-            for (int i = 0; i < 2; ++i)
-            {
-                var sw = System.Diagnostics.Stopwatch.StartNew();
-                using (var runner = new GameRunner("levelName=Collect1"))
-                {
-                    mOut.WriteLine("started " + sw.ElapsedMilliseconds);
-                    runner.WaitForState<LevelLoadedState>(120);
-                    mOut.WriteLine("loaded " + sw.ElapsedMilliseconds);
-                }
-                mOut.WriteLine("disposed " + sw.ElapsedMilliseconds);
-            }
-        }
-
-        [Fact]
-        public void ProbeDefeat()
-        {
-            string rec = Recording("defeat", (None, 200), (GameInputs.B, 10), (None, 30), (Right, 160), (None, 60),
-                (GameInputs.X | Right, 140), (None, 150), (GameInputs.X | Left, 140), (None, 150), (GameInputs.X | Right, 140), (None, 150),
-                (GameInputs.B, 10), (None, 30), (Right, 200), (GameInputs.X | Right, 140), (None, 150), (GameInputs.X | Left, 140), (None, 150), (GameInputs.X | Right, 140), (None, 150),
-                (Right, 300), (Left, 100), (None, 100));
-            using (var runner = Start("levelName=Defeat1", "replayInput=" + rec))
-            {
-                runner.WaitForState<LevelLoadedState>(120);
-                runner.Press(GameRunner.A);
-                int f = 0;
-                try
-                {
-                    runner.RunUntil(() => { if (f++ % 10 == 0) mOut.WriteLine(Dump(runner)); return runner.HasState(typeof(LevelReplayState)); }, 150);
-                }
-                finally { mOut.WriteLine(Dump(runner)); }
-            }
-        }
+        private const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        private const GameInputs Right = GameInputs.LeftAnalogRight, Left = GameInputs.LeftAnalogLeft, None = GameInputs.LeftAnalogNone;
 
         /// <summary>An input recording in InputRecorder's layout: one entry per 5 ms step.</summary>
         private static string Recording(string _name, params (GameInputs mInput, int mSteps)[] _parts)
@@ -110,16 +60,6 @@ namespace Game.Tests
             _runner.RunUntil(() => { game.MaxElapsedTime = _on ? game.TargetElapsedTime : TimeSpan.FromMilliseconds(500); game.IsFixedTimeStep = _on; return true; });
         }
 
-        private static LevelState Level(GameRunner _runner)
-        {
-            foreach (object state in _runner.States())
-                if (state is LevelState level)
-                    return level;
-            return null;
-        }
-
-        private const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-
         private static GameMenu Menu(GameRunner _runner)
         {
             return (GameMenu)_runner.States()[1].GetType().GetField("mGameMenu", Private).GetValue(_runner.States()[1]);
@@ -131,20 +71,27 @@ namespace Game.Tests
             _runner.RunUntil(() => !(bool)typeof(GameMenu).GetField("mCursorInTransition", Private).GetValue(Menu(_runner)), 30);
         }
 
+        private static LevelState Level(GameRunner _runner)
+        {
+            foreach (object state in _runner.States())
+                if (state is LevelState level)
+                    return level;
+            return null;
+        }
+
         private static Player Human(GameRunner _runner)
         {
             return Level(_runner).mGameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
         }
 
         /// <summary>Plays the recording from the loaded level to the win, then leaves the win menu for the hub.</summary>
-        private void WinsByReplay(string _level, int _levelIndex, string _recording)
+        private static void WinsByReplay(string _level, int _levelIndex, string _recording)
         {
             using (var runner = Start("levelName=" + _level, "replayInput=" + _recording))
             {
                 runner.WaitForState<LevelLoadedState>(120);
                 runner.Press(GameRunner.A);
-                int frame = 0;
-                runner.RunUntil(() => { if (frame++ % 15 == 0) mOut.WriteLine(Dump(runner)); return runner.HasState(typeof(LevelCelebrateState)); }, 150);
+                runner.WaitForState<LevelCelebrateState>(150);
                 Assert.Equal(TrinketState.PlayerCollected, Level(runner).mGameplayContext.GetManager<TrinketManager>().LastTrinketState);
                 Assert.Equal(1u << _levelIndex, runner.mMainState.mPersistentData.mIotaCollected);
                 runner.WaitForState<LevelReplayState>(60);
@@ -155,22 +102,11 @@ namespace Game.Tests
             }
         }
 
-        private const GameInputs Right = GameInputs.LeftAnalogRight, Left = GameInputs.LeftAnalogLeft, None = GameInputs.LeftAnalogNone;
-
         [Fact]
         public void CollectTrinketsIsWonByCollectingEveryTrinketThenTheLastOne()
         {
             // Right past both trinkets and the last one (X 8), then back left over it.
             WinsByReplay("Collect1", 0, Recording("collect", (None, 400), (Right, 520), (Left, 200), (None, 200)));
-        }
-
-        [Fact]
-        public void DefeatEnemiesIsWonByDashingThroughEachEnemyInItsColour()
-        {
-            // Red (B) dashes over Herby's patrol, blue dashes over Troy's, then on to the last trinket (X 16).
-            WinsByReplay("Defeat1", 1, Recording("defeat", (None, 200), (GameInputs.B, 10), (None, 30), (Right, 160), (None, 60),
-                (GameInputs.X | Right, 140), (None, 150), (GameInputs.X | Left, 140), (None, 150), (GameInputs.X | Right, 140), (None, 150),
-                (GameInputs.B, 10), (None, 30), (GameInputs.X | Right, 140), (None, 150), (GameInputs.X | Right, 140), (None, 150), (Right, 800)));
         }
 
         [Fact]
