@@ -194,7 +194,9 @@ namespace Game.Tests
                         mSteps.Clear();
                     }
                 }
-                mSteps.Enqueue((() => { mGame.Exit(); return true; }, new TaskCompletionSource()));
+                // The game's Dispose waits for its loading thread, which may wait for this thread: the
+                // game ends only once nothing loads.
+                mSteps.Enqueue((() => { if (BELRAVEL.Singleton<BELRAVEL.Content.Reading.AssetManager>.GetInstance().IsLoadingActive()) return false; mGame.Exit(); return true; }, new TaskCompletionSource()));
                 mEnded.Task.Wait(TimeSpan.FromSeconds(30));
             }
         }

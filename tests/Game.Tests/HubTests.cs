@@ -158,8 +158,6 @@ namespace Game.Tests
                 runner.WaitForState<LevelSelectWarpState>();
                 runner.WaitForState<LevelState>();
                 Assert.Equal("Defeat1", State<LevelState>(runner).mLevelInfo.mName);
-                // Ending the game while the level still loads would hang: its loader waits on this thread.
-                runner.WaitForState<LevelLoadedState>();
             }
         }
 
