@@ -127,8 +127,10 @@ namespace Game.Tests
                 Player player = Human(runner);
                 runner.WaitForState<LevelLoadingState>(60);
                 Assert.Equal(-1, player.mLifePoints);
-                runner.RunUntil(() => runner.States()[1] is LevelRunningState, 60);
-                Assert.Equal(TrinketState.Enabled, Level(runner).mGameplayContext.GetManager<TrinketManager>().LastTrinketState);
+                // The race restarts at once and shows the last trinket again; the extra life left at the
+                // last safe position, where the player starts, is picked up.
+                runner.WaitForState<LevelEnableTrinketState>(60);
+                runner.RunUntil(() => Human(runner).mLifePoints == 2, 60);
             }
         }
 
