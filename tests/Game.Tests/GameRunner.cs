@@ -38,7 +38,6 @@ namespace Game.Tests
         private IntPtr mPad;
         private int mPadIndex = -1;
         internal MainState mMainState;
-        public int mExitCode = -1;
 
         /// <summary>Saves go to a fresh folder of this run.</summary>
         public static readonly string SaveRoot = Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
