@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,6 +18,8 @@ namespace Game.Tests
     /// <summary>
     /// Runs the game as Program does (BELRAVELGame with MainState.CreateInstance) on its own thread;
     /// a test waits frame by frame for the state it expects and can drive a virtual SDL pad.
+    /// Each game test runs in a process of its own, as the game does: SDL, OpenGL and OpenAL start
+    /// once a process.
     /// </summary>
     public sealed class GameRunner : IDisposable
     {
@@ -31,8 +35,7 @@ namespace Game.Tests
         public const int LeftX = 0, LeftY = 1;
 
         private readonly ConcurrentQueue<(Func<bool> mStep, TaskCompletionSource mDone)> mSteps = new();
-        /// <summary>MonoGame keeps the thread of its first game as the UI thread: every game runs on it.</summary>
-        private static readonly BlockingCollection<Action> sGameThreadWork = StartGameThread();
+        private static bool sInOwnProcess;
         private readonly TaskCompletionSource mEnded = new();
         private RunnerGame mGame;
         private IntPtr mPad;
@@ -47,14 +50,8 @@ namespace Game.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", SaveRoot);
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             var started = new TaskCompletionSource();
-            sGameThreadWork.Add(() =>
+            var thread = new Thread(() =>
             {
-                // MonoGame deletes an ended game's GL context in the next game's first frame, after SDL
-                // restarted, which crashes the process: that stale handle is dropped instead. Its audio,
-                // shut down with the ended game, is marked uninitialised so the next game starts it again.
-                ((System.Collections.IList)typeof(Microsoft.Xna.Framework.Graphics.GraphicsDevice).GetField("_disposeContexts", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-                FieldInfo audioState = typeof(Microsoft.Xna.Framework.Audio.SoundEffect).GetField("_systemState", BindingFlags.Static | BindingFlags.NonPublic);
-                audioState.SetValue(null, Enum.ToObject(audioState.FieldType, 0));
                 try
                 {
                     using (mGame = new RunnerGame(this, _arguments))
@@ -70,6 +67,8 @@ namespace Game.Tests
                     mEnded.TrySetException(exception);
                 }
             });
+            thread.IsBackground = true;
+            thread.Start();
             started.Task.Wait(TimeSpan.FromSeconds(120));
             Assert.True(started.Task.IsCompletedSuccessfully, "the game did not start");
         }
@@ -173,44 +172,54 @@ namespace Game.Tests
             return mEnded.Task.Wait(TimeSpan.FromSeconds(_seconds));
         }
 
+        /// <summary>A game still running ends with its process, after the test.</summary>
         public void Dispose()
         {
-            if (!mEnded.Task.IsCompleted)
-            {
-                // A step that timed out would otherwise stay at the head of the queue.
-                mSteps.Clear();
-                if (mPad != IntPtr.Zero)
-                {
-                    // Pad 0 leaves while the game runs, so MonoGame drops its controller before SDL quits
-                    // (a stale one makes the next game of the process crash).
-                    try
-                    {
-                        RunUntil(() => { SDL_JoystickDetachVirtual(mPadIndex); return true; }, 60);
-                        Frames(3);
-                    }
-                    catch (Exception)
-                    {
-                        mSteps.Clear();
-                    }
-                }
-                // The game's Dispose waits for its loading thread, which may wait for this thread: the
-                // game ends only once nothing loads.
-                mSteps.Enqueue((() => { if (BELRAVEL.Singleton<BELRAVEL.Content.Reading.AssetManager>.GetInstance().IsLoadingActive()) return false; mGame.Exit(); return true; }, new TaskCompletionSource()));
-                mEnded.Task.Wait(TimeSpan.FromSeconds(30));
-            }
         }
 
-        private static BlockingCollection<Action> StartGameThread()
+        /// <summary>
+        /// In the test process: runs the calling test in a process of its own (dotnet Game.Tests.dll
+        /// Class Method), fails with its output unless it passes, and returns true. In that process: false.
+        /// </summary>
+        public static bool RanInOwnProcess([CallerMemberName] string _test = null)
         {
-            var work = new BlockingCollection<Action>();
-            var thread = new Thread(() =>
+            if (sInOwnProcess)
+                return false;
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(typeof(GameRunner).Assembly.Location);
+            start.ArgumentList.Add(new StackFrame(1).GetMethod().DeclaringType.FullName);
+            start.ArgumentList.Add(_test);
+            using (Process process = Process.Start(start))
             {
-                foreach (Action action in work.GetConsumingEnumerable())
-                    action();
-            });
-            thread.IsBackground = true;
-            thread.Start();
-            return work;
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
+                Task<string> errors = process.StandardError.ReadToEndAsync();
+                bool ended = process.WaitForExit(TimeSpan.FromMinutes(6));
+                if (!ended)
+                    process.Kill(true);
+                process.WaitForExit();
+                Assert.True(ended && process.ExitCode == 0, (ended ? "failed: " : "timed out: ") + output.Result + errors.Result);
+            }
+            return true;
+        }
+
+        /// <summary>The entry of a test's own process.</summary>
+        public static int Main(string[] _arguments)
+        {
+            sInOwnProcess = true;
+            int result = 0;
+            try
+            {
+                object test = Activator.CreateInstance(typeof(GameRunner).Assembly.GetType(_arguments[0]));
+                test.GetType().GetMethod(_arguments[1]).Invoke(test, null);
+            }
+            catch (TargetInvocationException exception)
+            {
+                Console.WriteLine(exception.InnerException);
+                result = 1;
+            }
+            Console.Out.Flush();
+            Environment.Exit(result);
+            return result;
         }
 
         private sealed class RunnerGame : BELRAVELGame

@@ -72,6 +72,8 @@ namespace Game.Tests
         [Fact]
         public void PressStartWithoutASaveStartsFreshAndTheQuitMenuEndsTheGame()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             DeleteSaves();
             TextWriter console = Console.Out;
             var output = new StringWriter();
@@ -121,6 +123,8 @@ namespace Game.Tests
         [Fact]
         public void ASavesBitsLightTheHubAndATerminalsMenuWarpsIntoTheChosenLevel()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             DeleteSaves();
             using (var runner = new GameRunner())
             {
@@ -164,6 +168,8 @@ namespace Game.Tests
         [Fact]
         public void ProgressIsSavedOnReturnToTheHubOnlyOutsideTrialMode()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             DeleteSaves();
             Guide.IsTrialMode = false;
             try

@@ -105,6 +105,8 @@ namespace Game.Tests
         [Fact]
         public void CollectTrinketsIsWonByCollectingEveryTrinketThenTheLastOne()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             // Right past both trinkets and the last one (X 8), then back left over it.
             WinsByReplay("Collect1", 0, Recording("collect", (None, 400), (Right, 520), (Left, 200), (None, 200)));
         }
@@ -112,6 +114,8 @@ namespace Game.Tests
         [Fact]
         public void RaceGhostIsWonByReachingTheLastTrinketFirst()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             // Race2 has no ghost recording: its ghost stands still while the player walks over the trinket (X -2).
             WinsByReplay("Race2", 5, Recording("race", (None, 100), (Right, 300), (Left, 150), (None, 100)));
         }
@@ -119,6 +123,8 @@ namespace Game.Tests
         [Fact]
         public void TheGhostReachingTheLastTrinketFirstKillsThePlayer()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             using (var runner = Start("levelName=Race1"))
             {
                 runner.WaitForState<LevelLoadedState>(120);
@@ -137,6 +143,8 @@ namespace Game.Tests
         [Fact]
         public void PauseResumesOnCancelAndExitReturnsToTheHub()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             using (var runner = Start("levelName=Collect1"))
             {
                 runner.WaitForState<LevelLoadedState>(120);
@@ -162,6 +170,8 @@ namespace Game.Tests
         [Fact]
         public void FallingOffTheLeftEdgeRespawnsAtTheSafePositionThenReloadsWhenLivesRunOut()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             using (var runner = Start("levelName=Collect1"))
             {
                 runner.WaitForState<LevelLoadedState>(120);

@@ -14,6 +14,8 @@ namespace Game.Tests
         [Fact]
         public void LeavingALevelWith18BitsPlaysTheOutroAndConfirmReturnsToTheHub()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             using (var runner = new GameRunner("levelName=Collect1"))
             {
                 runner.Axis(GameRunner.LeftX, 0);

@@ -10,6 +10,8 @@ namespace Game.Tests
         [Fact]
         public void PlainStartReachesTheHubsPressStartScreen()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             using (var runner = new GameRunner())
             {
                 runner.WaitForState<LevelSelectPressStartState>(120);
@@ -19,6 +21,8 @@ namespace Game.Tests
         [Fact]
         public void UnknownLevelNameThrowsNamingIt()
         {
+            if (GameRunner.RanInOwnProcess())
+                return;
             var exception = Assert.ThrowsAny<Exception>(() => new GameRunner("levelName=NoSuchLevel").Dispose());
             Assert.True(exception.GetBaseException() is ArgumentException, exception.ToString());
             Assert.Contains("NoSuchLevel", exception.GetBaseException().Message);
