@@ -61,11 +61,13 @@ namespace BELRAVEL.Dynamics
             /// <summary>
             /// Moves each attached dynamic object out by its collidable's translation. On an axis
             /// that was moved, the velocity is stopped when it pointed against the move, and
-            /// otherwise limited to the speed of the move.
+            /// otherwise limited to the speed of the move. An object pushed up stands on ground:
+            /// unless an impulse drives it along X, friction of its weight slows it to rest.
             /// </summary>
             public unsafe void Execute()
             {
                 Single velocityDeltaTime = mFixedDeltaTime * 0.001f * DynamicsScene.Meter;
+                Single frictionDeltaTime = mFixedDeltaTime * 0.001f * mGravitationalAccel;
                 Pile< CollidableAttachment > workPile = mWorkPile;
                 Int32 count = workPile.Count;
 
@@ -96,6 +98,12 @@ namespace BELRAVEL.Dynamics
                                 ResolveVelocity( axisVelocity, axisTranslation, &moveVelocity, out *axisVelocity );
                             }
                         }
+                    }
+
+                    if ( translation.Y > 0.0f && dynamicObject.mImpulse.mTimeLeftX <= 0.0f )
+                    {
+                        Single speed = Math.Max( Math.Abs( dynamicObject.mVelocity.X ) - frictionDeltaTime, 0.0f );
+                        dynamicObject.mVelocity.X = Math.Sign( dynamicObject.mVelocity.X ) * speed;
                     }
                 }
             }

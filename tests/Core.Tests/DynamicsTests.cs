@@ -57,7 +57,7 @@ namespace Core.Tests
                 Transform groundTransform = new Transform();
                 Transform.GetIdentity( ref groundTransform );
                 Transform boxTransform = groundTransform;
-                boxTransform.mTranslation.X = -20.0f;
+                boxTransform.mTranslation.X = -3.0f;
                 boxTransform.mTranslation.Y = 10.0f;
 
                 Collidable ground = scene.AddCollidable( groundType, 0, CollisionResponseType.Static,
@@ -78,9 +78,10 @@ namespace Core.Tests
                 }
 
                 Assert.Equal( 2.0f, box.mInternalTransform.mTranslation.Y, 2 );
-                // 500 steps of 5 ms at 2 m/s and 5 units a meter: 25 units, the landing costs no speed.
-                Assert.Equal( 5.0f, box.mInternalTransform.mTranslation.X, 1 );
-                Assert.Equal( new Vector2( 2.0f, 0.0f ), box.mVelocity );
+                // 0.57 s of fall at 2 m/s and 5 units a meter: it lands at x = 2.7, then friction of its
+                // weight (9.8 m/s^2) stops it within 0.2 m (1 unit).
+                Assert.InRange( box.mInternalTransform.mTranslation.X, 3.6f, 3.8f );
+                Assert.Equal( Vector2.Zero, box.mVelocity );
                 Assert.Equal( groundType, scene.GetCollidedWithTypes( boxCollidable ) );
                 Assert.Equal( boxType, scene.GetCollidedWithTypes( ground ) );
             }

@@ -29,6 +29,7 @@ namespace Game.Tests
         [DllImport(Sdl)] private static extern IntPtr SDL_JoystickOpen(int _index);
         [DllImport(Sdl)] private static extern int SDL_JoystickSetVirtualButton(IntPtr _joystick, int _button, byte _value);
         [DllImport(Sdl)] private static extern int SDL_JoystickSetVirtualAxis(IntPtr _joystick, int _axis, short _value);
+        [DllImport("libc")] private static extern void _exit(int _status);
 
         // SDL_GameControllerButton numbers.
         public const int A = 0, B = 1, X = 2, Y = 3, Back = 4, Start = 6, LeftShoulder = 9, RightShoulder = 10;
@@ -197,7 +198,7 @@ namespace Game.Tests
                 if (!ended)
                     process.Kill(true);
                 process.WaitForExit();
-                Assert.True(ended && process.ExitCode == 0, (ended ? "failed: " : "timed out: ") + output.Result + errors.Result);
+                Assert.True(ended && process.ExitCode == 0, (ended ? "exit code " + process.ExitCode + ": " : "timed out: ") + output.Result + errors.Result);
             }
             return true;
         }
@@ -217,8 +218,10 @@ namespace Game.Tests
                 Console.WriteLine(exception.InnerException);
                 result = 1;
             }
+            // The process ends at once: the game may still be in a frame, and native shutdown then
+            // could crash or hang.
             Console.Out.Flush();
-            Environment.Exit(result);
+            _exit(result);
             return result;
         }
 
