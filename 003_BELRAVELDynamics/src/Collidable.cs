@@ -93,8 +93,9 @@ namespace BELRAVEL.Dynamics
         }
 
         /// <summary>
-        /// Places the local polygon by _transform (scale, rotation, then translation; Z is
-        /// dropped) and rebuilds the transformed center, edges and bounding box from it.
+        /// Places the local polygon by _transform (scale, the turn about Z, then translation)
+        /// and rebuilds the transformed center, edges and bounding box from it. A model turned
+        /// about Y to face left or right keeps its outline in the plane.
         /// </summary>
         internal void UpdateCollisionData( ref Transform _transform )
         {
@@ -125,7 +126,9 @@ namespace BELRAVEL.Dynamics
         private static Vector2 TransformPoint( Vector2 _point, ref Transform _transform )
         {
             Vector3 point = new Vector3( _point.X * _transform.mScale, _point.Y * _transform.mScale, 0.0f );
-            Vector3.Transform( ref point, ref _transform.mOrientation, out point );
+            Quaternion turnAboutZ = new Quaternion( 0.0f, 0.0f, _transform.mOrientation.Z, _transform.mOrientation.W );
+            turnAboutZ = ( turnAboutZ.LengthSquared() > 0.0f ) ? Quaternion.Normalize( turnAboutZ ) : Quaternion.Identity;
+            Vector3.Transform( ref point, ref turnAboutZ, out point );
             return new Vector2( point.X + _transform.mTranslation.X, point.Y + _transform.mTranslation.Y );
         }
 

@@ -17,6 +17,7 @@ namespace Game.Tests
     {
         private const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
         private const GameInputs Right = GameInputs.LeftAnalogRight, Left = GameInputs.LeftAnalogLeft, None = GameInputs.LeftAnalogNone;
+        private const GameInputs SwitchEnergy = GameInputs.B, DashRight = GameInputs.X | GameInputs.LeftAnalogRight;
 
         /// <summary>An input recording in InputRecorder's layout: one entry per 5 ms step.</summary>
         private static string Recording(string _name, params (GameInputs mInput, int mSteps)[] _parts)
@@ -109,6 +110,17 @@ namespace Game.Tests
                 return;
             // Right past both trinkets and the last one (X 8), then back left over it.
             WinsByReplay("Collect1", 0, Recording("collect", (None, 400), (Right, 520), (Left, 200), (None, 200)));
+        }
+
+        [Fact]
+        public void DefeatEnemiesIsWonByDashingIntoEachEnemyInItsColourThenTheLastTrinket()
+        {
+            if (GameRunner.RanInOwnProcess())
+                return;
+            // Red, a dash into red Herby from behind as it patrols away; blue, the same into blue
+            // Troy; then right to the last trinket (X 16).
+            WinsByReplay("Defeat1", 1, Recording("defeat", (SwitchEnergy, 20), (Right, 100), (None, 330), (Right, 110), (DashRight, 150),
+                (None, 10), (SwitchEnergy, 20), (None, 215), (Right, 130), (DashRight, 150), (None, 50), (Right, 400), (None, 300)));
         }
 
         [Fact]
