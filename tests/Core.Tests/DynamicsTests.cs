@@ -86,5 +86,42 @@ namespace Core.Tests
                 Assert.Equal( boxType, scene.GetCollidedWithTypes( ground ) );
             }
         }
+
+        [Fact]
+        public void EveryOverlappingPairInALeafIsFound()
+        {
+            Singleton< Profiler >.SetInstance( new Profiler( null ) );
+            using ( ThreadWorker coworker = new ThreadWorker( ProfileThreadType.GameUpdateCoworkerThread ) )
+            {
+                DynamicsSceneParams sceneParams = new DynamicsSceneParams { mMaxDynamicObjects = 5, mMaxCollidableObjects = 5, mMaxCollidableAttachments = 5 };
+                BoundingBox2D bounds = new BoundingBox2D { mMinPoint = new Vector2( -200, -200 ), mMaxPoint = new Vector2( 200, 200 ) };
+                DynamicsScene scene = new DynamicsScene( ref sceneParams, ref bounds, coworker );
+                Vector2[] square = { new Vector2( -1, -1 ), new Vector2( 1, -1 ), new Vector2( 1, 1 ), new Vector2( -1, 1 ) };
+
+                // Five collidables in one leaf: 0 overlaps 4 and 1 overlaps 2; 3 is apart.
+                float[] positions = { 10, 30, 31, 50, 11 };
+                Collidable[] collidables = new Collidable[ 5 ];
+                for ( int index = 0; index < 5; ++index )
+                {
+                    Transform transform = new Transform();
+                    Transform.GetIdentity( ref transform );
+                    transform.mTranslation.X = positions[ index ];
+                    transform.mTranslation.Y = 10.0f;
+                    DynamicObject dynamicObject = scene.AddDynamicObject( false, 1.0f, ref transform );
+                    collidables[ index ] = scene.AddCollidable( (ushort) ( 1 << index ), 31, CollisionResponseType.NoResponse, square, ref transform );
+                    scene.AttachCollidable( collidables[ index ], dynamicObject );
+                }
+
+                float alpha = 1.0f;
+                scene.PrepareSimulation();
+                scene.SimulateFixedStep();
+                scene.EndSimulation( ref alpha );
+
+                Assert.Equal( 1 << 4, scene.GetCollidedWithTypes( collidables[ 0 ] ) );
+                Assert.Equal( 1 << 2, scene.GetCollidedWithTypes( collidables[ 1 ] ) );
+                Assert.Equal( 1 << 1, scene.GetCollidedWithTypes( collidables[ 2 ] ) );
+                Assert.Equal( 0, scene.GetCollidedWithTypes( collidables[ 3 ] ) );
+            }
+        }
     }
 }
