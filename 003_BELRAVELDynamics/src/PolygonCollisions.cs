@@ -10,14 +10,22 @@ namespace BELRAVEL.Dynamics
     public static class PolygonCollisions
     {
         /// <summary>
+        /// How much longer a move up or down may be and still win over a sideways one, so that an
+        /// object resting on two level surfaces slides across the seam between them.
+        /// </summary>
+        private const Single SeamSlop = 0.02f;
+
+        /// <summary>
         /// True when the polygons overlap or touch. _translation is then the shortest move of A
-        /// that separates it from B, along an edge normal turned toward _centerDelta (center of
-        /// A minus center of B); it is zero when they only touch or do not meet.
+        /// that separates it from B (a mostly vertical one counted SeamSlop shorter), along an
+        /// edge normal turned toward _centerDelta (center of A minus center of B); it is zero
+        /// when they only touch or do not meet.
         /// </summary>
         public static Boolean PolygonCollision( Pile< Vector2 > _polygonA, Pile< Vector2 > _edgesA, Pile< Vector2 > _polygonB, Pile< Vector2 > _edgesB, ref Vector2 _centerDelta, out Vector2 _translation )
         {
             _translation = Vector2.Zero;
             Single minimumDistance = Single.MaxValue;
+            Single minimumRank = Single.MaxValue;
             Vector2 minimumAxis = Vector2.Zero;
             Int32 edgeCountA = _edgesA.Count;
             Int32 edgeCount = edgeCountA + _edgesB.Count;
@@ -44,8 +52,10 @@ namespace BELRAVEL.Dynamics
                     return false;
                 }
 
-                if ( distance < minimumDistance )
+                Single rank = ( Math.Abs( axis.Y ) > Math.Abs( axis.X ) ) ? distance - SeamSlop : distance;
+                if ( rank < minimumRank )
                 {
+                    minimumRank = rank;
                     minimumDistance = distance;
                     minimumAxis = axis;
                 }

@@ -41,6 +41,12 @@ namespace Core.Tests
             Assert.True( Collide( Box( 0.5f, 1.5f, 2.5f, 3.5f, out edgesA ), edgesA, boxB, edgesB, new Vector2( 0.5f, 1.5f ), out translation ) );
             Assert.Equal( 0.0f, translation.X, 4 );
             Assert.Equal( 0.5f, translation.Y, 4 );
+
+            // A, sunk 0.002 into B's top, reaches 0.001 past B's left edge (a seam between two
+            // level surfaces): it is lifted, not pushed back.
+            Assert.True( Collide( Box( -1.999f, 1.998f, 0.001f, 3.998f, out edgesA ), edgesA, boxB, edgesB, new Vector2( -1.999f, 1.998f ), out translation ) );
+            Assert.Equal( 0.0f, translation.X, 4 );
+            Assert.Equal( 0.002f, translation.Y, 4 );
         }
 
         [Fact]
