@@ -85,6 +85,11 @@ namespace Game.Tests
             return Level(_runner).mGameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
         }
 
+        private static BELRAVEL.Framework.Graphics.RenderOptions Head(GameRunner _runner, int _index)
+        {
+            return Level(_runner).mGameplayContext.GetWorld("HUD").mWorldStaticModels["AidenHead_" + _index].mStaticModel.mRenderOptions;
+        }
+
         /// <summary>Plays the recording from the loaded level to the win, then leaves the win menu for the hub.</summary>
         private static void WinsByReplay(string _level, int _levelIndex, string _recording)
         {
@@ -200,6 +205,9 @@ namespace Game.Tests
                 Assert.Equal(-1, player.mLifePoints);
                 runner.RunUntil(() => runner.States()[1] is LevelRunningState, 60);
                 Assert.Equal(1, Human(runner).mLifePoints);
+                // The HUD shows one head for the one life left.
+                runner.RunUntil(() => Head(runner, 0) == BELRAVEL.Framework.Graphics.RenderOptions.Render, 10);
+                Assert.Equal(BELRAVEL.Framework.Graphics.RenderOptions.None, Head(runner, 1));
             }
         }
     }
