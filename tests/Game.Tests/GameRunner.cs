@@ -150,6 +150,12 @@ namespace Game.Tests
             RunUntil(() => { SDL_JoystickSetVirtualAxis(Pad(), _axis, _value); return true; });
         }
 
+        /// <summary>Pad 0 leaves, as when its cable is pulled.</summary>
+        public void Unplug()
+        {
+            RunUntil(() => { SDL_JoystickDetachVirtual(mPadIndex); return true; });
+        }
+
         public void Frames(int _count)
         {
             int frames = 0;

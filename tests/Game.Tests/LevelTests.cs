@@ -185,6 +185,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void UnpluggingThePadPausesARunningLevel()
+        {
+            if (GameRunner.RanInOwnProcess())
+                return;
+            using (var runner = Start("levelName=Collect1"))
+            {
+                runner.WaitForState<LevelLoadedState>(120);
+                runner.Press(GameRunner.A);
+                runner.WaitForState<LevelRunningState>(20);
+                runner.Unplug();
+                runner.WaitForState<LevelPausedState>(20);
+            }
+        }
+
+        [Fact]
         public void FallingOffTheLeftEdgeRespawnsAtTheSafePositionThenReloadsWhenLivesRunOut()
         {
             if (GameRunner.RanInOwnProcess())
