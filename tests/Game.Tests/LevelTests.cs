@@ -220,9 +220,13 @@ namespace Game.Tests
                 Assert.Equal(-1, player.mLifePoints);
                 runner.RunUntil(() => runner.States()[1] is LevelRunningState, 60);
                 Assert.Equal(1, Human(runner).mLifePoints);
-                // The HUD shows one head for the one life left.
+                // The HUD shows a head for each life left (two once the extra life is picked up).
                 runner.RunUntil(() => Head(runner, 0) == BELRAVEL.Framework.Graphics.RenderOptions.Render, 10);
-                Assert.Equal(BELRAVEL.Framework.Graphics.RenderOptions.None, Head(runner, 1));
+                runner.RunUntil(() =>
+                {
+                    Assert.Equal(Human(runner).mLifePoints > 1 ? BELRAVEL.Framework.Graphics.RenderOptions.Render : BELRAVEL.Framework.Graphics.RenderOptions.None, Head(runner, 1));
+                    return true;
+                });
             }
         }
     }
