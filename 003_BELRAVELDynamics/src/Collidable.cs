@@ -105,10 +105,12 @@ namespace BELRAVEL.Dynamics
             mTransformedEdges.Clear();
             mTransformedBoundingBox.mMinPoint = new Vector2( Single.MaxValue );
             mTransformedBoundingBox.mMaxPoint = new Vector2( Single.MinValue );
+            Quaternion turnAboutZ = new Quaternion( 0.0f, 0.0f, _transform.mOrientation.Z, _transform.mOrientation.W );
+            turnAboutZ = ( turnAboutZ.LengthSquared() > 0.0f ) ? Quaternion.Normalize( turnAboutZ ) : Quaternion.Identity;
 
             for ( Int32 index = 0; index < polygon.Count; ++index )
             {
-                Vector2 point = TransformPoint( polygon[ index ], ref _transform );
+                Vector2 point = TransformPoint( polygon[ index ], ref _transform, ref turnAboutZ );
                 transformedPolygon.Push( ref point );
                 Vector2.Min( ref mTransformedBoundingBox.mMinPoint, ref point, out mTransformedBoundingBox.mMinPoint );
                 Vector2.Max( ref mTransformedBoundingBox.mMaxPoint, ref point, out mTransformedBoundingBox.mMaxPoint );
@@ -120,15 +122,13 @@ namespace BELRAVEL.Dynamics
                 mTransformedEdges.Push( ref edge );
             }
 
-            mTransformedData.mPolygonCenter = TransformPoint( mCollisionData.mPolygonCenter, ref _transform );
+            mTransformedData.mPolygonCenter = TransformPoint( mCollisionData.mPolygonCenter, ref _transform, ref turnAboutZ );
         }
 
-        private static Vector2 TransformPoint( Vector2 _point, ref Transform _transform )
+        private static Vector2 TransformPoint( Vector2 _point, ref Transform _transform, ref Quaternion _turnAboutZ )
         {
             Vector3 point = new Vector3( _point.X * _transform.mScale, _point.Y * _transform.mScale, 0.0f );
-            Quaternion turnAboutZ = new Quaternion( 0.0f, 0.0f, _transform.mOrientation.Z, _transform.mOrientation.W );
-            turnAboutZ = ( turnAboutZ.LengthSquared() > 0.0f ) ? Quaternion.Normalize( turnAboutZ ) : Quaternion.Identity;
-            Vector3.Transform( ref point, ref turnAboutZ, out point );
+            Vector3.Transform( ref point, ref _turnAboutZ, out point );
             return new Vector2( point.X + _transform.mTranslation.X, point.Y + _transform.mTranslation.Y );
         }
 

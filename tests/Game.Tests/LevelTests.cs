@@ -43,11 +43,13 @@ namespace Game.Tests
             return path;
         }
 
-        /// <summary>Starts the game with pad 0 attached.</summary>
+        /// <summary>Starts the game with pad 0 attached; A begins the level once it has loaded.</summary>
         private static GameRunner Start(params string[] _arguments)
         {
             var runner = new GameRunner(_arguments);
             runner.Axis(GameRunner.LeftX, 0);
+            runner.WaitForState<LevelLoadedState>(120);
+            runner.Press(GameRunner.A);
             return runner;
         }
 
@@ -95,8 +97,6 @@ namespace Game.Tests
         {
             using (var runner = Start("levelName=" + _level, "replayInput=" + _recording))
             {
-                runner.WaitForState<LevelLoadedState>(120);
-                runner.Press(GameRunner.A);
                 runner.WaitForState<LevelCelebrateState>(150);
                 Assert.Equal(TrinketState.PlayerCollected, Level(runner).mGameplayContext.GetManager<TrinketManager>().LastTrinketState);
                 Assert.Equal(1u << _levelIndex, runner.mMainState.mPersistentData.mIotaCollected);
@@ -144,8 +144,6 @@ namespace Game.Tests
                 return;
             using (var runner = Start("levelName=Race1"))
             {
-                runner.WaitForState<LevelLoadedState>(120);
-                runner.Press(GameRunner.A);
                 runner.RunUntil(() => Level(runner).mGameplayContext.GetManager<TrinketManager>().LastTrinketState == TrinketState.GhostCollected, 60);
                 Player player = Human(runner);
                 runner.WaitForState<LevelLoadingState>(60);
@@ -164,8 +162,6 @@ namespace Game.Tests
                 return;
             using (var runner = Start("levelName=Collect1"))
             {
-                runner.WaitForState<LevelLoadedState>(120);
-                runner.Press(GameRunner.A);
                 runner.WaitForState<LevelRunningState>(20);
                 ShortFrames(runner, true);
                 runner.Press(GameRunner.Back);
@@ -191,8 +187,6 @@ namespace Game.Tests
                 return;
             using (var runner = Start("levelName=Collect1"))
             {
-                runner.WaitForState<LevelLoadedState>(120);
-                runner.Press(GameRunner.A);
                 runner.WaitForState<LevelRunningState>(20);
                 runner.Unplug();
                 runner.WaitForState<LevelPausedState>(20);
@@ -206,8 +200,6 @@ namespace Game.Tests
                 return;
             using (var runner = Start("levelName=Collect1"))
             {
-                runner.WaitForState<LevelLoadedState>(120);
-                runner.Press(GameRunner.A);
                 runner.WaitForState<LevelRunningState>(20);
                 runner.Axis(GameRunner.LeftX, -32767);
                 runner.WaitForState<LevelRespawnState>(60);
