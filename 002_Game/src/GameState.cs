@@ -58,10 +58,12 @@ namespace Game
             {
 
                 // The new state is activated before the old one is disposed, so anything shared
-                // between them stays alive across the switch. If current is null this throws, so a
-                // null successor must only reach here after Update has already returned false for
-                // it.
-                current.Activate();
+                // between them stays alive across the switch. A null successor only disposes the
+                // old state.
+                if (current != null)
+                {
+                    current.Activate();
+                }
                 if (last != null)
                 {
                     last.Dispose();
@@ -334,16 +336,16 @@ namespace Game
 
                 }
 
-                // Confirm and cancel are checked against the not-yet-committed selection, so a
-                // direction and a confirm in the same frame confirm the newly chosen item.
+                // Confirm and cancel answer the committed selection, the item the cursor is on, so
+                // a direction and a confirm in the same frame confirm that item.
                 if (!mButtonIsHeld)
                 {
 
-                    if (input.IsAnyInBuffer(GameInputs.FaceCancel))
+                    if (input.IsAnyInBuffer(GameInputs.Confirm))
                     {
 
                         // The chosen item is put back to resting scale before leaving the menu.
-                        menuItemModels[selection].mTransformedObject.mInternalTransform.mScale = 1.55f;
+                        menuItemModels[mSelection].mTransformedObject.mInternalTransform.mScale = 1.55f;
 
                         mSoundManager.mEffectsBank.PlayCue("MenuConfirm");
 
@@ -353,7 +355,7 @@ namespace Game
                     else if (input.IsAnyInBuffer(GameInputs.StartEscape))
                     {
 
-                        menuItemModels[selection].mTransformedObject.mInternalTransform.mScale = 1.55f;
+                        menuItemModels[mSelection].mTransformedObject.mInternalTransform.mScale = 1.55f;
 
                         mSoundManager.mEffectsBank.PlayCue("MenuCancel");
 

@@ -52,7 +52,7 @@ namespace BELRAVEL.Dynamics
                 Int32 maxCollisionPairs = ( maxCollisionPairsComputed * maxCollisionPairsComputed + maxCollisionPairsComputed ) / 2;
 
                 mIsPairCheckedArray     = new Boolean[ maxCollisionPairs ];
-                mCollidablesX2          = ( _scene.mCollidables.mObjects.Length - 1 ) * 2;
+                mCollidablesX2          = _scene.mCollidables.mObjects.Length * 2;
                 mCollisionTestPairs     = PreAllocatedPileNoParameters< CollisionTestPair >.Create( maxCollisionPairs );
                 mCollidedPairs          = new Pile< CollidedPair >( maxCollisionPairs );
                 mCollidables_CollisionTranslationArray = new Vector2[ _scene.mCollidables.mObjects.Length ];
@@ -294,7 +294,7 @@ namespace BELRAVEL.Dynamics
 
             /// <summary>
             /// Maps an unordered pair {a,b} with a≠b to a row-major triangular index. With n = 5
-            /// (X2 = 8), the pair {1,3} gives 1*(8-1+1)/2 + 3-1-1 = 5, after {0,1..4} and {1,2}.
+            /// (X2 = 10), the pair {1,3} gives 1*(10-1-1)/2 + 3-1-1 = 5, after {0,1..4} and {1,2}.
             /// Equal indices are not valid input.
             /// </summary>
             private unsafe Int32 GetIndexForPair( Int32 _indexA, Int32 _indexB )
@@ -307,7 +307,7 @@ namespace BELRAVEL.Dynamics
                 Int32 max = ( _indexA + _indexB ) - min;
 
 
-                Int32 index = min * ( mCollidablesX2 - min + 1 );
+                Int32 index = min * ( mCollidablesX2 - min - 1 );
                 index >>= 1;
 
                 return index + max - min - 1;

@@ -280,6 +280,7 @@ namespace BELRAVEL.Graphics {
             this.mShadowMapBlurRenderer.Dispose();
             for (int j = 0; j < mDirectionalLightDepthStencilStates.Length; ++j) {
                 this.mDirectionalLightDepthStencilStates[j].Dispose();
+                this.mMeshLightDepthStencilStates[j].Dispose();
                 this.mOpaqueDepthStencilStates[j].Dispose();
                 this.mTransparentDepthStencilStates[j].Dispose();
                 this.mClearDepthStencilStates[j].Dispose();
@@ -344,10 +345,11 @@ namespace BELRAVEL.Graphics {
         private void LightAccumulationPass(SceneRenderer[] _sceneRenderers, int _sceneRendererCount) {
             Microsoft.Xna.Framework.Graphics.GraphicsDevice a = this.mGraphicsDevice;
             a.SetRenderTarget(this.mLightAccumulationTarget);
+            a.Clear(Microsoft.Xna.Framework.Graphics.ClearOptions.Stencil | Microsoft.Xna.Framework.Graphics.ClearOptions.DepthBuffer, Microsoft.Xna.Framework.Color.Transparent, 1.0f, 0);
             a.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
             a.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.Default;
-            // A full-screen FillDepthWithLayer quad first writes depth into the light accumulation
-            // target from the depth-layer buffer. The directional-light depth test (Less, no
+            // After depth and stencil are cleared, a full-screen FillDepthWithLayer quad writes
+            // depth into the light accumulation target from the depth-layer buffer. The directional-light depth test (Less, no
             // writes) then depends on that depth.
             Microsoft.Xna.Framework.Graphics.EffectTechnique technique = this.mFillDepthWithLayerEffect.Techniques[0];
             this.mFillDepthWithLayerEffect.CurrentTechnique = technique;

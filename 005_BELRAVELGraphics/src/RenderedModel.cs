@@ -28,8 +28,9 @@ namespace BELRAVEL.Graphics
 		{
 			mModel = null;
 			mSkinningTransforms = null;
-			// Each pooled binding pile is created with room for three bindings.
-			mMeshPartsMaterialBindings = new PreAllocatedPile<MaterialBindingPile>( CreateMaterialBindingPile, MaxBindingsPerMeshPart );
+			// One pooled binding pile for each mesh part a model may have, each with room for three
+			// bindings.
+			mMeshPartsMaterialBindings = new PreAllocatedPile<MaterialBindingPile>( CreateMaterialBindingPile, BELRAVEL.Content.BELRAVELModel.MaxMeshPartsSupported );
 		}
 
 		private MaterialBindingPile CreateMaterialBindingPile()

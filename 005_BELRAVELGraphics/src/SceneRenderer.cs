@@ -227,7 +227,7 @@ namespace BELRAVEL.Graphics
         // _inputs must hold at least as many values as the material has variable inputs, matched
         // by index.
         for (int len = variableInputs.Length, i = 0; i < len; i++)
-        { variableInputs[i].mParameter.SetValue(_inputs[i]); }
+        { if (variableInputs[i].mParameter != null) variableInputs[i].mParameter.SetValue(_inputs[i]); }
 
         pass.Apply();
         _graphicsDevice.SetVertexBuffer(_modelMeshPart.VertexBuffer, _modelMeshPart.VertexOffset);
@@ -276,7 +276,7 @@ namespace BELRAVEL.Graphics
             Vector4[] inputs = mmpEntry.mInputs;
 
             for (int varInCount = variableInputs.Length, k = 0; k < varInCount; k++)
-            { variableInputs[k].mParameter.SetValue(inputs[k]); }
+            { if (variableInputs[k].mParameter != null) variableInputs[k].mParameter.SetValue(inputs[k]); }
 
             materialPass.Apply();
             _graphicsDevice.SetVertexBuffer(mmp.VertexBuffer, mmp.VertexOffset);

@@ -54,5 +54,23 @@ namespace Framework.Tests
 			camera.GetOrientation( out orientation );
 			Assert.Equal( Quaternion.Identity, orientation );
 		}
+
+		[Fact]
+		public void FollowAndShakeCamerasStayWholeBeforeAnySnapOrShake()
+		{
+			FollowXCamera follow = new FollowXCamera();
+			ShakeCamera shake = new ShakeCamera( follow );
+			float deltaTime = 0;
+			shake.Update( ref deltaTime );
+			Vector3 position;
+			shake.GetPosition( out position );
+			Assert.Equal( Vector3.Zero, position );
+
+			deltaTime = 16;
+			follow.Update( ref deltaTime );
+			Quaternion orientation;
+			follow.GetOrientation( out orientation );
+			Assert.Equal( 1.0f, orientation.Length(), 4 );
+		}
 	}
 }

@@ -25,6 +25,8 @@ namespace Framework.Tests
 			Assert.True( recorder.IsSequenceInBuffer( new[] { Frame( GameInputs.A, 0 ), Frame( GameInputs.B, 40 ) } ) );
 			Assert.False( recorder.IsSequenceInBuffer( new[] { Frame( GameInputs.A, 0 ), Frame( GameInputs.B, 20 ) } ) );
 			Assert.False( recorder.IsSequenceInBuffer( new[] { Frame( GameInputs.B, 100 ), Frame( GameInputs.X, 100 ) } ) );
+			// A step of several inputs needs them all in one entry: A and B were never held together.
+			Assert.False( recorder.IsSequenceInBuffer( new[] { Frame( GameInputs.A | GameInputs.B, 100 ) } ) );
 
 			Assert.True( recorder.NextFrame() );
 			Assert.True( recorder.IsSequenceInBuffer( new[] { Frame( GameInputs.X, 0 ) } ) );

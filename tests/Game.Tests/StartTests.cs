@@ -27,5 +27,25 @@ namespace Game.Tests
             Assert.True(exception.GetBaseException() is ArgumentException, exception.ToString());
             Assert.Contains("NoSuchLevel", exception.GetBaseException().Message);
         }
+
+        private sealed class EndingState : GameState<object>
+        {
+            public bool mDisposed;
+            public EndingState() : base(null) { }
+            public override GameState<object> Update(ref float _deltaTime) { return null; }
+            protected override void Dispose(bool _disposing) { mDisposed = true; }
+        }
+
+        [Fact]
+        public void AChildStateThatReturnsNoSuccessorEndsOnTheNextUpdate()
+        {
+            var state = new EndingState();
+            var child = new ChildGameState<object>(state);
+            float deltaTime = 16;
+            Assert.True(child.Update(ref deltaTime));
+            Assert.False(child.Update(ref deltaTime));
+            Assert.True(state.mDisposed);
+            Assert.False(child.Update(ref deltaTime));
+        }
     }
 }

@@ -276,12 +276,13 @@ namespace Game.Gameplay
             double deltaY = _cameraPosition.Y - _position.Y;
             double deltaZ = _cameraPosition.Z - _position.Z;
             double hDistance = Math.Sqrt( deltaX * deltaX + deltaZ * deltaZ );
-            float yaw = (float)Math.Atan2( deltaX, deltaZ );
+            float yaw = (float)Math.Atan( deltaX / deltaZ );
 
             // Find the vertical orientation based on [x, y, z].
             float pitch = (float)Math.Atan2( deltaY, hDistance );
 
-            // Adds half a turn to yaw whenever the camera is behind on Z.
+            // The arctangent of the ratio covers only the half facing +Z; half a turn more gives
+            // the other half, where the camera is behind on Z.
             if ( deltaZ < 0.0 )
             {
                 yaw += MathHelper.Pi;

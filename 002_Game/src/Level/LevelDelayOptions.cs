@@ -15,9 +15,6 @@ namespace Game.Level
         /// <summary>
         /// Update All whenever a new flag is added.
         /// </summary>
-        All = UpdateEffects | UpdateCameras | ShowHUD,
-        UpdateEnemies = UpdateEffects,
-        UpdateCamera = UpdateCameras,
-        UpdateGraphics = ShowHUD
+        All = UpdateEffects | UpdateCameras | ShowHUD
     }
 }

@@ -40,12 +40,12 @@ namespace Game.Level
             SpriteEffectManager spriteEffectManager = context.GetManager<SpriteEffectManager>();
             LevelDelayOptions options = mOptions;
 
-            if ((options & LevelDelayOptions.UpdateEnemies) != 0)
+            if ((options & LevelDelayOptions.UpdateEffects) != 0)
             {
                 context.GetManager<ExplosionEffectManager>().Update(ref _deltaTime);
                 spriteEffectManager.Update(ref _deltaTime);
             }
-            if ((options & LevelDelayOptions.UpdateCamera) != 0)
+            if ((options & LevelDelayOptions.UpdateCameras) != 0)
             {
                 context.mFollowXCamera.Update(ref _deltaTime);
                 context.mShakeCamera.Update(ref _deltaTime);
@@ -61,7 +61,7 @@ namespace Game.Level
             backgroundWorld.mDynamicsScene.NoSimulationUpdate();
             hudWorld.mDynamicsScene.NoSimulationUpdate();
 
-            if ((options & LevelDelayOptions.UpdateGraphics) != 0)
+            if ((options & LevelDelayOptions.ShowHUD) != 0)
             {
                 hudWorld.mGraphicsScene.Update(ref _deltaTime);
             }

@@ -122,8 +122,9 @@ namespace Game.Level
                 }
             }
 
-            // Start still held after the skip check opens the pause, which returns to this state.
-            if (context.Input.IsAnyInBuffer(GameInputs.Start))
+            // Back opens the pause, as in the running level, which returns to this state; a held
+            // Start is ignored.
+            if (context.Input.IsAnyInBuffer(GameInputs.Back))
             {
                 return new LevelPausedState(mParent, this);
             }

@@ -42,6 +42,7 @@ namespace BELRAVEL.Framework.Graphics
             mMaxTurnAngle = (float) Math.PI * 0.25f;
 
             mFollowTarget = mDefaultTarget;
+            mOrientation = Quaternion.Identity;
 
             mMaxMoveSpeed = 10.0f;
             mDecelerationRange = 30.0f;

@@ -66,7 +66,7 @@ namespace BELRAVEL.Framework.Graphics
             mTimeLeft -= _deltaTime;
             // Once the time runs out the position snaps back to the base camera and stays there
             // until the next shake.
-            if ( mTimeLeft < 0.0f )
+            if ( mTimeLeft <= 0.0f )
                 mPosition = cameraPosition;
             else
             {

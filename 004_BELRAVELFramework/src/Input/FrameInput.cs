@@ -24,7 +24,7 @@ namespace BELRAVEL.Framework.Input
 
 		public bool Contains( GameInputs _input )
 		{
-			return ((mInput & _input) != 0);
+			return ((mInput & _input) == _input);
 		}
 	}
 }

@@ -34,7 +34,6 @@ namespace BELRAVEL.Framework.Input
         Basic = A | B | X | Y | Back | Start,
         MoveUp = LeftAnalogUp,
         MoveDown = LeftAnalogDown,
-        FaceCancel = A,
         StartEscape = B | Start,
         Player1Jump = A,
         Player1MoveLeft = LeftAnalogLeft,

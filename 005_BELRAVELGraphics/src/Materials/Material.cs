@@ -92,7 +92,9 @@ namespace BELRAVEL.Graphics.Materials
             for (var index = 0; index < textureInputs.Length; index++)
             {
                 var textureInput = textureInputs[index];
-                textureInput.mParameter.SetValue(textureInput.mValue);
+                // An input the shader does not declare has no parameter and is skipped.
+                if (textureInput.mParameter != null)
+                    textureInput.mParameter.SetValue(textureInput.mValue);
             }
         }
 

@@ -82,6 +82,7 @@ namespace Game.Gameplay.Props
                 // Remove 'Click' message.
                 _prop.mSceneModel.ClearMaterials( "Equip2" );
                 _prop.mSceneModel.ClearMaterials( "Button" );
+                _prop.mAnimation.SetPlayState( false );
             }
 
             // Tests the state stored at the start of the update, not prevActivity, so Accept
@@ -96,6 +97,7 @@ namespace Game.Gameplay.Props
 
                 _prop.mSceneModel.ClearMaterials( "Equip2" );
                 _prop.mSceneModel.ClearMaterials( "Button" );
+                _prop.mAnimation.SetPlayState( false );
             }
 
             // Written back last so every branch above can change activity with a single
