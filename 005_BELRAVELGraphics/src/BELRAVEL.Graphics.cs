@@ -349,8 +349,8 @@ namespace BELRAVEL.Graphics {
             a.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
             a.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.Default;
             // After depth and stencil are cleared, a full-screen FillDepthWithLayer quad writes
-            // depth into the light accumulation target from the depth-layer buffer. The directional-light depth test (Less, no
-            // writes) then depends on that depth.
+            // depth into the light accumulation target from the depth-layer buffer. The
+            // directional-light depth test (Less, no writes) then depends on that depth.
             Microsoft.Xna.Framework.Graphics.EffectTechnique technique = this.mFillDepthWithLayerEffect.Techniques[0];
             this.mFillDepthWithLayerEffect.CurrentTechnique = technique;
             technique.Passes[0].Apply();
