@@ -40,11 +40,9 @@ namespace BELRAVEL.Content
         /// </summary>
         public int GetClipIndex(string _clipName)
         {
-            string[] clips = mClipNames;
-
-            for (int i = 0; i < clips.Length; ++i)
+            for (int i = 0; i < mClipNames.Length; ++i)
             {
-                if (String.Equals(clips[i], _clipName))
+                if (String.Equals(mClipNames[i], _clipName))
                 {
                     return i;
                 }
