@@ -19,8 +19,7 @@ namespace BELRAVEL.Content
 	{
 		protected override SpriteAnimationClip Read(ContentReader _input, SpriteAnimationClip _existingInstance)
 		{
-			// Frames come before duration in the stream, which is the reverse of how the class
-			// declares its fields.
+			// Frames come before duration in the stream, in the order the class declares its fields.
 			return new SpriteAnimationClip(
                 _input.ReadObject<SpriteAnimationFrame[]>(),
                 _input.ReadObject<float>());
