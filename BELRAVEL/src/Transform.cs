@@ -67,18 +67,18 @@ namespace BELRAVEL
 		public static void Combine(ref Transform _local, ref Transform _parent, ref Transform _out)
 		{
 			Transform transform = new Transform();
-			Vector3 parentPositionScaled;
-			parentPositionScaled.X = _local.mTranslation.X * _parent.mScale;
-			parentPositionScaled.Y = _local.mTranslation.Y * _parent.mScale;
-			parentPositionScaled.Z = _local.mTranslation.Z * _parent.mScale;
+			Vector3 localPositionScaled;
+			localPositionScaled.X = _local.mTranslation.X * _parent.mScale;
+			localPositionScaled.Y = _local.mTranslation.Y * _parent.mScale;
+			localPositionScaled.Z = _local.mTranslation.Z * _parent.mScale;
 			transform.mScale = _parent.mScale * _local.mScale;
-			Vector3.Transform(ref parentPositionScaled, ref _parent.mOrientation, out parentPositionScaled);
+			Vector3.Transform(ref localPositionScaled, ref _parent.mOrientation, out localPositionScaled);
 			// Concatenate applies _local first, then _parent; swapping the arguments changes the
 			// result for non-commuting rotations.
 			Quaternion.Concatenate(ref _local.mOrientation, ref _parent.mOrientation, out transform.mOrientation);
-			transform.mTranslation.X = _parent.mTranslation.X + parentPositionScaled.X;
-			transform.mTranslation.Y = _parent.mTranslation.Y + parentPositionScaled.Y;
-			transform.mTranslation.Z = _parent.mTranslation.Z + parentPositionScaled.Z;
+			transform.mTranslation.X = _parent.mTranslation.X + localPositionScaled.X;
+			transform.mTranslation.Y = _parent.mTranslation.Y + localPositionScaled.Y;
+			transform.mTranslation.Z = _parent.mTranslation.Z + localPositionScaled.Z;
 			_out = transform;
 		}
         
