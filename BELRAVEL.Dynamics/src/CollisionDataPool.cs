@@ -21,21 +21,21 @@ namespace BELRAVEL.Dynamics
 
             for ( Int32 index = 0; index < mData.Length; ++index )
             {
-                mData[ index ] = new CollisionData( 10 );
+                mData[ index ] = new CollisionData( Collidable.MaximumPolygonPoints );
             }
 
             mTransformedData = new CollisionData[ _maxCollidables ];
 
             for ( Int32 index = 0; index < mTransformedData.Length; ++index )
             {
-                mTransformedData[ index ] = new CollisionData( 10 );
+                mTransformedData[ index ] = new CollisionData( Collidable.MaximumPolygonPoints );
             }
 
             mTransformedEdges = new Pile< Vector2 >[ _maxCollidables ];
 
             for ( Int32 index = 0; index < mTransformedEdges.Length; ++index )
             {
-                mTransformedEdges[index] = new Pile<Vector2>( 10 );
+                mTransformedEdges[index] = new Pile<Vector2>( Collidable.MaximumPolygonPoints );
             }
         }
     }
