@@ -495,14 +495,13 @@ namespace BELRAVEL.Dynamics
             {
                 // The fixed delta is in milliseconds. An impulse's time left is counted down in
                 // the same unit.
-                Single meterToMillisecond = mFixedDeltaTime;
-                Single secondToMillisecond = mFixedDeltaTime * 0.001f;
-                Single gravityDeltaTime = secondToMillisecond * mGravitationalAccel;
+                Single deltaMilliseconds = mFixedDeltaTime;
+                Single deltaSeconds = mFixedDeltaTime * 0.001f;
+                Single gravityDeltaTime = deltaSeconds * mGravitationalAccel;
 
-                Single meter = DynamicsScene.Meter;
                 // Displacement per step is velocity × delta in seconds × Meter. For example, with
                 // a delta of 16 ms and a velocity of 10, the object moves 10 × 0.016 × 5 = 0.8.
-                Single velocityDeltaTime = secondToMillisecond * meter;
+                Single velocityDeltaTime = deltaSeconds * DynamicsScene.Meter;
 
                 Pile< DynamicObject >   workPile = mWorkPile;
                 Int32                   updateCount = workPile.Count;
@@ -521,10 +520,10 @@ namespace BELRAVEL.Dynamics
                     // Delta in seconds divided by mass, so mass 0 gives infinity. Force is added
                     // to velocity once per step while time left is positive, and the step where
                     // time left reaches zero adds nothing.
-                    Single inverseMass = secondToMillisecond / dynamicObject.mMass;
+                    Single deltaSecondsPerMass = deltaSeconds / dynamicObject.mMass;
                     if ( BELRAVELUtil.IsPositive( &timeLeftX ) == 1 )
                     {
-                        forceX = dynamicObject.mImpulse.mForceX * inverseMass;
+                        forceX = dynamicObject.mImpulse.mForceX * deltaSecondsPerMass;
                     }
                     else
                     {
@@ -532,14 +531,14 @@ namespace BELRAVEL.Dynamics
                     }
                     if ( BELRAVELUtil.IsPositive( &timeLeftY ) == 1 )
                     {
-                        forceY = dynamicObject.mImpulse.mForceY * inverseMass;
+                        forceY = dynamicObject.mImpulse.mForceY * deltaSecondsPerMass;
                     }
                     else
                     {
                         forceY = 0.0f;
                     }
-                    dynamicObject.mImpulse.mTimeLeftX -= meterToMillisecond;
-                    dynamicObject.mImpulse.mTimeLeftY -= meterToMillisecond;
+                    dynamicObject.mImpulse.mTimeLeftX -= deltaMilliseconds;
+                    dynamicObject.mImpulse.mTimeLeftY -= deltaMilliseconds;
                     dynamicObject.mVelocity.X += forceX;
                     dynamicObject.mVelocity.Y += forceY;
                     if ( dynamicObject.mApplyGravity )
