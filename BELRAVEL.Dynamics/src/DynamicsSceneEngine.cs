@@ -323,9 +323,9 @@ namespace BELRAVEL.Dynamics
                 BELRAVELUtil.AbsoluteValue( _in, out inAbs );
                 BELRAVELUtil.AbsoluteValue( _out, out outAbs );
                 Single delta = inAbs - outAbs;
-                Int32 test = BELRAVELUtil.IsPositive( &delta );
-                nint  inValue = test * (nint) _in;
-                nint  outValue = ( 1 - test ) * (nint) _out;
+                Int32 inIsLarger = BELRAVELUtil.IsPositive( &delta );
+                nint  inValue = inIsLarger * (nint) _in;
+                nint  outValue = ( 1 - inIsLarger ) * (nint) _out;
                 *_out = *(Single*) ( inValue + outValue );
             }
         }
@@ -421,13 +421,13 @@ namespace BELRAVEL.Dynamics
             /// </summary>
             private static unsafe void ResolveVelocity( Single* _oldVelocity, Single* _positionDelta, Single* _newVelocity, out Single _velocity )
             {
-                Single tempZeroValue = 0.0f;
-                Boolean hasVelocityChange = BELRAVELUtil.IsNotZero( _oldVelocity );
-                Boolean inputChanged = BELRAVELUtil.IsPositive( _positionDelta ) == BELRAVELUtil.IsPositive( _oldVelocity );
-                Int32 ifVelocityChanged = BELRAVELUtil.BoolToInt( &hasVelocityChange ) & BELRAVELUtil.BoolToInt( &inputChanged );
-                nint  newVelocityMethodValue = ifVelocityChanged * (nint) _newVelocity;
-                nint  tempZeroMethodValue = ( 1 - ifVelocityChanged ) * ( (nint) ( &tempZeroValue ) );
-                *_newVelocity = *(Single*) ( newVelocityMethodValue + tempZeroMethodValue );
+                Single zero = 0.0f;
+                Boolean isMoving = BELRAVELUtil.IsNotZero( _oldVelocity );
+                Boolean isSameSign = BELRAVELUtil.IsPositive( _positionDelta ) == BELRAVELUtil.IsPositive( _oldVelocity );
+                Int32 keepNewVelocity = BELRAVELUtil.BoolToInt( &isMoving ) & BELRAVELUtil.BoolToInt( &isSameSign );
+                nint  newVelocityAddress = keepNewVelocity * (nint) _newVelocity;
+                nint  zeroAddress = ( 1 - keepNewVelocity ) * ( (nint) ( &zero ) );
+                *_newVelocity = *(Single*) ( newVelocityAddress + zeroAddress );
 
                 Single oldVelocityAbs, newVelocityAbs;
                 Int32  oldVelocityTest          = BELRAVELUtil.IsPositive( _oldVelocity );
