@@ -34,7 +34,7 @@ namespace BELRAVEL.Dynamics
             private readonly CollisionResponseTask          mCollisionResponseTaskB;
 
             /// <summary>
-            /// Equal to 2(n-1), where n is the container size. GetIndexForPair uses it in its
+            /// Equal to 2n, where n is the container size. GetIndexForPair uses it in its
             /// triangular formula.
             /// </summary>
             private readonly Int32 mCollidablesX2;
@@ -48,8 +48,8 @@ namespace BELRAVEL.Dynamics
 
                 // With m = n-1, the table holds m(m+1)/2 unordered pairs of distinct indices. For
                 // n = 5, that is 10.
-                Int32 maxCollisionPairsComputed = _scene.mCollidables.mObjects.Length - 1;
-                Int32 maxCollisionPairs = ( maxCollisionPairsComputed * maxCollisionPairsComputed + maxCollisionPairsComputed ) / 2;
+                Int32 lastCollidableIndex = _scene.mCollidables.mObjects.Length - 1;
+                Int32 maxCollisionPairs = ( lastCollidableIndex * lastCollidableIndex + lastCollidableIndex ) / 2;
 
                 mIsPairCheckedArray     = new Boolean[ maxCollisionPairs ];
                 mCollidablesX2          = _scene.mCollidables.mObjects.Length * 2;
