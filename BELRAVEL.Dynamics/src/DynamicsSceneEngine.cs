@@ -93,9 +93,8 @@ namespace BELRAVEL.Dynamics
             /// </summary>
             public unsafe void BuildWorkPiles()
             {
-                DynamicsScene scene = mScene;
                 Pile< DynamicObject > dynamicObjectsWorkPile = mDynamicObjects_WorkPile;
-                PreAllocatedContainer< DynamicObject > dynamicObjectsContainer = scene.mDynamicObjects;
+                PreAllocatedContainer< DynamicObject > dynamicObjectsContainer = mScene.mDynamicObjects;
                 DynamicObject[] dynamicObjects = dynamicObjectsContainer.mObjects;
 
                 dynamicObjectsWorkPile.Clear();
@@ -112,7 +111,7 @@ namespace BELRAVEL.Dynamics
                 }
 
                 Pile< CollidableAttachment > collidableAttachmentWorkPile = mCollidableAttachments_WorkPile;
-                PreAllocatedContainer< CollidableAttachment > collidableAttachmentContainer = scene.mCollidableAttachments;
+                PreAllocatedContainer< CollidableAttachment > collidableAttachmentContainer = mScene.mCollidableAttachments;
                 CollidableAttachment[] collidableAttachments = collidableAttachmentContainer.mObjects;
 
                 collidableAttachmentWorkPile.Clear();
@@ -169,7 +168,6 @@ namespace BELRAVEL.Dynamics
                     }
 
 
-                    DynamicsScene scene = mScene;
                     Pile< CollidableAttachment > workPile = mCollidableAttachments_WorkPile;
                     Int32 count = workPile.Count;
                     // Reinsertion runs on one thread because the tree and the shared insertion
@@ -178,7 +176,7 @@ namespace BELRAVEL.Dynamics
                     {
                         Collidable collidable = workPile[ index ].mCollidable;
                         collidable.RemoveFromQuadTree();
-                        scene.InsertCollidableIntoTree( collidable );
+                        mScene.InsertCollidableIntoTree( collidable );
                     }
 
 
@@ -284,12 +282,11 @@ namespace BELRAVEL.Dynamics
                 }
 
 
-                ThreadWorker coThreadWorker = mCoThreadWorker;
                 // The results are cleared before the tasks push to them from both threads.
                 mCollidedPairs.Clear();
-                coThreadWorker.EnqueueTask( mCheckForCollisionsTaskB );
+                mCoThreadWorker.EnqueueTask( mCheckForCollisionsTaskB );
                 mCheckForCollisionsTaskA.Execute();
-                coThreadWorker.Synchronize();
+                mCoThreadWorker.Synchronize();
             }
 
             /// <summary>
@@ -351,7 +348,6 @@ namespace BELRAVEL.Dynamics
             public void Execute()
             {
                 PreAllocatedPile< CollisionTestPair >   collisionTestPairs = mCollisionTestPairs;
-                Pile< CollidedPair >                collidedPairs = mCollidedPairs;
                 Collidable[]                        collidables = mCollidables;
 
                 Int32 testPairCount = collisionTestPairs.Count;
@@ -384,7 +380,7 @@ namespace BELRAVEL.Dynamics
                             resultPair.mResponseTypeB = collidableB.mResponseType;
                             // Both tasks push to the same pile at once, so a thread-safe push is
                             // required. The result order is therefore not deterministic.
-                            collidedPairs.ThreadSafePush( ref resultPair );
+                            mCollidedPairs.ThreadSafePush( ref resultPair );
                         }
                     }
                 }
