@@ -34,7 +34,7 @@ namespace BELRAVEL.Dynamics
             private readonly CollisionResponseTask          mCollisionResponseTaskB;
 
             /// <summary>
-            /// Equal to 2(n-1), where n is the container size. GetIndexForPair uses it in its
+            /// Equal to 2n, where n is the container size. GetIndexForPair uses it in its
             /// triangular formula.
             /// </summary>
             private readonly Int32 mCollidablesX2;
@@ -48,8 +48,8 @@ namespace BELRAVEL.Dynamics
 
                 // With m = n-1, the table holds m(m+1)/2 unordered pairs of distinct indices. For
                 // n = 5, that is 10.
-                Int32 maxCollisionPairsComputed = _scene.mCollidables.mObjects.Length - 1;
-                Int32 maxCollisionPairs = ( maxCollisionPairsComputed * maxCollisionPairsComputed + maxCollisionPairsComputed ) / 2;
+                Int32 lastCollidableIndex = _scene.mCollidables.mObjects.Length - 1;
+                Int32 maxCollisionPairs = ( lastCollidableIndex * lastCollidableIndex + lastCollidableIndex ) / 2;
 
                 mIsPairCheckedArray     = new Boolean[ maxCollisionPairs ];
                 mCollidablesX2          = _scene.mCollidables.mObjects.Length * 2;
@@ -93,9 +93,8 @@ namespace BELRAVEL.Dynamics
             /// </summary>
             public unsafe void BuildWorkPiles()
             {
-                DynamicsScene scene = mScene;
                 Pile< DynamicObject > dynamicObjectsWorkPile = mDynamicObjects_WorkPile;
-                PreAllocatedContainer< DynamicObject > dynamicObjectsContainer = scene.mDynamicObjects;
+                PreAllocatedContainer< DynamicObject > dynamicObjectsContainer = mScene.mDynamicObjects;
                 DynamicObject[] dynamicObjects = dynamicObjectsContainer.mObjects;
 
                 dynamicObjectsWorkPile.Clear();
@@ -112,7 +111,7 @@ namespace BELRAVEL.Dynamics
                 }
 
                 Pile< CollidableAttachment > collidableAttachmentWorkPile = mCollidableAttachments_WorkPile;
-                PreAllocatedContainer< CollidableAttachment > collidableAttachmentContainer = scene.mCollidableAttachments;
+                PreAllocatedContainer< CollidableAttachment > collidableAttachmentContainer = mScene.mCollidableAttachments;
                 CollidableAttachment[] collidableAttachments = collidableAttachmentContainer.mObjects;
 
                 collidableAttachmentWorkPile.Clear();
@@ -169,7 +168,6 @@ namespace BELRAVEL.Dynamics
                     }
 
 
-                    DynamicsScene scene = mScene;
                     Pile< CollidableAttachment > workPile = mCollidableAttachments_WorkPile;
                     Int32 count = workPile.Count;
                     // Reinsertion runs on one thread because the tree and the shared insertion
@@ -178,7 +176,7 @@ namespace BELRAVEL.Dynamics
                     {
                         Collidable collidable = workPile[ index ].mCollidable;
                         collidable.RemoveFromQuadTree();
-                        scene.InsertCollidableIntoTree( collidable );
+                        mScene.InsertCollidableIntoTree( collidable );
                     }
 
 
@@ -284,12 +282,11 @@ namespace BELRAVEL.Dynamics
                 }
 
 
-                ThreadWorker coThreadWorker = mCoThreadWorker;
                 // The results are cleared before the tasks push to them from both threads.
                 mCollidedPairs.Clear();
-                coThreadWorker.EnqueueTask( mCheckForCollisionsTaskB );
+                mCoThreadWorker.EnqueueTask( mCheckForCollisionsTaskB );
                 mCheckForCollisionsTaskA.Execute();
-                coThreadWorker.Synchronize();
+                mCoThreadWorker.Synchronize();
             }
 
             /// <summary>
@@ -323,9 +320,9 @@ namespace BELRAVEL.Dynamics
                 BELRAVELUtil.AbsoluteValue( _in, out inAbs );
                 BELRAVELUtil.AbsoluteValue( _out, out outAbs );
                 Single delta = inAbs - outAbs;
-                Int32 test = BELRAVELUtil.IsPositive( &delta );
-                nint  inValue = test * (nint) _in;
-                nint  outValue = ( 1 - test ) * (nint) _out;
+                Int32 inIsLarger = BELRAVELUtil.IsPositive( &delta );
+                nint  inValue = inIsLarger * (nint) _in;
+                nint  outValue = ( 1 - inIsLarger ) * (nint) _out;
                 *_out = *(Single*) ( inValue + outValue );
             }
         }
@@ -351,7 +348,6 @@ namespace BELRAVEL.Dynamics
             public void Execute()
             {
                 PreAllocatedPile< CollisionTestPair >   collisionTestPairs = mCollisionTestPairs;
-                Pile< CollidedPair >                collidedPairs = mCollidedPairs;
                 Collidable[]                        collidables = mCollidables;
 
                 Int32 testPairCount = collisionTestPairs.Count;
@@ -384,7 +380,7 @@ namespace BELRAVEL.Dynamics
                             resultPair.mResponseTypeB = collidableB.mResponseType;
                             // Both tasks push to the same pile at once, so a thread-safe push is
                             // required. The result order is therefore not deterministic.
-                            collidedPairs.ThreadSafePush( ref resultPair );
+                            mCollidedPairs.ThreadSafePush( ref resultPair );
                         }
                     }
                 }
@@ -421,13 +417,13 @@ namespace BELRAVEL.Dynamics
             /// </summary>
             private static unsafe void ResolveVelocity( Single* _oldVelocity, Single* _positionDelta, Single* _newVelocity, out Single _velocity )
             {
-                Single tempZeroValue = 0.0f;
-                Boolean hasVelocityChange = BELRAVELUtil.IsNotZero( _oldVelocity );
-                Boolean inputChanged = BELRAVELUtil.IsPositive( _positionDelta ) == BELRAVELUtil.IsPositive( _oldVelocity );
-                Int32 ifVelocityChanged = BELRAVELUtil.BoolToInt( &hasVelocityChange ) & BELRAVELUtil.BoolToInt( &inputChanged );
-                nint  newVelocityMethodValue = ifVelocityChanged * (nint) _newVelocity;
-                nint  tempZeroMethodValue = ( 1 - ifVelocityChanged ) * ( (nint) ( &tempZeroValue ) );
-                *_newVelocity = *(Single*) ( newVelocityMethodValue + tempZeroMethodValue );
+                Single zero = 0.0f;
+                Boolean isMoving = BELRAVELUtil.IsNotZero( _oldVelocity );
+                Boolean isSameSign = BELRAVELUtil.IsPositive( _positionDelta ) == BELRAVELUtil.IsPositive( _oldVelocity );
+                Int32 keepNewVelocity = BELRAVELUtil.BoolToInt( &isMoving ) & BELRAVELUtil.BoolToInt( &isSameSign );
+                nint  newVelocityAddress = keepNewVelocity * (nint) _newVelocity;
+                nint  zeroAddress = ( 1 - keepNewVelocity ) * ( (nint) ( &zero ) );
+                *_newVelocity = *(Single*) ( newVelocityAddress + zeroAddress );
 
                 Single oldVelocityAbs, newVelocityAbs;
                 Int32  oldVelocityTest          = BELRAVELUtil.IsPositive( _oldVelocity );
@@ -495,14 +491,13 @@ namespace BELRAVEL.Dynamics
             {
                 // The fixed delta is in milliseconds. An impulse's time left is counted down in
                 // the same unit.
-                Single meterToMillisecond = mFixedDeltaTime;
-                Single secondToMillisecond = mFixedDeltaTime * 0.001f;
-                Single gravityDeltaTime = secondToMillisecond * mGravitationalAccel;
+                Single deltaMilliseconds = mFixedDeltaTime;
+                Single deltaSeconds = mFixedDeltaTime * 0.001f;
+                Single gravityDeltaTime = deltaSeconds * mGravitationalAccel;
 
-                Single meter = DynamicsScene.Meter;
                 // Displacement per step is velocity × delta in seconds × Meter. For example, with
                 // a delta of 16 ms and a velocity of 10, the object moves 10 × 0.016 × 5 = 0.8.
-                Single velocityDeltaTime = secondToMillisecond * meter;
+                Single velocityDeltaTime = deltaSeconds * DynamicsScene.Meter;
 
                 Pile< DynamicObject >   workPile = mWorkPile;
                 Int32                   updateCount = workPile.Count;
@@ -521,10 +516,10 @@ namespace BELRAVEL.Dynamics
                     // Delta in seconds divided by mass, so mass 0 gives infinity. Force is added
                     // to velocity once per step while time left is positive, and the step where
                     // time left reaches zero adds nothing.
-                    Single inverseMass = secondToMillisecond / dynamicObject.mMass;
+                    Single deltaSecondsPerMass = deltaSeconds / dynamicObject.mMass;
                     if ( BELRAVELUtil.IsPositive( &timeLeftX ) == 1 )
                     {
-                        forceX = dynamicObject.mImpulse.mForceX * inverseMass;
+                        forceX = dynamicObject.mImpulse.mForceX * deltaSecondsPerMass;
                     }
                     else
                     {
@@ -532,14 +527,14 @@ namespace BELRAVEL.Dynamics
                     }
                     if ( BELRAVELUtil.IsPositive( &timeLeftY ) == 1 )
                     {
-                        forceY = dynamicObject.mImpulse.mForceY * inverseMass;
+                        forceY = dynamicObject.mImpulse.mForceY * deltaSecondsPerMass;
                     }
                     else
                     {
                         forceY = 0.0f;
                     }
-                    dynamicObject.mImpulse.mTimeLeftX -= meterToMillisecond;
-                    dynamicObject.mImpulse.mTimeLeftY -= meterToMillisecond;
+                    dynamicObject.mImpulse.mTimeLeftX -= deltaMilliseconds;
+                    dynamicObject.mImpulse.mTimeLeftY -= deltaMilliseconds;
                     dynamicObject.mVelocity.X += forceX;
                     dynamicObject.mVelocity.Y += forceY;
                     if ( dynamicObject.mApplyGravity )
