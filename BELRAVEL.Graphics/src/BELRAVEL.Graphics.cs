@@ -57,7 +57,7 @@ namespace BELRAVEL.Graphics {
                 this.mGraphicsDevice = _graphicsDevice;
                 // Both piles hold 6 entries to match MaxSceneRenderers and the six stencil states
                 // per table. More scenes than that would index past the state arrays.
-                this.mSceneRendererChannel = new DoubleBuffer<Pile<BELRAVEL.Graphics.SceneRenderer>>(new Pile<BELRAVEL.Graphics.SceneRenderer>(6), new Pile<BELRAVEL.Graphics.SceneRenderer>(6));
+                this.mSceneRendererChannel = new DoubleBuffer<Pile<BELRAVEL.Graphics.SceneRenderer>>(new Pile<BELRAVEL.Graphics.SceneRenderer>(MaxSceneRenderers), new Pile<BELRAVEL.Graphics.SceneRenderer>(MaxSceneRenderers));
 
                 if (true) {
                     Microsoft.Xna.Framework.Graphics.PresentationParameters i = _graphicsDevice.PresentationParameters;
@@ -114,7 +114,7 @@ namespace BELRAVEL.Graphics {
                 if (true) {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
-                    this.mDirectionalLightDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[6];
+                    this.mDirectionalLightDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mDirectionalLightDepthStencilStates.Length; ++k) {
                         i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
                         i.DepthBufferWriteEnable = false;
@@ -135,7 +135,7 @@ namespace BELRAVEL.Graphics {
                 if (true) {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
-                    this.mMeshLightDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[6];
+                    this.mMeshLightDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mMeshLightDepthStencilStates.Length; ++k) {
                         i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
                         i.DepthBufferWriteEnable = false;
@@ -154,7 +154,7 @@ namespace BELRAVEL.Graphics {
                 if (true) {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
-                    this.mOpaqueDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[6];
+                    this.mOpaqueDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mOpaqueDepthStencilStates.Length; k++) {
                         i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
                         i.DepthBufferEnable = true;
@@ -170,7 +170,7 @@ namespace BELRAVEL.Graphics {
                 if (true) {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
-                    this.mTransparentDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[6];
+                    this.mTransparentDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mTransparentDepthStencilStates.Length; ++k) {
                         i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
                         i.DepthBufferEnable = true;
@@ -186,7 +186,7 @@ namespace BELRAVEL.Graphics {
                 if (true) {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
-                    this.mClearDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[6];
+                    this.mClearDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mClearDepthStencilStates.Length; ++k) {
                         i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
                         i.DepthBufferEnable = true;
