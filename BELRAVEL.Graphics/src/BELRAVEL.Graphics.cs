@@ -1,4 +1,3 @@
-#pragma warning disable 0114, 0108, 0109
 namespace BELRAVEL.Graphics {
     using System;
 
@@ -59,7 +58,7 @@ namespace BELRAVEL.Graphics {
                 // per table. More scenes than that would index past the state arrays.
                 this.mSceneRendererChannel = new DoubleBuffer<Pile<BELRAVEL.Graphics.SceneRenderer>>(new Pile<BELRAVEL.Graphics.SceneRenderer>(MaxSceneRenderers), new Pile<BELRAVEL.Graphics.SceneRenderer>(MaxSceneRenderers));
 
-                if (true) {
+                {
                     Microsoft.Xna.Framework.Graphics.PresentationParameters i = _graphicsDevice.PresentationParameters;
                     this.mFinalViewportSize = new Microsoft.Xna.Framework.Vector2(i.BackBufferWidth, i.BackBufferHeight);
                     // This value is derived from the back buffer, not the working buffer, because
@@ -73,7 +72,7 @@ namespace BELRAVEL.Graphics {
                 this.mQuadRenderer = new BELRAVEL.Graphics.QuadRenderer(_graphicsDevice, ref this.mInverseViewportSize);
                 this.mLayerValue = 0;
                 this.mLightMapSize = _lightMapSize;
-                if (true) {
+                {
                     float i = _lightMapSize;
                     // One texel is 1/(2·size) wide and 1/size tall because the map is 2·size by
                     // size. With size 512 this gives (1/1024, 1/512).
@@ -111,7 +110,7 @@ namespace BELRAVEL.Graphics {
                 // layer has a larger reference than every later one, which lets the stencil record
                 // which layer owns a pixel. A seventh layer would need a seventh entry; every
                 // table holds exactly MaxSceneRenderers entries.
-                if (true) {
+                {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
                     this.mDirectionalLightDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
@@ -132,7 +131,7 @@ namespace BELRAVEL.Graphics {
                         j >>= 1;
                     }
                 }
-                if (true) {
+                {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
                     this.mMeshLightDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
@@ -151,7 +150,7 @@ namespace BELRAVEL.Graphics {
                         j >>= 1;
                     }
                 }
-                if (true) {
+                {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
                     this.mOpaqueDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
@@ -167,7 +166,7 @@ namespace BELRAVEL.Graphics {
                         j >>= 1;
                     }
                 }
-                if (true) {
+                {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
                     this.mTransparentDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
@@ -183,7 +182,7 @@ namespace BELRAVEL.Graphics {
                         j >>= 1;
                     }
                 }
-                if (true) {
+                {
                     Microsoft.Xna.Framework.Graphics.DepthStencilState i;
                     int j = 0x00000080;
                     this.mClearDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
@@ -206,7 +205,7 @@ namespace BELRAVEL.Graphics {
                 this.mClearDepthEffect = _assetManager.Load<Microsoft.Xna.Framework.Graphics.Effect>("BELRAVEL.Graphics.Content\\Effects\\Core\\ClearDepth", BELRAVEL.Content.Reading.AssetSession.Deferred);
                 this.mFillDepthWithLayerEffect = _assetManager.Load<Microsoft.Xna.Framework.Graphics.Effect>("BELRAVEL.Graphics.Content\\Effects\\Core\\FillDepthWithLayer", BELRAVEL.Content.Reading.AssetSession.Deferred);
 
-                if (true) {
+                {
                     Microsoft.Xna.Framework.Graphics.EffectParameterCollection e = this.mFillDepthWithLayerEffect.Parameters;
                     // The depth-layer target is bound once here. The parameter stays valid because
                     // the target lives as long as this manager.
@@ -215,7 +214,7 @@ namespace BELRAVEL.Graphics {
                 }
                 this.mFinalEffect = _assetManager.Load<Microsoft.Xna.Framework.Graphics.Effect>("BELRAVEL.Graphics.Content\\Effects\\Core\\Final", BELRAVEL.Content.Reading.AssetSession.Deferred);
 
-                if (true) {
+                {
                     Microsoft.Xna.Framework.Graphics.EffectParameterCollection e = this.mFinalEffect.Parameters;
                     e["mColorMap"].SetValue(this.mMainColorTargetB);
                     int i = _graphicsDevice.PresentationParameters.BackBufferWidth, j = _graphicsDevice.PresentationParameters.BackBufferHeight;
