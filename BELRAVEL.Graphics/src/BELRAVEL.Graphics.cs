@@ -59,8 +59,8 @@ namespace BELRAVEL.Graphics {
                 this.mSceneRendererChannel = new DoubleBuffer<Pile<BELRAVEL.Graphics.SceneRenderer>>(new Pile<BELRAVEL.Graphics.SceneRenderer>(MaxSceneRenderers), new Pile<BELRAVEL.Graphics.SceneRenderer>(MaxSceneRenderers));
 
                 {
-                    Microsoft.Xna.Framework.Graphics.PresentationParameters i = _graphicsDevice.PresentationParameters;
-                    this.mFinalViewportSize = new Microsoft.Xna.Framework.Vector2(i.BackBufferWidth, i.BackBufferHeight);
+                    Microsoft.Xna.Framework.Graphics.PresentationParameters presentationParameters = _graphicsDevice.PresentationParameters;
+                    this.mFinalViewportSize = new Microsoft.Xna.Framework.Vector2(presentationParameters.BackBufferWidth, presentationParameters.BackBufferHeight);
                     // This value is derived from the back buffer, not the working buffer, because
                     // the final pass draws at screen resolution.
                     this.mInverseFinalViewportSize = new Microsoft.Xna.Framework.Vector2(1 / mFinalViewportSize.X, 1 / mFinalViewportSize.Y);
@@ -73,10 +73,10 @@ namespace BELRAVEL.Graphics {
                 this.mLayerValue = 0;
                 this.mLightMapSize = _lightMapSize;
                 {
-                    float i = _lightMapSize;
+                    float size = _lightMapSize;
                     // One texel is 1/(2·size) wide and 1/size tall because the map is 2·size by
                     // size. With size 512 this gives (1/1024, 1/512).
-                    this.mLightMapTexelSize = new Microsoft.Xna.Framework.Vector2(1 / (i * 2), 1 / i);
+                    this.mLightMapTexelSize = new Microsoft.Xna.Framework.Vector2(1 / (size * 2), 1 / size);
                 }
 
                 // This target's Depth24Stencil8 buffer carries the depth and stencil for the
@@ -206,37 +206,37 @@ namespace BELRAVEL.Graphics {
                 this.mFillDepthWithLayerEffect = _assetManager.Load<Microsoft.Xna.Framework.Graphics.Effect>("BELRAVEL.Graphics.Content\\Effects\\Core\\FillDepthWithLayer", BELRAVEL.Content.Reading.AssetSession.Deferred);
 
                 {
-                    Microsoft.Xna.Framework.Graphics.EffectParameterCollection e = this.mFillDepthWithLayerEffect.Parameters;
+                    Microsoft.Xna.Framework.Graphics.EffectParameterCollection parameters = this.mFillDepthWithLayerEffect.Parameters;
                     // The depth-layer target is bound once here. The parameter stays valid because
                     // the target lives as long as this manager.
-                    e["mDepthLayer"].SetValue(this.mDepthLayerTarget);
-                    e["mClearColor"].SetValue(Microsoft.Xna.Framework.Color.Transparent.ToVector4());
+                    parameters["mDepthLayer"].SetValue(this.mDepthLayerTarget);
+                    parameters["mClearColor"].SetValue(Microsoft.Xna.Framework.Color.Transparent.ToVector4());
                 }
                 this.mFinalEffect = _assetManager.Load<Microsoft.Xna.Framework.Graphics.Effect>("BELRAVEL.Graphics.Content\\Effects\\Core\\Final", BELRAVEL.Content.Reading.AssetSession.Deferred);
 
                 {
-                    Microsoft.Xna.Framework.Graphics.EffectParameterCollection e = this.mFinalEffect.Parameters;
-                    e["mColorMap"].SetValue(this.mMainColorTargetB);
-                    int i = _graphicsDevice.PresentationParameters.BackBufferWidth, j = _graphicsDevice.PresentationParameters.BackBufferHeight;
-                    e["mInverseFinalViewportSize"].SetValue(this.mInverseFinalViewportSize);
+                    Microsoft.Xna.Framework.Graphics.EffectParameterCollection parameters = this.mFinalEffect.Parameters;
+                    parameters["mColorMap"].SetValue(this.mMainColorTargetB);
+                    int width = _graphicsDevice.PresentationParameters.BackBufferWidth, height = _graphicsDevice.PresentationParameters.BackBufferHeight;
+                    parameters["mInverseFinalViewportSize"].SetValue(this.mInverseFinalViewportSize);
                     // The sharpening offsets are scaled per back-buffer pixel. With a width of
                     // 1280, the x components are -0.5/1280, -2/1280, 8/1280 and -4/1280.
-                    e["ConsoleSharpness"].SetValue(new Microsoft.Xna.Framework.Vector4(-0.5f / i, -0.5f / j, 0.5f / i, 0.5f / j));
-                    e["ConsoleOpt1"].SetValue(new Microsoft.Xna.Framework.Vector4(-2f / i, -2f / j, 2f / i, 2f / j));
-                    e["ConsoleOpt2"].SetValue(new Microsoft.Xna.Framework.Vector4(8f / i, 8f / j, -4f / i, -4f / j));
+                    parameters["ConsoleSharpness"].SetValue(new Microsoft.Xna.Framework.Vector4(-0.5f / width, -0.5f / height, 0.5f / width, 0.5f / height));
+                    parameters["ConsoleOpt1"].SetValue(new Microsoft.Xna.Framework.Vector4(-2f / width, -2f / height, 2f / width, 2f / height));
+                    parameters["ConsoleOpt2"].SetValue(new Microsoft.Xna.Framework.Vector4(8f / width, 8f / height, -4f / width, -4f / height));
                 }
                 this.mLightMapEffect = _assetManager.Load<Microsoft.Xna.Framework.Graphics.Effect>("BELRAVEL.Graphics.Content\\Effects\\Core\\LightMap", BELRAVEL.Content.Reading.AssetSession.Deferred);
                 this.mSceneDebugRenderer = new SceneDebugRenderer(_assetManager);
         }
 
         public void FlipBuffers() {
-            DoubleBuffer<Pile<BELRAVEL.Graphics.SceneRenderer>> i = this.mSceneRendererChannel;
+            DoubleBuffer<Pile<BELRAVEL.Graphics.SceneRenderer>> sceneRendererChannel = this.mSceneRendererChannel;
             // The current read pile is emptied before the flip, so the pile that becomes the write
             // side starts with no scenes. Each scene's own channel is then flipped for the pile
             // that is now readable.
-            i.ReadBuffer.Clear();
-            i.Flip();
-            Pile<BELRAVEL.Graphics.SceneRenderer> readBuffer = i.ReadBuffer;
+            sceneRendererChannel.ReadBuffer.Clear();
+            sceneRendererChannel.Flip();
+            Pile<BELRAVEL.Graphics.SceneRenderer> readBuffer = sceneRendererChannel.ReadBuffer;
             for (int count = readBuffer.Count, j = 0; j < count; ++j) {
                 readBuffer[j].mSceneChannel.Flip();
             }
@@ -247,22 +247,22 @@ namespace BELRAVEL.Graphics {
         /// hold this frame's scenes.
         /// </summary>
         public void Render() {
-            Pile<SceneRenderer> a = this.mSceneRendererChannel.ReadBuffer;
-            SceneRenderer[] b = a.mObjects;
-            int c = a.Count;
-            for (int i = 0; i < c; ++i) {
-                b[i].PrepareForRender();
+            Pile<SceneRenderer> readBuffer = this.mSceneRendererChannel.ReadBuffer;
+            SceneRenderer[] sceneRenderers = readBuffer.mObjects;
+            int sceneRendererCount = readBuffer.Count;
+            for (int i = 0; i < sceneRendererCount; ++i) {
+                sceneRenderers[i].PrepareForRender();
             }
             // The order of these passes is fixed by data flow. The G-buffer must exist before its
             // shadow channel is blurred, the blurred result feeds the directional lights, lighting
             // feeds the main passes, bloom reads target A and writes target B, and the final pass
             // samples B. Every target uses DiscardContents, so nothing may be drawn into a target
             // between the pass that fills it and the pass that reads it.
-            this.LightMapPass(b, c);
-            this.GBufferPass(b, c);
+            this.LightMapPass(sceneRenderers, sceneRendererCount);
+            this.GBufferPass(sceneRenderers, sceneRendererCount);
             this.mShadowMapBlurRenderer.Render(this.mNormalGlossShadowTarget);
-            this.LightAccumulationPass(b, c);
-            this.MainPasses(b, c);
+            this.LightAccumulationPass(sceneRenderers, sceneRendererCount);
+            this.MainPasses(sceneRenderers, sceneRendererCount);
             this.mBloomRenderer.Render(this.mMainColorTargetA, this.mMainColorTargetB);
             this.FinalPass();
             this.mSceneDebugRenderer.Update(this);
@@ -297,37 +297,37 @@ namespace BELRAVEL.Graphics {
         }
 
         private void LightMapPass(SceneRenderer[] _sceneRenderers, int _sceneRendererCount) {
-            Microsoft.Xna.Framework.Graphics.GraphicsDevice a = this.mGraphicsDevice;
-            a.SetRenderTarget(this.mLightMapTarget);
+            Microsoft.Xna.Framework.Graphics.GraphicsDevice graphicsDevice = this.mGraphicsDevice;
+            graphicsDevice.SetRenderTarget(this.mLightMapTarget);
             // The default depth state enables depth writes for the light map, which has its own
             // Depth16 buffer.
-            a.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.Default;
-            a.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
+            graphicsDevice.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.Default;
+            graphicsDevice.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
             // The light map is cleared to white with depth 1, so texels that no scene covers read
             // as the maximum value.
-            a.Clear(Microsoft.Xna.Framework.Graphics.ClearOptions.Target | Microsoft.Xna.Framework.Graphics.ClearOptions.DepthBuffer, Microsoft.Xna.Framework.Color.White, 1.0f, 0);
+            graphicsDevice.Clear(Microsoft.Xna.Framework.Graphics.ClearOptions.Target | Microsoft.Xna.Framework.Graphics.ClearOptions.DepthBuffer, Microsoft.Xna.Framework.Color.White, 1.0f, 0);
 
-            int i = this.mLightMapSize;
+            int lightMapSize = this.mLightMapSize;
             // The light map is twice as wide as it is tall and holds two square halves. Index 0
             // renders into the left half; after the viewport moves by one size, index 1 renders
             // into the right half.
-            Microsoft.Xna.Framework.Graphics.Viewport viewport = new Microsoft.Xna.Framework.Graphics.Viewport(0, 0, i, i);
-            a.Viewport = viewport;
+            Microsoft.Xna.Framework.Graphics.Viewport viewport = new Microsoft.Xna.Framework.Graphics.Viewport(0, 0, lightMapSize, lightMapSize);
+            graphicsDevice.Viewport = viewport;
             for (int j = 0; j < _sceneRendererCount; ++j) {
                 _sceneRenderers[j].RenderLightMap(this.mLightMapEffect, 0);
             }
-            viewport.X = i;
-            a.Viewport = viewport;
+            viewport.X = lightMapSize;
+            graphicsDevice.Viewport = viewport;
             for (int j = 0; j < _sceneRendererCount; ++j) {
                 _sceneRenderers[j].RenderLightMap(this.mLightMapEffect, 1);
             }
         }
 
         private void GBufferPass(SceneRenderer[] _sceneRenderers, int _sceneRendererCount) {
-            Microsoft.Xna.Framework.Graphics.GraphicsDevice a = this.mGraphicsDevice;
-            a.SetRenderTargets(this.mGBufferBindings);
-            a.Clear(Microsoft.Xna.Framework.Graphics.ClearOptions.Target | Microsoft.Xna.Framework.Graphics.ClearOptions.Stencil | Microsoft.Xna.Framework.Graphics.ClearOptions.DepthBuffer, Microsoft.Xna.Framework.Color.Transparent, 1.0f, 0);
-            a.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
+            Microsoft.Xna.Framework.Graphics.GraphicsDevice graphicsDevice = this.mGraphicsDevice;
+            graphicsDevice.SetRenderTargets(this.mGBufferBindings);
+            graphicsDevice.Clear(Microsoft.Xna.Framework.Graphics.ClearOptions.Target | Microsoft.Xna.Framework.Graphics.ClearOptions.Stencil | Microsoft.Xna.Framework.Graphics.ClearOptions.DepthBuffer, Microsoft.Xna.Framework.Color.Transparent, 1.0f, 0);
+            graphicsDevice.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
             Microsoft.Xna.Framework.Graphics.DepthStencilState[] stencils = this.mOpaqueDepthStencilStates;
             // Each layer gets an evenly spaced layer value stepping down from 1. With 4 scenes the
             // values are 1, 0.75, 0.5 and 0.25. With zero scenes the offset is infinite, but the
@@ -335,18 +335,18 @@ namespace BELRAVEL.Graphics {
             float offset = 1.0f / _sceneRendererCount;
             this.mLayerValue = 1.0f;
             for (int i = 0; i < _sceneRendererCount; ++i) {
-                a.DepthStencilState = stencils[i];
+                graphicsDevice.DepthStencilState = stencils[i];
                 _sceneRenderers[i].RenderNormalDepthStencil();
                 this.mLayerValue -= offset;
             }
         }
 
         private void LightAccumulationPass(SceneRenderer[] _sceneRenderers, int _sceneRendererCount) {
-            Microsoft.Xna.Framework.Graphics.GraphicsDevice a = this.mGraphicsDevice;
-            a.SetRenderTarget(this.mLightAccumulationTarget);
-            a.Clear(Microsoft.Xna.Framework.Graphics.ClearOptions.Stencil | Microsoft.Xna.Framework.Graphics.ClearOptions.DepthBuffer, Microsoft.Xna.Framework.Color.Transparent, 1.0f, 0);
-            a.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
-            a.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.Default;
+            Microsoft.Xna.Framework.Graphics.GraphicsDevice graphicsDevice = this.mGraphicsDevice;
+            graphicsDevice.SetRenderTarget(this.mLightAccumulationTarget);
+            graphicsDevice.Clear(Microsoft.Xna.Framework.Graphics.ClearOptions.Stencil | Microsoft.Xna.Framework.Graphics.ClearOptions.DepthBuffer, Microsoft.Xna.Framework.Color.Transparent, 1.0f, 0);
+            graphicsDevice.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
+            graphicsDevice.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.Default;
             // After depth and stencil are cleared, a full-screen FillDepthWithLayer quad writes
             // depth into the light accumulation target from the depth-layer buffer. The
             // directional-light depth test (Less, no writes) then depends on that depth.
@@ -356,52 +356,52 @@ namespace BELRAVEL.Graphics {
             this.mQuadRenderer.RenderFullScreen();
             // Lights are summed additively, with One times source plus One times destination, on
             // both color and alpha.
-            a.BlendState = this.mLightBlendState;
+            graphicsDevice.BlendState = this.mLightBlendState;
             Microsoft.Xna.Framework.Graphics.DepthStencilState[] directionalStencils = this.mDirectionalLightDepthStencilStates;
             float offset = 1.0f / _sceneRendererCount;
             // The light pass uses the midpoint of each layer's band instead of its top. With 4
             // scenes the values are 0.875, 0.625, 0.375 and 0.125.
             this.mLayerValue = 1.0f - offset * 0.5f;
             for (int i = 0; i < _sceneRendererCount; ++i) {
-                a.DepthStencilState = directionalStencils[i];
+                graphicsDevice.DepthStencilState = directionalStencils[i];
                 _sceneRenderers[i].RenderDirectionalLights(this.mLightRenderer);
                 this.mLayerValue -= offset;
             }
-            directionalStencils = this.mMeshLightDepthStencilStates;
+            Microsoft.Xna.Framework.Graphics.DepthStencilState[] meshLightStencils = this.mMeshLightDepthStencilStates;
             for (int i = 0; i < _sceneRendererCount; ++i) {
-                a.DepthStencilState = directionalStencils[i];
+                graphicsDevice.DepthStencilState = meshLightStencils[i];
                 _sceneRenderers[i].RenderMeshBasedLights();
             }
         }
 
         private void MainPasses(SceneRenderer[] _sceneRenderers, int _sceneRendererCount) {
-            Microsoft.Xna.Framework.Graphics.GraphicsDevice a = this.mGraphicsDevice;
-            a.SetRenderTarget(this.mMainColorTargetA);
+            Microsoft.Xna.Framework.Graphics.GraphicsDevice graphicsDevice = this.mGraphicsDevice;
+            graphicsDevice.SetRenderTarget(this.mMainColorTargetA);
             Microsoft.Xna.Framework.Color background = Microsoft.Xna.Framework.Color.Black;
-            a.Clear(Microsoft.Xna.Framework.Graphics.ClearOptions.Target | Microsoft.Xna.Framework.Graphics.ClearOptions.Stencil | Microsoft.Xna.Framework.Graphics.ClearOptions.DepthBuffer, background, 1.0f, 0);
-            a.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
+            graphicsDevice.Clear(Microsoft.Xna.Framework.Graphics.ClearOptions.Target | Microsoft.Xna.Framework.Graphics.ClearOptions.Stencil | Microsoft.Xna.Framework.Graphics.ClearOptions.DepthBuffer, background, 1.0f, 0);
+            graphicsDevice.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
             Microsoft.Xna.Framework.Graphics.DepthStencilState[] opaqueStencils = this.mOpaqueDepthStencilStates;
             int i;
             for (i = 0; i < _sceneRendererCount; ++i) {
-                a.DepthStencilState = opaqueStencils[i];
+                graphicsDevice.DepthStencilState = opaqueStencils[i];
                 _sceneRenderers[i].RenderMainOpaque();
             }
-            Microsoft.Xna.Framework.Graphics.Effect b = this.mClearDepthEffect;
-            Microsoft.Xna.Framework.Graphics.EffectTechnique technique = b.Techniques[0];
-            b.CurrentTechnique = technique;
-            a.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.NonPremultiplied;
+            Microsoft.Xna.Framework.Graphics.Effect clearDepthEffect = this.mClearDepthEffect;
+            Microsoft.Xna.Framework.Graphics.EffectTechnique technique = clearDepthEffect.Techniques[0];
+            clearDepthEffect.CurrentTechnique = technique;
+            graphicsDevice.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.NonPremultiplied;
             Microsoft.Xna.Framework.Graphics.DepthStencilState[] transparentStencils = this.mTransparentDepthStencilStates;
             Microsoft.Xna.Framework.Graphics.DepthStencilState[] clearStencils = this.mClearDepthStencilStates;
             // Transparent geometry is drawn back to front, from the last layer down to layer 0, so
             // nearer layers blend over farther ones with non-premultiplied alpha.
             for (i = _sceneRendererCount - 1; i > -1; --i) {
-                a.DepthStencilState = transparentStencils[i];
+                graphicsDevice.DepthStencilState = transparentStencils[i];
                 _sceneRenderers[i].RenderMainTransparent();
                 // After a layer's transparent geometry, a full-screen ClearDepth quad resets depth
                 // on that layer's pixels so the next, nearer layer is not occluded by it. Layer 0
                 // is drawn last, so it needs no clear.
                 if (i > 0) {
-                    a.DepthStencilState = clearStencils[i];
+                    graphicsDevice.DepthStencilState = clearStencils[i];
                     technique.Passes[0].Apply();
                     this.mQuadRenderer.RenderFullScreen();
                 }
@@ -409,10 +409,10 @@ namespace BELRAVEL.Graphics {
         }
 
         private void FinalPass() {
-            Microsoft.Xna.Framework.Graphics.GraphicsDevice a = this.mGraphicsDevice;
-            a.SetRenderTarget(null);
-            a.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.None;
-            a.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
+            Microsoft.Xna.Framework.Graphics.GraphicsDevice graphicsDevice = this.mGraphicsDevice;
+            graphicsDevice.SetRenderTarget(null);
+            graphicsDevice.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.None;
+            graphicsDevice.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
             Microsoft.Xna.Framework.Graphics.EffectTechnique technique = this.mFinalEffect.Techniques[0];
             this.mFinalEffect.CurrentTechnique = technique;
             technique.Passes[0].Apply();
@@ -457,10 +457,10 @@ namespace BELRAVEL.Graphics {
             }
 
             private void DebugGBufferInput() {
-                Microsoft.Xna.Framework.Input.GamePadState a = Microsoft.Xna.Framework.Input.GamePad.GetState(Microsoft.Xna.Framework.PlayerIndex.One);
-                Microsoft.Xna.Framework.Input.KeyboardState b = Microsoft.Xna.Framework.Input.Keyboard.GetState();
+                Microsoft.Xna.Framework.Input.GamePadState gamePadState = Microsoft.Xna.Framework.Input.GamePad.GetState(Microsoft.Xna.Framework.PlayerIndex.One);
+                Microsoft.Xna.Framework.Input.KeyboardState keyboardState = Microsoft.Xna.Framework.Input.Keyboard.GetState();
                 // The toggle needs either LeftAlt+R or both shoulder buttons held at once.
-                bool isButtonOrKeyDown = b.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.LeftAlt) && b.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.R) || a.Buttons.RightShoulder == Microsoft.Xna.Framework.Input.ButtonState.Pressed && a.Buttons.LeftShoulder == Microsoft.Xna.Framework.Input.ButtonState.Pressed;
+                bool isButtonOrKeyDown = keyboardState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.LeftAlt) && keyboardState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.R) || gamePadState.Buttons.RightShoulder == Microsoft.Xna.Framework.Input.ButtonState.Pressed && gamePadState.Buttons.LeftShoulder == Microsoft.Xna.Framework.Input.ButtonState.Pressed;
                 // This is an edge trigger. It advances only on the press itself, and waits for
                 // release before the next press counts.
                 if (this.mButtonOrKeyDown == false) {
@@ -480,29 +480,29 @@ namespace BELRAVEL.Graphics {
             }
 
             private void Draw(SceneRendererManager _renderer) {
-                Microsoft.Xna.Framework.Graphics.GraphicsDevice a = _renderer.mGraphicsDevice;
-                a.SetRenderTarget(null);
-                a.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
-                a.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.None;
+                Microsoft.Xna.Framework.Graphics.GraphicsDevice graphicsDevice = _renderer.mGraphicsDevice;
+                graphicsDevice.SetRenderTarget(null);
+                graphicsDevice.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
+                graphicsDevice.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.None;
                 if (this.mDebugTarget != SceneRendererManager.SceneDebugRenderer.DebugTarget.None) {
-                    Microsoft.Xna.Framework.Graphics.Texture2D b = null;
+                    Microsoft.Xna.Framework.Graphics.Texture2D texture = null;
                     switch (this.mDebugTarget) {
                         case SceneRendererManager.SceneDebugRenderer.DebugTarget.LightMap:
-                        b = _renderer.mLightMapTarget;
+                        texture = _renderer.mLightMapTarget;
                         break;
                         case SceneRendererManager.SceneDebugRenderer.DebugTarget.NormalGlossShadow:
-                        b = _renderer.mNormalGlossShadowTarget;
+                        texture = _renderer.mNormalGlossShadowTarget;
                         break;
                         case SceneRendererManager.SceneDebugRenderer.DebugTarget.DepthLayer:
-                        b = _renderer.mDepthLayerTarget;
+                        texture = _renderer.mDepthLayerTarget;
                         break;
                         case SceneRendererManager.SceneDebugRenderer.DebugTarget.LightAccumulation:
-                        b = _renderer.mLightAccumulationTarget;
+                        texture = _renderer.mLightAccumulationTarget;
                         break;
                     }
                     Microsoft.Xna.Framework.Graphics.EffectTechnique technique = this.mDebugQuadEffect.Techniques[0];
                     this.mDebugQuadEffect.CurrentTechnique = technique;
-                    this.mDebugQuadEffect_Param_ColorMap.SetValue(b);
+                    this.mDebugQuadEffect_Param_ColorMap.SetValue(texture);
                     technique.Passes[0].Apply();
                     _renderer.mQuadRenderer.RenderFullScreen();
                 }
