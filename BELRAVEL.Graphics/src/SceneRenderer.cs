@@ -70,10 +70,10 @@ namespace BELRAVEL.Graphics
       public void AddMeshPart(MaterialRenderer _materialRenderer, RenderedModel _renderedModel,
         ModelMeshPart _modelMeshPart, Vector4[] _inputs)
       {
-        ModelEntry mEntry = GetModelEntry(_renderedModel);
+        ModelEntry modelEntry = GetModelEntry(_renderedModel);
 
         ModelMeshPartEntry mmpEntry = new ModelMeshPartEntry();
-        mEntry.mModelMeshParts.Push(out mmpEntry);
+        modelEntry.mModelMeshParts.Push(out mmpEntry);
 
         mmpEntry.mMaterialRenderer = _materialRenderer;
         mmpEntry.mModelMeshPart = _modelMeshPart;
@@ -139,19 +139,19 @@ namespace BELRAVEL.Graphics
         PreAllocatedPile<ModelEntry> pile = mList;
         for (int len = pile.Count, i = 0; i < len; i++)
         {
-          ModelEntry mEntry = pile[i];
-          if (mEntry.mRenderedModel == _renderedModel) { return mEntry; }
+          ModelEntry modelEntry = pile[i];
+          if (modelEntry.mRenderedModel == _renderedModel) { return modelEntry; }
         }
 
-        ModelEntry mmEntry = new ModelEntry();
-        pile.Push(out mmEntry);
+        ModelEntry pooledEntry = new ModelEntry();
+        pile.Push(out pooledEntry);
 
         // Push may hand back a pooled entry from an earlier frame in place of the new one, so its
         // part list is cleared before reuse.
-        mmEntry.mModelMeshParts.Clear();
-        mmEntry.mRenderedModel = _renderedModel;
+        pooledEntry.mModelMeshParts.Clear();
+        pooledEntry.mRenderedModel = _renderedModel;
 
-        return mmEntry;
+        return pooledEntry;
       }
     }
 
@@ -258,17 +258,17 @@ namespace BELRAVEL.Graphics
         materialEffect.CurrentTechnique = materialTechnique;
         EffectPass materialPass = materialTechnique.Passes[0];
 
-        PreAllocatedPile<ModelEntry> mEntries = list.mList;
-        for (int mCount = mEntries.Count, i = 0; i < mCount; i++)
+        PreAllocatedPile<ModelEntry> modelEntries = list.mList;
+        for (int modelEntryCount = modelEntries.Count, i = 0; i < modelEntryCount; i++)
         {
-          ModelEntry mEntry = mEntries[i];
+          ModelEntry modelEntry = modelEntries[i];
 
-          RenderedModel renderedModel = mEntry.mRenderedModel;
+          RenderedModel renderedModel = modelEntry.mRenderedModel;
           material.SetModelInputs(renderedModel);
           if (renderedModel.mSkinned) { bonesParam.SetValue(renderedModel.mSkinningTransforms); }
 
-          ModelMeshPartEntry[] mmpEntries = mEntry.mModelMeshParts.mObjects;
-          for (int mmpCount = mEntry.mModelMeshParts.Count, j = 0; j < mmpCount; j++)
+          ModelMeshPartEntry[] mmpEntries = modelEntry.mModelMeshParts.mObjects;
+          for (int mmpCount = modelEntry.mModelMeshParts.Count, j = 0; j < mmpCount; j++)
           {
             ModelMeshPartEntry mmpEntry = mmpEntries[j];
 
@@ -409,11 +409,11 @@ namespace BELRAVEL.Graphics
 
       mMaxRenderedModels = _maxRenderedModels;
 
-      RenderedScene mBuffer1 =
+      RenderedScene sceneA =
         new RenderedScene(_maxRenderedModels, _maxCasterModels, _maxAnimations, _maxDirectionLights);
-      RenderedScene mBuffer2 =
+      RenderedScene sceneB =
         new RenderedScene(_maxRenderedModels, _maxCasterModels, _maxAnimations, _maxDirectionLights);
-      mSceneChannel = new DoubleBuffer<RenderedScene>(mBuffer1, mBuffer2);
+      mSceneChannel = new DoubleBuffer<RenderedScene>(sceneA, sceneB);
       // Flips once at start-up so ReadBuffer and the write side refer to distinct scenes before
       // the first frame.
       mSceneChannel.Flip();
@@ -527,16 +527,16 @@ namespace BELRAVEL.Graphics
       GraphicsDevice gd = mGraphicsDevice;
 
       PreAllocatedPile<ModelEntry> modelEntries = mTransparentRenderedList.mList;
-      ModelEntry[] mEntries = modelEntries.mObjects;
+      ModelEntry[] modelEntryObjects = modelEntries.mObjects;
       for (int len = modelEntries.Count, i = 0; i < len; i++)
       {
-        ModelEntry mEntry = mEntries[i];
-        ModelMeshPartEntry[] mmpEntries = mEntry.mModelMeshParts.mObjects;
-        for (int mmpLen = mEntry.mModelMeshParts.Count, j = 0; j < mmpLen; j++)
+        ModelEntry modelEntry = modelEntryObjects[i];
+        ModelMeshPartEntry[] mmpEntries = modelEntry.mModelMeshParts.mObjects;
+        for (int mmpLen = modelEntry.mModelMeshParts.Count, j = 0; j < mmpLen; j++)
         {
           ModelMeshPartEntry mmpEntry = mmpEntries[j];
           mmpEntry.mMaterialRenderer.RenderMeshPart(gd,
-            mEntry.mRenderedModel, mmpEntry.mModelMeshPart, mmpEntry.mInputs);
+            modelEntry.mRenderedModel, mmpEntry.mModelMeshPart, mmpEntry.mInputs);
         }
       }
     }
