@@ -72,7 +72,7 @@ namespace BELRAVEL.Graphics
       {
         ModelEntry modelEntry = GetModelEntry(_renderedModel);
 
-        ModelMeshPartEntry mmpEntry = new ModelMeshPartEntry();
+        ModelMeshPartEntry mmpEntry;
         modelEntry.mModelMeshParts.Push(out mmpEntry);
 
         mmpEntry.mMaterialRenderer = _materialRenderer;
@@ -143,11 +143,11 @@ namespace BELRAVEL.Graphics
           if (modelEntry.mRenderedModel == _renderedModel) { return modelEntry; }
         }
 
-        ModelEntry pooledEntry = new ModelEntry();
+        ModelEntry pooledEntry;
         pile.Push(out pooledEntry);
 
-        // Push may hand back a pooled entry from an earlier frame in place of the new one, so its
-        // part list is cleared before reuse.
+        // Push hands back a pooled entry, which may hold parts from an earlier frame, so its part
+        // list is cleared before reuse.
         pooledEntry.mModelMeshParts.Clear();
         pooledEntry.mRenderedModel = _renderedModel;
 
@@ -421,10 +421,8 @@ namespace BELRAVEL.Graphics
       mMaterialRendererDictionary = new Dictionary<string, MaterialRenderer>();
       mNewMaterials = null;
 
-      int batchSize = _maxRenderedModels;
-
       // Transparent parts from every material share this one list, sized to the model limit.
-      mTransparentRenderedList = new RenderList(batchSize);
+      mTransparentRenderedList = new RenderList(_maxRenderedModels);
     }
 
 
@@ -624,7 +622,7 @@ namespace BELRAVEL.Graphics
           RenderPass renderPasses = mat.mRenderPasses;
           // Mask 247 covers every pass bit except 8. A material with only that bit gets a
           // zero-size batch and is drawn only through the transparent list.
-          int mult = (int)((byte)renderPasses & 247) != 0 ? 1 : 0;
+          int mult = ((byte)renderPasses & 247) != 0 ? 1 : 0;
 
           MaterialRenderer matRenderer = new MaterialRenderer(mat, maxRenderedModels * mult);
           materialRenderers.Add(pair.Key, matRenderer);
