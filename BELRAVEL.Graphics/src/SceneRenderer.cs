@@ -449,7 +449,7 @@ namespace BELRAVEL.Graphics
       Dictionary<string, MaterialRenderer>.Enumerator enumer =
         mMaterialRendererDictionary.GetEnumerator();
 
-      if (enumer.MoveNext()) { do { enumer.Current.Value.ClearFrame(); } while (enumer.MoveNext()); }
+      while (enumer.MoveNext()) { enumer.Current.Value.ClearFrame(); }
 
 
       // Usage flags are rebuilt each frame, so an effect that goes unused gets no camera update.
@@ -605,9 +605,7 @@ namespace BELRAVEL.Graphics
 
       {
         Dictionary<string, Material>.Enumerator enumer = _materials.GetEnumerator();
-        if (enumer.MoveNext())
-
-        do
+        while (enumer.MoveNext())
         {
           KeyValuePair<string, Material> pair = enumer.Current;
           Material mat = pair.Value;
@@ -633,7 +631,7 @@ namespace BELRAVEL.Graphics
           { mainOpaques.Add(matRenderer); }
           if ((byte)(renderPasses & RenderPass.LightTechiniqueOnly) != 0)
           { lightBased.Add(matRenderer); }
-        } while (enumer.MoveNext());
+        }
       }
 
 
