@@ -76,19 +76,16 @@ namespace BELRAVEL.Graphics.PostProcess
             graphicsDevice.BlendState = BlendState.Opaque;
             // 009-分离亮色
             {
-                var effect = mBloomEffect;
-                var effectParam_ColorMap = mEffectParam_ColorMap;
-                var quadRenderer = mQuadRenderer;
                 var technique = mEffectTechnique_ExtractBrights;
 
                 // Bright pixels go straight into blur A's first target, which also serves as the
                 // source for both blurs.
                 graphicsDevice.SetRenderTarget(blurRendererA.mBlurTargetA);
-                effectParam_ColorMap.SetValue(_sourceTexture);
+                mEffectParam_ColorMap.SetValue(_sourceTexture);
 
-                effect.CurrentTechnique = technique;
+                mBloomEffect.CurrentTechnique = technique;
                 technique.Passes[0].Apply();
-                quadRenderer.RenderFullScreen();
+                mQuadRenderer.RenderFullScreen();
             }
 
             // 010-模糊亮色
@@ -97,25 +94,21 @@ namespace BELRAVEL.Graphics.PostProcess
                 // overwriting the extracted brights B reads.
                 blurRendererB.Render(blurRendererA.mBlurTargetA);
 
-                var sourceTexture = blurRendererA.mBlurTargetA;
-                blurRendererA.Render(sourceTexture);
+                blurRendererA.Render(blurRendererA.mBlurTargetA);
             }
 
             // 011-组合泛色
             {
-                var effect = mBloomEffect;
-                var effectParam_ColorMap = mEffectParam_ColorMap;
-                var quadRenderer = mQuadRenderer;
                 var technique = mEffectTechnique_Combine;
 
                 // The combine pass reads the source again plus both blurred maps bound in the
                 // constructor.
                 graphicsDevice.SetRenderTarget(_renderTarget);
-                effectParam_ColorMap.SetValue(_sourceTexture);
+                mEffectParam_ColorMap.SetValue(_sourceTexture);
 
-                effect.CurrentTechnique = technique;
+                mBloomEffect.CurrentTechnique = technique;
                 technique.Passes[0].Apply();
-                quadRenderer.RenderFullScreen();
+                mQuadRenderer.RenderFullScreen();
             }
         }
 

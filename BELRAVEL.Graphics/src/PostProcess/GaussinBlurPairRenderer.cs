@@ -45,14 +45,12 @@ namespace BELRAVEL.Graphics.PostProcess
 
         public void Render(Texture2D _sourceTexture)
         {
-            var graphicsDevice = mGraphicsDevice;
-
             // Order matters: the vertical pass reads B, so the horizontal pass must fill it first.
             // The result ends in mBlurTargetA.
-            graphicsDevice.SetRenderTarget(mBlurTargetB);
+            mGraphicsDevice.SetRenderTarget(mBlurTargetB);
             mHorizontalBlur.BlurToCurrentRenderTarget(_sourceTexture);
 
-            graphicsDevice.SetRenderTarget(mBlurTargetA);
+            mGraphicsDevice.SetRenderTarget(mBlurTargetA);
             mVerticalBlur.BlurToCurrentRenderTarget(mBlurTargetB);
         }
 

@@ -113,9 +113,7 @@ namespace BELRAVEL.Graphics.PostProcess
                     // For weight k the factor is exp(-k*k / (2*theta*theta)); with theta 1.5 the
                     // first pair gets exp(-1/4.5), about 0.80.
                     var exponent = -(weightIndex * weightIndex);
-                    var numerator = exponent;
-                    var denominator = twoThetaSquared;
-                    var delta = Math.Exp(numerator / denominator);
+                    var delta = Math.Exp(exponent / twoThetaSquared);
                     var weigth = (float)(alpha * delta);
 
                     var arrayIndex = pairIndex * 2;
