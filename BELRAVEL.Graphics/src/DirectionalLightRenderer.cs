@@ -69,8 +69,6 @@ namespace BELRAVEL.Graphics
 
       EffectParameters p = mEffectParameters;
 
-      QuadRenderer q = mQuadRenderer;
-
       // The technique is picked per call, so one effect serves frames with and without shadow
       // casters.
       if (_useShadowMap) { lightEffect.CurrentTechnique = lightEffect.Techniques["ShadowMap"]; }
@@ -85,17 +83,17 @@ namespace BELRAVEL.Graphics
 
       for (int len = _lights.Count, i = 0; i < len; i++)
       {
-        RenderedDirectionalLight l = _lights[i];
+        RenderedDirectionalLight light = _lights[i];
 
-        p.mColor.SetValue(l.mColor);
-        p.mAmbientColor.SetValue(l.mAmbientColor);
-        p.mLightDirection.SetValue(l.mDirection);
+        p.mColor.SetValue(light.mColor);
+        p.mAmbientColor.SetValue(light.mAmbientColor);
+        p.mLightDirection.SetValue(light.mDirection);
 
         // Apply must follow the per-light SetValue calls, or the quad is drawn with the previous
         // light's values.
         pass.Apply();
 
-        q.RenderFullScreen();
+        mQuadRenderer.RenderFullScreen();
       }
     }
   }
