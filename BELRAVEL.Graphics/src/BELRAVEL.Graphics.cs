@@ -425,7 +425,7 @@ namespace BELRAVEL.Graphics {
             #region fields
 
             private bool mButtonOrKeyDown;
-            private SceneRendererManager.SceneDebugRenderer.DebugTarget mDebugTarget;
+            private DebugTarget mDebugTarget;
 
             private readonly Microsoft.Xna.Framework.Graphics.Effect mDebugQuadEffect;
             private readonly Microsoft.Xna.Framework.Graphics.EffectParameter mDebugQuadEffect_Param_ColorMap;
@@ -449,7 +449,7 @@ namespace BELRAVEL.Graphics {
             /// </summary>
             public bool Update(SceneRendererManager _renderer) {
                 this.DebugGBufferInput();
-                if (this.mDebugTarget != SceneRendererManager.SceneDebugRenderer.DebugTarget.None) {
+                if (this.mDebugTarget != DebugTarget.None) {
                     this.Draw(_renderer);
                     return true;
                 }
@@ -468,8 +468,8 @@ namespace BELRAVEL.Graphics {
                         ++this.mDebugTarget;
                         // The counter wraps from the last target back to None, so repeated presses
                         // cycle through the buffers and then hide the overlay.
-                        if (this.mDebugTarget == SceneRendererManager.SceneDebugRenderer.DebugTarget.Count) {
-                            this.mDebugTarget = SceneRendererManager.SceneDebugRenderer.DebugTarget.None;
+                        if (this.mDebugTarget == DebugTarget.Count) {
+                            this.mDebugTarget = DebugTarget.None;
                         }
                         this.mButtonOrKeyDown = true;
                         return;
@@ -484,19 +484,19 @@ namespace BELRAVEL.Graphics {
                 graphicsDevice.SetRenderTarget(null);
                 graphicsDevice.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.Opaque;
                 graphicsDevice.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.None;
-                if (this.mDebugTarget != SceneRendererManager.SceneDebugRenderer.DebugTarget.None) {
+                if (this.mDebugTarget != DebugTarget.None) {
                     Microsoft.Xna.Framework.Graphics.Texture2D texture = null;
                     switch (this.mDebugTarget) {
-                        case SceneRendererManager.SceneDebugRenderer.DebugTarget.LightMap:
+                        case DebugTarget.LightMap:
                         texture = _renderer.mLightMapTarget;
                         break;
-                        case SceneRendererManager.SceneDebugRenderer.DebugTarget.NormalGlossShadow:
+                        case DebugTarget.NormalGlossShadow:
                         texture = _renderer.mNormalGlossShadowTarget;
                         break;
-                        case SceneRendererManager.SceneDebugRenderer.DebugTarget.DepthLayer:
+                        case DebugTarget.DepthLayer:
                         texture = _renderer.mDepthLayerTarget;
                         break;
-                        case SceneRendererManager.SceneDebugRenderer.DebugTarget.LightAccumulation:
+                        case DebugTarget.LightAccumulation:
                         texture = _renderer.mLightAccumulationTarget;
                         break;
                     }
