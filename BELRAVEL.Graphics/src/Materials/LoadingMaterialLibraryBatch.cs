@@ -24,20 +24,20 @@ namespace BELRAVEL.Graphics.Materials
             mCallback = _callback;
 
             mLoadingMaterials = new List<LoadingMaterial>();
-            for (var loopCount = 0; loopCount < mLibraryDefinitions.Count; loopCount++)
+            for (var libraryIndex = 0; libraryIndex < mLibraryDefinitions.Count; libraryIndex++)
             {
-                var materialDeclarations = mLibraryDefinitions[loopCount].mMaterials;
-                for (var materialCount = 0; materialCount < materialDeclarations.Length; materialCount++)
+                var materialDeclarations = mLibraryDefinitions[libraryIndex].mMaterials;
+                for (var materialIndex = 0; materialIndex < materialDeclarations.Length; materialIndex++)
                 {
-                    var loadingMaterial = new LoadingMaterial(materialDeclarations[materialCount]);
+                    var loadingMaterial = new LoadingMaterial(materialDeclarations[materialIndex]);
                     mLoadingMaterials.Add(loadingMaterial);
                 }
             }
 
             // Assets are requested only after every loading material exists, so all requests join
             // the same batch.
-            for (var loopCount = 0; loopCount < mLoadingMaterials.Count; loopCount++)
-                mLoadingMaterials[loopCount].RequestAssets(_assetRequestBatch);
+            for (var materialIndex = 0; materialIndex < mLoadingMaterials.Count; materialIndex++)
+                mLoadingMaterials[materialIndex].RequestAssets(_assetRequestBatch);
         }
 
 
@@ -49,9 +49,9 @@ namespace BELRAVEL.Graphics.Materials
         void ILoadCompleteSubscriber.LoadComplete()
         {
             var materialLibrary = new Dictionary<string, Material>();
-            for (var loopCount = 0; loopCount < mLoadingMaterials.Count; loopCount++)
+            for (var materialIndex = 0; materialIndex < mLoadingMaterials.Count; materialIndex++)
             {
-                var material = mLoadingMaterials[loopCount].OnLoadCompleted();
+                var material = mLoadingMaterials[materialIndex].OnLoadCompleted();
                 materialLibrary.Add(material.mName, material);
             }
 
@@ -82,9 +82,9 @@ namespace BELRAVEL.Graphics.Materials
                 var inputs = mDefinition.mInputs;
                 if (inputs != null)
                 {
-                    for (var inputCount = 0; inputCount < inputs.Length; inputCount++)
+                    for (var inputIndex = 0; inputIndex < inputs.Length; inputIndex++)
                     {
-                        var input = inputs[inputCount];
+                        var input = inputs[inputIndex];
                         // Texture placeholders are stored in declaration order; OnLoadCompleted
                         // relies on that order to match them to inputs.
                         if (input.mType == MaterialInputType.Texture)
@@ -124,9 +124,9 @@ namespace BELRAVEL.Graphics.Materials
                 var inputDeclarations = mDefinition.mInputs;
                 if (inputDeclarations != null)
                 {
-                    for (var inputCount = 0; inputCount < inputDeclarations.Length; inputCount++)
+                    for (var inputIndex = 0; inputIndex < inputDeclarations.Length; inputIndex++)
                     {
-                        var inputDeclaration = inputDeclarations[inputCount];
+                        var inputDeclaration = inputDeclarations[inputIndex];
                         // Parameter lookup by the declared name; an unknown name yields a null
                         // parameter that is stored as is.
                         var parameter = parameters[inputDeclaration.mName];
