@@ -70,10 +70,10 @@ namespace BELRAVEL.Graphics
       public void AddMeshPart(MaterialRenderer _materialRenderer, RenderedModel _renderedModel,
         ModelMeshPart _modelMeshPart, Vector4[] _inputs)
       {
-        ModelEntry mEntry = GetModelEntry(_renderedModel);
+        ModelEntry modelEntry = GetModelEntry(_renderedModel);
 
-        ModelMeshPartEntry mmpEntry = new ModelMeshPartEntry();
-        mEntry.mModelMeshParts.Push(out mmpEntry);
+        ModelMeshPartEntry mmpEntry;
+        modelEntry.mModelMeshParts.Push(out mmpEntry);
 
         mmpEntry.mMaterialRenderer = _materialRenderer;
         mmpEntry.mModelMeshPart = _modelMeshPart;
@@ -139,19 +139,19 @@ namespace BELRAVEL.Graphics
         PreAllocatedPile<ModelEntry> pile = mList;
         for (int len = pile.Count, i = 0; i < len; i++)
         {
-          ModelEntry mEntry = pile[i];
-          if (mEntry.mRenderedModel == _renderedModel) { return mEntry; }
+          ModelEntry modelEntry = pile[i];
+          if (modelEntry.mRenderedModel == _renderedModel) { return modelEntry; }
         }
 
-        ModelEntry mmEntry = new ModelEntry();
-        pile.Push(out mmEntry);
+        ModelEntry pooledEntry;
+        pile.Push(out pooledEntry);
 
-        // Push may hand back a pooled entry from an earlier frame in place of the new one, so its
-        // part list is cleared before reuse.
-        mmEntry.mModelMeshParts.Clear();
-        mmEntry.mRenderedModel = _renderedModel;
+        // Push hands back a pooled entry, which may hold parts from an earlier frame, so its part
+        // list is cleared before reuse.
+        pooledEntry.mModelMeshParts.Clear();
+        pooledEntry.mRenderedModel = _renderedModel;
 
-        return mmEntry;
+        return pooledEntry;
       }
     }
 
@@ -258,17 +258,17 @@ namespace BELRAVEL.Graphics
         materialEffect.CurrentTechnique = materialTechnique;
         EffectPass materialPass = materialTechnique.Passes[0];
 
-        PreAllocatedPile<ModelEntry> mEntries = list.mList;
-        for (int mCount = mEntries.Count, i = 0; i < mCount; i++)
+        PreAllocatedPile<ModelEntry> modelEntries = list.mList;
+        for (int modelEntryCount = modelEntries.Count, i = 0; i < modelEntryCount; i++)
         {
-          ModelEntry mEntry = mEntries[i];
+          ModelEntry modelEntry = modelEntries[i];
 
-          RenderedModel renderedModel = mEntry.mRenderedModel;
+          RenderedModel renderedModel = modelEntry.mRenderedModel;
           material.SetModelInputs(renderedModel);
           if (renderedModel.mSkinned) { bonesParam.SetValue(renderedModel.mSkinningTransforms); }
 
-          ModelMeshPartEntry[] mmpEntries = mEntry.mModelMeshParts.mObjects;
-          for (int mmpCount = mEntry.mModelMeshParts.Count, j = 0; j < mmpCount; j++)
+          ModelMeshPartEntry[] mmpEntries = modelEntry.mModelMeshParts.mObjects;
+          for (int mmpCount = modelEntry.mModelMeshParts.Count, j = 0; j < mmpCount; j++)
           {
             ModelMeshPartEntry mmpEntry = mmpEntries[j];
 
@@ -409,11 +409,11 @@ namespace BELRAVEL.Graphics
 
       mMaxRenderedModels = _maxRenderedModels;
 
-      RenderedScene mBuffer1 =
+      RenderedScene sceneA =
         new RenderedScene(_maxRenderedModels, _maxCasterModels, _maxAnimations, _maxDirectionLights);
-      RenderedScene mBuffer2 =
+      RenderedScene sceneB =
         new RenderedScene(_maxRenderedModels, _maxCasterModels, _maxAnimations, _maxDirectionLights);
-      mSceneChannel = new DoubleBuffer<RenderedScene>(mBuffer1, mBuffer2);
+      mSceneChannel = new DoubleBuffer<RenderedScene>(sceneA, sceneB);
       // Flips once at start-up so ReadBuffer and the write side refer to distinct scenes before
       // the first frame.
       mSceneChannel.Flip();
@@ -421,10 +421,8 @@ namespace BELRAVEL.Graphics
       mMaterialRendererDictionary = new Dictionary<string, MaterialRenderer>();
       mNewMaterials = null;
 
-      int batchSize = _maxRenderedModels;
-
       // Transparent parts from every material share this one list, sized to the model limit.
-      mTransparentRenderedList = new RenderList(batchSize);
+      mTransparentRenderedList = new RenderList(_maxRenderedModels);
     }
 
 
@@ -451,7 +449,7 @@ namespace BELRAVEL.Graphics
       Dictionary<string, MaterialRenderer>.Enumerator enumer =
         mMaterialRendererDictionary.GetEnumerator();
 
-      if (enumer.MoveNext()) { do { enumer.Current.Value.ClearFrame(); } while (enumer.MoveNext()); }
+      while (enumer.MoveNext()) { enumer.Current.Value.ClearFrame(); }
 
 
       // Usage flags are rebuilt each frame, so an effect that goes unused gets no camera update.
@@ -500,25 +498,17 @@ namespace BELRAVEL.Graphics
       int casterModelNextViewportIndex = scene.mCasterModelNextViewportIndex;
       int casterModelCount = casterModels.Count;
 
-      unsafe
-      {
-        // Casters are drawn in the range [start, end). For cascade 0 this is [0,
-        // NextViewportIndex), and for cascade 1 it is [NextViewportIndex, Count). Any other
-        // cascade value does not form such a range.
-        int start = _cascadeViewPort * casterModelNextViewportIndex;
+      // Casters are drawn in the range [start, end). For cascade 0 this is [0,
+      // NextViewportIndex), and for cascade 1 it is [NextViewportIndex, Count). Any other
+      // cascade value does not form such a range.
+      int start = _cascadeViewPort * casterModelNextViewportIndex;
 
-        int end;
-        {
-          nint cmcIndex = (nint)(&casterModelCount),
-            cmnviIndex = (nint)(&casterModelNextViewportIndex);
-          end = *(int*)(cmcIndex * _cascadeViewPort + cmnviIndex * (1 - _cascadeViewPort));
-        }
+      int end = _cascadeViewPort == 0 ? casterModelNextViewportIndex : casterModelCount;
 
-        // Rigid casters are drawn first, then skinned ones, so each technique is set only once per
-        // range.
-        RenderCasterModels(_lightMapEffect, start, end, false);
-        RenderCasterModels(_lightMapEffect, start, end, true);
-      }
+      // Rigid casters are drawn first, then skinned ones, so each technique is set only once per
+      // range.
+      RenderCasterModels(_lightMapEffect, start, end, false);
+      RenderCasterModels(_lightMapEffect, start, end, true);
     }
     internal void RenderMeshBasedLights() { RenderBatches(mMeshBasedLightRenderers); }
     internal void RenderMainOpaque() { RenderBatches(mMainOpaqueRenderers); }
@@ -527,16 +517,16 @@ namespace BELRAVEL.Graphics
       GraphicsDevice gd = mGraphicsDevice;
 
       PreAllocatedPile<ModelEntry> modelEntries = mTransparentRenderedList.mList;
-      ModelEntry[] mEntries = modelEntries.mObjects;
+      ModelEntry[] modelEntryObjects = modelEntries.mObjects;
       for (int len = modelEntries.Count, i = 0; i < len; i++)
       {
-        ModelEntry mEntry = mEntries[i];
-        ModelMeshPartEntry[] mmpEntries = mEntry.mModelMeshParts.mObjects;
-        for (int mmpLen = mEntry.mModelMeshParts.Count, j = 0; j < mmpLen; j++)
+        ModelEntry modelEntry = modelEntryObjects[i];
+        ModelMeshPartEntry[] mmpEntries = modelEntry.mModelMeshParts.mObjects;
+        for (int mmpLen = modelEntry.mModelMeshParts.Count, j = 0; j < mmpLen; j++)
         {
           ModelMeshPartEntry mmpEntry = mmpEntries[j];
           mmpEntry.mMaterialRenderer.RenderMeshPart(gd,
-            mEntry.mRenderedModel, mmpEntry.mModelMeshPart, mmpEntry.mInputs);
+            modelEntry.mRenderedModel, mmpEntry.mModelMeshPart, mmpEntry.mInputs);
         }
       }
     }
@@ -607,9 +597,7 @@ namespace BELRAVEL.Graphics
 
       {
         Dictionary<string, Material>.Enumerator enumer = _materials.GetEnumerator();
-        if (enumer.MoveNext())
-
-        do
+        while (enumer.MoveNext())
         {
           KeyValuePair<string, Material> pair = enumer.Current;
           Material mat = pair.Value;
@@ -624,7 +612,7 @@ namespace BELRAVEL.Graphics
           RenderPass renderPasses = mat.mRenderPasses;
           // Mask 247 covers every pass bit except 8. A material with only that bit gets a
           // zero-size batch and is drawn only through the transparent list.
-          int mult = (int)((byte)renderPasses & 247) != 0 ? 1 : 0;
+          int mult = ((byte)renderPasses & 247) != 0 ? 1 : 0;
 
           MaterialRenderer matRenderer = new MaterialRenderer(mat, maxRenderedModels * mult);
           materialRenderers.Add(pair.Key, matRenderer);
@@ -635,7 +623,7 @@ namespace BELRAVEL.Graphics
           { mainOpaques.Add(matRenderer); }
           if ((byte)(renderPasses & RenderPass.LightTechiniqueOnly) != 0)
           { lightBased.Add(matRenderer); }
-        } while (enumer.MoveNext());
+        }
       }
 
 

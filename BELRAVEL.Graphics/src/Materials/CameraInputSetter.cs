@@ -1,66 +1,72 @@
+using System.Xml.Serialization;
+using BELRAVEL.Content.Reading;
 using Microsoft.Xna.Framework.Graphics;
-
 
 
 namespace BELRAVEL.Graphics.Materials
 {
-    /// <summary>
-    /// Pushes the camera's projection matrix into the bound shader parameter; one instance per
-    /// parameter, reused every frame.
-    /// </summary>
-    internal sealed class ProjectionMatrixSetter : CameraInputSetter
-    {
-        public ProjectionMatrixSetter(EffectParameter _parameter) : base(_parameter)
-        {
-          
-        }
+  /// <summary>
+  /// Pushes one camera value into one effect parameter. Instances exist only for parameters the
+  /// effect declares.
+  /// </summary>
+  internal abstract class CameraInputSetter
+  {
+    protected readonly EffectParameter mParameter;
 
 
 
-        public override void SetValue(ref CameraRenderData _cameraData)
-        {
-            mParameter.SetValue(_cameraData.mProjectionMatrix);
-        }
-    }
+    public CameraInputSetter(EffectParameter _parameter) { mParameter = _parameter; }
 
 
 
-    /// <summary>
-    /// Same pattern for the combined view-projection matrix, taken from the camera data passed by
-    /// reference.
-    /// </summary>
-    internal sealed class ViewProjectionMatrixSetter : CameraInputSetter
-    {
-        public ViewProjectionMatrixSetter(EffectParameter _parameter) : base(_parameter)
-        {
-          
-        }
+    public abstract void SetValue(ref CameraRenderData _cameraData);
+  }
 
 
 
-        public override void SetValue(ref CameraRenderData _cameraData)
-        {
-            mParameter.SetValue(_cameraData.mViewProjectionMatrix);
-        }
-    }
+  internal sealed class CameraPositionSetter : CameraInputSetter
+  {
+    public CameraPositionSetter(EffectParameter _parameter) : base(_parameter) { }
 
 
 
-    /// <summary>
-    /// Feeds the cascade split distances so the shader can choose a shadow cascade per pixel.
-    /// </summary>
-    internal sealed class CascadedFrustumSplitDistanceSetter : CameraInputSetter
-    {
-        public CascadedFrustumSplitDistanceSetter(EffectParameter _parameter) : base(_parameter)
-        {
-         
-        }
+    public override void SetValue(ref CameraRenderData _cameraData)
+    { mParameter.SetValue(_cameraData.mPosition); }
+  }
 
 
 
-        public override void SetValue(ref CameraRenderData _cameraData)
-        {
-            mParameter.SetValue(_cameraData.mCascadedFrustumSplitDistance);
-        }
-    }
+  internal sealed class FarClipZSetter : CameraInputSetter
+  {
+    public FarClipZSetter(EffectParameter _parameter) : base(_parameter) { }
+
+
+
+    public override void SetValue(ref CameraRenderData _cameraData)
+    { mParameter.SetValue(_cameraData.mFarClipZ); }
+  }
+
+
+
+  internal sealed class InverseFarClipZSetter : CameraInputSetter
+  {
+    public InverseFarClipZSetter(EffectParameter _parameter) : base(_parameter) { }
+
+
+
+    public override void SetValue(ref CameraRenderData _cameraData)
+    { mParameter.SetValue(_cameraData.mInverseFarClipZ); }
+  }
+
+
+
+  internal sealed class ViewMatrixSetter : CameraInputSetter
+  {
+    public ViewMatrixSetter(EffectParameter _parameter) : base(_parameter) { }
+
+
+
+    public override void SetValue(ref CameraRenderData _cameraData)
+    { mParameter.SetValue(_cameraData.mViewMatrix); }
+  }
 }

@@ -1,72 +1,44 @@
-using System.Xml.Serialization;
-using BELRAVEL.Content.Reading;
 using Microsoft.Xna.Framework.Graphics;
+
 
 
 namespace BELRAVEL.Graphics.Materials
 {
-  /// <summary>
-  /// Pushes one camera value into one effect parameter. Instances exist only for parameters the
-  /// effect declares.
-  /// </summary>
-  internal abstract class CameraInputSetter
-  {
-    protected readonly EffectParameter mParameter;
+    /// <summary>
+    /// Pairs a shader parameter with a fixed value resolved at load time, such as a loaded texture.
+    /// </summary>
+    internal sealed class MaterialInput<T>
+    {
+        public readonly string mName;
+        public readonly EffectParameter mParameter;
+        public T mValue;
 
 
 
-    public CameraInputSetter(EffectParameter _parameter) { mParameter = _parameter; }
+        public MaterialInput(string _name, EffectParameter _parameter, T _value)
+        {
+            mName = _name;
+            mParameter = _parameter;
+            mValue = _value;
+        }
+    }
 
 
 
-    public abstract void SetValue(ref CameraRenderData _cameraData);
-  }
+    /// <summary>
+    /// Exposes a named shader parameter whose value is supplied by callers rather than stored here.
+    /// </summary>
+    public sealed class VariableMaterialInput
+    {
+        public readonly string mName;
+        public readonly EffectParameter mParameter;
 
 
 
-  internal sealed class CameraPositionSetter : CameraInputSetter
-  {
-    public CameraPositionSetter(EffectParameter _parameter) : base(_parameter) { }
-
-
-
-    public override void SetValue(ref CameraRenderData _cameraData)
-    { mParameter.SetValue(_cameraData.mPosition); }
-  }
-
-
-
-  internal sealed class FarClipZSetter : CameraInputSetter
-  {
-    public FarClipZSetter(EffectParameter _parameter) : base(_parameter) { }
-
-
-
-    public override void SetValue(ref CameraRenderData _cameraData)
-    { mParameter.SetValue(_cameraData.mFarClipZ); }
-  }
-
-
-
-  internal sealed class InverseFarClipZSetter : CameraInputSetter
-  {
-    public InverseFarClipZSetter(EffectParameter _parameter) : base(_parameter) { }
-
-
-
-    public override void SetValue(ref CameraRenderData _cameraData)
-    { mParameter.SetValue(_cameraData.mInverseFarClipZ); }
-  }
-
-
-
-  internal sealed class ViewMatrixSetter : CameraInputSetter
-  {
-    public ViewMatrixSetter(EffectParameter _parameter) : base(_parameter) { }
-
-
-
-    public override void SetValue(ref CameraRenderData _cameraData)
-    { mParameter.SetValue(_cameraData.mViewMatrix); }
-  }
+        internal VariableMaterialInput(string _name, EffectParameter _parameter)
+        {
+            mName = _name;
+            mParameter = _parameter;
+        }
+    }
 }
