@@ -498,17 +498,25 @@ namespace BELRAVEL.Graphics
       int casterModelNextViewportIndex = scene.mCasterModelNextViewportIndex;
       int casterModelCount = casterModels.Count;
 
-      // Casters are drawn in the range [start, end). For cascade 0 this is [0,
-      // NextViewportIndex), and for cascade 1 it is [NextViewportIndex, Count). Any other
-      // cascade value does not form such a range.
-      int start = _cascadeViewPort * casterModelNextViewportIndex;
+      unsafe
+      {
+        // Casters are drawn in the range [start, end). For cascade 0 this is [0,
+        // NextViewportIndex), and for cascade 1 it is [NextViewportIndex, Count). Any other
+        // cascade value does not form such a range.
+        int start = _cascadeViewPort * casterModelNextViewportIndex;
 
-      int end = _cascadeViewPort == 0 ? casterModelNextViewportIndex : casterModelCount;
+        int end;
+        {
+          nint cmcIndex = (nint)(&casterModelCount),
+            cmnviIndex = (nint)(&casterModelNextViewportIndex);
+          end = *(int*)(cmcIndex * _cascadeViewPort + cmnviIndex * (1 - _cascadeViewPort));
+        }
 
-      // Rigid casters are drawn first, then skinned ones, so each technique is set only once per
-      // range.
-      RenderCasterModels(_lightMapEffect, start, end, false);
-      RenderCasterModels(_lightMapEffect, start, end, true);
+        // Rigid casters are drawn first, then skinned ones, so each technique is set only once per
+        // range.
+        RenderCasterModels(_lightMapEffect, start, end, false);
+        RenderCasterModels(_lightMapEffect, start, end, true);
+      }
     }
     internal void RenderMeshBasedLights() { RenderBatches(mMeshBasedLightRenderers); }
     internal void RenderMainOpaque() { RenderBatches(mMainOpaqueRenderers); }
