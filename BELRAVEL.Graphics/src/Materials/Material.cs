@@ -39,7 +39,7 @@ namespace BELRAVEL.Graphics.Materials
             EffectParameter parameter;
             var parameters = mEffect.Parameters;
 
-            // 007-关于模型矩阵的素材输入
+            // 关于模型矩阵的素材输入
             var modelInputSetters = new List<ModelInputSetter>();
             // Setters are created only for parameters the shader declares, so shaders without a
             // matrix cost nothing per model.
@@ -69,7 +69,7 @@ namespace BELRAVEL.Graphics.Materials
 
             mModelInputSetters = modelInputSetters.ToArray();
 
-            // 008-关于全局范围的素材输入
+            // 关于全局范围的素材输入
             var globalInputSetters = new List<GlobalInputSetter>();
             // Global inputs are found the same way; a shader without mLayerValue gets no global
             // setter.

@@ -74,7 +74,7 @@ namespace BELRAVEL.Graphics.PostProcess
             // and opaque blending.
             graphicsDevice.DepthStencilState = DepthStencilState.None;
             graphicsDevice.BlendState = BlendState.Opaque;
-            // 009-分离亮色
+            // 分离亮色
             {
                 var technique = mEffectTechnique_ExtractBrights;
 
@@ -88,7 +88,7 @@ namespace BELRAVEL.Graphics.PostProcess
                 mQuadRenderer.RenderFullScreen();
             }
 
-            // 010-模糊亮色
+            // 模糊亮色
             {
                 // Blur B must run first: blur A writes its result back into mBlurTargetA,
                 // overwriting the extracted brights B reads.
@@ -97,7 +97,7 @@ namespace BELRAVEL.Graphics.PostProcess
                 blurRendererA.Render(blurRendererA.mBlurTargetA);
             }
 
-            // 011-组合泛色
+            // 组合泛色
             {
                 var technique = mEffectTechnique_Combine;
 
