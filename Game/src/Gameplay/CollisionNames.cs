@@ -25,21 +25,4 @@ namespace Game.Gameplay
         public const CollisionTypes Player = CollisionTypes.PlayerNoColor;
         public const CollisionTypes Revolving = CollisionTypes.UnsafeEnvironment;
     }
-
-    internal static class GameCollisionTypes
-    {
-        public const CollisionTypes Ghost = CollisionTypes.Ghost;
-        public const CollisionTypes TempInvisible = CollisionTypes.PlayerNoColor;
-        public const CollisionTypes Collectible = CollisionTypes.InteractiveObject;
-        public const CollisionTypes Static = CollisionTypes.Environment;
-        public const CollisionTypes SafePosition = CollisionTypes.UnsafeEnvironment;
-        public const CollisionTypes Enemy = CollisionTypes.EnemyRed | CollisionTypes.EnemyBlue;
-        public const CollisionTypes Floating = CollisionTypes.EnemyNoColor;
-        public const CollisionTypes Active = CollisionTypes.EnemyAttack;
-    }
-
-    internal static class CollisionLayers
-    {
-        public const CollisionTypes NPC = CollisionTypes.EnemyAttack;
-    }
 }

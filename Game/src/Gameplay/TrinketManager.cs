@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using BELRAVEL;
+using BELRAVEL.Content;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using BELRAVEL.Dynamics;
@@ -15,8 +16,8 @@ namespace Game.Gameplay
     {
         #region Private & Fields
 
-        private const int PlayerCollidableTypes = 62;
-        private const int GhostCollidableTypes = 16384;
+        private const int PlayerCollidableTypes = CollisionType.Player;
+        private const int GhostCollidableTypes = (int)CollisionTypes.Ghost;
 
         private readonly GameplayContext mGameplayContext;
         private readonly List<WorldStaticModel> mTrinkets = new List<WorldStaticModel>();

@@ -121,8 +121,8 @@ namespace Game.Gameplay.NPCs
 
 
         /// <summary>
-        /// Swaps back to the shape stored when the NPC was added. Type 256 and the collides-with
-        /// mask read from the current collidable are kept.
+        /// Swaps back to the shape stored when the NPC was added. Type EnemyNoColor and the
+        /// collides-with mask read from the current collidable are kept.
         /// </summary>
         private static void RestoreCollision( NPC _npc )
         {
@@ -133,7 +133,7 @@ namespace Game.Gameplay.NPCs
             dynamicsScene.Remove( _npc.mCollidable );
             // A collidable cannot be reshaped in place, so it is detached, removed and recreated
             // on the same transform.
-            _npc.mCollidable = dynamicsScene.AddCollidable( 256, _npc.mCollidable.mCollidesWithTypes, CollisionResponseType.Collide, _npc.mCollisionPolygon, ref _npc.mDynamicObject.mInternalTransform );
+            _npc.mCollidable = dynamicsScene.AddCollidable( (ushort)CollisionTypes.EnemyNoColor, _npc.mCollidable.mCollidesWithTypes, CollisionResponseType.Collide, _npc.mCollisionPolygon, ref _npc.mDynamicObject.mInternalTransform );
             _npc.mCollidableAttachment = dynamicsScene.AttachCollidable( _npc.mCollidable, _npc.mDynamicObject );
         }
 
@@ -150,7 +150,7 @@ namespace Game.Gameplay.NPCs
             dynamicsScene.Remove( _npc.mCollidable );
 
             DynamicObject thisDynamicObject = _npc.mDynamicObject;
-            _npc.mCollidable = dynamicsScene.AddCollidable( 256, collidesWithTypes, CollisionResponseType.Collide, BuzzStompingStateAgent.mInstance.mShortCollisionPolygon, ref thisDynamicObject.mInternalTransform );
+            _npc.mCollidable = dynamicsScene.AddCollidable( (ushort)CollisionTypes.EnemyNoColor, collidesWithTypes, CollisionResponseType.Collide, BuzzStompingStateAgent.mInstance.mShortCollisionPolygon, ref thisDynamicObject.mInternalTransform );
             _npc.mCollidableAttachment = dynamicsScene.AttachCollidable( _npc.mCollidable, thisDynamicObject );
         }
 
@@ -179,9 +179,9 @@ namespace Game.Gameplay.NPCs
             TransformedObject transformedObject = attachedModel.mTransformedObject;
 
 
-            // Type 512 with a zero collides-with mask, as a trigger. The strike side depends on
+            // Type EnemyAttack with a zero collides-with mask, as a trigger. The strike side depends on
             // which patrol point was last targeted, not on where the player is.
-            Collidable collidable = dynamicsScene.AddCollidable( 512, 0, CollisionResponseType.Trigger, _npc.mIsPatrolTargetIsA != false ? BuzzStompingStateAgent.mInstance.mAttackLeftCollisionPolygon : BuzzStompingStateAgent.mInstance.mAttackRightCollisionPolygon, ref transformedObject.mInternalTransform );
+            Collidable collidable = dynamicsScene.AddCollidable( (ushort)CollisionTypes.EnemyAttack, 0, CollisionResponseType.Trigger, _npc.mIsPatrolTargetIsA != false ? BuzzStompingStateAgent.mInstance.mAttackLeftCollisionPolygon : BuzzStompingStateAgent.mInstance.mAttackRightCollisionPolygon, ref transformedObject.mInternalTransform );
             CollidableAttachment collidableAttachment = dynamicsScene.AttachCollidable( collidable, transformedObject );
 
 

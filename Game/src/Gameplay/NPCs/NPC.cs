@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 
 using BELRAVEL;
+using BELRAVEL.Content;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
@@ -80,9 +81,9 @@ namespace Game.Gameplay.NPCs
             World world = this.mGameplayContext.GetWorld( "Main" );
             DynamicsScene dynamicsScene = world.mDynamicsScene;
             int collidedWithTypes = dynamicsScene.GetCollidedWithTypes( this.mCollidable );
-            // Shift binds looser than +, so this is 1 << (mode + 4); e.g. mode 1 gives bit 32.
-            // Energy collision types are assumed to start at bit 16.
-            int energyModeType = 1 << (byte)this.mEnergyMode + 4;
+            // Shift binds looser than +, so this is 1 << (mode + PlayerAttackColor); e.g. mode 1
+            // gives PlayerAttackBlue.
+            int energyModeType = 1 << (byte)this.mEnergyMode + CollisionTypeBases.PlayerAttackColor;
 
 
             if( ( collidedWithTypes & energyModeType ) != 0 )

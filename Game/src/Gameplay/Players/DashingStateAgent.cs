@@ -83,10 +83,10 @@ namespace Game.Gameplay.Players
             _player.mState.mDashing.mDashTime = 0.0f;
             if (_player.mType == PlayerTypes.Human)
             {
-                // For the human, the collision type is set by energy mode (bit 4 plus the mode),
+                // For the human, the collision type is set by energy mode (the mode's attack bit),
                 // so only matching energy treats the dash as that colour. ExitState restores it
                 // through UpdateCollisionTypes.
-                _player.mCollidable.mCollisionType = (ushort)(1 << ((int)_player.mEnergyMode + 4));
+                _player.mCollidable.mCollisionType = (ushort)(1 << ((int)_player.mEnergyMode + CollisionTypeBases.PlayerAttackColor));
                 _player.mGameplayContext.mFollowXCamera.mTargetOffset.Z = 13.0f;
             }
 
@@ -135,7 +135,7 @@ namespace Game.Gameplay.Players
 
             if (_player.mType == PlayerTypes.Human)
             {
-                _player.mCollidable.mCollisionType = (ushort)(1 << ((int)_player.mEnergyMode + 4));
+                _player.mCollidable.mCollisionType = (ushort)(1 << ((int)_player.mEnergyMode + CollisionTypeBases.PlayerAttackColor));
                 // The human drains about one point per 80 time units while dashing, and the
                 // collision type is reapplied after any mode switch.
                 _player.UpdateEnergy(

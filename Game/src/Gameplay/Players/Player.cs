@@ -86,10 +86,10 @@ namespace Game.Gameplay.Players
 
 			int collisionTypeBits;
 
-			// Damage comes from collision bit 9 or from the opposite-energy bit, 10 plus the other
-			// mode; for example, mode 0 checks bit 11.
+			// Damage comes from an enemy attack or from the opposite-energy projectile bit; for
+			// example, mode 0 checks ProjectileBlue.
 			int oppositeMode = ((byte)mEnergyMode + 1) % 2;
-			collisionTypeBits = (1 << (oppositeMode + 10)) | (1 << 9);
+			collisionTypeBits = (1 << (oppositeMode + CollisionTypeBases.ProjectileColor)) | (int)CollisionTypes.EnemyAttack;
 
 			int collidedWithTypes = mGameplayContext.GetWorld("Main").mDynamicsScene.GetCollidedWithTypes(mCollidable);
 
@@ -105,8 +105,8 @@ namespace Game.Gameplay.Players
 			{
 				int collidedWithTypes = mGameplayContext.GetWorld("Main").mDynamicsScene.GetCollidedWithTypes(mCollidable);
 
-				// The position is saved only when bit 15 is not touched.
-				if ((collidedWithTypes & (1 << 15)) == 0)
+				// The position is saved only when no unsafe environment is touched.
+				if ((collidedWithTypes & (int)CollisionTypes.UnsafeEnvironment) == 0)
 				{
 					DynamicObject obj = mDynamicObject;
 					mGameplayContext.mSavedSafePosition = new Vector2(obj.mInternalTransform.mTranslation.X, obj.mInternalTransform.mTranslation.Y);
@@ -247,26 +247,25 @@ namespace Game.Gameplay.Players
 			
 			if (mType == PlayerTypes.Ghost)
 			{
-				collidable.mCollisionType = (ushort)GameCollisionTypes.Ghost;
-				collidable.mCollidesWithTypes = (ushort)(GameCollisionTypes.Collectible | GameCollisionTypes.Static | GameCollisionTypes.SafePosition);
+				collidable.mCollisionType = (ushort)CollisionTypes.Ghost;
+				collidable.mCollidesWithTypes = (ushort)(CollisionTypes.InteractiveObject | CollisionTypes.Environment | CollisionTypes.UnsafeEnvironment);
 			}
 			else if (mInvisibleTimeLeft > 0)
 			{
-				collidable.mCollisionType = (ushort)GameCollisionTypes.TempInvisible;
-				collidable.mCollidesWithTypes = (ushort)(GameCollisionTypes.Collectible | GameCollisionTypes.Static | GameCollisionTypes.SafePosition);
+				collidable.mCollisionType = (ushort)CollisionTypes.PlayerNoColor;
+				collidable.mCollidesWithTypes = (ushort)(CollisionTypes.InteractiveObject | CollisionTypes.Environment | CollisionTypes.UnsafeEnvironment);
 			}
 			else
 			{
-				// Collides with the opposite-energy enemy bit, 10 plus the other mode; mode 0
-				// gives bit 11.
-				int bitOffset = 10 + (((int)mEnergyMode + 1) % 2);
+				// Collides with the opposite-energy projectile bit; mode 0 gives ProjectileBlue.
+				int bitOffset = CollisionTypeBases.ProjectileColor + (((int)mEnergyMode + 1) % 2);
 
-				collidable.mCollidesWithTypes = (ushort)((int)(GameCollisionTypes.Enemy | GameCollisionTypes.Static |
-					GameCollisionTypes.SafePosition | GameCollisionTypes.Collectible | 
-					GameCollisionTypes.Floating | GameCollisionTypes.Active) | (1 << bitOffset));   //blue or red opposite enemy
+				collidable.mCollidesWithTypes = (ushort)((int)(CollisionTypes.EnemyRed | CollisionTypes.EnemyBlue | CollisionTypes.Environment |
+					CollisionTypes.UnsafeEnvironment | CollisionTypes.InteractiveObject | 
+					CollisionTypes.EnemyNoColor | CollisionTypes.EnemyAttack) | (1 << bitOffset));   //blue or red opposite enemy
 
-				// The player's own type is bit mode + 1, giving 2 or 4.
-				collidable.mCollisionType = (ushort)(1 << ((int)mEnergyMode + 1));  // blue (2) or red (4) for now
+				// The player's own type is bit PlayerColor + mode, giving 2 or 4.
+				collidable.mCollisionType = (ushort)(1 << ((int)mEnergyMode + CollisionTypeBases.PlayerColor));  // blue (2) or red (4) for now
 			}
 		}
 	}

@@ -19,7 +19,7 @@ namespace Game.Gameplay.Props
         /// Bit mask tested against the types the prop collided with; the same value is used by the
         /// terminal and the trinkets.
         /// </summary>
-        private const int PlayerCollidableTypes = 62;
+        private const int PlayerCollidableTypes = CollisionType.Player;
 
         private static readonly LifeStateAgent mInstance = new LifeStateAgent();
 

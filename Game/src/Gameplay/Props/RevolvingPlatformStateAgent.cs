@@ -1,4 +1,5 @@
 using BELRAVEL;
+using BELRAVEL.Content;
 using BELRAVEL.Dynamics;
 
 namespace Game.Gameplay.Props
@@ -25,7 +26,7 @@ namespace Game.Gameplay.Props
         /// <summary>
         /// Collision type registered for the platform surface when it is restored.
         /// </summary>
-        private const ushort SurfaceCollidableType = 32768;
+        private const ushort SurfaceCollidableType = (ushort)CollisionTypes.UnsafeEnvironment;
 
         private static readonly RevolvingPlatformStateAgent mInstance = new RevolvingPlatformStateAgent();
 

@@ -14,7 +14,7 @@ namespace Game.Gameplay.Props
     {
         #region Private, Constant, Static Fields
 
-        private const int PlayerCollidableTypes = 62;
+        private const int PlayerCollidableTypes = CollisionType.Player;
 
         private static readonly TerminalStateAgent mInstance = new TerminalStateAgent();
 
