@@ -39,9 +39,9 @@ namespace Game.Gameplay.Players
 			if (_player.mType == PlayerTypes.Human)
 			{
 				float footStepDelay = _player.mAnimationControllerState.mMove.mFootStepDelay - _deltaTime;
-				// Clips 3 and 4 are the running loops; footsteps play only while one of them is
+				// RunStart and Run are the running loops; footsteps play only while one of them is
 				// playing.
-				bool isRunning = anim.IsClipPlaying(4) || anim.IsClipPlaying(3);
+				bool isRunning = anim.IsClipPlaying((int)PlayerAnimations.Run) || anim.IsClipPlaying((int)PlayerAnimations.RunStart);
 
 				if (footStepDelay < 0)
 				{
@@ -65,14 +65,14 @@ namespace Game.Gameplay.Players
 				_player.mAnimationControllerState.mMove.mFootStepDelay = footStepDelay;
 			}
 	
-			// Clips 7 and 8 give way to the matching start clips 2 and 1, so the idle-to-run order
-			// is reversed.
-			if (anim.IsClipPlaying(7))
+			// The run-to-idle clips give way to the start clips of the other side, so the
+			// idle-to-run order is reversed.
+			if (anim.IsClipPlaying((int)PlayerAnimations.RunToIdleLeft))
 			{
-				anim.PlayClip(2, false, 0.0f, 300.0f);
+				anim.PlayClip((int)PlayerAnimations.IdleToRunStartRight, false, 0.0f, 300.0f);
 			}
-			else if (anim.IsClipPlaying(8))
-				anim.PlayClip(1, false, 0.0f, 300.0f);
+			else if (anim.IsClipPlaying((int)PlayerAnimations.RunToIdleRight))
+				anim.PlayClip((int)PlayerAnimations.IdleToRunStartLeft, false, 0.0f, 300.0f);
 			else
 			{
 				float absVelocityX;
@@ -86,40 +86,40 @@ namespace Game.Gameplay.Players
 				float playSpeed = 0.95f + temp2;
 				anim.mMainClipState.mPlaySpeed = playSpeed;
 
-				if (anim.IsClipPlaying(0))
+				if (anim.IsClipPlaying((int)PlayerAnimations.Idle))
 					anim.PlayClip(ChooseIdleToRunStartAnimation(_player.mContainerIndex), false, 0.0f, 5.0f);
-				else if (anim.IsClipPlaying(1))
+				else if (anim.IsClipPlaying((int)PlayerAnimations.IdleToRunStartLeft))
 				{
 					if (percentComplete > 0.9f)
-						anim.PlayClip(3, true, 0.5f, 50.0f);
+						anim.PlayClip((int)PlayerAnimations.RunStart, true, 0.5f, 50.0f);
 				}
-				else if (anim.IsClipPlaying(2))
+				else if (anim.IsClipPlaying((int)PlayerAnimations.IdleToRunStartRight))
 				{
 					if (percentComplete > 0.9f)
-						anim.PlayClip(3, true, 0.0f, 50.0f);
+						anim.PlayClip((int)PlayerAnimations.RunStart, true, 0.0f, 50.0f);
 				}
 				else
 				{
-					// Below 1.4 units of speed it plays clip 3, otherwise clip 4.
+					// Below 1.4 units of speed it plays RunStart, otherwise Run.
 					if (absVelocityX < 1.4f)
 					{
-						if (anim.IsClipPlaying(4))
+						if (anim.IsClipPlaying((int)PlayerAnimations.Run))
 						{
 							// Clips switch only near 0%, 50% or 100% of the loop, at matching foot
 							// poses, and keep the current progress so the stride stays in step.
 							if (percentComplete < 0.05f || percentComplete > 0.95f || (percentComplete > 0.45f && percentComplete < 0.55f))
-								anim.PlayClip(3, true, percentComplete, 500.0f);
+								anim.PlayClip((int)PlayerAnimations.RunStart, true, percentComplete, 500.0f);
 						}
-						else if (!anim.IsClipPlaying(3))
-							anim.PlayClip(3, true, 0.0f, 300.0f);
+						else if (!anim.IsClipPlaying((int)PlayerAnimations.RunStart))
+							anim.PlayClip((int)PlayerAnimations.RunStart, true, 0.0f, 300.0f);
 					}
-					else if (anim.IsClipPlaying(3))
+					else if (anim.IsClipPlaying((int)PlayerAnimations.RunStart))
 					{
 						if (percentComplete < 0.05f || percentComplete > 0.95f || (percentComplete > 0.45f && percentComplete < 0.55f))
-							anim.PlayClip(4, true, percentComplete, 500.0f);
+							anim.PlayClip((int)PlayerAnimations.Run, true, percentComplete, 500.0f);
 					}
-					else if (!anim.IsClipPlaying(4))
-						anim.PlayClip(4, true, percentComplete, 50.0f);
+					else if (!anim.IsClipPlaying((int)PlayerAnimations.Run))
+						anim.PlayClip((int)PlayerAnimations.Run, true, percentComplete, 50.0f);
 				}
 			}
 		}
@@ -133,9 +133,9 @@ namespace Game.Gameplay.Players
 			// call.
 			idleToRunAnimationFlags[_playerIndex] = (currentFlag + 1) % 2;
 			if (currentFlag == 0)
-				return 1;
+				return (int)PlayerAnimations.IdleToRunStartLeft;
 			else
-				return 2;
+				return (int)PlayerAnimations.IdleToRunStartRight;
 		}
 	}
 }

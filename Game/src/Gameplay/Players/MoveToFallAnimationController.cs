@@ -18,42 +18,42 @@ namespace Game.Gameplay.Players
 			float percentComplete;
 			anim.mMainClipState.GetProgress(out percentComplete);
 	
-			// Start clips 1 and 2 run to 80% before leaving for falls 9 and 10.
-			if (anim.IsClipPlaying(1))
+			// The idle-to-run start clips run to 80% before leaving for the run-start falls.
+			if (anim.IsClipPlaying((int)PlayerAnimations.IdleToRunStartLeft))
 			{
 				if (percentComplete > 0.8f)
-					anim.PlayClip(9, false, 0.0f, 0.0f);
+					anim.PlayClip((int)PlayerAnimations.RunStartToFallLeft, false, 0.0f, 0.0f);
 				else
 					return;
 			}
-			else if (anim.IsClipPlaying(2))
+			else if (anim.IsClipPlaying((int)PlayerAnimations.IdleToRunStartRight))
 			{
 				if (percentComplete > 0.8f)
-					anim.PlayClip(10, false, 0.0f, 0.0f);
+					anim.PlayClip((int)PlayerAnimations.RunStartToFallRight, false, 0.0f, 0.0f);
 				else
 					return;
 			}
-			else if (anim.IsClipPlaying(4))
+			else if (anim.IsClipPlaying((int)PlayerAnimations.Run))
 			{
 				// A run loop leaves only near 0%, 50% or 100% of its cycle so the fall clip
 				// matches the foot pose; at any other point it waits for a later frame.
 				if (percentComplete < 0.05f || percentComplete > 0.95f)
-					anim.PlayClip(6, false, 0.0f, 0.0f);
+					anim.PlayClip((int)PlayerAnimations.RunToFallRight, false, 0.0f, 0.0f);
 				else if (percentComplete > 0.45f && percentComplete < 0.55f)
-					anim.PlayClip(5, false, 0.0f, 0.0f);
+					anim.PlayClip((int)PlayerAnimations.RunToFallLeft, false, 0.0f, 0.0f);
 				else
 					return;
 			}
 			else if (percentComplete < 0.05f || percentComplete > 0.95f)
-				anim.PlayClip(10, false, 0.0f, 0.0f);
+				anim.PlayClip((int)PlayerAnimations.RunStartToFallRight, false, 0.0f, 0.0f);
 			else if (percentComplete > 0.45f && percentComplete < 0.55f)
-				anim.PlayClip(9, false, 0.0f, 0.0f);
+				anim.PlayClip((int)PlayerAnimations.RunStartToFallLeft, false, 0.0f, 0.0f);
 			else
 				return;
 
-			// Reached only after a fall clip has started; clip 11 is queued to loop once that fall
+			// Reached only after a fall clip has started; Fall is queued to loop once that fall
 			// clip is near its end.
-			QueueAnimationController.Control(_player, 11, true, 0.0f, 10.0f);
+			QueueAnimationController.Control(_player, (int)PlayerAnimations.Fall, true, 0.0f, 10.0f);
 		}
 	}
 }

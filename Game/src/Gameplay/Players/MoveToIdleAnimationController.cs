@@ -18,30 +18,30 @@ namespace Game.Gameplay.Players
 			float percentComplete;
 			anim.mMainClipState.GetProgress(out percentComplete);
 
-			// Start clips play almost to the end (95%) before moving to stop clips 7 and 8.
-			if (anim.IsClipPlaying(1))
+			// Start clips play almost to the end (95%) before moving to the run-to-idle clips.
+			if (anim.IsClipPlaying((int)PlayerAnimations.IdleToRunStartLeft))
 			{
 				if (percentComplete > 0.95f)
-					anim.PlayClip(7, false, 0.0f, 10.0f);
+					anim.PlayClip((int)PlayerAnimations.RunToIdleLeft, false, 0.0f, 10.0f);
 				else
 					return;
 			}
-			else if (anim.IsClipPlaying(2))
+			else if (anim.IsClipPlaying((int)PlayerAnimations.IdleToRunStartRight))
 			{
 				if (percentComplete > 0.95f)
-					anim.PlayClip(8, false, 0.0f, 10.0f);
+					anim.PlayClip((int)PlayerAnimations.RunToIdleRight, false, 0.0f, 10.0f);
 				else
 					return;
 			}
 			else if (percentComplete < 0.05f || percentComplete > 0.95f)
-				anim.PlayClip(8, false, 0.0f, 10.0f);
+				anim.PlayClip((int)PlayerAnimations.RunToIdleRight, false, 0.0f, 10.0f);
 			else if (percentComplete > 0.45f && percentComplete < 0.55f)
-				anim.PlayClip(7, false, 0.0f, 10.0f);
+				anim.PlayClip((int)PlayerAnimations.RunToIdleLeft, false, 0.0f, 10.0f);
 			else
 				return;
 
-			// Queues clip 0 to loop once the stop clip finishes.
-			QueueAnimationController.Control(_player, 0, true, 0.0f, 0.0f);
+			// Queues Idle to loop once the stop clip finishes.
+			QueueAnimationController.Control(_player, (int)PlayerAnimations.Idle, true, 0.0f, 0.0f);
 		}
 	}
 }
