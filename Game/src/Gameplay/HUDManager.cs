@@ -10,6 +10,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 
+using Game.Gameplay.Players;
+
 namespace Game.Gameplay
 {
     sealed class HUDManager
@@ -20,7 +22,7 @@ namespace Game.Gameplay
 
         public HUDManager()
         {
-            mEnergyCellModels = new StaticModel[8];
+            mEnergyCellModels = new StaticModel[Player.MaxEnergy];
             mLifeModels = new StaticModel[2];
         }
 

@@ -107,7 +107,7 @@ namespace Game.Gameplay.Players
             // restarts the drain timer.
             if (orbCollidedTypes != 0)
             {
-                _player.mEnergyPoints = 8;
+                _player.mEnergyPoints = Player.MaxEnergy;
                 _player.mEnergyUpdateDelta = 0;
 
                 _player.Play3DCue("FullyCharged");

@@ -13,7 +13,7 @@ namespace Game.Gameplay.Players
 		{
 			// Size 9 has to cover every Actions value used as an index; Absorb gets no input list
 			// here, so GetInput returns null for it.
-			FrameInput[][] inputs = new FrameInput[9][];
+			FrameInput[][] inputs = new FrameInput[(int)Actions.ActionsEnd][];
 			
 			FrameInput[] jumpInput = 
 				{ new FrameInput(GameInputs.Player1Jump, 0) };

@@ -13,7 +13,7 @@ namespace Game.Gameplay.Players
 		{
 			// Size 9 has to cover every Actions value used as an index; MoveLeft, MoveRight and
 			// Absorb get no re-enabler here.
-			IActionReEnabler[] reEnablers = new IActionReEnabler[9];
+			IActionReEnabler[] reEnablers = new IActionReEnabler[(int)Actions.ActionsEnd];
 			
 			reEnablers[(int)Actions.Jump] = JumpActionReEnabler.mInstance;
 			reEnablers[(int)Actions.ChangeEnergy] = BasicActionReEnabler.mInstance;

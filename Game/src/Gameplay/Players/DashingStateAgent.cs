@@ -158,7 +158,7 @@ namespace Game.Gameplay.Players
                     ExitState(_player);
                     // A blend time of -1 means DontPlayAnimation, so falling keeps the one-shot
                     // AirDash clip; the queue then blends into the falling loop.
-                    FallingStateAgent.ControlPlayer(_player, -1);
+                    FallingStateAgent.ControlPlayer(_player, FallingStateAgent.DontPlayAnimation);
                     _player.mAnimation.PlayClip((int)AnimationClips.AirDash, false, 0.0f, 0.0f);
                     QueueAnimationController.Control(_player, (int)AnimationClips.Falling, true, 0, 10.0f);
 

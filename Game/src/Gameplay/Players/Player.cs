@@ -60,7 +60,7 @@ namespace Game.Gameplay.Players
 				return false;
 
 			// Check if enough energy exists for the action
-			if ((_action == Actions.DashLeft || _action == Actions.DashRight) && mEnergyPoints < 2)
+			if ((_action == Actions.DashLeft || _action == Actions.DashRight) && mEnergyPoints < DashingStateAgent.DashEnergy)
 				return false;
 			else if (_action == Actions.Absorb && mEnergyPoints == 0)
 				return false;

@@ -341,7 +341,7 @@ namespace Game.Gameplay.Players
                         // re-enable disabled actions
                         //
                         for (int j = 1, bitMask = 1 << 1;
-                             j < 9;
+                             j < (int)Actions.ActionsEnd;
                              ++j, bitMask = bitMask << 1)
                         {
                             bool actionDisabled = ((ushort)player.mActionDisabledFlags & (ushort)bitMask) != 0;

@@ -213,7 +213,7 @@ namespace Game.Gameplay.Props
             SceneModel sceneModel = _prop.mSceneModel;
             sceneModel.ClearMaterials( "Glow" );
 
-            if ( _prop.mState.mCannon.mEnergyMode == EnergyMode.Type1 )
+            if ( _prop.mState.mCannon.mEnergyMode == EnergyMode.Red )
             {
                 Vector4[] inputs = sceneModel.BindMaterial( "Glow", "SkinnedColoredOpaque" );
                 inputs[ 0 ] = new Vector4( 1.0f, 0.5f, 0.5f, 0.0f );
