@@ -36,12 +36,11 @@ namespace Game.Gameplay
             TransformedObject _parentObject)
         {
 
-            TransformedObject transformedObject = mTransformedObject;
             // Offset is combined first, so it is in the parent's local space and turns and scales
             // with it. Both the simulation and display transforms are updated so the model matches
             // its parent in each.
-            Transform.Combine(ref mOffset, ref _parentObject.mInternalTransform, ref transformedObject.mInternalTransform);
-            Transform.Combine(ref mOffset, ref _parentObject.mDisplayTransform, ref transformedObject.mDisplayTransform);
+            Transform.Combine(ref mOffset, ref _parentObject.mInternalTransform, ref mTransformedObject.mInternalTransform);
+            Transform.Combine(ref mOffset, ref _parentObject.mDisplayTransform, ref mTransformedObject.mDisplayTransform);
 
         }
 

@@ -156,7 +156,7 @@ namespace Game.Gameplay
         public abstract void CreateWorldLayers(
             GraphicsDevice _graphicsDevice,
             ThreadWorker _threadCoworker,
-            BELRAVEL.Content.Reading.AssetSession _assetSession);
+            AssetSession _assetSession);
 
     }
 

@@ -149,9 +149,8 @@ namespace Game.Gameplay.NPCs
             dynamicsScene.DetachCollidable( _npc.mCollidableAttachment );
             dynamicsScene.Remove( _npc.mCollidable );
 
-            DynamicObject thisDynamicObject = _npc.mDynamicObject;
-            _npc.mCollidable = dynamicsScene.AddCollidable( (ushort)CollisionTypes.EnemyNoColor, collidesWithTypes, CollisionResponseType.Collide, BuzzStompingStateAgent.mInstance.mShortCollisionPolygon, ref thisDynamicObject.mInternalTransform );
-            _npc.mCollidableAttachment = dynamicsScene.AttachCollidable( _npc.mCollidable, thisDynamicObject );
+            _npc.mCollidable = dynamicsScene.AddCollidable( (ushort)CollisionTypes.EnemyNoColor, collidesWithTypes, CollisionResponseType.Collide, BuzzStompingStateAgent.mInstance.mShortCollisionPolygon, ref _npc.mDynamicObject.mInternalTransform );
+            _npc.mCollidableAttachment = dynamicsScene.AttachCollidable( _npc.mCollidable, _npc.mDynamicObject );
         }
 
 
@@ -165,8 +164,8 @@ namespace Game.Gameplay.NPCs
             World world = gameplayContext.GetWorld( "Main" );
             DynamicsScene dynamicsScene = world.mDynamicsScene;
             NPCManager npcManager = gameplayContext.GetManager<NPCManager>();
-            BELRAVEL.Content.BELRAVELModel rockSmashModel = npcManager.mRockSmashModel.mValue;
-            BELRAVEL.Content.AnimationData rockSmashAnimationData = npcManager.mRockSmashAnimationData.mValue;
+            BELRAVELModel rockSmashModel = npcManager.mRockSmashModel.mValue;
+            AnimationData rockSmashAnimationData = npcManager.mRockSmashAnimationData.mValue;
 
 
             AttachedModel attachedModel = _npc.mAttachedModel;

@@ -13,8 +13,8 @@ namespace Game.Gameplay.NPCs
     sealed class NPCManager
     {
         public readonly GameplayContext mGameplayContext;
-        public readonly ReferenceObject<BELRAVEL.Content.BELRAVELModel> mRockSmashModel;
-        public readonly ReferenceObject<BELRAVEL.Content.AnimationData> mRockSmashAnimationData;
+        public readonly ReferenceObject<BELRAVELModel> mRockSmashModel;
+        public readonly ReferenceObject<AnimationData> mRockSmashAnimationData;
 
         private readonly PreAllocatedContainer<NPC> mNPCs;
         private float mFixedDeltaTime;
@@ -28,8 +28,8 @@ namespace Game.Gameplay.NPCs
             this.mGameplayContext = _gameplayContext;
 
             this.mNPCs = new PreAllocatedContainer<NPC>( new CreateContainedObjectCallback<NPC>( CreateNPC ), _maxNPCs );
-            this.mRockSmashModel = new ReferenceObject<BELRAVEL.Content.BELRAVELModel>( null );
-            this.mRockSmashAnimationData = new ReferenceObject<BELRAVEL.Content.AnimationData>( null );
+            this.mRockSmashModel = new ReferenceObject<BELRAVELModel>( null );
+            this.mRockSmashAnimationData = new ReferenceObject<AnimationData>( null );
         }
 
 

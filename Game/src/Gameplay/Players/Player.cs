@@ -39,7 +39,7 @@ namespace Game.Gameplay.Players
 		public IAnimationController mAnimationController;
 		public AnimationControllerState mAnimationControllerState;
 
-		public Microsoft.Xna.Framework.Audio.Cue mCurrentCue;
+		public Cue mCurrentCue;
 
 		internal Player(GameplayContext _gameplayContext, ushort _containerIndex)
 			: base(_gameplayContext, _containerIndex)
@@ -72,10 +72,9 @@ namespace Game.Gameplay.Players
 		{
 			float minMaxDelta;
 			mPositionYSampler.GetMinMaxDelta(out minMaxDelta);
-			DynamicObject obj = mDynamicObject;
 			// Falling needs a spread of more than FallingDeltaThreshold among the sampled Y
 			// positions along with a downward velocity, so brief jitter is not counted.
-			return minMaxDelta > FallingDeltaThreshold && obj.mVelocity.Y < 0;
+			return minMaxDelta > FallingDeltaThreshold && mDynamicObject.mVelocity.Y < 0;
 		}
 		
 		public bool PollForDamage()
@@ -108,8 +107,7 @@ namespace Game.Gameplay.Players
 				// The position is saved only when no unsafe environment is touched.
 				if ((collidedWithTypes & (int)CollisionTypes.UnsafeEnvironment) == 0)
 				{
-					DynamicObject obj = mDynamicObject;
-					mGameplayContext.mSavedSafePosition = new Vector2(obj.mInternalTransform.mTranslation.X, obj.mInternalTransform.mTranslation.Y);
+					mGameplayContext.mSavedSafePosition = new Vector2(mDynamicObject.mInternalTransform.mTranslation.X, mDynamicObject.mInternalTransform.mTranslation.Y);
 				}
 			}
 		}
@@ -151,8 +149,6 @@ namespace Game.Gameplay.Players
 
 		public void SwitchEnergyMode()
 		{
-			GameplayContext context = mGameplayContext;
-			
 			// Changing energy is disabled until the re-enabler sees the input released.
 			mActionDisabledFlags |= ActionDisabledFlags.ChangeEnergy;
 
@@ -175,12 +171,10 @@ namespace Game.Gameplay.Players
 				lightEffectPointLightData = new Vector4(0.4f, 2.0f, 2.0f, 0);
 			}
 
-			DynamicObject obj = mDynamicObject;
-
 			float spriteScale = 1.1f;
-			Vector3 spriteTranslation = obj.mDisplayTransform.mTranslation;
+			Vector3 spriteTranslation = mDynamicObject.mDisplayTransform.mTranslation;
 			spriteTranslation.Y += 1;
-			SpriteEffectManager spriteEffectManager = context.GetManager<SpriteEffectManager>();
+			SpriteEffectManager spriteEffectManager = mGameplayContext.GetManager<SpriteEffectManager>();
 			spriteEffectManager.AddSpriteEffectRandomRoll(flashEffectName, ref spriteTranslation, ref spriteScale);
 			spriteEffectManager.AddSpriteEffectRandomRoll(sparkEffectName, ref spriteTranslation, ref spriteScale);
 
@@ -189,13 +183,13 @@ namespace Game.Gameplay.Players
 			posTransform.mOrientation = Quaternion.Identity;
 			posTransform.mScale = 6;
 			Transform displayTransform = default(Transform);
-			Transform.Combine(ref posTransform, ref obj.mDisplayTransform, ref displayTransform);
+			Transform.Combine(ref posTransform, ref mDynamicObject.mDisplayTransform, ref displayTransform);
 
 			// The light radius is 0.8 of the combined display scale; scale 6 on a unit display
 			// scale gives 4.8.
 			lightEffectPointLightData.W = displayTransform.mScale * 0.8f;
 			Vector4 lightEffectSpotLightData = new Vector4(0, 0, 0, lightEffectPointLightData.W);
-			LightEffectManager lightEffectManager = context.GetManager<LightEffectManager>();
+			LightEffectManager lightEffectManager = mGameplayContext.GetManager<LightEffectManager>();
 			lightEffectManager.AddLightEffect(ref displayTransform, 500.0f, ref lightEffectPointLightData, ref lightEffectSpotLightData);
 
 			// Collisions are updated before materials, so the new mode decides at once which

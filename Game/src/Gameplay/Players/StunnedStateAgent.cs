@@ -46,9 +46,8 @@ namespace Game.Gameplay.Players
 			_player.mAnimation.PlayClip(AnimationClipName.Revive, true, 0.0f, _blendTime);
 
 			_player.mState.mStunned.mDeltaTime = 0.0f;
-			Collidable collidable = _player.mCollidable;
-			collidable.mCollisionType = CollisionType.Level;
-			collidable.mCollidesWithTypes = CollisionType.Level | CollisionType.Pickup;
+			_player.mCollidable.mCollisionType = CollisionType.Level;
+			_player.mCollidable.mCollidesWithTypes = CollisionType.Level | CollisionType.Pickup;
 
 			// Activate head glow light
 			SceneModel sceneModel = _player.mSceneModel;
