@@ -81,14 +81,14 @@ namespace Game.Gameplay
 
                 case VibrateType.LeftToRight:
 
-                    leftMotor = mMinMotor + t*mMotorRange;
-                    rightMotor = mMinMotor + (1f - t)*mMotorRange;
+                    leftMotor = mMinMotor + (1f - t)*mMotorRange;
+                    rightMotor = mMinMotor + t*mMotorRange;
                     break;
 
                 case VibrateType.RightToLeft:
 
-                    leftMotor = mMinMotor + (1f - t)*mMotorRange;
-                    rightMotor = mMinMotor + t*mMotorRange;
+                    leftMotor = mMinMotor + t*mMotorRange;
+                    rightMotor = mMinMotor + (1f - t)*mMotorRange;
                     break;
 
                 case VibrateType.Contract:
@@ -104,9 +104,7 @@ namespace Game.Gameplay
 
             }
 
-            // SetVibration takes the left motor first; the values are passed swapped, so the
-            // "left" and "right" names above are reversed on the pad.
-            GamePad.SetVibration((PlayerIndex)mControllerIndex, rightMotor, leftMotor);
+            GamePad.SetVibration((PlayerIndex)mControllerIndex, leftMotor, rightMotor);
             mElapsedTime = newTime;
 
         }

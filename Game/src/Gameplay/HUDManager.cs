@@ -84,12 +84,12 @@ namespace Game.Gameplay
             Vector4 slightlyUsefulColor;
             float length = (float)energyCellModels.Length;
             // Amount runs from 0 with one cell to 7/8 at a full eight cells, e.g. 4 cells give 4/8
-            // - 1/8 = 0.375. SmoothStep blends from the colour named for full charge to the one
-            // named for depletion, so more energy moves toward the second.
+            // - 1/8 = 0.375. SmoothStep blends from the depleted colour toward the full-charge
+            // colour as energy grows.
             float interpolationAmount = (float)_energy / length - (1f / length);
-            Vector4 fullChargeColor = new Vector4(0.65f, 0f, 0f, 1f);
-            Vector4 fullyDepletedColor = new Vector4(0f, 0.8f, 0f, 1f);
-            Vector4.SmoothStep(ref fullChargeColor, ref fullyDepletedColor, interpolationAmount, out slightlyUsefulColor);
+            Vector4 fullyDepletedColor = new Vector4(0.65f, 0f, 0f, 1f);
+            Vector4 fullChargeColor = new Vector4(0f, 0.8f, 0f, 1f);
+            Vector4.SmoothStep(ref fullyDepletedColor, ref fullChargeColor, interpolationAmount, out slightlyUsefulColor);
 
             // Charged cells
 

@@ -139,11 +139,11 @@ namespace Game.Gameplay
             // added each update in UpdateTransforms.
             transform.mScale = _scale * animation.mCurrentScale;
             float roll = _orientationRoll + animation.mCurrentRoll;
-            Vector3 actorPosition = Vector3.Zero;
-            graphicsScene.mCamera.GetPosition( out actorPosition );
+            Vector3 cameraPosition = Vector3.Zero;
+            graphicsScene.mCamera.GetPosition( out cameraPosition );
             // Orientation is set to face the camera from the start so the first frame is not drawn
             // edge-on.
-            GetBillBoardOrientation( ref actorPosition, ref transform.mTranslation, ref roll, out transform.mOrientation );
+            GetBillBoardOrientation( ref cameraPosition, ref transform.mTranslation, ref roll, out transform.mOrientation );
 
             // Create the dynamic object.
             DynamicObject dynamicObject = dynamicsScene.AddDynamicObject( false, 10.0f, ref transform );
@@ -173,8 +173,8 @@ namespace Game.Gameplay
         /// </summary>
         public unsafe void UpdateTransforms()
         {
-            Vector3 actorPosition = Vector3.Zero;
-            mGameplayContext.GetWorld( "Main" ).mGraphicsScene.mCamera.GetPosition( out actorPosition );
+            Vector3 cameraPosition = Vector3.Zero;
+            mGameplayContext.GetWorld( "Main" ).mGraphicsScene.mCamera.GetPosition( out cameraPosition );
             
             SpriteEffect[] spriteEffects = mEffects.mObjects;
 
@@ -192,7 +192,7 @@ namespace Game.Gameplay
                         SpriteAnimation animation = spriteEffect.mAnimation;
                         float roll = spriteEffect.mBaseRoll + animation.mCurrentRoll;
                         transformedObject.mInternalTransform.mScale = spriteEffect.mBaseScale * animation.mCurrentScale;
-                        GetBillBoardOrientation( ref actorPosition, ref transformedObject.mInternalTransform.mTranslation, ref roll,
+                        GetBillBoardOrientation( ref cameraPosition, ref transformedObject.mInternalTransform.mTranslation, ref roll,
                             out transformedObject.mInternalTransform.mOrientation );
                     }
                 }

@@ -58,21 +58,21 @@ namespace Game.Gameplay.NPCs
         {
             var dynamicObject = this.mDynamicObject;
 
-            BoundingBox2D mourningBox = new BoundingBox2D();
-            mourningBox.mMinPoint.X = dynamicObject.mInternalTransform.mTranslation.X;
-            mourningBox.mMinPoint.Y = dynamicObject.mInternalTransform.mTranslation.Y - _halfYRange;
-            mourningBox.mMaxPoint.X = dynamicObject.mInternalTransform.mTranslation.X + _xRange;
-            mourningBox.mMaxPoint.Y = dynamicObject.mInternalTransform.mTranslation.Y + _halfYRange;
+            BoundingBox2D rangeBox = new BoundingBox2D();
+            rangeBox.mMinPoint.X = dynamicObject.mInternalTransform.mTranslation.X;
+            rangeBox.mMinPoint.Y = dynamicObject.mInternalTransform.mTranslation.Y - _halfYRange;
+            rangeBox.mMaxPoint.X = dynamicObject.mInternalTransform.mTranslation.X + _xRange;
+            rangeBox.mMaxPoint.Y = dynamicObject.mInternalTransform.mTranslation.Y + _halfYRange;
 
             if( _flipDirection != false )
                 {
-                mourningBox.mMinPoint.X -= _xRange;
-                mourningBox.mMaxPoint.X -= _xRange;
+                rangeBox.mMinPoint.X -= _xRange;
+                rangeBox.mMaxPoint.X -= _xRange;
                 }
 
 
             PlayerManager playerManager = this.mGameplayContext.GetManager<PlayerManager>();
-            return playerManager.GetClosestPlayerInRange( ref dynamicObject.mInternalTransform.mTranslation, ref mourningBox, _playerTypes );
+            return playerManager.GetClosestPlayerInRange( ref dynamicObject.mInternalTransform.mTranslation, ref rangeBox, _playerTypes );
         }
 
 

@@ -120,8 +120,8 @@ namespace Game.Gameplay.NPCs
                     
                     Transform lAbsoluteTransform = new Transform();
                     Transform.Combine(ref lRelativeTransform, ref _npc.mDynamicObject.mDisplayTransform, ref lAbsoluteTransform);
-                    float lTimeTillLinger = 0.0f;
-                    _npc.mGameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffect("Cloud", ref lAbsoluteTransform.mTranslation, ref lAbsoluteTransform.mScale, ref lTimeTillLinger);
+                    float lRoll = 0.0f;
+                    _npc.mGameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffect("Cloud", ref lAbsoluteTransform.mTranslation, ref lAbsoluteTransform.mScale, ref lRoll);
                     _npc.mState.mMovingToTarget.mTimeTillNextSpriteEffect = 300.0f;
                 }
 

@@ -41,7 +41,7 @@ namespace Game.Gameplay.Players
             // player state
             //
             _player.mStateAgent = mInstance;
-            _player.mState.mCrashing.mDeltaTime = 0;
+            _player.mState.mCrashing.mElapsedTime = 0;
 
             // physics
             //
@@ -132,9 +132,9 @@ namespace Game.Gameplay.Players
             if (_player.ShouldPerformAction(Actions.SwitchEnergyMode) == true)
                 _player.SwitchEnergyMode();
 
-            _player.mState.mCrashing.mDeltaTime += _deltaTime;
+            _player.mState.mCrashing.mElapsedTime += _deltaTime;
             // Falls with a blend time of 50 after 400 accumulated time units.
-            if (_player.mState.mCrashing.mDeltaTime > 400.0f)
+            if (_player.mState.mCrashing.mElapsedTime > 400.0f)
                 FallingStateAgent.ControlPlayer(_player, 50.0f);
         }
     }

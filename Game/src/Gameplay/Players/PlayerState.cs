@@ -51,6 +51,6 @@ namespace Game.Gameplay.Players
 
     internal struct StunnedState
     {
-        public float mDeltaTime;
+        public float mElapsedTime;
     }
 }

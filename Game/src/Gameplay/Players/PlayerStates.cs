@@ -66,7 +66,7 @@ namespace Game.Gameplay.Players
 
     internal struct CrashingState
     {
-        public float mDeltaTime;
+        public float mElapsedTime;
     }
 
     internal struct DashingState

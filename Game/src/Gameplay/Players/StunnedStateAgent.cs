@@ -45,7 +45,7 @@ namespace Game.Gameplay.Players
 			_player.mAnimationController = null;
 			_player.mAnimation.PlayClip(AnimationClipName.Revive, true, 0.0f, _blendTime);
 
-			_player.mState.mStunned.mDeltaTime = 0.0f;
+			_player.mState.mStunned.mElapsedTime = 0.0f;
 			_player.mCollidable.mCollisionType = CollisionType.Level;
 			_player.mCollidable.mCollidesWithTypes = CollisionType.Level | CollisionType.Pickup;
 
@@ -90,10 +90,10 @@ namespace Game.Gameplay.Players
 			_player.UpdateEnergy(ref _deltaTime, 150, 1);
 
 			// Update stunned player
-			_player.mState.mStunned.mDeltaTime += _deltaTime;
+			_player.mState.mStunned.mElapsedTime += _deltaTime;
 			// After 400 time units stunned, the player loses a life, or all of them if mForceKill
 			// is set, and explodes.
-			if(_player.mState.mStunned.mDeltaTime > 400.0f)
+			if(_player.mState.mStunned.mElapsedTime > 400.0f)
 			{
 				// Kill/decrease life count
 				if(_player.mForceKill)

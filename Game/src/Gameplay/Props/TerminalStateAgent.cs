@@ -42,7 +42,7 @@ namespace Game.Gameplay.Props
 
         void IStateAgent<Prop>.Update( Prop _prop, ref float _deltaTime )
         {
-            bool prevActivity = _prop.mState.mTerminal.mIsTerminalActive;
+            bool isActive = _prop.mState.mTerminal.mIsTerminalActive;
             // A null result here throws on the next line, so this agent needs a
             // LevelSelectGameplayContext.
             LevelSelectGameplayContext gameplayContext = _prop.mGameplayContext as LevelSelectGameplayContext;
@@ -53,12 +53,12 @@ namespace Game.Gameplay.Props
             
             // Activates only when not already active, the level is available, it is not already
             // selected, and the player is on it.
-            if ( !prevActivity && gameplayContext.IsTerminalAvailable( _prop.mState.mTerminal.mLevelIndex ) && gameplayContext.mSelectedLevelGroupIndex != _prop.mState.mTerminal.mLevelIndex && steppingOn != false )
+            if ( !isActive && gameplayContext.IsTerminalAvailable( _prop.mState.mTerminal.mLevelIndex ) && gameplayContext.mSelectedLevelGroupIndex != _prop.mState.mTerminal.mLevelIndex && steppingOn != false )
             {
                 // Terminal is available and the player is stepping on it.
 
                 // Activate terminal.
-                prevActivity = true;
+                isActive = true;
 
                 // Display 'click' message.
                 SceneModel sceneModel = _prop.mSceneModel;
@@ -72,12 +72,12 @@ namespace Game.Gameplay.Props
                 // Make terminal blink.
                 _prop.mAnimation.SetPlayState( true );
             }
-            else if ( prevActivity && !steppingOn )
+            else if ( isActive && !steppingOn )
             {
                 // Terminal is active and the player is no longer on it.
 
                 // Deactivate terminal.
-                prevActivity = false;
+                isActive = false;
 
                 // Remove 'Click' message.
                 _prop.mSceneModel.ClearMaterials( "Equip2" );
@@ -85,7 +85,7 @@ namespace Game.Gameplay.Props
                 _prop.mAnimation.SetPlayState( false );
             }
 
-            // Tests the state stored at the start of the update, not prevActivity, so Accept
+            // Tests the state stored at the start of the update, not isActive, so Accept
             // counts only once the terminal was active in an earlier update.
             if ( _prop.mState.mTerminal.mIsTerminalActive && gameplayContext.Input.IsAnyInBuffer( GameInputs.Accept ) )
             {
@@ -93,7 +93,7 @@ namespace Game.Gameplay.Props
                 gameplayContext.mSelectedLevelGroupIndex = _prop.mState.mTerminal.mLevelIndex;
 
                 // Deactivate terminal.
-                prevActivity = false;
+                isActive = false;
 
                 _prop.mSceneModel.ClearMaterials( "Equip2" );
                 _prop.mSceneModel.ClearMaterials( "Button" );
@@ -102,7 +102,7 @@ namespace Game.Gameplay.Props
 
             // Written back last so every branch above can change activity with a single
             // assignment.
-            _prop.mState.mTerminal.mIsTerminalActive = prevActivity;
+            _prop.mState.mTerminal.mIsTerminalActive = isActive;
         }
 
         #endregion
