@@ -42,8 +42,8 @@ namespace Game.Gameplay.NPCs
 			// turning; the timer stops counting once it passes the delay.
 			if (elapsedTime > PollingDelayTime && _npc.IsNotTurning())
 			{
-				// Looks for a human player between 1.5 and 8 units away on the side the patrol is
-				// facing.
+				// Looks for a human player up to 8 units ahead on the side the patrol is facing and
+				// within 1.5 units above or below.
 				Player player = _npc.GetClosestPlayerInRange(1.5f, 8.0f, _npc.mIsPatrolTargetIsA, PlayerTypes.Human);
 				if(player!=null)
 					TroyAttackingStateAgent.ControlNPC(_npc);

@@ -60,8 +60,6 @@ namespace Game.Gameplay.Props
 
         void IStateAgent<Prop>.Update( Prop _prop, ref float _deltaTime )
         {
-            // The glow is refreshed only in the second half of each interval, so an energy flip
-            // after a shot shows up partway to the next one.
             _prop.mState.mCannon.mShootElapsedTime += _deltaTime;
             float percent = _prop.mState.mCannon.mShootElapsedTime / _prop.mState.mCannon.mShootInterval;
             
@@ -79,15 +77,15 @@ namespace Game.Gameplay.Props
                 
                 // Is the player within a valid projectile spawn distance?
                 PlayerManager playerManager = gameplayContext.GetManager<PlayerManager>();
-                float distance;
+                float distanceSquared;
                 // Only the distance is used; the player returned is ignored.
-                playerManager.GetClosestPlayer( ref ((StaticModel)_prop.mSceneModel).mTransform.mTranslation, PlayerTypes.Human, out distance );
+                playerManager.GetClosestPlayer( ref ((StaticModel)_prop.mSceneModel).mTransform.mTranslation, PlayerTypes.Human, out distanceSquared );
 
                 ProjectileManager projectileManager = gameplayContext.GetManager<ProjectileManager>();
 
-                // With a full projectile pool or no human player within 200 units the shot is
-                // skipped, but the timer and energy flip count still advance below.
-                if ( !projectileManager.IsFull() && distance < 200.0f )
+                // With a full projectile pool or no human player within a squared distance of 200
+                // the shot is skipped, but the timer and energy flip count still advance below.
+                if ( !projectileManager.IsFull() && distanceSquared < 200.0f )
                 {
                     Animation animation = _prop.mAnimation;
 
