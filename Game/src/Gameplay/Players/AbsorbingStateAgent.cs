@@ -8,7 +8,6 @@ using BELRAVEL.Framework;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
-using AnimationClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Gameplay.Players
 {
@@ -55,7 +54,7 @@ namespace Game.Gameplay.Players
             //
             _player.mAnimationController = null;
             // Clearing the controller first stops a queued clip from replacing the idle loop.
-            _player.mAnimation.PlayClip((int)AnimationClips.Idle, true, 0.0f, 0.0f);
+            _player.mAnimation.PlayClip((int)PlayerAnimations.Idle, true, 0.0f, 0.0f);
 
             AddEnergySphere(_player);
 

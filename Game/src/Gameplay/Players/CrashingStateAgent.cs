@@ -9,7 +9,6 @@ using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
 using Microsoft.Xna.Framework.Input;
-using AnimationClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Gameplay.Players
 {
@@ -58,7 +57,7 @@ namespace Game.Gameplay.Players
             // aniamtion
             //
             _player.mAnimationController = null;
-            _player.mAnimation.PlayClip((int)AnimationClips.Falling, true, 0.0f, 0);
+            _player.mAnimation.PlayClip((int)PlayerAnimations.Falling, true, 0.0f, 0);
 
             var context = _player.mGameplayContext;
 

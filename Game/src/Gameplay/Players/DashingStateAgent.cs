@@ -8,7 +8,6 @@ using BELRAVEL.Framework;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
-using AnimationClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Gameplay.Players
 {
@@ -74,7 +73,7 @@ namespace Game.Gameplay.Players
             // aniamtion
             //
             _player.mAnimationController = null;
-            _player.mAnimation.PlayClip((int)AnimationClips.Dash, true, 0.0f, 0.0f);
+            _player.mAnimation.PlayClip((int)PlayerAnimations.Dash, true, 0.0f, 0.0f);
 
             // set state
             //
@@ -159,8 +158,8 @@ namespace Game.Gameplay.Players
                     // A blend time of -1 means DontPlayAnimation, so falling keeps the one-shot
                     // AirDash clip; the queue then blends into the falling loop.
                     FallingStateAgent.ControlPlayer(_player, FallingStateAgent.DontPlayAnimation);
-                    _player.mAnimation.PlayClip((int)AnimationClips.AirDash, false, 0.0f, 0.0f);
-                    QueueAnimationController.Control(_player, (int)AnimationClips.Falling, true, 0, 10.0f);
+                    _player.mAnimation.PlayClip((int)PlayerAnimations.AirDash, false, 0.0f, 0.0f);
+                    QueueAnimationController.Control(_player, (int)PlayerAnimations.Falling, true, 0, 10.0f);
 
                     return;
                 }

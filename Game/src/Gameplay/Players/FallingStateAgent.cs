@@ -9,7 +9,6 @@ using BELRAVEL.Dynamics;
 using BELRAVEL.Framework;
 using BELRAVEL.Framework.Graphics;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
-using AnimationClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Gameplay.Players
 {
@@ -63,7 +62,7 @@ namespace Game.Gameplay.Players
             if (_animationBlendTime != FallingStateAgent.DontPlayAnimation)
             {
                 _player.mAnimationController = null;
-                _player.mAnimation.PlayClip((int)AnimationClips.Falling, true, 0.0f, _animationBlendTime);
+                _player.mAnimation.PlayClip((int)PlayerAnimations.Falling, true, 0.0f, _animationBlendTime);
             }
         }
 

@@ -38,7 +38,7 @@ namespace Game.Gameplay.Players
 			if(_animationBlendTime != DontPlayAnimation)
 			{
 				_player.mAnimationController = null;
-				_player.mAnimation.PlayClip(AnimationClipName.Idle, true, 0.0f, _animationBlendTime);
+				_player.mAnimation.PlayClip((int)PlayerAnimations.Idle, true, 0.0f, _animationBlendTime);
 			}
 		}
 

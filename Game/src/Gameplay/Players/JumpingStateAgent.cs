@@ -43,7 +43,7 @@ namespace Game.Gameplay.Players
 			dynamicObject.mImpulse.mForceX = 0.0f;
 
 			_player.mAnimationController = null;
-			_player.mAnimation.PlayClip(AnimationClipName.JumpStart, true, 0.0f, _animationBlendTime);
+			_player.mAnimation.PlayClip((int)PlayerAnimations.Jump, true, 0.0f, _animationBlendTime);
 
 			if(_player.mType == PlayerTypes.Ghost)
 				_player.Play3DCue("EvilPlayerJump");
@@ -72,8 +72,8 @@ namespace Game.Gameplay.Players
 				// The falling state is entered without its own clip because the jump-to-fall clip
 				// and the falling loop queued right after replace it.
 				FallingStateAgent.ControlPlayer(_player, IdlingStateAgent.DontPlayAnimation);
-				_player.mAnimation.PlayClip(AnimationClipName.JumpToFall, false, 0.0f);
-				QueueAnimationController.Control(_player, AnimationClipName.JumpFalling, true, 0.0f);
+				_player.mAnimation.PlayClip((int)PlayerAnimations.JumpToFall, false, 0.0f);
+				QueueAnimationController.Control(_player, (int)PlayerAnimations.Fall, true, 0.0f);
 				return;
 			}
 		}

@@ -32,17 +32,4 @@ namespace Game.Gameplay.Players
         AirDash = DashToFall,
         OneShotCelebrate = Celebrate
     }
-
-    /// <summary>
-    /// Player clip indices under the names the state agents pass uncast to PlayClip and
-    /// QueueAnimationController.Control; each is a PlayerAnimations value.
-    /// </summary>
-    internal static class AnimationClipName
-    {
-        public const ushort Idle = (ushort)PlayerAnimations.Idle;
-        public const ushort JumpStart = (ushort)PlayerAnimations.Jump;
-        public const ushort JumpToFall = (ushort)PlayerAnimations.JumpToFall;
-        public const ushort JumpFalling = (ushort)PlayerAnimations.Fall;
-        public const ushort Revive = (ushort)PlayerAnimations.Fall;
-    }
 }

@@ -43,7 +43,7 @@ namespace Game.Gameplay.Players
 
 			// Play revive animation
 			_player.mAnimationController = null;
-			_player.mAnimation.PlayClip(AnimationClipName.Revive, true, 0.0f, _blendTime);
+			_player.mAnimation.PlayClip((int)PlayerAnimations.Fall, true, 0.0f, _blendTime);
 
 			_player.mState.mStunned.mElapsedTime = 0.0f;
 			_player.mCollidable.mCollisionType = CollisionType.Level;
