@@ -83,7 +83,7 @@ namespace Game.Gameplay.NPCs
             DynamicsScene lDynamicsScene = lGameplayContext.GetWorld("Main").mDynamicsScene;
             // Both the collidable and its attachment are stored on the NPC so ExitState can detach
             // and remove them.
-            _npc.mAttackCollidable = lDynamicsScene.AddCollidable((ushort)CollisionTypes.EnemyAttack, (ushort)0, CollisionResponseType.LocalObject, lCollisionPolygon, ref lDynamicObject.mInternalTransform);
+            _npc.mAttackCollidable = lDynamicsScene.AddCollidable((ushort)CollisionTypes.EnemyAttack, 0, CollisionResponseType.LocalObject, lCollisionPolygon, ref lDynamicObject.mInternalTransform);
             _npc.mAttackCollidableAttachment = lDynamicsScene.AttachCollidable(_npc.mAttackCollidable, lDynamicObject);
             
             float lSpriteEffectScale = 1.1f;

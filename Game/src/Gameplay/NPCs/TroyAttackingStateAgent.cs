@@ -62,7 +62,7 @@ namespace Game.Gameplay.NPCs
             GameplayContext lGameplayContext = _npc.mGameplayContext;
             DynamicsScene lDynamicsScene = lGameplayContext.GetWorld("Main").mDynamicsScene;
             // Stored on the NPC so that ExitState can detach and remove it.
-            _npc.mAttackCollidable = lDynamicsScene.AddCollidable((ushort)CollisionTypes.EnemyAttack, (ushort)0, CollisionResponseType.LocalObject, mInstance.mAttackCollisionPolygon, ref lDynamicObject.mInternalTransform);
+            _npc.mAttackCollidable = lDynamicsScene.AddCollidable((ushort)CollisionTypes.EnemyAttack, 0, CollisionResponseType.LocalObject, mInstance.mAttackCollisionPolygon, ref lDynamicObject.mInternalTransform);
             _npc.mAttackCollidableAttachment = lDynamicsScene.AttachCollidable(_npc.mAttackCollidable, lDynamicObject);
             
             float lSpriteEffectScale = 1.1f;

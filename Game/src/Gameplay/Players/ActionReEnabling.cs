@@ -11,7 +11,7 @@ namespace Game.Gameplay.Players
 		
 		private static IActionReEnabler[] CreateReEnablers()
 		{
-			// Size 9 has to cover every Actions value used as an index; MoveLeft, MoveRight and
+			// ActionsEnd covers every Actions value used as an index; MoveLeft, MoveRight and
 			// Absorb get no re-enabler here.
 			IActionReEnabler[] reEnablers = new IActionReEnabler[(int)Actions.ActionsEnd];
 			

@@ -214,7 +214,7 @@ namespace Game.Gameplay.Players
 			else if (mInvisibleTimeLeft > 0)
 			{
 				mSceneModel.BindMaterial("Aiden", "SkinnedColoredTransparent")[0] = new Vector4(0.4f, 0.4f, 0.4f, 0.5f);
-				if ((byte)mEnergyMode == 0)
+				if (mEnergyMode == EnergyMode.Red)
 					mSceneModel.BindMaterial("Glow", "SkinnedColoredOpaque")[0] = new Vector4(1.0f, 0.5f, 0.5f, 0.0f);
 				else
 					mSceneModel.BindMaterial("Glow", "SkinnedColoredOpaque")[0] = new Vector4(0.2f, 1.0f, 1.0f, 0.0f);
@@ -222,7 +222,7 @@ namespace Game.Gameplay.Players
 			else
 			{
 				mSceneModel.BindMaterial("Aiden", "GBufferSkinned")[0] = new Vector4(1.0f, 0.0f, 0.0f, 0.0f);
-				if ((byte)mEnergyMode == 0)
+				if (mEnergyMode == EnergyMode.Red)
 				{
 					mSceneModel.BindMaterial("Glow", "SkinnedColoredOpaque")[0] = new Vector4(1.0f, 0.5f, 0.5f, 0.0f);
 					mSceneModel.BindMaterial("Aiden", "AidenRed")[0] = new Vector4(0.8f, 0.5f, 0.0f, 0.0f);
