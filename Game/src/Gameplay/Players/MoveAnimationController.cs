@@ -78,12 +78,12 @@ namespace Game.Gameplay.Players
 				float absVelocityX;
 				float xVelocity = _player.mDynamicObject.mVelocity.X;
 				BELRAVELUtil.AbsoluteValue(&xVelocity, out absVelocityX);
-				float percentOfMaxSpeed = 1.0f / MovingStateAgent.MaxMovingSpeed(_player.mType);
-				float temp = percentOfMaxSpeed * absVelocityX;
-				float temp2 = 1.05f * temp;
+				float inverseMaxSpeed = 1.0f / MovingStateAgent.MaxMovingSpeed(_player.mType);
+				float fractionOfMaxSpeed = inverseMaxSpeed * absVelocityX;
+				float extraPlaySpeed = 1.05f * fractionOfMaxSpeed;
 				// Play speed grows with horizontal speed, from 0.95 at rest to 2.0 at max speed;
 				// for example, half of max speed gives 0.95 + 1.05 * 0.5 = 1.475.
-				float playSpeed = 0.95f + temp2;
+				float playSpeed = 0.95f + extraPlaySpeed;
 				anim.mMainClipState.mPlaySpeed = playSpeed;
 
 				if (anim.IsClipPlaying((int)PlayerAnimations.Idle))

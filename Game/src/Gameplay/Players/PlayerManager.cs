@@ -183,15 +183,15 @@ namespace Game.Gameplay.Players
                         var player = playerArray[i];
                         var parentObject = player.mDynamicObject;
 
-                        var attachedModel0 = player.mEnergySphere;
+                        var energySphere = player.mEnergySphere;
                         // Inactive spheres have no collidable or scene model after ExitState, so
                         // updating them is skipped.
-                        if (attachedModel0.mIsActive == true)
-                            attachedModel0.UpdateTransforms(parentObject);
+                        if (energySphere.mIsActive == true)
+                            energySphere.UpdateTransforms(parentObject);
 
-                        var attachedModel1 = player.mLightSphere;
-                        if (attachedModel1.mIsActive == true)
-                            attachedModel1.UpdateTransforms(parentObject);
+                        var lightSphere = player.mLightSphere;
+                        if (lightSphere.mIsActive == true)
+                            lightSphere.UpdateTransforms(parentObject);
 
                         player.mPositionYSampler.AddSample(
                             ref parentObject.mInternalTransform.mTranslation.Y);
