@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 
 using BELRAVEL;
+using BELRAVEL.Content;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
@@ -57,21 +58,21 @@ namespace Game.Gameplay.NPCs
         {
             var dynamicObject = this.mDynamicObject;
 
-            BoundingBox2D mourningBox = new BoundingBox2D();
-            mourningBox.mMinPoint.X = dynamicObject.mInternalTransform.mTranslation.X;
-            mourningBox.mMinPoint.Y = dynamicObject.mInternalTransform.mTranslation.Y - _halfYRange;
-            mourningBox.mMaxPoint.X = dynamicObject.mInternalTransform.mTranslation.X + _xRange;
-            mourningBox.mMaxPoint.Y = dynamicObject.mInternalTransform.mTranslation.Y + _halfYRange;
+            BoundingBox2D rangeBox = new BoundingBox2D();
+            rangeBox.mMinPoint.X = dynamicObject.mInternalTransform.mTranslation.X;
+            rangeBox.mMinPoint.Y = dynamicObject.mInternalTransform.mTranslation.Y - _halfYRange;
+            rangeBox.mMaxPoint.X = dynamicObject.mInternalTransform.mTranslation.X + _xRange;
+            rangeBox.mMaxPoint.Y = dynamicObject.mInternalTransform.mTranslation.Y + _halfYRange;
 
             if( _flipDirection != false )
                 {
-                mourningBox.mMinPoint.X -= _xRange;
-                mourningBox.mMaxPoint.X -= _xRange;
+                rangeBox.mMinPoint.X -= _xRange;
+                rangeBox.mMaxPoint.X -= _xRange;
                 }
 
 
             PlayerManager playerManager = this.mGameplayContext.GetManager<PlayerManager>();
-            return playerManager.GetClosestPlayerInRange( ref dynamicObject.mInternalTransform.mTranslation, ref mourningBox, _playerTypes );
+            return playerManager.GetClosestPlayerInRange( ref dynamicObject.mInternalTransform.mTranslation, ref rangeBox, _playerTypes );
         }
 
 
@@ -80,9 +81,9 @@ namespace Game.Gameplay.NPCs
             World world = this.mGameplayContext.GetWorld( "Main" );
             DynamicsScene dynamicsScene = world.mDynamicsScene;
             int collidedWithTypes = dynamicsScene.GetCollidedWithTypes( this.mCollidable );
-            // Shift binds looser than +, so this is 1 << (mode + 4); e.g. mode 1 gives bit 32.
-            // Energy collision types are assumed to start at bit 16.
-            int energyModeType = 1 << (byte)this.mEnergyMode + 4;
+            // Shift binds looser than +, so this is 1 << (mode + PlayerAttackColor); e.g. mode 1
+            // gives PlayerAttackBlue.
+            int energyModeType = 1 << (byte)this.mEnergyMode + CollisionTypeBases.PlayerAttackColor;
 
 
             if( ( collidedWithTypes & energyModeType ) != 0 )

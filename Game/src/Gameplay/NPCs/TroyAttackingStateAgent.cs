@@ -1,4 +1,5 @@
 using BELRAVEL;
+using BELRAVEL.Content;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework.Graphics;
 using Game.Gameplay.Players;
@@ -61,7 +62,7 @@ namespace Game.Gameplay.NPCs
             GameplayContext lGameplayContext = _npc.mGameplayContext;
             DynamicsScene lDynamicsScene = lGameplayContext.GetWorld("Main").mDynamicsScene;
             // Stored on the NPC so that ExitState can detach and remove it.
-            _npc.mAttackCollidable = lDynamicsScene.AddCollidable((ushort)CollisionLayers.NPC, (ushort)0, CollisionResponseType.LocalObject, mInstance.mAttackCollisionPolygon, ref lDynamicObject.mInternalTransform);
+            _npc.mAttackCollidable = lDynamicsScene.AddCollidable((ushort)CollisionTypes.EnemyAttack, 0, CollisionResponseType.LocalObject, mInstance.mAttackCollisionPolygon, ref lDynamicObject.mInternalTransform);
             _npc.mAttackCollidableAttachment = lDynamicsScene.AttachCollidable(_npc.mAttackCollidable, lDynamicObject);
             
             float lSpriteEffectScale = 1.1f;
@@ -119,8 +120,8 @@ namespace Game.Gameplay.NPCs
                     
                     Transform lAbsoluteTransform = new Transform();
                     Transform.Combine(ref lRelativeTransform, ref _npc.mDynamicObject.mDisplayTransform, ref lAbsoluteTransform);
-                    float lTimeTillLinger = 0.0f;
-                    _npc.mGameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffect("Cloud", ref lAbsoluteTransform.mTranslation, ref lAbsoluteTransform.mScale, ref lTimeTillLinger);
+                    float lRoll = 0.0f;
+                    _npc.mGameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffect("Cloud", ref lAbsoluteTransform.mTranslation, ref lAbsoluteTransform.mScale, ref lRoll);
                     _npc.mState.mMovingToTarget.mTimeTillNextSpriteEffect = 300.0f;
                 }
 

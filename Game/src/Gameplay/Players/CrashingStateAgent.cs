@@ -9,7 +9,6 @@ using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
 using Microsoft.Xna.Framework.Input;
-using AnimationClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Gameplay.Players
 {
@@ -41,7 +40,7 @@ namespace Game.Gameplay.Players
             // player state
             //
             _player.mStateAgent = mInstance;
-            _player.mState.mCrashing.mDeltaTime = 0;
+            _player.mState.mCrashing.mElapsedTime = 0;
 
             // physics
             //
@@ -58,7 +57,7 @@ namespace Game.Gameplay.Players
             // aniamtion
             //
             _player.mAnimationController = null;
-            _player.mAnimation.PlayClip((int)AnimationClips.Falling, true, 0.0f, 0);
+            _player.mAnimation.PlayClip((int)PlayerAnimations.Falling, true, 0.0f, 0);
 
             var context = _player.mGameplayContext;
 
@@ -132,9 +131,9 @@ namespace Game.Gameplay.Players
             if (_player.ShouldPerformAction(Actions.SwitchEnergyMode) == true)
                 _player.SwitchEnergyMode();
 
-            _player.mState.mCrashing.mDeltaTime += _deltaTime;
+            _player.mState.mCrashing.mElapsedTime += _deltaTime;
             // Falls with a blend time of 50 after 400 accumulated time units.
-            if (_player.mState.mCrashing.mDeltaTime > 400.0f)
+            if (_player.mState.mCrashing.mElapsedTime > 400.0f)
                 FallingStateAgent.ControlPlayer(_player, 50.0f);
         }
     }

@@ -8,7 +8,6 @@ using BELRAVEL.Framework;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using Animation = BELRAVEL.Framework.Graphics.Animation;
-using AnimationClips = Game.Gameplay.Players.PlayerAnimations;
 
 namespace Game.Gameplay.Players
 {
@@ -74,7 +73,7 @@ namespace Game.Gameplay.Players
             // aniamtion
             //
             _player.mAnimationController = null;
-            _player.mAnimation.PlayClip((int)AnimationClips.Dash, true, 0.0f, 0.0f);
+            _player.mAnimation.PlayClip((int)PlayerAnimations.Dash, true, 0.0f, 0.0f);
 
             // set state
             //
@@ -83,10 +82,10 @@ namespace Game.Gameplay.Players
             _player.mState.mDashing.mDashTime = 0.0f;
             if (_player.mType == PlayerTypes.Human)
             {
-                // For the human, the collision type is set by energy mode (bit 4 plus the mode),
+                // For the human, the collision type is set by energy mode (the mode's attack bit),
                 // so only matching energy treats the dash as that colour. ExitState restores it
                 // through UpdateCollisionTypes.
-                _player.mCollidable.mCollisionType = (ushort)(1 << ((int)_player.mEnergyMode + 4));
+                _player.mCollidable.mCollisionType = (ushort)(1 << ((int)_player.mEnergyMode + CollisionTypeBases.PlayerAttackColor));
                 _player.mGameplayContext.mFollowXCamera.mTargetOffset.Z = 13.0f;
             }
 
@@ -135,7 +134,7 @@ namespace Game.Gameplay.Players
 
             if (_player.mType == PlayerTypes.Human)
             {
-                _player.mCollidable.mCollisionType = (ushort)(1 << ((int)_player.mEnergyMode + 4));
+                _player.mCollidable.mCollisionType = (ushort)(1 << ((int)_player.mEnergyMode + CollisionTypeBases.PlayerAttackColor));
                 // The human drains about one point per 80 time units while dashing, and the
                 // collision type is reapplied after any mode switch.
                 _player.UpdateEnergy(
@@ -158,9 +157,9 @@ namespace Game.Gameplay.Players
                     ExitState(_player);
                     // A blend time of -1 means DontPlayAnimation, so falling keeps the one-shot
                     // AirDash clip; the queue then blends into the falling loop.
-                    FallingStateAgent.ControlPlayer(_player, -1);
-                    _player.mAnimation.PlayClip((int)AnimationClips.AirDash, false, 0.0f, 0.0f);
-                    QueueAnimationController.Control(_player, (int)AnimationClips.Falling, true, 0, 10.0f);
+                    FallingStateAgent.ControlPlayer(_player, FallingStateAgent.DontPlayAnimation);
+                    _player.mAnimation.PlayClip((int)PlayerAnimations.AirDash, false, 0.0f, 0.0f);
+                    QueueAnimationController.Control(_player, (int)PlayerAnimations.Falling, true, 0, 10.0f);
 
                     return;
                 }

@@ -39,7 +39,7 @@ namespace Game.Gameplay.Players
 		public IAnimationController mAnimationController;
 		public AnimationControllerState mAnimationControllerState;
 
-		public Microsoft.Xna.Framework.Audio.Cue mCurrentCue;
+		public Cue mCurrentCue;
 
 		internal Player(GameplayContext _gameplayContext, ushort _containerIndex)
 			: base(_gameplayContext, _containerIndex)
@@ -60,7 +60,7 @@ namespace Game.Gameplay.Players
 				return false;
 
 			// Check if enough energy exists for the action
-			if ((_action == Actions.DashLeft || _action == Actions.DashRight) && mEnergyPoints < 2)
+			if ((_action == Actions.DashLeft || _action == Actions.DashRight) && mEnergyPoints < DashingStateAgent.DashEnergy)
 				return false;
 			else if (_action == Actions.Absorb && mEnergyPoints == 0)
 				return false;
@@ -72,10 +72,9 @@ namespace Game.Gameplay.Players
 		{
 			float minMaxDelta;
 			mPositionYSampler.GetMinMaxDelta(out minMaxDelta);
-			DynamicObject obj = mDynamicObject;
 			// Falling needs a spread of more than FallingDeltaThreshold among the sampled Y
 			// positions along with a downward velocity, so brief jitter is not counted.
-			return minMaxDelta > FallingDeltaThreshold && obj.mVelocity.Y < 0;
+			return minMaxDelta > FallingDeltaThreshold && mDynamicObject.mVelocity.Y < 0;
 		}
 		
 		public bool PollForDamage()
@@ -86,10 +85,10 @@ namespace Game.Gameplay.Players
 
 			int collisionTypeBits;
 
-			// Damage comes from collision bit 9 or from the opposite-energy bit, 10 plus the other
-			// mode; for example, mode 0 checks bit 11.
+			// Damage comes from an enemy attack or from the opposite-energy projectile bit; for
+			// example, mode 0 checks ProjectileBlue.
 			int oppositeMode = ((byte)mEnergyMode + 1) % 2;
-			collisionTypeBits = (1 << (oppositeMode + 10)) | (1 << 9);
+			collisionTypeBits = (1 << (oppositeMode + CollisionTypeBases.ProjectileColor)) | (int)CollisionTypes.EnemyAttack;
 
 			int collidedWithTypes = mGameplayContext.GetWorld("Main").mDynamicsScene.GetCollidedWithTypes(mCollidable);
 
@@ -105,11 +104,10 @@ namespace Game.Gameplay.Players
 			{
 				int collidedWithTypes = mGameplayContext.GetWorld("Main").mDynamicsScene.GetCollidedWithTypes(mCollidable);
 
-				// The position is saved only when bit 15 is not touched.
-				if ((collidedWithTypes & (1 << 15)) == 0)
+				// The position is saved only when no unsafe environment is touched.
+				if ((collidedWithTypes & (int)CollisionTypes.UnsafeEnvironment) == 0)
 				{
-					DynamicObject obj = mDynamicObject;
-					mGameplayContext.mSavedSafePosition = new Vector2(obj.mInternalTransform.mTranslation.X, obj.mInternalTransform.mTranslation.Y);
+					mGameplayContext.mSavedSafePosition = new Vector2(mDynamicObject.mInternalTransform.mTranslation.X, mDynamicObject.mInternalTransform.mTranslation.Y);
 				}
 			}
 		}
@@ -151,8 +149,6 @@ namespace Game.Gameplay.Players
 
 		public void SwitchEnergyMode()
 		{
-			GameplayContext context = mGameplayContext;
-			
 			// Changing energy is disabled until the re-enabler sees the input released.
 			mActionDisabledFlags |= ActionDisabledFlags.ChangeEnergy;
 
@@ -175,12 +171,10 @@ namespace Game.Gameplay.Players
 				lightEffectPointLightData = new Vector4(0.4f, 2.0f, 2.0f, 0);
 			}
 
-			DynamicObject obj = mDynamicObject;
-
 			float spriteScale = 1.1f;
-			Vector3 spriteTranslation = obj.mDisplayTransform.mTranslation;
+			Vector3 spriteTranslation = mDynamicObject.mDisplayTransform.mTranslation;
 			spriteTranslation.Y += 1;
-			SpriteEffectManager spriteEffectManager = context.GetManager<SpriteEffectManager>();
+			SpriteEffectManager spriteEffectManager = mGameplayContext.GetManager<SpriteEffectManager>();
 			spriteEffectManager.AddSpriteEffectRandomRoll(flashEffectName, ref spriteTranslation, ref spriteScale);
 			spriteEffectManager.AddSpriteEffectRandomRoll(sparkEffectName, ref spriteTranslation, ref spriteScale);
 
@@ -189,13 +183,13 @@ namespace Game.Gameplay.Players
 			posTransform.mOrientation = Quaternion.Identity;
 			posTransform.mScale = 6;
 			Transform displayTransform = default(Transform);
-			Transform.Combine(ref posTransform, ref obj.mDisplayTransform, ref displayTransform);
+			Transform.Combine(ref posTransform, ref mDynamicObject.mDisplayTransform, ref displayTransform);
 
 			// The light radius is 0.8 of the combined display scale; scale 6 on a unit display
 			// scale gives 4.8.
 			lightEffectPointLightData.W = displayTransform.mScale * 0.8f;
 			Vector4 lightEffectSpotLightData = new Vector4(0, 0, 0, lightEffectPointLightData.W);
-			LightEffectManager lightEffectManager = context.GetManager<LightEffectManager>();
+			LightEffectManager lightEffectManager = mGameplayContext.GetManager<LightEffectManager>();
 			lightEffectManager.AddLightEffect(ref displayTransform, 500.0f, ref lightEffectPointLightData, ref lightEffectSpotLightData);
 
 			// Collisions are updated before materials, so the new mode decides at once which
@@ -220,7 +214,7 @@ namespace Game.Gameplay.Players
 			else if (mInvisibleTimeLeft > 0)
 			{
 				mSceneModel.BindMaterial("Aiden", "SkinnedColoredTransparent")[0] = new Vector4(0.4f, 0.4f, 0.4f, 0.5f);
-				if ((byte)mEnergyMode == 0)
+				if (mEnergyMode == EnergyMode.Red)
 					mSceneModel.BindMaterial("Glow", "SkinnedColoredOpaque")[0] = new Vector4(1.0f, 0.5f, 0.5f, 0.0f);
 				else
 					mSceneModel.BindMaterial("Glow", "SkinnedColoredOpaque")[0] = new Vector4(0.2f, 1.0f, 1.0f, 0.0f);
@@ -228,7 +222,7 @@ namespace Game.Gameplay.Players
 			else
 			{
 				mSceneModel.BindMaterial("Aiden", "GBufferSkinned")[0] = new Vector4(1.0f, 0.0f, 0.0f, 0.0f);
-				if ((byte)mEnergyMode == 0)
+				if (mEnergyMode == EnergyMode.Red)
 				{
 					mSceneModel.BindMaterial("Glow", "SkinnedColoredOpaque")[0] = new Vector4(1.0f, 0.5f, 0.5f, 0.0f);
 					mSceneModel.BindMaterial("Aiden", "AidenRed")[0] = new Vector4(0.8f, 0.5f, 0.0f, 0.0f);
@@ -247,26 +241,25 @@ namespace Game.Gameplay.Players
 			
 			if (mType == PlayerTypes.Ghost)
 			{
-				collidable.mCollisionType = (ushort)GameCollisionTypes.Ghost;
-				collidable.mCollidesWithTypes = (ushort)(GameCollisionTypes.Collectible | GameCollisionTypes.Static | GameCollisionTypes.SafePosition);
+				collidable.mCollisionType = (ushort)CollisionTypes.Ghost;
+				collidable.mCollidesWithTypes = (ushort)(CollisionTypes.InteractiveObject | CollisionTypes.Environment | CollisionTypes.UnsafeEnvironment);
 			}
 			else if (mInvisibleTimeLeft > 0)
 			{
-				collidable.mCollisionType = (ushort)GameCollisionTypes.TempInvisible;
-				collidable.mCollidesWithTypes = (ushort)(GameCollisionTypes.Collectible | GameCollisionTypes.Static | GameCollisionTypes.SafePosition);
+				collidable.mCollisionType = (ushort)CollisionTypes.PlayerNoColor;
+				collidable.mCollidesWithTypes = (ushort)(CollisionTypes.InteractiveObject | CollisionTypes.Environment | CollisionTypes.UnsafeEnvironment);
 			}
 			else
 			{
-				// Collides with the opposite-energy enemy bit, 10 plus the other mode; mode 0
-				// gives bit 11.
-				int bitOffset = 10 + (((int)mEnergyMode + 1) % 2);
+				// Collides with the opposite-energy projectile bit; mode 0 gives ProjectileBlue.
+				int bitOffset = CollisionTypeBases.ProjectileColor + (((int)mEnergyMode + 1) % 2);
 
-				collidable.mCollidesWithTypes = (ushort)((int)(GameCollisionTypes.Enemy | GameCollisionTypes.Static |
-					GameCollisionTypes.SafePosition | GameCollisionTypes.Collectible | 
-					GameCollisionTypes.Floating | GameCollisionTypes.Active) | (1 << bitOffset));   //blue or red opposite enemy
+				collidable.mCollidesWithTypes = (ushort)((int)(CollisionTypes.EnemyRed | CollisionTypes.EnemyBlue | CollisionTypes.Environment |
+					CollisionTypes.UnsafeEnvironment | CollisionTypes.InteractiveObject | 
+					CollisionTypes.EnemyNoColor | CollisionTypes.EnemyAttack) | (1 << bitOffset));   //blue or red opposite enemy
 
-				// The player's own type is bit mode + 1, giving 2 or 4.
-				collidable.mCollisionType = (ushort)(1 << ((int)mEnergyMode + 1));  // blue (2) or red (4) for now
+				// The player's own type is bit PlayerColor + mode, giving 2 or 4.
+				collidable.mCollisionType = (ushort)(1 << ((int)mEnergyMode + CollisionTypeBases.PlayerColor));  // blue (2) or red (4) for now
 			}
 		}
 	}

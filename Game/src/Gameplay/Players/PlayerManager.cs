@@ -183,15 +183,15 @@ namespace Game.Gameplay.Players
                         var player = playerArray[i];
                         var parentObject = player.mDynamicObject;
 
-                        var attachedModel0 = player.mEnergySphere;
+                        var energySphere = player.mEnergySphere;
                         // Inactive spheres have no collidable or scene model after ExitState, so
                         // updating them is skipped.
-                        if (attachedModel0.mIsActive == true)
-                            attachedModel0.UpdateTransforms(parentObject);
+                        if (energySphere.mIsActive == true)
+                            energySphere.UpdateTransforms(parentObject);
 
-                        var attachedModel1 = player.mLightSphere;
-                        if (attachedModel1.mIsActive == true)
-                            attachedModel1.UpdateTransforms(parentObject);
+                        var lightSphere = player.mLightSphere;
+                        if (lightSphere.mIsActive == true)
+                            lightSphere.UpdateTransforms(parentObject);
 
                         player.mPositionYSampler.AddSample(
                             ref parentObject.mInternalTransform.mTranslation.Y);
@@ -341,7 +341,7 @@ namespace Game.Gameplay.Players
                         // re-enable disabled actions
                         //
                         for (int j = 1, bitMask = 1 << 1;
-                             j < 9;
+                             j < (int)Actions.ActionsEnd;
                              ++j, bitMask = bitMask << 1)
                         {
                             bool actionDisabled = ((ushort)player.mActionDisabledFlags & (ushort)bitMask) != 0;
