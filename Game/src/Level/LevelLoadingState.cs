@@ -127,12 +127,12 @@ namespace Game.Level
             gameplayContext.GetManager<LightEffectManager>().Reset();
 
             // --- queue asset loads
-            List<String> globalTextureUrlQueue = new List<String>();
+            List<String> materialLibraryUrls = new List<String>();
             AssetRequestBatch nonWorldBatch = mNonWorldAssetBatch;
             playerManager.RequestAssets(nonWorldBatch);
             npcManager.RequestAssets(nonWorldBatch);
             propManager.RequestAssets(nonWorldBatch);
-            gameplayContext.GetManager<SpriteEffectManager>().RequestAssets(nonWorldBatch, globalTextureUrlQueue);
+            gameplayContext.GetManager<SpriteEffectManager>().RequestAssets(nonWorldBatch, materialLibraryUrls);
             gameplayContext.GetManager<LightEffectManager>().RequestAssets(nonWorldBatch);
             gameplayContext.GetManager<ProjectileManager>().RequestAssets(nonWorldBatch);
             parent.mWorldProcessor.RequestAssets(nonWorldBatch);
@@ -141,7 +141,7 @@ namespace Game.Level
             BELRAVEL.Singleton<AssetManager>.GetInstance().AddRequestBatch(nonWorldBatch);
 
             gameplayContext.GetWorldLayer("HUD").CreateAssetRequests(null);
-            gameplayContext.GetWorldLayer("Main").CreateAssetRequests(globalTextureUrlQueue);
+            gameplayContext.GetWorldLayer("Main").CreateAssetRequests(materialLibraryUrls);
             gameplayContext.GetWorldLayer("Background").CreateAssetRequests(null);
             gameplayContext.GetWorldLayer("PauseMenu").CreateAssetRequests(null);
             gameplayContext.GetWorldLayer("WinMenu").CreateAssetRequests(null);

@@ -76,17 +76,17 @@ namespace Game.LevelSelect
             gameplayContext.GetManager<SpriteEffectManager>().Reset();
             gameplayContext.GetManager<LightEffectManager>().Reset();
 
-            List<string> meshSetNames = new List<string>();
+            List<string> materialLibraryUrls = new List<string>();
             AssetRequestBatch batch = mNonWorldAssetBatch;
-            // Meshes named by the sprite effect manager are passed to the main world so it
-            // requests them in the same flush.
+            // Material libraries named by the sprite effect manager are passed to the main world so
+            // it requests them in the same flush.
             gameplayContext.GetManager<PlayerManager>().RequestAssets(batch);
-            gameplayContext.GetManager<SpriteEffectManager>().RequestAssets(batch, meshSetNames);
+            gameplayContext.GetManager<SpriteEffectManager>().RequestAssets(batch, materialLibraryUrls);
             gameplayContext.GetManager<LightEffectManager>().RequestAssets(batch);
             Singleton<AssetManager>.GetInstance().AddRequestBatch(batch);
 
             gameplayContext.GetWorldLayer("HUD").CreateAssetRequests(null);
-            gameplayContext.GetWorldLayer("Main").CreateAssetRequests(meshSetNames);
+            gameplayContext.GetWorldLayer("Main").CreateAssetRequests(materialLibraryUrls);
             gameplayContext.GetWorldLayer("Background").CreateAssetRequests(null);
             gameplayContext.GetWorldLayer("QuitMenu").CreateAssetRequests(null);
             Singleton<AssetManager>.GetInstance().FlushRequestBatches(parent.mAssetSession);
