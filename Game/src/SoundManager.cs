@@ -58,12 +58,12 @@ namespace Game
         {
             AudioListener listener = mListener;
             listener.Position = _cameraPosition;
-            listener.Forward = GetFowardVector(ref _cameraOrientation);
+            listener.Forward = GetForwardVector(ref _cameraOrientation);
             listener.Up = GetUpVector(ref _cameraOrientation);
 
             AudioEmitter emitter = mEmitter;
             emitter.Position = _emitterPosition;
-            emitter.Forward = GetFowardVector(ref _emitterOrientation);
+            emitter.Forward = GetForwardVector(ref _emitterOrientation);
             emitter.Up = GetUpVector(ref _emitterOrientation);
 
             _cue.Apply3D(listener, emitter);
@@ -89,7 +89,7 @@ namespace Game
         /// Rotates (0,0,-1) by the quaternion; the identity gives (0,0,-1), the XNA forward
         /// direction.
         /// </summary>
-        private static Vector3 GetFowardVector(ref Quaternion _orientation)
+        private static Vector3 GetForwardVector(ref Quaternion _orientation)
         {
             return new Vector3(
                 -2f * (_orientation.X * _orientation.Z + _orientation.W * _orientation.Y),

@@ -70,7 +70,7 @@ namespace Game
         /// </summary>
         protected void ProcessTags()
         {
-            Dictionary<string, string> staticArgumentDictionary = new Dictionary<string, string>();
+            Dictionary<string, string> argumentDictionary = new Dictionary<string, string>();
 
             // Process static tags
             GameplayContext gameplayContext = this.mGameplayContext;
@@ -87,10 +87,10 @@ namespace Game
 
                 if (!String.IsNullOrEmpty(tag))
                 {
-                    staticArgumentDictionary.Clear();
+                    argumentDictionary.Clear();
                     this.ProcessStaticModelTag(gameWorld.mWorldStaticModels[
-                        staticModel.mIdentifier], World.ParseTag(tag, staticArgumentDictionary),
-                        staticArgumentDictionary);
+                        staticModel.mIdentifier], World.ParseTag(tag, argumentDictionary),
+                        argumentDictionary);
                 }
             }
 
@@ -104,10 +104,10 @@ namespace Game
 
                 if (!String.IsNullOrEmpty(tag))
                 {
-                    staticArgumentDictionary.Clear();
+                    argumentDictionary.Clear();
                     this.ProcessDynamicModelTag(gameWorld.mWorldDynamicModels[
-                        dynamicModel.mIdentifier], World.ParseTag(tag, staticArgumentDictionary),
-                        staticArgumentDictionary);
+                        dynamicModel.mIdentifier], World.ParseTag(tag, argumentDictionary),
+                        argumentDictionary);
                 }
             }
         }

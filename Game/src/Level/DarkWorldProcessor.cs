@@ -37,7 +37,7 @@ namespace Game.Level
             // GetPlayer is called.
             base.ProcessAfterLoad();
 
-            BELRAVELModel _sphereModel = mSphereModel.mValue;
+            BELRAVELModel sphereModel = mSphereModel.mValue;
 
             GameplayContext context = mGameplayContext;
             World mainWorld = context.GetWorld("Main");
@@ -56,12 +56,12 @@ namespace Game.Level
 
             // Frustum culling is off so the light still draws when its bounds are judged off
             // screen.
-            DynamicModel lightSphereModel = mainWorld.mGraphicsScene.AddDynamicModel(_sphereModel.mModel,
-                                                                                     _sphereModel.mMeshPartNames,
-                                                                                     _sphereModel.mSkinned,
+            DynamicModel lightSphereModel = mainWorld.mGraphicsScene.AddDynamicModel(sphereModel.mModel,
+                                                                                     sphereModel.mMeshPartNames,
+                                                                                     sphereModel.mSkinned,
                                                                                      RenderOptions.NoFrustumCulling,
                                                                                      lightSphereTransform,
-                                                                                     ref _sphereModel.mBoundingSphere);
+                                                                                     ref sphereModel.mBoundingSphere);
 
             lightSphereModel.ClearMaterials();
             // The material value is bound by reference, so writing lightColor changes the material

@@ -95,11 +95,11 @@ namespace Game.Level
                 energySphere.mSceneModel = energySphereModel;
             }
 
-            SceneModel spereModel = energySphere.mSceneModel;
+            SceneModel sphereModel = energySphere.mSceneModel;
             // The materials are rebound either way so a reused shield also takes the fixed 0.4
             // alpha.
-            spereModel.ClearMaterials();
-            ref Vector4 sphereColor = ref spereModel.BindMaterial("ABShield", "Aiden_Shield")[0];
+            sphereModel.ClearMaterials();
+            ref Vector4 sphereColor = ref sphereModel.BindMaterial("ABShield", "Aiden_Shield")[0];
             sphereColor = new Vector4(1f, 1f, 1f, 0.4f);
 
             // Lower the music volume

@@ -19,7 +19,7 @@ namespace Game.Level
         /// </summary>
         private const float DelayAtTrinketTime = 1e003f;
 
-        private const float DelatAtPlayerTime = 200f;
+        private const float DelayAtPlayerTime = 200f;
 
         private readonly LevelRunningState mResumedState;
 
@@ -154,7 +154,7 @@ namespace Game.Level
             }
 
             // Delay for a little while
-            return new LevelDelayState(mParent, mResumedState, DelatAtPlayerTime, LevelDelayOptions.None);
+            return new LevelDelayState(mParent, mResumedState, DelayAtPlayerTime, LevelDelayOptions.None);
         }
     }
 }

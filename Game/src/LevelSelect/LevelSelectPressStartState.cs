@@ -38,9 +38,9 @@ namespace Game.LevelSelect
                 get { return (LoadTaskResult)mResult; }
             }
 
-            public PersistentDataLoadTask(PersistentData _persistantData)
+            public PersistentDataLoadTask(PersistentData _persistentData)
             {
-                mPersistentData = _persistantData;
+                mPersistentData = _persistentData;
                 mResult = (int)LoadTaskResult.None;
             }
 
@@ -117,8 +117,8 @@ namespace Game.LevelSelect
 
             World hudWorld = gameplayContext.GetWorld("HUD");
             Vector3 cameraPosition = new Vector3(-18.2f, 0.4f, 3.92f);
-            Quaternion cameraOritentation = new Quaternion(0f, 0f, 0f, 1f);
-            hudWorld.mGraphicsScene.mCamera = new FixedCamera(ref cameraPosition, ref cameraOritentation);
+            Quaternion cameraOrientation = new Quaternion(0f, 0f, 0f, 1f);
+            hudWorld.mGraphicsScene.mCamera = new FixedCamera(ref cameraPosition, ref cameraOrientation);
 
             mPressStartModelMaterialInputs = hudWorld.mWorldStaticModels["PressStart"].mStaticModel.GetMaterialBindingInputs("PressSTart", "PressStart");
             // The prompt starts transparent and fades in over ButtonFadeInTime (2000 ms) once
@@ -248,11 +248,11 @@ namespace Game.LevelSelect
             return false;
         }
 
-        private void DeviceSelected(IAsyncResult result)
+        private void DeviceSelected(IAsyncResult _result)
         {
             // A null device means the selector was cancelled, so the screen goes back to waiting
             // for a press.
-            StorageDevice storageDevice = StorageDevice.EndShowSelector(result);
+            StorageDevice storageDevice = StorageDevice.EndShowSelector(_result);
             if(storageDevice != null)
             {
                 MainState mainState = mParent.mParent;

@@ -38,10 +38,10 @@ namespace Game.LevelSelect
             world.mGraphicsScene.mCamera = new FixedCamera(ref cameraPosition, ref cameraOrientation);
 
             AudioEngine audioEngine = soundManager.mAudioEngine;
-            AudioCategory audioCategory = audioEngine.GetCategory("Music");
-            audioCategory.SetVolume(0.3f);
-            AudioCategory audioCategory1 = audioEngine.GetCategory("Default");
-            audioCategory1.SetVolume(0.0f);
+            AudioCategory musicCategory = audioEngine.GetCategory("Music");
+            musicCategory.SetVolume(0.3f);
+            AudioCategory defaultCategory = audioEngine.GetCategory("Default");
+            defaultCategory.SetVolume(0.0f);
             Vibration vibration = gameplayContext.Vibration;
             // Vibration is paused for as long as the menu is up.
             vibration.Pause();
@@ -54,7 +54,7 @@ namespace Game.LevelSelect
             GameMenu gameMenu = this.mGameMenu;
             // The menu result is taken first so the scenes below still update on the frame a
             // choice is made.
-            GameMenuResult gameMenu2 = gameMenu.Update(ref _deltaTime);
+            GameMenuResult result = gameMenu.Update(ref _deltaTime);
 
             LevelSelectState levelSelectState = this.mParent;
             GameplayContext gameplayContext = levelSelectState.mGameplayContext;
@@ -73,22 +73,22 @@ namespace Game.LevelSelect
 
             // Main and background scenes get a zero time step so they redraw without animating;
             // only the quit menu scene advances.
-            float deltaTime = 0.0f;
+            float zeroTime = 0.0f;
             quitMenuWorld.mGraphicsScene.Update(ref _deltaTime);
-            gameWorld.mGraphicsScene.Update(ref deltaTime);
-            backgroundWorld.mGraphicsScene.Update(ref deltaTime);
+            gameWorld.mGraphicsScene.Update(ref zeroTime);
+            backgroundWorld.mGraphicsScene.Update(ref zeroTime);
 
             SoundManager soundManager = levelSelectState.mParent.mSoundManager;
 
-            switch (gameMenu2)
+            switch (result)
             {
                 case GameMenuResult.Confirm:
                 {
                     AudioEngine audioEngine = soundManager.mAudioEngine;
-                    AudioCategory audioCategory = audioEngine.GetCategory("Music");
-                    audioCategory.SetVolume(1.0f);
-                    AudioCategory audioCategory1 = audioEngine.GetCategory("Default");
-                    audioCategory1.SetVolume(1.0f);
+                    AudioCategory musicCategory = audioEngine.GetCategory("Music");
+                    musicCategory.SetVolume(1.0f);
+                    AudioCategory defaultCategory = audioEngine.GetCategory("Default");
+                    defaultCategory.SetVolume(1.0f);
 
                     switch (gameMenu.Selection)
                     {
@@ -105,10 +105,10 @@ namespace Game.LevelSelect
                 case GameMenuResult.Cancel:
                 {
                     AudioEngine audioEngine = soundManager.mAudioEngine;
-                    AudioCategory audioCategory = audioEngine.GetCategory("Music");
-                    audioCategory.SetVolume(1.0f);
-                    AudioCategory audioCategory2 = audioEngine.GetCategory("Default");
-                    audioCategory2.SetVolume(1.0f);
+                    AudioCategory musicCategory = audioEngine.GetCategory("Music");
+                    musicCategory.SetVolume(1.0f);
+                    AudioCategory defaultCategory = audioEngine.GetCategory("Default");
+                    defaultCategory.SetVolume(1.0f);
 
                     return new LevelSelectDelayState(levelSelectState, this.mResumedState, 250.0f);
                 }

@@ -49,9 +49,9 @@ namespace Game.LevelSelect
                 }
             }
 
-            public PersistentDataSaveTask(PersistentData _persistantData)
+            public PersistentDataSaveTask(PersistentData _persistentData)
             {
-                this.mPersistentData = _persistantData;
+                this.mPersistentData = _persistentData;
                 this.mResult = (int)SaveTaskResult.None;
             }
 
@@ -172,9 +172,9 @@ namespace Game.LevelSelect
         /// <summary>
         /// Called from the selector's async completion; a null device means the player cancelled.
         /// </summary>
-        void DeviceSelected(IAsyncResult result)
+        void DeviceSelected(IAsyncResult _result)
         {
-            StorageDevice storageDevice = StorageDevice.EndShowSelector(result);
+            StorageDevice storageDevice = StorageDevice.EndShowSelector(_result);
 
             if (storageDevice != null)
             {

@@ -51,7 +51,7 @@ namespace Game.LevelSelect
 
             player.mAnimation.SetPlayState(false);
 
-            SceneModel playerShied;
+            SceneModel playerShield;
             AttachedModel playerEnergySphere = player.mEnergySphere;
             // If the shield is not up, a shield model is created around the player so the warp has
             // a sphere to show.
@@ -63,21 +63,21 @@ namespace Game.LevelSelect
                 playerEnergySphere.mOffset.mScale = 2.8f;
                 playerEnergySphere.UpdateTransforms(player.mDynamicObject);
 
-                playerShied = gameplayContext.GetWorld("Main").mGraphicsScene.AddDynamicModel(
+                playerShield = gameplayContext.GetWorld("Main").mGraphicsScene.AddDynamicModel(
                     shield.mModel, shield.mMeshPartNames, shield.mSkinned, RenderOptions.CastShadow,
                     playerEnergySphere.mTransformedObject, ref shield.mBoundingSphere);
 
                 playerEnergySphere.mIsActive = true;
-                playerEnergySphere.mSceneModel = playerShied;
+                playerEnergySphere.mSceneModel = playerShield;
             }
             else
             {
-                playerShied = playerEnergySphere.mSceneModel;
+                playerShield = playerEnergySphere.mSceneModel;
             }
 
-            playerShied.ClearMaterials();
+            playerShield.ClearMaterials();
             // Alpha 0.4 renders the shield translucent.
-            playerShied.BindMaterial("ABShield", "Aiden_Shield")[0] = new Vector4(1.0f, 1.0f, 1.0f, 0.4f);
+            playerShield.BindMaterial("ABShield", "Aiden_Shield")[0] = new Vector4(1.0f, 1.0f, 1.0f, 0.4f);
 
             player.mCurrentCue = player.Play3DCue("Warp");
         }

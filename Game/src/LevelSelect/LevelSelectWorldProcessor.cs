@@ -34,12 +34,12 @@ namespace Game.LevelSelect
             {
                 // Terminals are static colliders, so the player can stand on them.
                 _staticModel.mCollidable.mResponseType = CollisionResponseType.Static;
-                Prop tempProp = gameplayContext.GetManager<PropManager>().AddProp(_staticModel.mStaticModel,
+                Prop terminalProp = gameplayContext.GetManager<PropManager>().AddProp(_staticModel.mStaticModel,
                     _staticModel.mAnimation, null, _staticModel.mCollidable, null);
 
                 // menuIndex is parsed culture-invariant and must fit a byte; a missing or bad
                 // value throws during load.
-                TerminalStateAgent.ControlProp(tempProp,
+                TerminalStateAgent.ControlProp(terminalProp,
                     Byte.Parse(_argumentDictionary["menuIndex"], CultureInfo.InvariantCulture));
 
                 return;

@@ -26,13 +26,13 @@ namespace Game.OutroStory
             }
 
             OutroStoryState ourParent = mParent;
-            MainState parentParent = ourParent.mParent;
+            MainState mainState = ourParent.mParent;
             
             // A dedicated session lets OutroStoryState free all of these assets together on
             // dispose.
             AssetSession newSession = assetManager.GetNewSession();
             ourParent.mWorld = new World(
-                parentParent.mGraphicsDevice, parentParent.mThreadCoworker, newSession,
+                mainState.mGraphicsDevice, mainState.mThreadCoworker, newSession,
                 ref worldDefinition.mGraphicsSceneParams,
                 ref worldDefinition.mDynamicsSceneParams,
                 ref worldDefinition.mSpacePartitionParams);
