@@ -64,9 +64,9 @@ namespace Game.Level
             mainWorld.mGraphicsScene.mRenderEnabled = true;
             backgroundWorld.mGraphicsScene.mRenderEnabled = true;
             
-            // Fixed physics step of 5 time units; LevelRunningState's accumulator uses the same 5,
-            // so both must change together.
-            Single timeStep = 5.0f;
+            // Fixed physics step of 5 time units, the same step LevelRunningState's accumulator
+            // uses.
+            Single timeStep = MainState.GameplayFixedDelta;
             mainWorld.mDynamicsScene.SetFixedDeltaTime(ref timeStep);
             backgroundWorld.mDynamicsScene.SetFixedDeltaTime(ref timeStep);
             hudWorld.mDynamicsScene.SetFixedDeltaTime(ref timeStep);

@@ -58,9 +58,9 @@ namespace Game.Level
             GameplayInput playerInput = gameplayContext.Input;
             
             mDeltaTimeAccumulator += _deltaTime;
-            while (mDeltaTimeAccumulator >= 5.0f)
+            while (mDeltaTimeAccumulator >= MainState.GameplayFixedDelta)
             {
-                mDeltaTimeAccumulator -= 5.0f;
+                mDeltaTimeAccumulator -= MainState.GameplayFixedDelta;
 
                 dynamicsScene.PrepareSimulation();
                 dynamicsScene.SimulateFixedStep();
@@ -84,7 +84,7 @@ namespace Game.Level
 
             // Leftover fraction of a step, e.g. 2 / 5 = 0.4, passed to the scene at the end of the
             // step loop.
-            Single timeFraction = mDeltaTimeAccumulator / 5.0f;
+            Single timeFraction = mDeltaTimeAccumulator / MainState.GameplayFixedDelta;
             dynamicsScene.EndSimulation(ref timeFraction);
         }
 

@@ -44,7 +44,7 @@ namespace Game.LevelSelect
                 backgroundWorld.mGraphicsScene.mRenderEnabled = true;
 
                 // NOTE: this overrides the world's fixed simulation time, it doesn't make sense for this menu! hopefully it doesn't cause stability issues!
-                float fixedDeltaTime = 5f;    // 5ms
+                float fixedDeltaTime = MainState.GameplayFixedDelta;    // 5ms
                 mainWorld.mDynamicsScene.SetFixedDeltaTime(ref fixedDeltaTime);
                 backgroundWorld.mDynamicsScene.SetFixedDeltaTime(ref fixedDeltaTime);
                 gameplayContext.GetManager<PlayerManager>().SetFixedDeltaTime(ref fixedDeltaTime);

@@ -170,9 +170,9 @@ namespace Game.LevelSelect
 
             // For example 12 units of accumulated time gives two steps and leaves 2, so the
             // interpolation amount is 0.4.
-            while (this.mDeltaTimeAccumulator >= 5.0f)
+            while (this.mDeltaTimeAccumulator >= MainState.GameplayFixedDelta)
             {
-                this.mDeltaTimeAccumulator -= 5.0f;
+                this.mDeltaTimeAccumulator -= MainState.GameplayFixedDelta;
 
                 gameDynamicsScene.PrepareSimulation();
                 gameDynamicsScene.SimulateFixedStep();
@@ -183,7 +183,7 @@ namespace Game.LevelSelect
                 propManager.FixedTimeStepUpdate();
             }
 
-            float interpolationAmount = this.mDeltaTimeAccumulator / 5.0f;
+            float interpolationAmount = this.mDeltaTimeAccumulator / MainState.GameplayFixedDelta;
             gameDynamicsScene.EndSimulation(ref interpolationAmount);
 
             Player player = playerManager.GetPlayer(PlayerTypes.Human);

@@ -35,7 +35,7 @@ namespace Game.OutroStory
             GameState<OutroStoryState> currentState = child.mCurrentState;
             if (currentState is OutroStoryExitState)
             {
-                return new LevelSelectState(mParent, 255, 0);
+                return new LevelSelectState(mParent, LevelSelectState.NoController, 0);
             }
 
             // The world is null or still loading during OutroStoryLoadingState, so the camera and
