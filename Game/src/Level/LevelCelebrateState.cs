@@ -132,7 +132,7 @@ namespace Game.Level
             mainWorld.mGraphicsScene.Update(ref _deltaTime);
             backgroundWorld.mGraphicsScene.Update(ref _deltaTime);
 
-            // The thresholds below are compared against the summed deltas; 1.0e003 = 1000, so
+            // The thresholds below are compared against the summed deltas; 1000 is one second, so
             // deltaTime is taken to be in milliseconds.
             mElapsedStateTime += _deltaTime;
             PlayerManager playerManager = context.GetManager<PlayerManager>();
@@ -151,13 +151,13 @@ namespace Game.Level
                     mElapsedStateTime = 0;
                 }
             }
-            else if (mSubState == SubState.PlayWarpSound && mElapsedStateTime > 1.0e003f)
+            else if (mSubState == SubState.PlayWarpSound && mElapsedStateTime > 1000f)
             {
                 player.mCurrentCue = player.Play3DCue("Warp");
                 mSubState = SubState.WarpPlayer;
                 mElapsedStateTime = 0;
             }
-            else if (mSubState == SubState.WarpPlayer && mElapsedStateTime > 0.8e003f)
+            else if (mSubState == SubState.WarpPlayer && mElapsedStateTime > 800f)
             {
                 player.mSceneModel.mRenderOptions = RenderOptions.Invisible;
 
@@ -201,7 +201,7 @@ namespace Game.Level
                 mSubState = SubState.StateDelay;
                 mElapsedStateTime = 0;
             }
-            else if (mSubState == SubState.StateDelay && mElapsedStateTime > 2.0e003f)
+            else if (mSubState == SubState.StateDelay && mElapsedStateTime > 2000f)
             {
                 SoundManager soundManager = parent.mParent.mSoundManager;
                 AudioCategory musicCategory = soundManager.mAudioEngine.GetCategory("Music");

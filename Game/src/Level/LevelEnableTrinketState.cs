@@ -17,7 +17,7 @@ namespace Game.Level
         /// <summary>
         /// 1000 and 200 are in the same units as the deltaTime summed in Update.
         /// </summary>
-        private const float DelayAtTrinketTime = 1e003f;
+        private const float DelayAtTrinketTime = 1000f;
 
         private const float DelayAtPlayerTime = 200f;
 
