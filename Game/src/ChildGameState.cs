@@ -36,7 +36,7 @@ namespace Game
             GameState<ParentType> last = mLastState;
 
             // Activate current state if needed
-            if ((object)last != (object)current)
+            if (last != current)
             {
 
                 // The new state is activated before the old one is disposed, so anything shared
@@ -81,7 +81,7 @@ namespace Game
         {
 
             // To prevent double-dispose, check if anything is being managed at all.
-            if (mLastState != null && (object)mCurrentState != (object)mLastState)
+            if (mLastState != null && mCurrentState != mLastState)
             {
                 // Dispose last state if current state is being managed.
                 mLastState.Dispose();

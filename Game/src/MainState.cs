@@ -236,7 +236,7 @@ namespace Game
 
                 // Returns true so the constructor skips the intro; replayInput may be null when no
                 // replay was given.
-                mChildState = new ChildGameState<MainState>(new Level.LevelState(this, levelToLoad, 0, replayInput));
+                mChildState = new ChildGameState<MainState>(new LevelState(this, levelToLoad, 0, replayInput));
                 return true;
             }
             return false;

@@ -16,7 +16,7 @@ namespace Game.Level
     /// named world layers that the level states look up by string.
     /// </summary>
     sealed internal class LevelGameplayContext
-        : Gameplay.GameplayContext
+        : GameplayContext
     {
         private readonly LevelInfo mLevelInfo;
 

@@ -113,7 +113,7 @@ namespace Game.LevelSelect
 
             // On resume the pause button is assumed held until a frame sees it released, so the
             // closing press cannot reopen the menu.
-            this.mButtonIsHeld = (true);
+            this.mButtonIsHeld = true;
         }
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace Game.LevelSelect
                 // Cleared here so Update does not reopen the terminal menu right after placing the
                 // player there.
                 gameplayContext.mSelectedLevelGroupIndex = 0;
-                _snapCamera = (true);
+                _snapCamera = true;
             }
 
             if (_snapCamera)

@@ -83,7 +83,7 @@ namespace Game.LevelSelect
 
                 if (musicCue.IsPlaying)
                 {
-                    musicCue.Stop(Microsoft.Xna.Framework.Audio.AudioStopOptions.AsAuthored);
+                    musicCue.Stop(AudioStopOptions.AsAuthored);
                 }
 
                 this.mChildState.Dispose();

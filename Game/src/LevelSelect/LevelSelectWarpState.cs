@@ -125,9 +125,8 @@ namespace Game.LevelSelect
                     Vector3 playerPos = player.mDynamicObject.mDisplayTransform.mTranslation;
                     playerPos.Y += 1.0f;
 
-                    SpriteEffectManager flashEffectManager = gameplayContext.GetManager<SpriteEffectManager>();
-                    flashEffectManager.AddSpriteEffectRandomRoll("FlashCircleWhite", ref playerPos, ref effectScale);
-                    flashEffectManager.AddSpriteEffectRandomRoll("SparkWhite", ref playerPos, ref effectScale);
+                    spriteEffectManager.AddSpriteEffectRandomRoll("FlashCircleWhite", ref playerPos, ref effectScale);
+                    spriteEffectManager.AddSpriteEffectRandomRoll("SparkWhite", ref playerPos, ref effectScale);
 
                     AttachedModel playerEnergySphere = player.mEnergySphere;
                     DynamicsScene gameDynamicsScene = gameWorld.mDynamicsScene;
