@@ -1,21 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using BELRAVEL;
 using BELRAVEL.Content.Reading;
-using BELRAVEL.Dynamics;
-using BELRAVEL.Framework;
-using BELRAVEL.Framework.Graphics;
-using BELRAVEL.Framework.Input;
-using BELRAVEL.Framework.Worlds;
 using Game.Gameplay;
 using Game.Gameplay.Players;
 using Game.Gameplay.Props;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Storage;
 
 namespace Game.LevelSelect
 {
