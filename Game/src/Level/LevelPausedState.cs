@@ -32,7 +32,7 @@ namespace Game.Level
 
             // --- adjust menu camera
             Vector3 translation = new Vector3(-.64f, 1.12f, 5.84f);
-            Quaternion rotation = new Quaternion(0.0f, 0.0f, 0.0f, 1.0f);
+            Quaternion rotation = Quaternion.Identity;
             pausedMenuWorld.mGraphicsScene.mCamera = new FixedCamera(ref translation, ref rotation);
 
             // --- adjust sound a bit

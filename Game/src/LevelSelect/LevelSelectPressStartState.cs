@@ -104,7 +104,7 @@ namespace Game.LevelSelect
             LevelSelectGameplayContext gameplayContext = _parent.mGameplayContext;
             FollowXCamera followXCamera = gameplayContext.mFollowXCamera;
             followXCamera.mPosition = new Vector3(-80f, 20f, 16f);
-            followXCamera.mOrientation = new Quaternion(0f, 0f, 0f, 1f);
+            followXCamera.mOrientation = Quaternion.Identity;
             TransformedObject defaultTarget = FollowXCamera.mDefaultTarget;
             defaultTarget.mInternalTransform.mTranslation = new Vector3(-80f, -4.5f, 0f);
             followXCamera.mFollowTarget = defaultTarget;
@@ -117,7 +117,7 @@ namespace Game.LevelSelect
 
             World hudWorld = gameplayContext.GetWorld("HUD");
             Vector3 cameraPosition = new Vector3(-18.2f, 0.4f, 3.92f);
-            Quaternion cameraOrientation = new Quaternion(0f, 0f, 0f, 1f);
+            Quaternion cameraOrientation = Quaternion.Identity;
             hudWorld.mGraphicsScene.mCamera = new FixedCamera(ref cameraPosition, ref cameraOrientation);
 
             mPressStartModelMaterialInputs = hudWorld.mWorldStaticModels["PressStart"].mStaticModel.GetMaterialBindingInputs("PressSTart", "PressStart");
@@ -192,7 +192,7 @@ namespace Game.LevelSelect
                         InputManager inputManager = Singleton<InputManager>.GetInstance();
                         // The first of the four controller slots pressing Confirm becomes the
                         // active controller; lower indexes win ties in the same frame.
-                        for(byte i = 0; i < 4; i++)
+                        for(byte i = 0; i < InputManager.MaxPlayers; i++)
                         {
                             if(inputManager.IsAnyInBuffer(GameInputs.Global_Confirm, i))
                             {

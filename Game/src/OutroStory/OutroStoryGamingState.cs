@@ -67,7 +67,7 @@ namespace Game.OutroStory
             mSwitchColorDeltaTime = switchColorDeltaTime;
 
             // A Confirm press on any of the four pads ends the outro, read as the press-start screen does.
-            for (byte i = 0; i < 4; i++)
+            for (byte i = 0; i < InputManager.MaxPlayers; i++)
                 if (Singleton<InputManager>.GetInstance().IsAnyInBuffer(GameInputs.Global_Confirm, i))
                     return new OutroStoryExitState();
 
