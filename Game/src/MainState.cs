@@ -125,18 +125,16 @@ namespace Game
                         loadingElapsedGameTime = elapsedGameTime;
                     }
 
-                    World world = mLoadingScreen;
                     // The loading world only animates graphics; physics is never stepped.
-                    world.mDynamicsScene.NoSimulationUpdate();
-                    world.mGraphicsScene.Update(ref loadingElapsedGameTime);
+                    mLoadingScreen.mDynamicsScene.NoSimulationUpdate();
+                    mLoadingScreen.mGraphicsScene.Update(ref loadingElapsedGameTime);
                 }
 
-                ChildGameState<MainState> childState = mChildState;
-                childState.Update(ref elapsedGameTime);
+                mChildState.Update(ref elapsedGameTime);
 
                 // Exit is decided after the child update, so the frame that switches to
                 // MainExitState also ends the game.
-                mExit = childState.mCurrentState is MainExitState;
+                mExit = mChildState.mCurrentState is MainExitState;
             }
         }
 

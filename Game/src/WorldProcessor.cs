@@ -73,10 +73,9 @@ namespace Game
             Dictionary<string, string> argumentDictionary = new Dictionary<string, string>();
 
             // Process static tags
-            GameplayContext gameplayContext = this.mGameplayContext;
-            WorldDefinition worldDefinition = gameplayContext.GetWorldLayer(
+            WorldDefinition worldDefinition = this.mGameplayContext.GetWorldLayer(
                 "Main").mDefinition;
-            World gameWorld = gameplayContext.GetWorld("Main");
+            World gameWorld = this.mGameplayContext.GetWorld("Main");
 
             List<StaticModelDefinition> staticModels = worldDefinition.mStaticModels;
 

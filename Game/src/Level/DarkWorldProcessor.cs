@@ -39,9 +39,8 @@ namespace Game.Level
 
             BELRAVELModel sphereModel = mSphereModel.mValue;
 
-            GameplayContext context = mGameplayContext;
-            World mainWorld = context.GetWorld("Main");
-            Player player = context.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
+            World mainWorld = mGameplayContext.GetWorld("Main");
+            Player player = mGameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
             AttachedModel lightSphere = player.mLightSphere;
 
             // The sphere sits 5 units above the player origin at scale 9.

@@ -39,8 +39,7 @@ namespace Game.Level
         // ------------------------------------------------------------------
         private GameState<LevelState> InternalUpdate(ref float _deltaTime)
         {
-            GameMenu gameMenu = mGameMenu;
-            GameMenuResult result = gameMenu.Update(ref _deltaTime);
+            GameMenuResult result = mGameMenu.Update(ref _deltaTime);
 
             // ==============
             // start logic code

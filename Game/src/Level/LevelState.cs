@@ -49,10 +49,9 @@ namespace Game.Level
         // ------------------------------------------------------------------
         public override GameState<MainState> Update(ref float _deltaTime)
         {
-            ChildGameState<LevelState> childState = mChildState;
-            childState.Update(ref _deltaTime);
+            mChildState.Update(ref _deltaTime);
 
-            GameState<LevelState> currentState = childState.mCurrentState;
+            GameState<LevelState> currentState = mChildState.mCurrentState;
             if (currentState is LevelExitState)
             {
                 Int32 collectedIotaCount = mParent.mPersistentData.GetCollectedIotaCount();
@@ -77,16 +76,14 @@ namespace Game.Level
             {
                 // Music is stopped first, and the asset session is freed last, after the child
                 // states are disposed.
-                Cue musicCue = mMusicCue;
-                if (musicCue.IsPlaying)
+                if (mMusicCue.IsPlaying)
                 {
-                    musicCue.Stop(AudioStopOptions.AsAuthored);
+                    mMusicCue.Stop(AudioStopOptions.AsAuthored);
                 }
 
                 mChildState.Dispose();
-                LevelGameplayContext gameplayContext = mGameplayContext;
-                gameplayContext.GetManager<Gameplay.Players.PlayerManager>().Reset();
-                gameplayContext.Vibration.Reset();
+                mGameplayContext.GetManager<Gameplay.Players.PlayerManager>().Reset();
+                mGameplayContext.Vibration.Reset();
 
                 BELRAVEL.Singleton<AssetManager>.GetInstance().FreeSession(mAssetSession);
             }

@@ -199,8 +199,7 @@ namespace Game.LevelSelect
         /// </summary>
         void NoSimulationUpdate(ref float _deltaTime)
         {
-            LevelSelectState levelSelectState = this.mParent;
-            LevelSelectGameplayContext gameplayContext = levelSelectState.mGameplayContext;
+            LevelSelectGameplayContext gameplayContext = this.mParent.mGameplayContext;
 
             PlayerManager playerManager = gameplayContext.GetManager<PlayerManager>();
             playerManager.Update(ref _deltaTime);

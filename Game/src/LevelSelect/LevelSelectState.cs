@@ -52,10 +52,9 @@ namespace Game.LevelSelect
 
         public override GameState<MainState> Update(ref float _deltaTime)
         {
-            ChildGameState<LevelSelectState> childState = this.mChildState;
-            childState.Update(ref _deltaTime);
+            this.mChildState.Update(ref _deltaTime);
 
-            GameState<LevelSelectState> currentChild = childState.mCurrentState;
+            GameState<LevelSelectState> currentChild = this.mChildState.mCurrentState;
             LevelSelectExitState exitState = currentChild as LevelSelectExitState;
 
             // An exit child ends the hub: with no level it exits to main, otherwise the level
@@ -79,11 +78,9 @@ namespace Game.LevelSelect
         {
             if (_disposing)
             {
-                Cue musicCue = this.mMusicCue;
-
-                if (musicCue.IsPlaying)
+                if (this.mMusicCue.IsPlaying)
                 {
-                    musicCue.Stop(AudioStopOptions.AsAuthored);
+                    this.mMusicCue.Stop(AudioStopOptions.AsAuthored);
                 }
 
                 this.mChildState.Dispose();

@@ -28,13 +28,11 @@ namespace Game.LevelSelect
         protected override void ProcessStaticModelTag(WorldStaticModel _staticModel,
             string _functionName, Dictionary<string, string> _argumentDictionary)
         {
-            GameplayContext gameplayContext = this.mGameplayContext;
-
             if (String.Equals(_functionName, "Terminal"))
             {
                 // Terminals are static colliders, so the player can stand on them.
                 _staticModel.mCollidable.mResponseType = CollisionResponseType.Static;
-                Prop terminalProp = gameplayContext.GetManager<PropManager>().AddProp(_staticModel.mStaticModel,
+                Prop terminalProp = this.mGameplayContext.GetManager<PropManager>().AddProp(_staticModel.mStaticModel,
                     _staticModel.mAnimation, null, _staticModel.mCollidable, null);
 
                 // menuIndex is parsed culture-invariant and must fit a byte; a missing or bad

@@ -29,10 +29,9 @@ namespace Game.OutroStory
 
         public override GameState<MainState> Update(ref float _deltaTime)
         {
-            ChildGameState<OutroStoryState> child = mChildState;
-            child.Update(ref _deltaTime);
+            mChildState.Update(ref _deltaTime);
             
-            GameState<OutroStoryState> currentState = child.mCurrentState;
+            GameState<OutroStoryState> currentState = mChildState.mCurrentState;
             if (currentState is OutroStoryExitState)
             {
                 return new LevelSelectState(mParent, LevelSelectState.NoController, 0);
@@ -44,9 +43,8 @@ namespace Game.OutroStory
             {
                 mFollowXCamera.Update(ref _deltaTime);
 
-                World world = mWorld;
-                world.mDynamicsScene.NoSimulationUpdate();
-                world.mGraphicsScene.Update(ref _deltaTime);
+                mWorld.mDynamicsScene.NoSimulationUpdate();
+                mWorld.mGraphicsScene.Update(ref _deltaTime);
             }
 
             return this;
