@@ -75,7 +75,7 @@ namespace Game
         {
             Dictionary<string, WorldStaticModel> staticModels = mLoadingScreen.mWorldStaticModels;
             Animation herbyAnimation = staticModels["Herby_0"].mAnimation;
-            var textModel = (StaticModel)staticModels["PressA"].mStaticModel;
+            var textModel = staticModels["PressA"].mStaticModel;
             var sceneRendererManager = Singleton<SceneRendererManager>.GetInstance();
 
             if (_state == LoadingScreenState.Loading)

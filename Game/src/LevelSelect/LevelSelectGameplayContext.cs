@@ -45,8 +45,8 @@ namespace Game.LevelSelect
                     requiredIotaCount = info.mTrinketRequirement;
             }
 
-            int iotaCollected = mPersistentData.GetCollectedIotaCount();
-            return iotaCollected >= requiredIotaCount;
+            int collectedIotaCount = mPersistentData.GetCollectedIotaCount();
+            return collectedIotaCount >= requiredIotaCount;
         }
 
         public void InitializeInput(byte _controllerIndex)
