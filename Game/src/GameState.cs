@@ -1,408 +1,70 @@
 using System;
-using System.Collections.Generic;
-using System.Xml.Serialization;
-
-using BELRAVEL;
-using BELRAVEL.Framework.Input;
-using BELRAVEL.Framework.Graphics;
-using BELRAVEL.Framework.Worlds;
-using BELRAVEL.Dynamics;
-using BELRAVEL.Graphics;
-using BELRAVEL.Content;
-using BELRAVEL.Content.Reading;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Storage;
-using Microsoft.Xna.Framework.GamerServices;
-
-using Game.Gameplay;
 
 namespace Game
 {
-    // Child state is a state contained by a state and utilized like a stack.
-    sealed class ChildGameState<ParentType> : IDisposable
+    /// <summary>
+    /// Base for states of a ParentType owner; Update returns the state to run next.
+    /// </summary>
+    internal abstract class GameState<ParentType> : IDisposable
     {
+        #region Public, Fields
 
-        /// <summary>
-        /// The state run on the next Update; a state's Update returns its successor, and null ends
-        /// this child state.
-        /// </summary>
-        public GameState<ParentType> mCurrentState;
+        public readonly ParentType mParent;
 
-        /// <summary>
-        /// The state that was current on the previous Update, kept to detect a transition and
-        /// dispose the outgoing state after the new one activates.
-        /// </summary>
-        GameState<ParentType> mLastState;
+        #endregion
 
-        public ChildGameState(
-            GameState<ParentType> _currentState)
-        {
-            // Null here differs from the initial state, so the first Update activates it.
-            mLastState = null;
-            mCurrentState = _currentState;
-        }
+        #region Public, IDisposable Methods
 
-        // Returns true while this state is being run. Returns false when the state is finished.
-        public bool Update(
-            ref float _deltaTime)
-        {
-            // Both are read into locals so the transition check and the later Update use the same
-            // pair even though Update reassigns mCurrentState.
-            GameState<ParentType> current = mCurrentState;
-            GameState<ParentType> last = mLastState;
-
-            // Activate current state if needed
-            if ((object)last != (object)current)
-            {
-
-                // The new state is activated before the old one is disposed, so anything shared
-                // between them stays alive across the switch. A null successor only disposes the
-                // old state.
-                if (current != null)
-                {
-                    current.Activate();
-                }
-                if (last != null)
-                {
-                    last.Dispose();
-                }
-
-            }
-            // Recorded before Update runs so a transition returned by this frame's Update is
-            // detected on the next call.
-            mLastState = current;
-
-            if (current != null)
-            {
-
-                // Updates may or may not transition states
-                mCurrentState = current.Update(ref _deltaTime);
-                // True is returned even when Update just returned null; the caller learns the
-                // state finished only on the following call.
-                return (true);
-
-            }
-            else
-            {
-                return (false);
-            }
-
-        }
-
-        /// <summary>
-        /// Disposes both the pending and the previous state without disposing the same object
-        /// twice.
-        /// </summary>
         public void Dispose()
         {
-
-            // To prevent double-dispose, check if anything is being managed at all.
-            if (mLastState != null && (object)mCurrentState != (object)mLastState)
-            {
-                // Dispose last state if current state is being managed.
-                mLastState.Dispose();
-            }
-            // Cleared so a second Dispose call does nothing.
-            mLastState = null;
-
-            if (mCurrentState != null)
-            {
-                mCurrentState.Dispose();
-                mCurrentState = null;
-            }
-
+            Dispose( true );
+            // Finalization is skipped after an explicit Dispose, so cleanup is not run twice.
+            GC.SuppressFinalize( this );
         }
 
-    }
+        #endregion
 
-    sealed class GameMenu
-    {
+        #region Public, Methods
+
+        public abstract GameState<ParentType> Update( ref float _deltaTime );
+
+        #endregion
+
+        #region Public, Virtual Methods
 
         /// <summary>
-        /// Static, so every menu instance shares these slots and a later menu overwrites an earlier
-        /// one's models. Only three items are looked up.
+        /// Indicates to the state that it is now current and expected to begin updating.
         /// </summary>
-        static readonly DynamicModel[] mMenuItemModels = new DynamicModel[3];
-        readonly DynamicModel mMenuCursorModel;
+        public virtual void Activate()
+        {}
 
-        bool mButtonIsHeld;
-        ushort mSelection;
-        ushort mPreviousSelection;
-        readonly SoundManager mSoundManager;
-        readonly ushort mMenuItemCount;
-        bool mCursorInTransition;
-        GameplayInput mInput;
+        #endregion
 
-        public GameMenu(
-            World _menuWorld,
-            SoundManager _soundManager,
-            GameplayInput _input)
+        #region Protected, Construction
+
+        protected GameState( ParentType _parent )
         {
-            mSoundManager = _soundManager;
-            mInput = _input;
-            // MaxValue marks "no previous selection", so the first transition scales nothing but
-            // the selected item.
-            mPreviousSelection = ushort.MaxValue;
-            mCursorInTransition = true;
-
-            // A button still held from the previous screen must be released before confirm or
-            // cancel is accepted, so one press cannot both open and answer the menu.
-            mButtonIsHeld = _input.IsAnyInBuffer(GameInputs.Basic);
-
-            Dictionary<string, WorldDynamicModel> worldDynamicModels = _menuWorld.mWorldDynamicModels;
-            mMenuCursorModel = worldDynamicModels["Menu_Selector"].mDynamicModel;
-
-            for (int i = 0; i < mMenuItemModels.Length; i++)
-            {
-
-                string itemName = "Menu_Item_" + i;
-                WorldDynamicModel worldDynamicModel;
-
-                // Items are looked up as "Menu_Item_0", "Menu_Item_1", ... and the search stops at
-                // the first missing name, so numbering must be contiguous. "Menu_Item_0" must
-                // exist, or the cursor setup below fails.
-                if (!worldDynamicModels.TryGetValue(itemName, out worldDynamicModel))
-                {
-                    break;
-                }
-                mMenuItemModels[i] = worldDynamicModel.mDynamicModel;
-                mMenuItemCount++;
-
-            }
-
-            // Snaps the cursor to the first item without animation; Update still runs one
-            // transition to set the item's scale.
-            GetTargetPosition(
-                ref mMenuItemModels[0].mTransformedObject.mInternalTransform,
-                out mMenuCursorModel.mTransformedObject.mInternalTransform.mTranslation);
-
+            mParent = _parent;
         }
 
-        public ushort Selection
+        #endregion
+
+        #region Protected, Virtual Methods
+
+        protected virtual void Dispose( bool _disposing )
+        {}
+
+        #endregion
+
+        #region Private, Destructor
+
+        ~GameState()
         {
-            get
-            {
-                return (mSelection);
-            }
+            // Called from the finalizer with false, so overrides must not touch other managed
+            // objects in that case.
+            Dispose( false );
         }
 
-        public GameMenuResult Update(
-            ref float _deltaTime)
-        {
-            DynamicModel[] menuItemModels = mMenuItemModels;
-
-            GameplayInput input = mInput;
-            // Once released, the flag stays false for the life of the menu.
-            if (mButtonIsHeld)
-            {
-                mButtonIsHeld = input.IsAnyInBuffer(GameInputs.Basic);
-            }
-
-            int selection = mSelection;
-
-            // Translate select
-            if (mCursorInTransition)
-            {
-
-                TransformedObject selectorTransformedObject = mMenuCursorModel.mTransformedObject;
-                TransformedObject selectedTransformedObject = menuItemModels[selection].mTransformedObject;
-                TransformedObject previousTransformedObject =
-                    mPreviousSelection == ushort.MaxValue ? null : menuItemModels[mPreviousSelection].mTransformedObject;
-
-                Vector3 selectedTarget;
-                GetTargetPosition(ref selectedTransformedObject.mInternalTransform, out selectedTarget);
-
-                Vector3 distanceLeft;
-                Vector3.Subtract(ref selectedTarget, ref selectorTransformedObject.mInternalTransform.mTranslation, out distanceLeft);
-
-                // The cursor counts as arrived within about 0.003 units; it is snapped exactly and
-                // the scales are set to their final values so easing does not leave them slightly
-                // off.
-                if (distanceLeft.LengthSquared() < 0.00001f)
-                {
-                    selectorTransformedObject.mInternalTransform.mTranslation = selectedTarget;
-                    selectedTransformedObject.mInternalTransform.mScale = 2f;
-                    if (previousTransformedObject != null)
-                    {
-                        previousTransformedObject.mInternalTransform.mScale = 1.55f;
-                    }
-                    mCursorInTransition = false;
-
-                }
-                else
-                {
-
-                    // With a 16 ms frame, deltaScale = 16 * 0.001 * 5 = 0.08, so speeds below are
-                    // per fifth of a second.
-                    float deltaScale = _deltaTime * 0.001f * 5f;
-                    Vector3 velocity = Vector3.Zero;
-
-                    // Cursor translation
-
-                    float translateBrakeSpeed = 20f;
-                    float translateSpeed = 5f;
-                    unsafe
-                    {
-                        BELRAVELUtil.Decelerate(
-                            &distanceLeft.X,
-                            ref translateSpeed,
-                            ref translateBrakeSpeed,
-                            ref velocity.X);
-                        BELRAVELUtil.Decelerate(
-                           &distanceLeft.Y,
-                            ref translateSpeed,
-                            ref translateBrakeSpeed,
-                            ref velocity.Y);
-                        BELRAVELUtil.Decelerate(
-                           &distanceLeft.Z,
-                            ref translateSpeed,
-                            ref translateBrakeSpeed,
-                            ref velocity.Z);
-                    }
-                    selectorTransformedObject.mInternalTransform.mTranslation.X += velocity.X * deltaScale;
-                    selectorTransformedObject.mInternalTransform.mTranslation.Y += velocity.Y * deltaScale;
-                    selectorTransformedObject.mInternalTransform.mTranslation.Z += velocity.Z * deltaScale;
-
-                    // Selected scale
-
-                    float scaleBrakeSpeed = 0.5f;
-                    float scaleSpeed = 0.1f;
-                    float scaleVelocity = 0f;
-                    // The selected item eases toward scale 2 while the previous one eases back to
-                    // 1.55, the resting scale also used on confirm and cancel.
-                    float distance = 2f - selectedTransformedObject.mInternalTransform.mScale;
-                    unsafe
-                    {
-                        BELRAVELUtil.Decelerate(
-                            &distance,
-                            ref scaleSpeed,
-                            ref scaleBrakeSpeed,
-                            ref scaleVelocity);
-                    }
-
-                    selectedTransformedObject.mInternalTransform.mScale += scaleVelocity * deltaScale;
-
-                    // Previous scale
-
-                    if (previousTransformedObject != null)
-                    {
-
-                        scaleBrakeSpeed = 1f;
-                        scaleSpeed = 0.1f;
-                        scaleVelocity = 0f;
-                        distance = 1.55f - previousTransformedObject.mInternalTransform.mScale;
-
-                        unsafe
-                        {
-                            BELRAVELUtil.Decelerate(
-                                &distance,
-                                ref scaleSpeed,
-                                ref scaleBrakeSpeed,
-                                ref scaleVelocity);
-                        }
-
-                        previousTransformedObject.mInternalTransform.mScale += scaleVelocity * deltaScale;
-
-                    }
-
-                }
-
-            }
-            // Handle input
-            else
-            {
-
-                // Input is read only after the cursor has settled, so a held direction moves one
-                // item per completed transition rather than one per frame.
-                if (input.IsAnyInBuffer(GameInputs.MoveDown))
-                {
-
-                    // Selection clamps at both ends; there is no wrap-around.
-                    if (selection < mMenuItemCount - 1)
-                    {
-                        selection++;
-                    }
-
-                }
-                else if (input.IsAnyInBuffer(GameInputs.MoveUp))
-                {
-
-                    if (selection > 0)
-                    {
-                        selection--;
-                    }
-
-                }
-
-                // Confirm and cancel answer the committed selection, the item the cursor is on, so
-                // a direction and a confirm in the same frame confirm that item.
-                if (!mButtonIsHeld)
-                {
-
-                    if (input.IsAnyInBuffer(GameInputs.Confirm))
-                    {
-
-                        // The chosen item is put back to resting scale before leaving the menu.
-                        menuItemModels[mSelection].mTransformedObject.mInternalTransform.mScale = 1.55f;
-
-                        mSoundManager.mEffectsBank.PlayCue("MenuConfirm");
-
-                        return (GameMenuResult.Confirm);
-
-                    }
-                    else if (input.IsAnyInBuffer(GameInputs.StartEscape))
-                    {
-
-                        menuItemModels[mSelection].mTransformedObject.mInternalTransform.mScale = 1.55f;
-
-                        mSoundManager.mEffectsBank.PlayCue("MenuCancel");
-
-                        return (GameMenuResult.Cancel);
-
-                    }
-
-                }
-
-                if (selection != mSelection)
-                {
-
-                    mSoundManager.mEffectsBank.PlayCue("MenuToggle");
-
-                    mPreviousSelection = mSelection;
-                    mSelection = (ushort)selection;
-                    mCursorInTransition = true;
-
-                }
-
-            }
-
-            return (GameMenuResult.None);
-        }
-
-        /// <summary>
-        /// Places the cursor 0.05 units along the item's local negative Z, so the offset follows
-        /// the item's orientation and scale.
-        /// </summary>
-        static void GetTargetPosition(
-            ref Transform _base,
-            out Vector3 _target)
-        {
-            Transform targetOffset;
-            targetOffset.mOrientation = Quaternion.Identity;
-            targetOffset.mScale = 1f;
-            targetOffset.mTranslation = new Vector3(0f, 0f, -0.05f);
-
-            Transform result = default(Transform);
-            Transform.Combine(
-                ref targetOffset,
-                ref _base,
-                ref result);
-            _target = result.mTranslation;
-
-        }
-
+        #endregion
     }
-
 }

@@ -75,7 +75,7 @@ namespace Game
         {
             Dictionary<string, WorldStaticModel> staticModels = mLoadingScreen.mWorldStaticModels;
             Animation herbyAnimation = staticModels["Herby_0"].mAnimation;
-            var textModel = (StaticModel)staticModels["PressA"].mStaticModel;
+            var textModel = staticModels["PressA"].mStaticModel;
             var sceneRendererManager = Singleton<SceneRendererManager>.GetInstance();
 
             if (_state == LoadingScreenState.Loading)
@@ -125,18 +125,16 @@ namespace Game
                         loadingElapsedGameTime = elapsedGameTime;
                     }
 
-                    World world = mLoadingScreen;
                     // The loading world only animates graphics; physics is never stepped.
-                    world.mDynamicsScene.NoSimulationUpdate();
-                    world.mGraphicsScene.Update(ref loadingElapsedGameTime);
+                    mLoadingScreen.mDynamicsScene.NoSimulationUpdate();
+                    mLoadingScreen.mGraphicsScene.Update(ref loadingElapsedGameTime);
                 }
 
-                ChildGameState<MainState> childState = mChildState;
-                childState.Update(ref elapsedGameTime);
+                mChildState.Update(ref elapsedGameTime);
 
                 // Exit is decided after the child update, so the frame that switches to
                 // MainExitState also ends the game.
-                mExit = childState.mCurrentState is MainExitState;
+                mExit = mChildState.mCurrentState is MainExitState;
             }
         }
 
@@ -236,7 +234,7 @@ namespace Game
 
                 // Returns true so the constructor skips the intro; replayInput may be null when no
                 // replay was given.
-                mChildState = new ChildGameState<MainState>(new Level.LevelState(this, levelToLoad, 0, replayInput));
+                mChildState = new ChildGameState<MainState>(new LevelState(this, levelToLoad, 0, replayInput));
                 return true;
             }
             return false;

@@ -70,13 +70,12 @@ namespace Game
         /// </summary>
         protected void ProcessTags()
         {
-            Dictionary<string, string> staticArgumentDictionary = new Dictionary<string, string>();
+            Dictionary<string, string> argumentDictionary = new Dictionary<string, string>();
 
             // Process static tags
-            GameplayContext gameplayContext = this.mGameplayContext;
-            WorldDefinition worldDefinition = gameplayContext.GetWorldLayer(
+            WorldDefinition worldDefinition = this.mGameplayContext.GetWorldLayer(
                 "Main").mDefinition;
-            World gameWorld = gameplayContext.GetWorld("Main");
+            World gameWorld = this.mGameplayContext.GetWorld("Main");
 
             List<StaticModelDefinition> staticModels = worldDefinition.mStaticModels;
 
@@ -87,10 +86,10 @@ namespace Game
 
                 if (!String.IsNullOrEmpty(tag))
                 {
-                    staticArgumentDictionary.Clear();
+                    argumentDictionary.Clear();
                     this.ProcessStaticModelTag(gameWorld.mWorldStaticModels[
-                        staticModel.mIdentifier], World.ParseTag(tag, staticArgumentDictionary),
-                        staticArgumentDictionary);
+                        staticModel.mIdentifier], World.ParseTag(tag, argumentDictionary),
+                        argumentDictionary);
                 }
             }
 
@@ -104,10 +103,10 @@ namespace Game
 
                 if (!String.IsNullOrEmpty(tag))
                 {
-                    staticArgumentDictionary.Clear();
+                    argumentDictionary.Clear();
                     this.ProcessDynamicModelTag(gameWorld.mWorldDynamicModels[
-                        dynamicModel.mIdentifier], World.ParseTag(tag, staticArgumentDictionary),
-                        staticArgumentDictionary);
+                        dynamicModel.mIdentifier], World.ParseTag(tag, argumentDictionary),
+                        argumentDictionary);
                 }
             }
         }

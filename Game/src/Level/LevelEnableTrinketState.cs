@@ -17,9 +17,9 @@ namespace Game.Level
         /// <summary>
         /// 1000 and 200 are in the same units as the deltaTime summed in Update.
         /// </summary>
-        private const float DelayAtTrinketTime = 1e003f;
+        private const float DelayAtTrinketTime = 1000f;
 
-        private const float DelatAtPlayerTime = 200f;
+        private const float DelayAtPlayerTime = 200f;
 
         private readonly LevelRunningState mResumedState;
 
@@ -154,7 +154,7 @@ namespace Game.Level
             }
 
             // Delay for a little while
-            return new LevelDelayState(mParent, mResumedState, DelatAtPlayerTime, LevelDelayOptions.None);
+            return new LevelDelayState(mParent, mResumedState, DelayAtPlayerTime, LevelDelayOptions.None);
         }
     }
 }

@@ -64,9 +64,9 @@ namespace Game.Level
             mainWorld.mGraphicsScene.mRenderEnabled = true;
             backgroundWorld.mGraphicsScene.mRenderEnabled = true;
             
-            // Fixed physics step of 5 time units; LevelRunningState's accumulator uses the same 5,
-            // so both must change together.
-            Single timeStep = 5.0f;
+            // Fixed physics step of 5 time units, the same step LevelRunningState's accumulator
+            // uses.
+            Single timeStep = MainState.GameplayFixedDelta;
             mainWorld.mDynamicsScene.SetFixedDeltaTime(ref timeStep);
             backgroundWorld.mDynamicsScene.SetFixedDeltaTime(ref timeStep);
             hudWorld.mDynamicsScene.SetFixedDeltaTime(ref timeStep);
@@ -127,12 +127,12 @@ namespace Game.Level
             gameplayContext.GetManager<LightEffectManager>().Reset();
 
             // --- queue asset loads
-            List<String> globalTextureUrlQueue = new List<String>();
+            List<String> materialLibraryUrls = new List<String>();
             AssetRequestBatch nonWorldBatch = mNonWorldAssetBatch;
             playerManager.RequestAssets(nonWorldBatch);
             npcManager.RequestAssets(nonWorldBatch);
             propManager.RequestAssets(nonWorldBatch);
-            gameplayContext.GetManager<SpriteEffectManager>().RequestAssets(nonWorldBatch, globalTextureUrlQueue);
+            gameplayContext.GetManager<SpriteEffectManager>().RequestAssets(nonWorldBatch, materialLibraryUrls);
             gameplayContext.GetManager<LightEffectManager>().RequestAssets(nonWorldBatch);
             gameplayContext.GetManager<ProjectileManager>().RequestAssets(nonWorldBatch);
             parent.mWorldProcessor.RequestAssets(nonWorldBatch);
@@ -141,7 +141,7 @@ namespace Game.Level
             BELRAVEL.Singleton<AssetManager>.GetInstance().AddRequestBatch(nonWorldBatch);
 
             gameplayContext.GetWorldLayer("HUD").CreateAssetRequests(null);
-            gameplayContext.GetWorldLayer("Main").CreateAssetRequests(globalTextureUrlQueue);
+            gameplayContext.GetWorldLayer("Main").CreateAssetRequests(materialLibraryUrls);
             gameplayContext.GetWorldLayer("Background").CreateAssetRequests(null);
             gameplayContext.GetWorldLayer("PauseMenu").CreateAssetRequests(null);
             gameplayContext.GetWorldLayer("WinMenu").CreateAssetRequests(null);

@@ -113,7 +113,7 @@ namespace Game.LevelSelect
 
             // On resume the pause button is assumed held until a frame sees it released, so the
             // closing press cannot reopen the menu.
-            this.mButtonIsHeld = (true);
+            this.mButtonIsHeld = true;
         }
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace Game.LevelSelect
                 // Cleared here so Update does not reopen the terminal menu right after placing the
                 // player there.
                 gameplayContext.mSelectedLevelGroupIndex = 0;
-                _snapCamera = (true);
+                _snapCamera = true;
             }
 
             if (_snapCamera)
@@ -170,9 +170,9 @@ namespace Game.LevelSelect
 
             // For example 12 units of accumulated time gives two steps and leaves 2, so the
             // interpolation amount is 0.4.
-            while (this.mDeltaTimeAccumulator >= 5.0f)
+            while (this.mDeltaTimeAccumulator >= MainState.GameplayFixedDelta)
             {
-                this.mDeltaTimeAccumulator -= 5.0f;
+                this.mDeltaTimeAccumulator -= MainState.GameplayFixedDelta;
 
                 gameDynamicsScene.PrepareSimulation();
                 gameDynamicsScene.SimulateFixedStep();
@@ -183,7 +183,7 @@ namespace Game.LevelSelect
                 propManager.FixedTimeStepUpdate();
             }
 
-            float interpolationAmount = this.mDeltaTimeAccumulator / 5.0f;
+            float interpolationAmount = this.mDeltaTimeAccumulator / MainState.GameplayFixedDelta;
             gameDynamicsScene.EndSimulation(ref interpolationAmount);
 
             Player player = playerManager.GetPlayer(PlayerTypes.Human);
@@ -199,8 +199,7 @@ namespace Game.LevelSelect
         /// </summary>
         void NoSimulationUpdate(ref float _deltaTime)
         {
-            LevelSelectState levelSelectState = this.mParent;
-            LevelSelectGameplayContext gameplayContext = levelSelectState.mGameplayContext;
+            LevelSelectGameplayContext gameplayContext = this.mParent.mGameplayContext;
 
             PlayerManager playerManager = gameplayContext.GetManager<PlayerManager>();
             playerManager.Update(ref _deltaTime);

@@ -29,13 +29,12 @@ namespace Game.OutroStory
 
         public override GameState<MainState> Update(ref float _deltaTime)
         {
-            ChildGameState<OutroStoryState> child = mChildState;
-            child.Update(ref _deltaTime);
+            mChildState.Update(ref _deltaTime);
             
-            GameState<OutroStoryState> currentState = child.mCurrentState;
+            GameState<OutroStoryState> currentState = mChildState.mCurrentState;
             if (currentState is OutroStoryExitState)
             {
-                return new LevelSelectState(mParent, 255, 0);
+                return new LevelSelectState(mParent, LevelSelectState.NoController, 0);
             }
 
             // The world is null or still loading during OutroStoryLoadingState, so the camera and
@@ -44,9 +43,8 @@ namespace Game.OutroStory
             {
                 mFollowXCamera.Update(ref _deltaTime);
 
-                World world = mWorld;
-                world.mDynamicsScene.NoSimulationUpdate();
-                world.mGraphicsScene.Update(ref _deltaTime);
+                mWorld.mDynamicsScene.NoSimulationUpdate();
+                mWorld.mGraphicsScene.Update(ref _deltaTime);
             }
 
             return this;
