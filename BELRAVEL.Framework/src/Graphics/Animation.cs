@@ -105,9 +105,9 @@ namespace BELRAVEL.Framework.Graphics
         /// Asking for the clip that is already playing does nothing, even when loop or start
         /// position differ.
         /// </summary>
-        public unsafe void PlayClip(int _clip, bool _loop, float _percentDelta, float _blendTime = 0.0f)
+        public unsafe void PlayClip(int _clipIndex, bool _loop, float _percentDelta, float _blendTime = 0.0f)
         {
-            BELRAVEL.Content.AnimationClip requestedClip = mAnimationData.mClips[_clip];
+            BELRAVEL.Content.AnimationClip requestedClip = mAnimationData.mClips[_clipIndex];
             ClipState activeClipState = mMainClipState;
             if (requestedClip == activeClipState.mClip)
                 return;

@@ -32,9 +32,9 @@ namespace BELRAVEL.Framework.Graphics
             _matrix = mProjectionMatrix;
         }
 
-        public override void GetPosition(out Vector3 _positon)
+        public override void GetPosition(out Vector3 _position)
         {
-            _positon = mPosition;
+            _position = mPosition;
         }
 
         public override void GetOrientation(out Quaternion _orientation)

@@ -75,7 +75,7 @@ namespace BELRAVEL.Framework.Graphics
                 // The angle is measured from camera minus target, so an offset straight along +Z
                 // gives a yaw of 0.
                 float turnAngle = (float) Math.Atan2(xComp, zComp);
-                float crouchAngle = (float) Math.Atan2(yComp, zComp);
+                float pitchAngle = (float) Math.Atan2(yComp, zComp);
 
                 if (Math.Abs(turnAngle) > mMaxTurnAngle)
                 {
@@ -85,15 +85,15 @@ namespace BELRAVEL.Framework.Graphics
                         turnAngle = mMaxTurnAngle;
                 }
 
-                if (Math.Abs(crouchAngle) > mMaxTurnAngle)
+                if (Math.Abs(pitchAngle) > mMaxTurnAngle)
                 {
-                    if (crouchAngle < 0.0f)
-                        crouchAngle = -mMaxTurnAngle;
+                    if (pitchAngle < 0.0f)
+                        pitchAngle = -mMaxTurnAngle;
                     else
-                        crouchAngle = mMaxTurnAngle;
+                        pitchAngle = mMaxTurnAngle;
                 }
 
-                Quaternion.CreateFromYawPitchRoll(turnAngle, crouchAngle, 0.0f, out mOrientation);
+                Quaternion.CreateFromYawPitchRoll(turnAngle, pitchAngle, 0.0f, out mOrientation);
             }
         }
 
@@ -107,9 +107,9 @@ namespace BELRAVEL.Framework.Graphics
             _matrix = mProjectionMatrix;
         }
 
-        public override void GetPosition(out Vector3 _positon)
+        public override void GetPosition(out Vector3 _position)
         {
-            _positon = mPosition;
+            _position = mPosition;
         }
 
         public override void GetOrientation(out Quaternion _orientation)
@@ -153,7 +153,7 @@ namespace BELRAVEL.Framework.Graphics
             mPosition.Z += target.Z * step;
 
 
-            // calculate the camera orientation to look at the target approaching by _orientationStep percentage each call
+            // calculate the camera orientation to look at the target approaching by orientationStep percentage each call
             if (mMaxTurnAngle > 0.0f)
             {
                 double zComp = mPosition.Z - targetPosition.Z;
@@ -161,7 +161,7 @@ namespace BELRAVEL.Framework.Graphics
                 double yComp = targetPosition.Y - mPosition.Y;
 
                 float turnAngle = (float) Math.Atan2(xComp, zComp);
-                float crouchAngle = (float) Math.Atan2(yComp, zComp);
+                float pitchAngle = (float) Math.Atan2(yComp, zComp);
 
                 if (Math.Abs(turnAngle) > mMaxTurnAngle)
                 {
@@ -171,16 +171,16 @@ namespace BELRAVEL.Framework.Graphics
                         turnAngle = mMaxTurnAngle;
                 }
 
-                if (Math.Abs(crouchAngle) > mMaxTurnAngle)
+                if (Math.Abs(pitchAngle) > mMaxTurnAngle)
                 {
-                    if (crouchAngle < 0.0f)
-                        crouchAngle = -mMaxTurnAngle;
+                    if (pitchAngle < 0.0f)
+                        pitchAngle = -mMaxTurnAngle;
                     else
-                        crouchAngle = mMaxTurnAngle;
+                        pitchAngle = mMaxTurnAngle;
                 }
 
                 Quaternion newOrientation;
-                Quaternion.CreateFromYawPitchRoll(turnAngle, crouchAngle, 0.0f, out newOrientation);
+                Quaternion.CreateFromYawPitchRoll(turnAngle, pitchAngle, 0.0f, out newOrientation);
                 // The step is not clamped, so a delta above about 333 ms would make the slerp
                 // overshoot.
                 Quaternion.Slerp(ref mOrientation, ref newOrientation, orientationStep, out mOrientation);

@@ -9,7 +9,6 @@ using BELRAVEL.Graphics.Materials ;
 using BELRAVEL.Graphics.OctTree ;
 using BELRAVEL.Content ;
 using GraphicsDevice = Microsoft.Xna.Framework.Graphics.GraphicsDevice ;
-using ElementType = Microsoft.Xna.Framework.Graphics.VertexElementUsage ;
 
 namespace BELRAVEL.Framework.Graphics
 {
@@ -395,16 +394,15 @@ namespace BELRAVEL.Framework.Graphics
     //**************************************************************
     public void PushEmptyScene()
     {
-      SceneRenderer sceneRenderer = mSceneRenderer ;
       // Sends an empty frame so the renderer draws nothing rather than reusing stale lists.
-      RenderedScene renderedScene = sceneRenderer.mSceneChannel.WriteBuffer ;
+      RenderedScene renderedScene = mSceneRenderer.mSceneChannel.WriteBuffer ;
       renderedScene.mDirectionalLights.Clear() ;
       renderedScene.mSkinningTransforms.Clear() ;
       renderedScene.mCasterModels.Clear() ;
       renderedScene.mModels.Clear() ;
       SceneRendererManager sceneRendererManager = 
         Singleton<SceneRendererManager>.GetInstance() ;
-      sceneRendererManager.mSceneRendererChannel.WriteBuffer.Push( sceneRenderer ) ;
+      sceneRendererManager.mSceneRendererChannel.WriteBuffer.Push( mSceneRenderer ) ;
     }
 
     //**************************************************************
@@ -420,7 +418,7 @@ namespace BELRAVEL.Framework.Graphics
       {
         //***********************************************
         //***********************************************
-        using( ProfileTag profiler0 = profiler.OpenTag( "UpdateAnimations" ) )
+        using( ProfileTag updateAnimationsTag = profiler.OpenTag( "UpdateAnimations" ) )
         {
           // Animations advance even when rendering is disabled; only posing and frame delivery are
           // skipped.
@@ -508,7 +506,7 @@ namespace BELRAVEL.Framework.Graphics
           //***********************************************
           // push skinning transforms
           //***********************************************
-          using( ProfileTag profiler0 = profiler.OpenTag( "PushSkinningTransforms" ) )
+          using( ProfileTag pushSkinningTransformsTag = profiler.OpenTag( "PushSkinningTransforms" ) )
           {
             renderedScene.mSkinningTransforms.Clear() ;
             PushSkinningTransformsTask pushSkinningTransformsTaskA = mPushSkinningTransformsTaskA ;
@@ -524,7 +522,7 @@ namespace BELRAVEL.Framework.Graphics
           //***********************************************
           // push models
           //***********************************************
-          using( ProfileTag profiler0 = profiler.OpenTag( "PushModels" ) )
+          using( ProfileTag pushModelsTag = profiler.OpenTag( "PushModels" ) )
           {
             //***********************************************
             // caster models
@@ -545,10 +543,10 @@ namespace BELRAVEL.Framework.Graphics
             renderedScene.mModels.Clear() ;
             PushRenderedModelsTask pushRenderedModelsTaskA = mPushRenderedModelsTaskA ;
             PushRenderedModelsTask pushRenderedModelsTaskB = mPushRenderedModelsTaskB ;
-            pushRenderedModelsTaskA.mLightProjectionCasecadeOneMatrix = lightProjectionMatrixCascadeOne ;
-            pushRenderedModelsTaskB.mLightProjectionCasecadeOneMatrix = lightProjectionMatrixCascadeOne ;
-            pushRenderedModelsTaskA.mLightProjectionCasecadeTwoMatrix = lightProjectionMatrixCascadeTwo ;
-            pushRenderedModelsTaskB.mLightProjectionCasecadeTwoMatrix = lightProjectionMatrixCascadeTwo ;
+            pushRenderedModelsTaskA.mLightProjectionCascadeOneMatrix = lightProjectionMatrixCascadeOne ;
+            pushRenderedModelsTaskB.mLightProjectionCascadeOneMatrix = lightProjectionMatrixCascadeOne ;
+            pushRenderedModelsTaskA.mLightProjectionCascadeTwoMatrix = lightProjectionMatrixCascadeTwo ;
+            pushRenderedModelsTaskB.mLightProjectionCascadeTwoMatrix = lightProjectionMatrixCascadeTwo ;
             pushRenderedModelsTaskA.mRenderedScene = renderedScene ;
             pushRenderedModelsTaskB.mRenderedScene = renderedScene ;
             threadCoworker.EnqueueTask( pushRenderedModelsTaskB ) ;
@@ -628,12 +626,12 @@ namespace BELRAVEL.Framework.Graphics
       // Moves _end along the segment from _start so the segment is _scale times its original
       // length. Example: start 0, end 10 and scale 0.5 give 5. A zero-length segment cannot be
       // normalized.
-      Vector3 tempA ;
-      Vector3.Subtract( ref _end, ref _start, out tempA ) ;
-      float newLength = tempA.Length() * _scale ;
-      tempA.Normalize() ;
-      Vector3.Multiply( ref tempA, newLength, out tempA ) ;
-      Vector3.Add( ref _start, ref tempA, out _newEnd ) ;
+      Vector3 segment ;
+      Vector3.Subtract( ref _end, ref _start, out segment ) ;
+      float newLength = segment.Length() * _scale ;
+      segment.Normalize() ;
+      Vector3.Multiply( ref segment, newLength, out segment ) ;
+      Vector3.Add( ref _start, ref segment, out _newEnd ) ;
     }
 
     //**************************************************************
@@ -666,11 +664,11 @@ namespace BELRAVEL.Framework.Graphics
             // Every slot is reset to identity each frame, so an animation that is freed or has no
             // clip renders in bind pose.
             pushedSkinningTransforms[i+1] = identityPoseSkinningMatrices ;
-            bool valid = animation.HasClip() ;
-            int thisValid = BELRAVELUtil.BoolToInt(thisAnimationIsInUse + i) ;
-            int thatValid = BELRAVELUtil.BoolToInt(&valid) ;
+            bool hasClip = animation.HasClip() ;
+            int inUseInt = BELRAVELUtil.BoolToInt(thisAnimationIsInUse + i) ;
+            int hasClipInt = BELRAVELUtil.BoolToInt(&hasClip) ;
             // Only animations that are in use and have a clip are worked on.
-            if( ( thisValid & thatValid ) != 0 )
+            if( ( inUseInt & hasClipInt ) != 0 )
             {
               workPile.Push( animation ) ;
             }
@@ -792,12 +790,12 @@ namespace BELRAVEL.Framework.Graphics
       public BuildRenderListTask( 
           PreAllocatedContainer<StaticModel> _staticModels, 
           PreAllocatedContainer<DynamicModel> _dynamicModels, 
-          bool[] _poseFlagArray, int _arrayStartIdex )
+          bool[] _poseFlagArray, int _arrayStartIndex )
       {
         mStaticModels = _staticModels ;
         mDynamicModels = _dynamicModels ;
         mPoseFlagArray = _poseFlagArray ;
-        mArrayStartIndex = _arrayStartIdex ;
+        mArrayStartIndex = _arrayStartIndex ;
       }
       //**************************************************
       //**************************************************
@@ -812,23 +810,23 @@ namespace BELRAVEL.Framework.Graphics
           {
             Pile<StaticModel> staticModels = renderLists.mStaticModels ;
             StaticModel[] staticModelArray = mStaticModels.mObjects ;
-            int staticModelCountA = staticModelArray.Length ;
+            int staticModelCount = staticModelArray.Length ;
             // The stride of 2 from a start index of 0 or 1 splits the container slots between the
             // two threads.
-            for( int i=mArrayStartIndex; i<staticModelCountA; i+=2 )
+            for( int i=mArrayStartIndex; i<staticModelCount; i+=2 )
             {
               StaticModel staticModel = staticModelArray[i] ;
               bool thisVisibleStaticModel = ( staticModel.mRenderOptions & 
                   renderOptions ) == renderOptions ;
               // Indexed by container index because the tree's flag array is keyed by that index,
               // not by loop order.
-              bool thatRenderStaticModel = (renderVisibleSceneModel +
+              bool markedByTree = (renderVisibleSceneModel +
                   staticModel.mContainerIndex)[0] ;
-              int thisInt = BELRAVELUtil.BoolToInt(&thatRenderStaticModel) ;
-              int thatInt = BELRAVELUtil.BoolToInt(&thisVisibleStaticModel) ;
+              int markedInt = BELRAVELUtil.BoolToInt(&markedByTree) ;
+              int visibleInt = BELRAVELUtil.BoolToInt(&thisVisibleStaticModel) ;
               // A model is pushed only if the tree marked it and its render options include every
               // requested bit.
-              if( ( thisInt & thatInt ) != 0 )
+              if( ( markedInt & visibleInt ) != 0 )
               {
                   ContainmentType containment ;
                   // The tree culls coarsely by node; this per-sphere test drops models whose own
@@ -852,15 +850,15 @@ namespace BELRAVEL.Framework.Graphics
           {
             Pile<DynamicModel> dynamicModels = renderLists.mDynamicModels ;
             DynamicModel[] dynamicModelArray = mDynamicModels.mObjects ;
-            int dynamicModelCountA = dynamicModelArray.Length ;
-            for( int i=mArrayStartIndex; i<dynamicModelCountA; i+=2 )
+            int dynamicModelCount = dynamicModelArray.Length ;
+            for( int i=mArrayStartIndex; i<dynamicModelCount; i+=2 )
             {
               DynamicModel dynamicModel = dynamicModelArray[i] ;
               bool thisVisibleDynamicModel = ( dynamicModel.mRenderOptions & 
                   renderOptions ) == renderOptions ;
-              int thisInt = BELRAVELUtil.BoolToInt(renderVisibleSceneModel + i) ;
-              int thatInt = BELRAVELUtil.BoolToInt(&thisVisibleDynamicModel) ;
-              if( ( thisInt & thatInt ) != 0 )
+              int usedInt = BELRAVELUtil.BoolToInt(renderVisibleSceneModel + i) ;
+              int visibleInt = BELRAVELUtil.BoolToInt(&thisVisibleDynamicModel) ;
+              if( ( usedInt & visibleInt ) != 0 )
               {
                   ContainmentType containment ;
                   viewFrustum.Contains( ref dynamicModel.mTransformedBoundingSphere, 
@@ -972,8 +970,8 @@ namespace BELRAVEL.Framework.Graphics
       private readonly RenderLists mRenderLists ;
       public RenderedScene mRenderedScene ;
       private readonly Matrix[][] mPushedSkinningTransforms ;
-      public Matrix mLightProjectionCasecadeOneMatrix ;
-      public Matrix mLightProjectionCasecadeTwoMatrix ;
+      public Matrix mLightProjectionCascadeOneMatrix ;
+      public Matrix mLightProjectionCascadeTwoMatrix ;
       private readonly int mArrayStartIndex ;
       private readonly BoundingFrustum mViewFrustum ;
       //**************************************************
@@ -994,9 +992,8 @@ namespace BELRAVEL.Framework.Graphics
         //**************************************************
         // update frustum for render view
         //**************************************************
-        BoundingFrustum viewFrustum = mViewFrustum ;
         // Each task keeps its own frustum object and refreshes it from this frame's camera data.
-        viewFrustum.Matrix = mRenderedScene.mCameraData.mViewProjectionMatrix ;
+        mViewFrustum.Matrix = mRenderedScene.mCameraData.mViewProjectionMatrix ;
         //**************************************************
         // static scene models
         //**************************************************
@@ -1015,8 +1012,8 @@ namespace BELRAVEL.Framework.Graphics
         RenderedScene renderedScene = mRenderedScene ;
         PreAllocatedPile<RenderedModel> renderedModels = renderedScene.mModels ;
         Matrix[][] pushedSkinningTransforms = mPushedSkinningTransforms ;
-        Matrix lightProjMatrixCascadeOne = mLightProjectionCasecadeOneMatrix ;
-        Matrix lightProjMatrixCascadeTwo = mLightProjectionCasecadeTwoMatrix ;
+        Matrix lightProjMatrixCascadeOne = mLightProjectionCascadeOneMatrix ;
+        Matrix lightProjMatrixCascadeTwo = mLightProjectionCascadeTwoMatrix ;
         //**************************************************
         // static scene models
         //----------------------------------------
@@ -1053,8 +1050,8 @@ namespace BELRAVEL.Framework.Graphics
         RenderedScene renderedScene = mRenderedScene ;
         PreAllocatedPile<RenderedModel> renderedModels = renderedScene.mModels ;
         Matrix[][] pushedSkinningTransforms = mPushedSkinningTransforms ;
-        Matrix lightProjMatrixCascadeOne = mLightProjectionCasecadeOneMatrix ;
-        Matrix lightProjMatrixCascadeTwo = mLightProjectionCasecadeTwoMatrix ;
+        Matrix lightProjMatrixCascadeOne = mLightProjectionCascadeOneMatrix ;
+        Matrix lightProjMatrixCascadeTwo = mLightProjectionCascadeTwoMatrix ;
         //**************************************************
         // physics scene models
         //----------------------------------------
@@ -1090,9 +1087,9 @@ namespace BELRAVEL.Framework.Graphics
         // rotation and translation only. Only afterwards is the uniform scale multiplied into the
         // upper 3x3.
         _transform.ToMatrixNoScale( ref _renderedModel.mWorldMatrix ) ;
-        Matrix InverseWorldMatrix ;
-        Matrix.Invert( ref _renderedModel.mWorldMatrix, out InverseWorldMatrix ) ;
-        Matrix.Transpose( ref InverseWorldMatrix, 
+        Matrix inverseWorldMatrix ;
+        Matrix.Invert( ref _renderedModel.mWorldMatrix, out inverseWorldMatrix ) ;
+        Matrix.Transpose( ref inverseWorldMatrix, 
             out _renderedModel.mWorldInverseTransposeMatrix ) ;
         // Scale goes only into the rotation block; the translation row M41..M43 is left as it is.
         _renderedModel.mWorldMatrix.M11 *= _transform.mScale ;
@@ -1170,12 +1167,12 @@ namespace BELRAVEL.Framework.Graphics
       //**************************************************
       //**************************************************
       public PushSkinningTransformsTask( Pile<Animation> _animationWorkPile,
-          bool[] _flaggedForPose, Matrix[][] _pushedSkinningTransforms, int _arrayStartIdex )
+          bool[] _flaggedForPose, Matrix[][] _pushedSkinningTransforms, int _arrayStartIndex )
       {
         mPushedSkinningTransforms = _pushedSkinningTransforms ;
         mAnimationsWorkPile = _animationWorkPile ;
         mFlaggedForPose = _flaggedForPose ;
-        mArrayStartIndex = _arrayStartIdex ;
+        mArrayStartIndex = _arrayStartIndex ;
         // Fixed scratch buffers of 20 transforms, one set per task, so the two threads never share
         // pose storage.
         mMainPoseBuffer = new Transform[20] ;
@@ -1272,10 +1269,10 @@ namespace BELRAVEL.Framework.Graphics
       public float mDeltaTime ;
       //**************************************************
       //**************************************************
-      public UpdateAnimationsTask( Pile<Animation> _animationWorkPile, int _arrayStartIdex )
+      public UpdateAnimationsTask( Pile<Animation> _animationWorkPile, int _arrayStartIndex )
       {
         mAnimationsWorkPile = _animationWorkPile ;
-        mArrayStartIndex = _arrayStartIdex ;
+        mArrayStartIndex = _arrayStartIndex ;
       }
       //**************************************************
       //**************************************************
@@ -1324,14 +1321,14 @@ namespace BELRAVEL.Framework.Graphics
         // first pass sets currentTime to duration, which ends the loop.
         while( currentTime > duration )
         {
-          float thisFloat = currentTime - duration ;
-          nint thisInt = looping * (nint)(&thisFloat) ;
-          nint thatInt = (1-looping) * (nint)(&duration) ;
+          float wrappedTime = currentTime - duration ;
+          nint wrappedTimeAddress = looping * (nint)(&wrappedTime) ;
+          nint durationAddress = (1-looping) * (nint)(&duration) ;
           // Branch-free pick between the wrapped time and the clamped end: the pointer of the
           // chosen local survives, the other is multiplied by zero. This only holds if
           // mLoopEnabled is exactly 0 or 1; any other value produces an address that is neither
           // local.
-          currentTime = *((float*)(thisInt+thatInt)) ;
+          currentTime = *((float*)(wrappedTimeAddress+durationAddress)) ;
         }
         //*****************************************
         // must first quantize into 60hz samples
@@ -1340,8 +1337,8 @@ namespace BELRAVEL.Framework.Graphics
         // we are updating on the next 60hz sample time
         // from the current time ( always have a new pose )
         //*****************************************
-        float tempA = (float)Math.Ceiling( currentTime / 16.666666f ) ;
-        float lookAheadTime = tempA * 16.666666f ;
+        float sampleCount = (float)Math.Ceiling( currentTime / 16.666666f ) ;
+        float lookAheadTime = sampleCount * 16.666666f ;
         _clipState.mDeltaTime = currentTime ;
         _clipState.mDeltaLookAheadTime = lookAheadTime ;
       }

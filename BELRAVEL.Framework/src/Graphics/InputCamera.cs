@@ -130,34 +130,34 @@ namespace BELRAVEL.Framework.Graphics
                 KeyboardState keyState = Singleton<BELRAVEL.Framework.Input.InputManager>.GetInstance().mKeyboardState;
                 if (keyState.IsKeyDown(Keys.LeftAlt))
                 {
-                    float topDownAngle;
+                    float orbitAngle;
                     Vector3 rotationAxis;
                     // Only the larger axis of the drag is used, so one orbit step turns about one
                     // axis.
                     if (Math.Abs(walkInputs.X) > Math.Abs(walkInputs.Y))
                     {
-                        topDownAngle = walkInputs.X * 0.001f;
+                        orbitAngle = walkInputs.X * 0.001f;
                         rotationAxis = orientationMatrix.Up;
                     }
                     else
                     {
-                        topDownAngle = walkInputs.Y * 0.001f;
+                        orbitAngle = walkInputs.Y * 0.001f;
                         rotationAxis = orientationMatrix.Right;
                     }
 
-                    Quaternion xRotation;
-                    Quaternion.CreateFromAxisAngle(ref rotationAxis, topDownAngle, out xRotation);
+                    Quaternion orbitRotation;
+                    Quaternion.CreateFromAxisAngle(ref rotationAxis, orbitAngle, out orbitRotation);
                     Vector3 forward = orientationMatrix.Forward;
                     Vector3 axisOffset;
                     // The pivot is 25 units ahead of the camera; it rotates about that point and
                     // keeps facing it.
                     Vector3.Multiply(ref forward, -25.0f, out axisOffset);
                     Vector3 axisRotationTransform;
-                    Vector3.Transform(ref axisOffset, ref xRotation, out axisRotationTransform);
+                    Vector3.Transform(ref axisOffset, ref orbitRotation, out axisRotationTransform);
                     Vector3 centredCameraPos;
                     Vector3.Subtract(ref mPosition, ref axisOffset, out centredCameraPos);
                     Vector3.Add(ref centredCameraPos, ref axisRotationTransform, out mPosition);
-                    Quaternion.Concatenate(ref mOrientation, ref xRotation, out mOrientation);
+                    Quaternion.Concatenate(ref mOrientation, ref orbitRotation, out mOrientation);
                 }
                 else if (keyState.IsKeyDown(Keys.LeftShift))
                 {

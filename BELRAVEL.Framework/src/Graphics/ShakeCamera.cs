@@ -12,7 +12,7 @@ namespace BELRAVEL.Framework.Graphics
         private readonly SceneCamera mBaseCamera;
         private Vector3 mPosition;
         private Vector3 mOffset;
-        private float mTotalOscillationTime;
+        private float mTotalOscillationPhase;
         private float mTotalTime;
         private float mTimeLeft;
 
@@ -29,7 +29,7 @@ namespace BELRAVEL.Framework.Graphics
         {
             // Each shake is one full sine period, so the total phase is the count times two pi;
             // for example 3 shakes gives about 18.85 radians.
-            mTotalOscillationTime = _shakeCount * MathHelper.TwoPi;
+            mTotalOscillationPhase = _shakeCount * MathHelper.TwoPi;
             mTotalTime = _shakeTime;
             mTimeLeft = _shakeTime;
             mOffset = _offset;
@@ -40,9 +40,9 @@ namespace BELRAVEL.Framework.Graphics
             mBaseCamera.GetProjectionMatrix( out _matrix );
         }
 
-        public override void GetPosition(out Vector3 _positon)
+        public override void GetPosition(out Vector3 _position)
         {
-            _positon = mPosition;
+            _position = mPosition;
         }
 
         public override void GetOrientation(out Quaternion _orientation)
@@ -72,11 +72,11 @@ namespace BELRAVEL.Framework.Graphics
             {
                 // The phase runs backwards from the full total down to zero as time drains, so the
                 // shake ends with no offset.
-                float oscillationFraction = ((mTimeLeft / mTotalTime) * mTotalOscillationTime);
+                float oscillationPhase = ((mTimeLeft / mTotalTime) * mTotalOscillationPhase);
 
                 // The sine is damped by the square root of the remaining fraction; with half the
                 // time left the amplitude is about 0.71 of the offset.
-                float scale = (float) (System.Math.Sin( oscillationFraction ) * System.Math.Pow( oscillationFraction / mTotalOscillationTime, 0.5f ));
+                float scale = (float) (System.Math.Sin( oscillationPhase ) * System.Math.Pow( oscillationPhase / mTotalOscillationPhase, 0.5f ));
                 Vector3 positionOffset;
                 Vector3.Multiply( ref mOffset, scale, out positionOffset );
                 mPosition = cameraPosition + positionOffset;

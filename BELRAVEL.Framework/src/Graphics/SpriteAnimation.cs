@@ -118,13 +118,13 @@ namespace BELRAVEL.Framework.Graphics
                 // with looping on never leaves this loop.
                 while (deltaTime > clipDuration)
                 {
-                    float deltaTime2 = deltaTime - clipDuration;
-                    nint clipDurationOrDeltaTime2 = (nint) (&deltaTime2);
-                    nint clipDurationOrDeltaTime1 = (nint) (&clipDuration);
+                    float wrappedTime = deltaTime - clipDuration;
+                    nint wrappedTimeAddress = (nint) (&wrappedTime);
+                    nint clipDurationAddress = (nint) (&clipDuration);
                     // With the flag at 1 the address of the wrapped time is chosen, with 0 the
                     // address of the duration, held in pointer-sized integers.
-                    deltaTime = *(float*) (clipDurationOrDeltaTime2 * (int) loopEnabled +
-                                           clipDurationOrDeltaTime1 * (1 - (int) loopEnabled));
+                    deltaTime = *(float*) (wrappedTimeAddress * (int) loopEnabled +
+                                           clipDurationAddress * (1 - (int) loopEnabled));
                 }
             }
 

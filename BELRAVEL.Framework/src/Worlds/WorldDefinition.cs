@@ -228,21 +228,21 @@ namespace BELRAVEL.Framework.Worlds
             // it.
             _meshPartBindingsTo.Clear();
 
-            foreach (MeshPartBindingsDefinition mpb in _meshPartBindingsFrom)
+            foreach (MeshPartBindingsDefinition bindingsFrom in _meshPartBindingsFrom)
             {
                 MeshPartBindingsDefinition bindingsTo = new MeshPartBindingsDefinition();
 
-                bindingsTo.mMeshPartName = mpb.mMeshPartName;
+                bindingsTo.mMeshPartName = bindingsFrom.mMeshPartName;
 
-                var mbd1 = mpb.mMaterialBindings;
+                var mbd1 = bindingsFrom.mMaterialBindings;
                 var mbd2 = bindingsTo.mMaterialBindings;
-                foreach (MaterialBindingDefinition mb in mbd1)
+                foreach (MaterialBindingDefinition bindingFrom in mbd1)
                 {
                     MaterialBindingDefinition bindingTo = new MaterialBindingDefinition();
 
                     // Inputs are copied, so later edits to either list do not affect the other.
-                    bindingTo.mInputs.AddRange(mb.mInputs.ToArray());
-                    bindingTo.mMaterialName = mb.mMaterialName;
+                    bindingTo.mInputs.AddRange(bindingFrom.mInputs.ToArray());
+                    bindingTo.mMaterialName = bindingFrom.mMaterialName;
                     mbd2.Add(bindingTo);
                 }
 
