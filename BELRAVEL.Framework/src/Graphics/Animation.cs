@@ -145,7 +145,7 @@ namespace BELRAVEL.Framework.Graphics
                 {
                     // Exactly 20 transforms, matching the 20-entry arrays that AnimationDataPool
                     // allocates; a shorter array would overrun.
-                    for (int i = 0; i < 20; i++)
+                    for (int i = 0; i < BELRAVEL.Content.AnimationData.MaxBonesSupported; i++)
                     {
                         Transform* transform = &targetPointer[i];
                         transform->mTranslation = Vector3.Zero;

@@ -1,3 +1,5 @@
+using BELRAVEL.Content;
+
 namespace BELRAVEL.Framework.Graphics
 {
     /// <summary>
@@ -15,10 +17,10 @@ namespace BELRAVEL.Framework.Graphics
 
         public KeyframeMapData()
         {
-            mMainLeftMap = new ushort[20];
-            mMainRightMap = new ushort[20];
-            mSecondaryLeftMap = new ushort[20];
-            mSecondaryRightMap = new ushort[20];
+            mMainLeftMap = new ushort[AnimationData.MaxBonesSupported];
+            mMainRightMap = new ushort[AnimationData.MaxBonesSupported];
+            mSecondaryLeftMap = new ushort[AnimationData.MaxBonesSupported];
+            mSecondaryRightMap = new ushort[AnimationData.MaxBonesSupported];
         }
     }
 
@@ -46,7 +48,7 @@ namespace BELRAVEL.Framework.Graphics
             // precalculate the space needed for skinning transforms
             for (int i = 0; i < mSkinningTransforms.Length; i++)
             {
-                mSkinningTransforms[i] = new Transform[20];
+                mSkinningTransforms[i] = new Transform[AnimationData.MaxBonesSupported];
             }
         }
     }

@@ -236,7 +236,7 @@ namespace BELRAVEL.Framework.Graphics
       result.mRenderOptions = _renderOptions ;
       //*************************************************************
       //*************************************************************
-      Array.Clear( result.mMeshPartNames, 0, 3 ) ;
+      Array.Clear( result.mMeshPartNames, 0, BELRAVELModel.MaxMeshPartsSupported ) ;
       _meshPartNames.CopyTo( result.mMeshPartNames, 0 ) ;
       result.ClearMaterials() ;
       result.mTransform = _transform ;
@@ -278,7 +278,7 @@ namespace BELRAVEL.Framework.Graphics
       result.mSkinned = _skinned ;
       //****************************************************
       //****************************************************
-      Array.Clear( result.mMeshPartNames, 0, 3 ) ;
+      Array.Clear( result.mMeshPartNames, 0, BELRAVELModel.MaxMeshPartsSupported ) ;
       _meshPartNames.CopyTo( result.mMeshPartNames, 0 ) ;
       result.ClearMaterials() ;
       result.mTransformedObject = _transformedObject ;
@@ -1141,7 +1141,7 @@ namespace BELRAVEL.Framework.Graphics
             // Only the first two material inputs are copied; each side's mInputs must hold at
             // least two entries.
             Array.Copy( sceneModelMeshMaterial.mInputs, renderMeshMaterial.mInputs, 
-                2 ) ;
+                MaterialBinding.MaxInputs ) ;
           }
         }
       }
@@ -1175,9 +1175,9 @@ namespace BELRAVEL.Framework.Graphics
         mArrayStartIndex = _arrayStartIndex ;
         // Fixed scratch buffers of 20 transforms, one set per task, so the two threads never share
         // pose storage.
-        mMainPoseBuffer = new Transform[20] ;
-        mSecondaryPoseBuffer = new Transform[20] ;
-        mTempPoseBuffer = new Transform[20] ;
+        mMainPoseBuffer = new Transform[AnimationData.MaxBonesSupported] ;
+        mSecondaryPoseBuffer = new Transform[AnimationData.MaxBonesSupported] ;
+        mTempPoseBuffer = new Transform[AnimationData.MaxBonesSupported] ;
       }
       //**************************************************
       //**************************************************
@@ -1337,8 +1337,8 @@ namespace BELRAVEL.Framework.Graphics
         // we are updating on the next 60hz sample time
         // from the current time ( always have a new pose )
         //*****************************************
-        float sampleCount = (float)Math.Ceiling( currentTime / 16.666666f ) ;
-        float lookAheadTime = sampleCount * 16.666666f ;
+        float sampleCount = (float)Math.Ceiling( currentTime / AnimationData.FrameTimeIncrement ) ;
+        float lookAheadTime = sampleCount * AnimationData.FrameTimeIncrement ;
         _clipState.mDeltaTime = currentTime ;
         _clipState.mDeltaLookAheadTime = lookAheadTime ;
       }

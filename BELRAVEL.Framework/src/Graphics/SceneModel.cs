@@ -1,4 +1,6 @@
 using BELRAVEL.Common;
+using BELRAVEL.Content;
+using BELRAVEL.Graphics;
 using BELRAVEL.Graphics.Materials;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -27,12 +29,12 @@ namespace BELRAVEL.Framework.Graphics
 		{
 			// Each model has exactly three mesh parts, and each part's binding pile has capacity
 			// 3.
-			mMeshPartNames = new string[3];
-			mMeshPartsMaterialBindings = new MaterialBindingPile[3];
+			mMeshPartNames = new string[BELRAVELModel.MaxMeshPartsSupported];
+			mMeshPartsMaterialBindings = new MaterialBindingPile[BELRAVELModel.MaxMeshPartsSupported];
 
 			for( int index = 0; index < mMeshPartsMaterialBindings.Length; ++index )
 			{
-				mMeshPartsMaterialBindings[index] = new MaterialBindingPile( 3 );
+				mMeshPartsMaterialBindings[index] = new MaterialBindingPile( RenderedModel.MaxBindingsPerMeshPart );
 			}
 		}
 
@@ -96,7 +98,7 @@ namespace BELRAVEL.Framework.Graphics
 				Int32 numBindings = bindingPile.Count;
 				for( Int32 bindingIndex = 0; bindingIndex < numBindings; ++bindingIndex )
 				{
-					Array.Clear( bindingPile[bindingIndex].mInputs, 0, 2 );
+					Array.Clear( bindingPile[bindingIndex].mInputs, 0, MaterialBinding.MaxInputs );
 				}
 
 				bindingPile.Clear();
