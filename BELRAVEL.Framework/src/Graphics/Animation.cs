@@ -62,9 +62,8 @@ namespace BELRAVEL.Framework.Graphics
         /// </summary>
         public bool IsClipPlaying(string _clipName)
         {
-            BELRAVEL.Content.AnimationData animationData = mAnimationData;
-            int clipIndex = animationData.GetClipIndex(_clipName);
-            return animationData.mClips[clipIndex] == mMainClipState.mClip;
+            int clipIndex = mAnimationData.GetClipIndex(_clipName);
+            return mAnimationData.mClips[clipIndex] == mMainClipState.mClip;
         }
 
         public unsafe void SetPlayState(bool _playing)

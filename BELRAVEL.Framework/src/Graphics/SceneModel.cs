@@ -92,8 +92,7 @@ namespace BELRAVEL.Framework.Graphics
 		/// </summary>
 		public void ClearMaterials()
 		{
-			MaterialBindingPile[] bindingPiles = mMeshPartsMaterialBindings;
-			foreach( MaterialBindingPile bindingPile in bindingPiles )
+			foreach( MaterialBindingPile bindingPile in mMeshPartsMaterialBindings )
 			{
 				Int32 numBindings = bindingPile.Count;
 				for( Int32 bindingIndex = 0; bindingIndex < numBindings; ++bindingIndex )

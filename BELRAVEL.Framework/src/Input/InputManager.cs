@@ -98,8 +98,7 @@ namespace BELRAVEL.Framework.Input
 					Boolean analogInput;
 					Int32 convertFlag;
 
-					GamePadThumbSticks leftThumbSticks = state.ThumbSticks;
-					Vector2 leftStick = leftThumbSticks.Left;
+					Vector2 leftStick = state.ThumbSticks.Left;
 
 					convertFlag = BELRAVELUtil.IsLessThan( ref leftStick.X, ref joystickThresholdLess );
 					analogLeft |= ResolveIntToInput( convertFlag, GameInputs.LeftAnalogLeft );

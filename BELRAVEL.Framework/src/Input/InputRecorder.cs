@@ -89,23 +89,19 @@ namespace BELRAVEL.Framework.Input
 		/// </summary>
 		public bool IsSequenceInBuffer( FrameInput[] _sequence )
 		{
-			int currentFrame = mPlaybackFrame;
-			int recordFrameCount = mRecordFrameCount;
-			int[] framePointers = mFramePointers;
-
-			if( currentFrame == recordFrameCount ) return false;
+			if( mPlaybackFrame == mRecordFrameCount ) return false;
 
 			int limit;
-			if( currentFrame == recordFrameCount - 1 )
+			if( mPlaybackFrame == mRecordFrameCount - 1 )
 			{
 				limit = mRecordPointer;
 			}
 			else
 			{
-				limit = framePointers[currentFrame + 1];
+				limit = mFramePointers[mPlaybackFrame + 1];
 			}
 
-			int startPoint = framePointers[currentFrame];
+			int startPoint = mFramePointers[mPlaybackFrame];
 			return InputHelper.IsSequenceInBuffer( _sequence, mBuffer, startPoint, limit );
 		}
 	}

@@ -234,16 +234,14 @@ namespace BELRAVEL.Framework.Worlds
 
                 bindingsTo.mMeshPartName = bindingsFrom.mMeshPartName;
 
-                var mbd1 = bindingsFrom.mMaterialBindings;
-                var mbd2 = bindingsTo.mMaterialBindings;
-                foreach (MaterialBindingDefinition bindingFrom in mbd1)
+                foreach (MaterialBindingDefinition bindingFrom in bindingsFrom.mMaterialBindings)
                 {
                     MaterialBindingDefinition bindingTo = new MaterialBindingDefinition();
 
                     // Inputs are copied, so later edits to either list do not affect the other.
                     bindingTo.mInputs.AddRange(bindingFrom.mInputs.ToArray());
                     bindingTo.mMaterialName = bindingFrom.mMaterialName;
-                    mbd2.Add(bindingTo);
+                    bindingsTo.mMaterialBindings.Add(bindingTo);
                 }
 
                 _meshPartBindingsTo.Add(bindingsTo);

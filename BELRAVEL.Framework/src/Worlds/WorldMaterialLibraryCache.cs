@@ -23,18 +23,16 @@ namespace BELRAVEL.Framework.Worlds
         //! Get material library from the cache.
         public static MaterialLibraryDefinition GetMaterialLibrary(string _materialLibraryUrl)
         {
-            Dictionary<string, MaterialLibraryDefinition> cache = mCache;
-
             MaterialLibraryDefinition materialLibraryDefinition;
             // The key is the URL text as given, so two spellings of one file are loaded and cached
             // separately.
-            if (!cache.TryGetValue(_materialLibraryUrl, out materialLibraryDefinition))
+            if (!mCache.TryGetValue(_materialLibraryUrl, out materialLibraryDefinition))
             {
                 using (Stream stream = Singleton<AssetManager>.GetInstance().OpenAsset(_materialLibraryUrl))
                 {
                     materialLibraryDefinition = MaterialLibraryDefinition.LoadFromXml(stream);
                 }
-                cache.Add(_materialLibraryUrl, materialLibraryDefinition);
+                mCache.Add(_materialLibraryUrl, materialLibraryDefinition);
             }
 
             return materialLibraryDefinition;
