@@ -97,10 +97,10 @@ namespace BELRAVEL.Framework
         protected override void Initialize()
         {
             // input manager reads input data from XNA
-            BELRAVEL.Framework.Input.InputManager inputManager = new BELRAVEL.Framework.Input.InputManager();
+            InputManager inputManager = new InputManager();
             // Registered before base.Initialize, which leads on to LoadContent and so to the
             // client's game update.
-            Singleton<BELRAVEL.Framework.Input.InputManager>.SetInstance(inputManager);
+            Singleton<InputManager>.SetInstance(inputManager);
 
             // this has to be at the end since it forces XNA to load the base content (?)
             base.Initialize();
@@ -167,7 +167,7 @@ namespace BELRAVEL.Framework
             }
 
             // input processing
-            BELRAVEL.Framework.Input.InputManager inputManager = Singleton<BELRAVEL.Framework.Input.InputManager>.GetInstance();
+            InputManager inputManager = Singleton<InputManager>.GetInstance();
             inputManager.Update(_gameTime);
 
             // graphics render buffer swap

@@ -127,7 +127,7 @@ namespace BELRAVEL.Framework.Graphics
                     walkInputs = Vector2.Zero;
                 }
 
-                KeyboardState keyState = Singleton<BELRAVEL.Framework.Input.InputManager>.GetInstance().mKeyboardState;
+                KeyboardState keyState = Singleton<InputManager>.GetInstance().mKeyboardState;
                 if (keyState.IsKeyDown(Keys.LeftAlt))
                 {
                     float orbitAngle;
@@ -209,7 +209,7 @@ namespace BELRAVEL.Framework.Graphics
             Matrix orientationMatrix;
             Matrix.CreateFromQuaternion(ref mOrientation, out orientationMatrix);
 
-            BELRAVEL.Framework.Input.InputManager inputManager = Singleton<BELRAVEL.Framework.Input.InputManager>.GetInstance();
+            InputManager inputManager = Singleton<InputManager>.GetInstance();
 
             if (inputManager.IsInBuffer(GameInputs.RightAnalogLeft))
             {

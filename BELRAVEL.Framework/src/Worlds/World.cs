@@ -24,16 +24,16 @@ namespace BELRAVEL.Framework.Worlds
         public readonly AssetSession mAssetSession;
 
         // List of currently running loading tasks.
-        private readonly System.Collections.Generic.LinkedList<LoadingAssetBatch> mLoadingBatches;
+        private readonly LinkedList<LoadingAssetBatch> mLoadingBatches;
 
         // The batch currently building, queued up.
         private LoadingAssetBatch mPendingAssetBatch;
 
         // Collections of created objects.
-        public readonly System.Collections.Generic.Dictionary<string, AnimationData> mWorldAnimationData;
-        public readonly System.Collections.Generic.Dictionary<string, WorldStaticModel> mWorldStaticModels;
-        public readonly System.Collections.Generic.Dictionary<string, WorldDynamicModel> mWorldDynamicModels;
-        public readonly System.Collections.Generic.Dictionary<string, SceneDirectionalLight> mWorldDirectionalLights;
+        public readonly Dictionary<string, AnimationData> mWorldAnimationData;
+        public readonly Dictionary<string, WorldStaticModel> mWorldStaticModels;
+        public readonly Dictionary<string, WorldDynamicModel> mWorldDynamicModels;
+        public readonly Dictionary<string, SceneDirectionalLight> mWorldDirectionalLights;
 
         // Constructor.
         public World(
@@ -47,17 +47,17 @@ namespace BELRAVEL.Framework.Worlds
             mAssetSession = _assetSession;
 
             // Create collections.
-            mWorldAnimationData = new System.Collections.Generic.Dictionary<string, AnimationData>();
-            mWorldStaticModels = new System.Collections.Generic.Dictionary<string, WorldStaticModel>();
-            mWorldDynamicModels = new System.Collections.Generic.Dictionary<string, WorldDynamicModel>();
-            mWorldDirectionalLights = new System.Collections.Generic.Dictionary<string, SceneDirectionalLight>();
+            mWorldAnimationData = new Dictionary<string, AnimationData>();
+            mWorldStaticModels = new Dictionary<string, WorldStaticModel>();
+            mWorldDynamicModels = new Dictionary<string, WorldDynamicModel>();
+            mWorldDirectionalLights = new Dictionary<string, SceneDirectionalLight>();
 
             // Cast to 2D bounding box.
-            Microsoft.Xna.Framework.BoundingBox xna3DBoundingBox = _spacePartitionParams.mBoundingBox;
+            BoundingBox xna3DBoundingBox = _spacePartitionParams.mBoundingBox;
             BoundingBox2D physicsBoundingBox2D;
             // Z is dropped: a box from (0,0,-5) to (10,20,5) becomes the 2D box (0,0) to (10,20).
-            physicsBoundingBox2D.mMinPoint = new Microsoft.Xna.Framework.Vector2(xna3DBoundingBox.Min.X, xna3DBoundingBox.Min.Y);
-            physicsBoundingBox2D.mMaxPoint = new Microsoft.Xna.Framework.Vector2(xna3DBoundingBox.Max.X, xna3DBoundingBox.Max.Y);
+            physicsBoundingBox2D.mMinPoint = new Vector2(xna3DBoundingBox.Min.X, xna3DBoundingBox.Min.Y);
+            physicsBoundingBox2D.mMaxPoint = new Vector2(xna3DBoundingBox.Max.X, xna3DBoundingBox.Max.Y);
 
             // Physics scene.
             mDynamicsScene = new DynamicsScene(ref _dynamicsSceneParams, ref physicsBoundingBox2D, _threadCoworker);
@@ -70,7 +70,7 @@ namespace BELRAVEL.Framework.Worlds
                 _threadCoworker);
 
             // Initialize loading data.
-            mLoadingBatches = new System.Collections.Generic.LinkedList<LoadingAssetBatch>();
+            mLoadingBatches = new LinkedList<LoadingAssetBatch>();
             mPendingAssetBatch = null;
         }
 

@@ -82,7 +82,7 @@ namespace BELRAVEL.Framework.Worlds
             }
 
             // Not found.
-            throw new System.Collections.Generic.KeyNotFoundException(_identifier);
+            throw new KeyNotFoundException(_identifier);
         }
 
         // Find static model definition from name.
@@ -99,7 +99,7 @@ namespace BELRAVEL.Framework.Worlds
             }
 
             // Not found.
-            throw new System.Collections.Generic.KeyNotFoundException(_identifier);
+            throw new KeyNotFoundException(_identifier);
         }
 
         // Find dynamic model definition from name.
@@ -116,7 +116,7 @@ namespace BELRAVEL.Framework.Worlds
             }
 
             // Not found.
-            throw new System.Collections.Generic.KeyNotFoundException(_identifier);
+            throw new KeyNotFoundException(_identifier);
         }
 
         // Find directional light definition from name.
@@ -133,7 +133,7 @@ namespace BELRAVEL.Framework.Worlds
             }
 
             // Not found.
-            throw new System.Collections.Generic.KeyNotFoundException(_identifier);
+            throw new KeyNotFoundException(_identifier);
         }
 
         // To serialize.
