@@ -10,7 +10,7 @@ namespace BELRAVEL.Framework.Graphics
     public sealed class ClipState
     {
         /// <summary>
-        /// The play speed of the animation in frames per second.
+        /// The play speed of the animation; 1 plays the clip at its own speed.
         /// </summary>
         public float mPlaySpeed;
 
@@ -20,7 +20,7 @@ namespace BELRAVEL.Framework.Graphics
         public ushort mLoopEnabled;
 
         /// <summary>
-        /// Seconds played into the clip, not a fraction; progress divides this by the clip
+        /// Milliseconds played into the clip, not a fraction; progress divides this by the clip
         /// duration.
         /// </summary>
         internal float mDeltaTime;
@@ -39,7 +39,7 @@ namespace BELRAVEL.Framework.Graphics
         }
 
         /// <summary>
-        /// Gets the duration of the clip in seconds.
+        /// Gets the duration of the clip in milliseconds.
         /// </summary>
         /// <param name="_duration">The clip duration.</param>
         public void GetClipDuration(out float _duration)

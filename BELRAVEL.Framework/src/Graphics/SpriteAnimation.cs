@@ -30,7 +30,7 @@ namespace BELRAVEL.Framework.Graphics
         public float mCurrentScale;
 
         /// <summary>
-        /// Time into the current clip in seconds, kept between updates and held within the clip
+        /// Time into the current clip in milliseconds, kept between updates and held within the clip
         /// duration by the update step.
         /// </summary>
         private float mDeltaTime;
