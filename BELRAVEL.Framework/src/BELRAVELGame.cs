@@ -62,16 +62,16 @@ namespace BELRAVEL.Framework
             // initialization can already find it.
             Singleton<AssetManager>.SetInstance(assetManager);
 
-            var graphicsInterface = new GraphicsDeviceManager(this);
+            var graphicsDeviceManager = new GraphicsDeviceManager(this);
             // Eight stencil bits come with the 24-bit depth buffer here.
-            graphicsInterface.PreferredDepthStencilFormat = DepthFormat.Depth24Stencil8;
-            graphicsInterface.PreferredBackBufferWidth = _settings.mBackBufferWidth;
-            graphicsInterface.PreferredBackBufferHeight = _settings.mBackBufferHeight;
-            graphicsInterface.SynchronizeWithVerticalRetrace = _settings.mEnableVsync;
-            graphicsInterface.PreferMultiSampling = false; // we did multisampling manually
+            graphicsDeviceManager.PreferredDepthStencilFormat = DepthFormat.Depth24Stencil8;
+            graphicsDeviceManager.PreferredBackBufferWidth = _settings.mBackBufferWidth;
+            graphicsDeviceManager.PreferredBackBufferHeight = _settings.mBackBufferHeight;
+            graphicsDeviceManager.SynchronizeWithVerticalRetrace = _settings.mEnableVsync;
+            graphicsDeviceManager.PreferMultiSampling = false; // we did multisampling manually
 
             // call this event when SetMode is called
-            graphicsInterface.DeviceCreated += DeviceCreated;
+            graphicsDeviceManager.DeviceCreated += DeviceCreated;
 
             // NB : in low level mode, we don't need it, but it will be cleaner without GamerService
             Components.Add(new GamerServicesComponent(this));

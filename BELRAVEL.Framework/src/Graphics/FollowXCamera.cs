@@ -142,15 +142,15 @@ namespace BELRAVEL.Framework.Graphics
             // Measured before the move, so the value lags the new position by one frame.
             mDistanceFromTargetSquared = direction.LengthSquared();
 
-            Vector3 target = new Vector3();
+            Vector3 velocity = new Vector3();
             // Each axis is slowed on its own, so the path is not straight when the axis distances
             // differ.
-            BELRAVELUtil.Decelerate(&direction.X, ref mDecelerationRange, ref mMaxMoveSpeed, ref target.X);
-            BELRAVELUtil.Decelerate(&direction.Y, ref mDecelerationRange, ref mMaxMoveSpeed, ref target.Y);
-            BELRAVELUtil.Decelerate(&direction.Z, ref mDecelerationRange, ref mMaxMoveSpeed, ref target.Z);
-            mPosition.X += target.X * step;
-            mPosition.Y += target.Y * step;
-            mPosition.Z += target.Z * step;
+            BELRAVELUtil.Decelerate(&direction.X, ref mDecelerationRange, ref mMaxMoveSpeed, ref velocity.X);
+            BELRAVELUtil.Decelerate(&direction.Y, ref mDecelerationRange, ref mMaxMoveSpeed, ref velocity.Y);
+            BELRAVELUtil.Decelerate(&direction.Z, ref mDecelerationRange, ref mMaxMoveSpeed, ref velocity.Z);
+            mPosition.X += velocity.X * step;
+            mPosition.Y += velocity.Y * step;
+            mPosition.Z += velocity.Z * step;
 
 
             // calculate the camera orientation to look at the target approaching by orientationStep percentage each call
