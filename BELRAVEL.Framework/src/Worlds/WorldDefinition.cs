@@ -2,8 +2,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
+using BELRAVEL.Content;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework.Graphics;
+using BELRAVEL.Graphics;
+using BELRAVEL.Graphics.Materials;
 using Microsoft.Xna.Framework;
 
 namespace BELRAVEL.Framework.Worlds
@@ -195,7 +198,7 @@ namespace BELRAVEL.Framework.Worlds
     {
         public MaterialBindingDefinition()
         {
-            mInputs = new List<Vector4>(2);
+            mInputs = new List<Vector4>(MaterialBinding.MaxInputs);
         }
 
         [XmlElement("MaterialName")]
@@ -211,7 +214,7 @@ namespace BELRAVEL.Framework.Worlds
     {
         public MeshPartBindingsDefinition()
         {
-            mMaterialBindings = new List<MaterialBindingDefinition>(3);
+            mMaterialBindings = new List<MaterialBindingDefinition>(RenderedModel.MaxBindingsPerMeshPart);
         }
 
         [XmlElement("MeshPartName")]
@@ -254,7 +257,7 @@ namespace BELRAVEL.Framework.Worlds
     {
         protected ModelDefinition()
         {
-            mMeshPartMaterialBindings = new List<MeshPartBindingsDefinition>(3);
+            mMeshPartMaterialBindings = new List<MeshPartBindingsDefinition>(BELRAVELModel.MaxMeshPartsSupported);
         }
 
         [XmlElement("Identifier")]
