@@ -62,9 +62,8 @@ namespace BELRAVEL.Framework.Graphics
         /// </summary>
         public bool IsClipPlaying(string _clipName)
         {
-            BELRAVEL.Content.AnimationData animationData = mAnimationData;
-            int clipIndex = animationData.GetClipIndex(_clipName);
-            return animationData.mClips[clipIndex] == mMainClipState.mClip;
+            int clipIndex = mAnimationData.GetClipIndex(_clipName);
+            return mAnimationData.mClips[clipIndex] == mMainClipState.mClip;
         }
 
         public unsafe void SetPlayState(bool _playing)
@@ -105,9 +104,9 @@ namespace BELRAVEL.Framework.Graphics
         /// Asking for the clip that is already playing does nothing, even when loop or start
         /// position differ.
         /// </summary>
-        public unsafe void PlayClip(int _clip, bool _loop, float _percentDelta, float _blendTime = 0.0f)
+        public unsafe void PlayClip(int _clipIndex, bool _loop, float _percentDelta, float _blendTime = 0.0f)
         {
-            BELRAVEL.Content.AnimationClip requestedClip = mAnimationData.mClips[_clip];
+            BELRAVEL.Content.AnimationClip requestedClip = mAnimationData.mClips[_clipIndex];
             ClipState activeClipState = mMainClipState;
             if (requestedClip == activeClipState.mClip)
                 return;
@@ -145,7 +144,7 @@ namespace BELRAVEL.Framework.Graphics
                 {
                     // Exactly 20 transforms, matching the 20-entry arrays that AnimationDataPool
                     // allocates; a shorter array would overrun.
-                    for (int i = 0; i < 20; i++)
+                    for (int i = 0; i < BELRAVEL.Content.AnimationData.MaxBonesSupported; i++)
                     {
                         Transform* transform = &targetPointer[i];
                         transform->mTranslation = Vector3.Zero;

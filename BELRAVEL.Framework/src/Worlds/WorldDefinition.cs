@@ -2,8 +2,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
+using BELRAVEL.Content;
 using BELRAVEL.Dynamics;
 using BELRAVEL.Framework.Graphics;
+using BELRAVEL.Graphics;
+using BELRAVEL.Graphics.Materials;
 using Microsoft.Xna.Framework;
 
 namespace BELRAVEL.Framework.Worlds
@@ -82,7 +85,7 @@ namespace BELRAVEL.Framework.Worlds
             }
 
             // Not found.
-            throw new System.Collections.Generic.KeyNotFoundException(_identifier);
+            throw new KeyNotFoundException(_identifier);
         }
 
         // Find static model definition from name.
@@ -99,7 +102,7 @@ namespace BELRAVEL.Framework.Worlds
             }
 
             // Not found.
-            throw new System.Collections.Generic.KeyNotFoundException(_identifier);
+            throw new KeyNotFoundException(_identifier);
         }
 
         // Find dynamic model definition from name.
@@ -116,7 +119,7 @@ namespace BELRAVEL.Framework.Worlds
             }
 
             // Not found.
-            throw new System.Collections.Generic.KeyNotFoundException(_identifier);
+            throw new KeyNotFoundException(_identifier);
         }
 
         // Find directional light definition from name.
@@ -133,7 +136,7 @@ namespace BELRAVEL.Framework.Worlds
             }
 
             // Not found.
-            throw new System.Collections.Generic.KeyNotFoundException(_identifier);
+            throw new KeyNotFoundException(_identifier);
         }
 
         // To serialize.
@@ -195,7 +198,7 @@ namespace BELRAVEL.Framework.Worlds
     {
         public MaterialBindingDefinition()
         {
-            mInputs = new List<Vector4>(2);
+            mInputs = new List<Vector4>(MaterialBinding.MaxInputs);
         }
 
         [XmlElement("MaterialName")]
@@ -211,7 +214,7 @@ namespace BELRAVEL.Framework.Worlds
     {
         public MeshPartBindingsDefinition()
         {
-            mMaterialBindings = new List<MaterialBindingDefinition>(3);
+            mMaterialBindings = new List<MaterialBindingDefinition>(RenderedModel.MaxBindingsPerMeshPart);
         }
 
         [XmlElement("MeshPartName")]
@@ -228,22 +231,20 @@ namespace BELRAVEL.Framework.Worlds
             // it.
             _meshPartBindingsTo.Clear();
 
-            foreach (MeshPartBindingsDefinition mpb in _meshPartBindingsFrom)
+            foreach (MeshPartBindingsDefinition bindingsFrom in _meshPartBindingsFrom)
             {
                 MeshPartBindingsDefinition bindingsTo = new MeshPartBindingsDefinition();
 
-                bindingsTo.mMeshPartName = mpb.mMeshPartName;
+                bindingsTo.mMeshPartName = bindingsFrom.mMeshPartName;
 
-                var mbd1 = mpb.mMaterialBindings;
-                var mbd2 = bindingsTo.mMaterialBindings;
-                foreach (MaterialBindingDefinition mb in mbd1)
+                foreach (MaterialBindingDefinition bindingFrom in bindingsFrom.mMaterialBindings)
                 {
                     MaterialBindingDefinition bindingTo = new MaterialBindingDefinition();
 
                     // Inputs are copied, so later edits to either list do not affect the other.
-                    bindingTo.mInputs.AddRange(mb.mInputs.ToArray());
-                    bindingTo.mMaterialName = mb.mMaterialName;
-                    mbd2.Add(bindingTo);
+                    bindingTo.mInputs.AddRange(bindingFrom.mInputs.ToArray());
+                    bindingTo.mMaterialName = bindingFrom.mMaterialName;
+                    bindingsTo.mMaterialBindings.Add(bindingTo);
                 }
 
                 _meshPartBindingsTo.Add(bindingsTo);
@@ -256,7 +257,7 @@ namespace BELRAVEL.Framework.Worlds
     {
         protected ModelDefinition()
         {
-            mMeshPartMaterialBindings = new List<MeshPartBindingsDefinition>(3);
+            mMeshPartMaterialBindings = new List<MeshPartBindingsDefinition>(BELRAVELModel.MaxMeshPartsSupported);
         }
 
         [XmlElement("Identifier")]
