@@ -111,95 +111,95 @@ namespace BELRAVEL.Graphics {
                 // which layer owns a pixel. A seventh layer would need a seventh entry; every
                 // table holds exactly MaxSceneRenderers entries.
                 {
-                    Microsoft.Xna.Framework.Graphics.DepthStencilState i;
-                    int j = 0x00000080;
+                    Microsoft.Xna.Framework.Graphics.DepthStencilState state;
+                    int reference = 0x00000080;
                     this.mDirectionalLightDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mDirectionalLightDepthStencilStates.Length; ++k) {
-                        i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
-                        i.DepthBufferWriteEnable = false;
-                        i.DepthBufferEnable = true;
-                        i.DepthBufferFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.Less;
-                        i.StencilEnable = true;
+                        state = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
+                        state.DepthBufferWriteEnable = false;
+                        state.DepthBufferEnable = true;
+                        state.DepthBufferFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.Less;
+                        state.StencilEnable = true;
                         // GreaterEqual with Replace means a layer draws only where the stored
                         // value is not above its own reference, and then stamps that reference. A
                         // pixel taken by layer 0 (0x80) therefore rejects layers 1 to 5, so lower
                         // indices sit in front. A cleared stencil of 0 accepts any layer.
-                        i.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.GreaterEqual;
-                        i.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Replace;
-                        i.ReferenceStencil = j;
-                        this.mDirectionalLightDepthStencilStates[k] = i;
-                        j >>= 1;
+                        state.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.GreaterEqual;
+                        state.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Replace;
+                        state.ReferenceStencil = reference;
+                        this.mDirectionalLightDepthStencilStates[k] = state;
+                        reference >>= 1;
                     }
                 }
                 {
-                    Microsoft.Xna.Framework.Graphics.DepthStencilState i;
-                    int j = 0x00000080;
+                    Microsoft.Xna.Framework.Graphics.DepthStencilState state;
+                    int reference = 0x00000080;
                     this.mMeshLightDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mMeshLightDepthStencilStates.Length; ++k) {
-                        i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
-                        i.DepthBufferWriteEnable = false;
-                        i.DepthBufferEnable = false;
-                        i.StencilEnable = true;
+                        state = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
+                        state.DepthBufferWriteEnable = false;
+                        state.DepthBufferEnable = false;
+                        state.StencilEnable = true;
                         // Mesh lights ignore depth and touch only pixels whose stencil equals this
                         // layer's reference exactly, so a light from one scene never lights
                         // another scene's surfaces.
-                        i.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.Equal;
-                        i.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Keep;
-                        i.ReferenceStencil = j;
-                        this.mMeshLightDepthStencilStates[k] = i;
-                        j >>= 1;
+                        state.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.Equal;
+                        state.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Keep;
+                        state.ReferenceStencil = reference;
+                        this.mMeshLightDepthStencilStates[k] = state;
+                        reference >>= 1;
                     }
                 }
                 {
-                    Microsoft.Xna.Framework.Graphics.DepthStencilState i;
-                    int j = 0x00000080;
+                    Microsoft.Xna.Framework.Graphics.DepthStencilState state;
+                    int reference = 0x00000080;
                     this.mOpaqueDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mOpaqueDepthStencilStates.Length; k++) {
-                        i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
-                        i.DepthBufferEnable = true;
-                        i.DepthBufferWriteEnable = true;
-                        i.StencilEnable = true;
-                        i.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.GreaterEqual;
-                        i.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Replace;
-                        i.ReferenceStencil = j;
-                        this.mOpaqueDepthStencilStates[k] = i;
-                        j >>= 1;
+                        state = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
+                        state.DepthBufferEnable = true;
+                        state.DepthBufferWriteEnable = true;
+                        state.StencilEnable = true;
+                        state.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.GreaterEqual;
+                        state.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Replace;
+                        state.ReferenceStencil = reference;
+                        this.mOpaqueDepthStencilStates[k] = state;
+                        reference >>= 1;
                     }
                 }
                 {
-                    Microsoft.Xna.Framework.Graphics.DepthStencilState i;
-                    int j = 0x00000080;
+                    Microsoft.Xna.Framework.Graphics.DepthStencilState state;
+                    int reference = 0x00000080;
                     this.mTransparentDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mTransparentDepthStencilStates.Length; ++k) {
-                        i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
-                        i.DepthBufferEnable = true;
-                        i.DepthBufferWriteEnable = false;
-                        i.StencilEnable = true;
-                        i.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.GreaterEqual;
-                        i.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Replace;
-                        i.ReferenceStencil = j;
-                        this.mTransparentDepthStencilStates[k] = i;
-                        j >>= 1;
+                        state = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
+                        state.DepthBufferEnable = true;
+                        state.DepthBufferWriteEnable = false;
+                        state.StencilEnable = true;
+                        state.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.GreaterEqual;
+                        state.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Replace;
+                        state.ReferenceStencil = reference;
+                        this.mTransparentDepthStencilStates[k] = state;
+                        reference >>= 1;
                     }
                 }
                 {
-                    Microsoft.Xna.Framework.Graphics.DepthStencilState i;
-                    int j = 0x00000080;
+                    Microsoft.Xna.Framework.Graphics.DepthStencilState state;
+                    int reference = 0x00000080;
                     this.mClearDepthStencilStates = new Microsoft.Xna.Framework.Graphics.DepthStencilState[MaxSceneRenderers];
                     for (int k = 0; k < this.mClearDepthStencilStates.Length; ++k) {
-                        i = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
-                        i.DepthBufferEnable = true;
-                        i.DepthBufferWriteEnable = true;
+                        state = new Microsoft.Xna.Framework.Graphics.DepthStencilState();
+                        state.DepthBufferEnable = true;
+                        state.DepthBufferWriteEnable = true;
                         // The depth test is NotEqual against the quad's depth, so almost every
                         // covered pixel passes. Combined with an Equal stencil test, this rewrites
                         // depth only on pixels owned by this layer.
-                        i.DepthBufferFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.NotEqual;
-                        i.StencilEnable = true;
-                        i.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.Equal;
-                        i.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Keep;
-                        i.ReferenceStencil = j;
-                        this.mClearDepthStencilStates[k] = i;
-                        j >>= 1;
+                        state.DepthBufferFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.NotEqual;
+                        state.StencilEnable = true;
+                        state.StencilFunction = Microsoft.Xna.Framework.Graphics.CompareFunction.Equal;
+                        state.StencilPass = Microsoft.Xna.Framework.Graphics.StencilOperation.Keep;
+                        state.ReferenceStencil = reference;
+                        this.mClearDepthStencilStates[k] = state;
+                        reference >>= 1;
                     }
                 }
                 this.mClearDepthEffect = _assetManager.Load<Microsoft.Xna.Framework.Graphics.Effect>("BELRAVEL.Graphics.Content\\Effects\\Core\\ClearDepth", BELRAVEL.Content.Reading.AssetSession.Deferred);
