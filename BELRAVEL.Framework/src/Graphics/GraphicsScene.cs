@@ -934,7 +934,7 @@ namespace BELRAVEL.Framework.Graphics
             ContainmentType boundingSphereCollision ;
             _viewFrustum.Contains( ref currentNode.mBoundingSphere, out boundingSphereCollision ) ;
             // Zero is ContainmentType.Disjoint, so subtrees fully outside the view are skipped.
-            if( boundingSphereCollision != 0 )
+            if( boundingSphereCollision != ContainmentType.Disjoint )
             {
               if( currentNode.mIsLeafNode )
               {

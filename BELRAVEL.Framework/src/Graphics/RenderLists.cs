@@ -15,8 +15,8 @@ namespace BELRAVEL.Framework.Graphics
 		/// </summary>
 		public RenderLists( ref GraphicsSceneParams _sceneParams )
 		{
-			mStaticModels = new Pile<StaticModel>( (int)_sceneParams.mMaxStaticModels );
-			mDynamicModels = new Pile<DynamicModel>( (int)_sceneParams.mMaxDynamicModels );
+			mStaticModels = new Pile<StaticModel>( _sceneParams.mMaxStaticModels );
+			mDynamicModels = new Pile<DynamicModel>( _sceneParams.mMaxDynamicModels );
 		}
 	}
 }
