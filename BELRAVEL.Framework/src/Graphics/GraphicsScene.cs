@@ -846,7 +846,7 @@ namespace BELRAVEL.Framework.Graphics
           }
           // Dynamic models are not in the tree, so the container's used list stands in for the
           // visibility flag.
-          fixed( bool* renderVisibleSceneModel = mDynamicModels.mUsedList )
+          fixed( bool* dynamicModelIsUsed = mDynamicModels.mUsedList )
           {
             Pile<DynamicModel> dynamicModels = renderLists.mDynamicModels ;
             DynamicModel[] dynamicModelArray = mDynamicModels.mObjects ;
@@ -856,7 +856,7 @@ namespace BELRAVEL.Framework.Graphics
               DynamicModel dynamicModel = dynamicModelArray[i] ;
               bool thisVisibleDynamicModel = ( dynamicModel.mRenderOptions & 
                   renderOptions ) == renderOptions ;
-              int usedInt = BELRAVELUtil.BoolToInt(renderVisibleSceneModel + i) ;
+              int usedInt = BELRAVELUtil.BoolToInt(dynamicModelIsUsed + i) ;
               int visibleInt = BELRAVELUtil.BoolToInt(&thisVisibleDynamicModel) ;
               if( ( usedInt & visibleInt ) != 0 )
               {

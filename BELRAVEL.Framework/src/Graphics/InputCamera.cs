@@ -180,11 +180,11 @@ namespace BELRAVEL.Framework.Graphics
                 if (mLastScrollWheelValue != 0)
                 {
                     // 0.008 units per wheel unit, so one 120-unit notch moves 0.96 along forward.
-                    float walkInputs = 0.008f * ((float) mouseState.ScrollWheelValue - (float) mLastScrollWheelValue);
+                    float dollyDistance = 0.008f * ((float) mouseState.ScrollWheelValue - (float) mLastScrollWheelValue);
                     Vector3 forward = orientationMatrix.Forward;
-                    Vector3 buffer;
-                    Vector3.Multiply(ref forward, walkInputs, out buffer);
-                    Vector3.Add(ref mPosition, ref buffer, out mPosition);
+                    Vector3 offset;
+                    Vector3.Multiply(ref forward, dollyDistance, out offset);
+                    Vector3.Add(ref mPosition, ref offset, out mPosition);
                 }
 
                 // Cleared on release so the next press starts a new drag with no jump.
@@ -245,16 +245,16 @@ namespace BELRAVEL.Framework.Graphics
             if (inputManager.IsInBuffer(GameInputs.LeftAnalogUp))
             {
                 Vector3 forward = orientationMatrix.Forward;
-                Vector3 buffer;
-                Vector3.Multiply(ref forward, walkSpeed, out buffer);
-                Vector3.Add(ref mPosition, ref buffer, out mPosition);
+                Vector3 offset;
+                Vector3.Multiply(ref forward, walkSpeed, out offset);
+                Vector3.Add(ref mPosition, ref offset, out mPosition);
             }
             else if (inputManager.IsInBuffer(GameInputs.LeftAnalogDown))
             {
                 Vector3 forward = orientationMatrix.Forward;
-                Vector3 buffer;
-                Vector3.Multiply(ref forward, -walkSpeed, out buffer);
-                Vector3.Add(ref mPosition, ref buffer, out mPosition);
+                Vector3 offset;
+                Vector3.Multiply(ref forward, -walkSpeed, out offset);
+                Vector3.Add(ref mPosition, ref offset, out mPosition);
             }
         }
     }

@@ -52,10 +52,10 @@ namespace BELRAVEL.Graphics.OctTree
 
 		/// <summary>
 		/// Links a new entry for _objectIndex at the head of every leaf the sphere touches and pushes
-		/// each entry onto _nodeObjects. _workPile is scratch space for the walk.
+		/// each entry onto _nodeReferences. _workPile is scratch space for the walk.
 		/// </summary>
 		public void InsertObjectIntoTree( UInt16 _objectIndex, ref BoundingSphere _boundingSphere,
-			Pile<OctTreeNodeObject> _nodeObjects, Pile<OctTreeNode> _workPile )
+			Pile<OctTreeNodeObject> _nodeReferences, Pile<OctTreeNode> _workPile )
 		{
 			_workPile.Clear();
 			_workPile.Push( this );
@@ -85,7 +85,7 @@ namespace BELRAVEL.Graphics.OctTree
 					}
 
 					node.mObjectsStart = nodeObject;
-					_nodeObjects.Push( nodeObject );
+					_nodeReferences.Push( nodeObject );
 				}
 				else
 				{
