@@ -9,7 +9,7 @@ namespace BELRAVEL.Framework.Graphics
     /// </summary>
     public sealed class BackgroundCamera : SceneCamera
     {
-        private const float mFarClipZ = 100.0f;
+        private const float FarClipZ = 100.0f;
 
         private Matrix mProjectionMatrix;
 
@@ -24,7 +24,7 @@ namespace BELRAVEL.Framework.Graphics
             float aspectRatio = (float) GraphicsDeviceManager.DefaultBackBufferWidth /
                                 (float) GraphicsDeviceManager.DefaultBackBufferHeight;
             mProjectionMatrix =
-                Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(50.0f), aspectRatio, 1.0f, mFarClipZ);
+                Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(50.0f), aspectRatio, 1.0f, FarClipZ);
         }
 
         public override void GetPosition(out Vector3 _position)
@@ -44,7 +44,7 @@ namespace BELRAVEL.Framework.Graphics
 
         public override void GetFarClipZ(out float _farClipZ)
         {
-            _farClipZ = mFarClipZ;
+            _farClipZ = FarClipZ;
         }
     }
 }

@@ -8,7 +8,7 @@ namespace BELRAVEL.Framework.Graphics
     /// </summary>
     public sealed class FixedCamera : SceneCamera
     {
-        private const float mFarClipZ = 100.0f;
+        private const float FarClipZ = 100.0f;
 
         public Vector3 mPosition;
         public Quaternion mOrientation;
@@ -20,7 +20,7 @@ namespace BELRAVEL.Framework.Graphics
             float aspectRatio = (float) GraphicsDeviceManager.DefaultBackBufferWidth /
                                 (float) GraphicsDeviceManager.DefaultBackBufferHeight;
 
-            Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(50.0f), aspectRatio, 1.0f, mFarClipZ,
+            Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(50.0f), aspectRatio, 1.0f, FarClipZ,
                 out mProjectionMatrix);
 
             mOrientation = _orientation;
@@ -44,7 +44,7 @@ namespace BELRAVEL.Framework.Graphics
 
         public override void GetFarClipZ(out float _farClipZ)
         {
-            _farClipZ = mFarClipZ;
+            _farClipZ = FarClipZ;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace BELRAVEL.Framework.Graphics
     /// </summary>
     public sealed class FollowXCamera : SceneCamera
     {
-        private const float mFarClipZ = 100.0f;
+        private const float FarClipZ = 100.0f;
 
         /// <summary>
         /// Shared placeholder so mFollowTarget is never null before a real target is assigned.
@@ -52,7 +52,7 @@ namespace BELRAVEL.Framework.Graphics
                                 (float) GraphicsDeviceManager.DefaultBackBufferHeight;
 
             mProjectionMatrix =
-                Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(50.0f), aspectRatio, 1.0f, mFarClipZ);
+                Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(50.0f), aspectRatio, 1.0f, FarClipZ);
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace BELRAVEL.Framework.Graphics
 
         public override void GetFarClipZ(out float _farClipZ)
         {
-            _farClipZ = mFarClipZ;
+            _farClipZ = FarClipZ;
         }
 
         public unsafe void Update(ref float _deltaTime)

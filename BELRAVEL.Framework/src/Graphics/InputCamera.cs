@@ -12,7 +12,7 @@ namespace BELRAVEL.Framework.Graphics
     /// </summary>
     public sealed class InputCamera : SceneCamera
     {
-        private const float mFarClipZ = 100.0f;
+        private const float FarClipZ = 100.0f;
 
         private Matrix mProjectionMatrix;
 
@@ -36,7 +36,7 @@ namespace BELRAVEL.Framework.Graphics
                                 (float) GraphicsDeviceManager.DefaultBackBufferHeight;
 
             mProjectionMatrix =
-                Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(50.0f), aspectRatio, 1.0f, mFarClipZ);
+                Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(50.0f), aspectRatio, 1.0f, FarClipZ);
             // Gamepad mode by default; None sets the delegate to null and Update then does
             // nothing.
             mUpdateFunction = GameInputUpdate; // default input function
@@ -81,7 +81,7 @@ namespace BELRAVEL.Framework.Graphics
 
         public override void GetFarClipZ(out float _farClipZ)
         {
-            _farClipZ = mFarClipZ;
+            _farClipZ = FarClipZ;
         }
 
         public void Update(ref float _deltaTime)
