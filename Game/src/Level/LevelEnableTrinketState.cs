@@ -50,7 +50,7 @@ namespace Game.Level
 
             // A separate transform object is created so the camera can follow the trinket's static
             // transform.
-            camera.mFollowTarget = new TransformedObject((ushort) 0);
+            camera.mFollowTarget = new TransformedObject(0);
             camera.mFollowTarget.mInternalTransform =
                 context.GetManager<TrinketManager>().mLastTrinket.mStaticModel.mTransform;
 
@@ -138,11 +138,9 @@ namespace Game.Level
             GameplayContext context = mParent.mGameplayContext;
             Player humanPlayer = context.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
 
-            Vector3 targetOffset = new Vector3(0, 4, 16);
-
             FollowXCamera camera = context.mFollowXCamera;
             camera.mFollowTarget = humanPlayer.mDynamicObject;
-            camera.mTargetOffset = targetOffset;
+            camera.mTargetOffset = new Vector3(0, 4, 16);
             camera.SnapToTarget();
 
             TrinketManager trinketManager = context.GetManager<TrinketManager>();

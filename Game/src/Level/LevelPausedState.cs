@@ -51,8 +51,7 @@ namespace Game.Level
         // ------------------------------------------------------------------
         public override GameState<LevelState> Update(ref float _deltaTime)
         {
-            GameMenu gameMenu = mGameMenu;
-            GameMenuResult result = gameMenu.Update(ref _deltaTime);
+            GameMenuResult result = mGameMenu.Update(ref _deltaTime);
 
             LevelState parent = mParent;
             GameplayContext gameplayContext = parent.mGameplayContext;
@@ -86,7 +85,7 @@ namespace Game.Level
                 audioCategory = audioEngine.GetCategory("Default");
                 audioCategory.SetVolume(1.0f);
 
-                switch (gameMenu.Selection)
+                switch (mGameMenu.Selection)
                 {
                     // Menu index 2 exits the level, 1 restarts through a fresh load without
                     // waiting for input, anything else resumes.

@@ -26,12 +26,11 @@ namespace Game.Level
         // ------------------------------------------------------------------
         public override GameState<LevelState> Update(ref float _deltaTime)
         {
-            LevelState parent = mParent;
-            LevelGameplayContext gameplayContext = parent.mGameplayContext;
+            LevelGameplayContext gameplayContext = mParent.mGameplayContext;
             BELRAVEL.Framework.Worlds.World mainWorld = gameplayContext.GetWorld("Main");
             BELRAVEL.Framework.Worlds.World backgroundWorld = gameplayContext.GetWorld("Background");
 
-            Player player = parent.mGameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
+            Player player = gameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
             // Three units of invisibility with a visual overlay after respawn; collision types and
             // materials are refreshed to match.
             player.mSceneModel.mRenderOptions = RenderOptions.ColorGrid | RenderOptions.ColorOverlay;

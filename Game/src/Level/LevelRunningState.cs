@@ -22,10 +22,9 @@ namespace Game.Level
         public LevelRunningState(LevelState _parent)
             : base(_parent)
         {
-            Microsoft.Xna.Framework.Audio.Cue musicCue = _parent.mMusicCue;
-            if (!musicCue.IsPlaying)
+            if (!_parent.mMusicCue.IsPlaying)
             {
-                musicCue.Play();
+                _parent.mMusicCue.Play();
             }
         }
 

@@ -25,20 +25,19 @@ namespace Game.OutroStory
                 worldDefinition = WorldDefinition.LoadFromXml(stream);
             }
 
-            OutroStoryState ourParent = mParent;
-            MainState mainState = ourParent.mParent;
+            MainState mainState = mParent.mParent;
             
             // A dedicated session lets OutroStoryState free all of these assets together on
             // dispose.
             AssetSession newSession = assetManager.GetNewSession();
-            ourParent.mWorld = new World(
+            mParent.mWorld = new World(
                 mainState.mGraphicsDevice, mainState.mThreadCoworker, newSession,
                 ref worldDefinition.mGraphicsSceneParams,
                 ref worldDefinition.mDynamicsSceneParams,
                 ref worldDefinition.mSpacePartitionParams);
 
             World.CreateAssetRequestsFromDefinition(
-                ourParent.mWorld,
+                mParent.mWorld,
                 worldDefinition);
 
             assetManager.FlushRequestBatches(newSession);
@@ -46,8 +45,7 @@ namespace Game.OutroStory
 
         public override GameState<OutroStoryState> Update(ref float _deltaTime)
         {
-            OutroStoryState ourParent = mParent;
-            World world = ourParent.mWorld;
+            World world = mParent.mWorld;
 
             // Polls once per frame instead of blocking, unlike the loading-screen load in
             // MainState.
@@ -59,10 +57,10 @@ namespace Game.OutroStory
             {
                 // The camera is attached only once assets exist, so the first rendered frame has a
                 // complete scene.
-                world.mGraphicsScene.mCamera = ourParent.mFollowXCamera;
+                world.mGraphicsScene.mCamera = mParent.mFollowXCamera;
                 world.mGraphicsScene.mRenderEnabled = true;
 
-                return new OutroStoryBatteryFullState(ourParent);
+                return new OutroStoryBatteryFullState(mParent);
             }
 
             return this;
