@@ -39,16 +39,16 @@ namespace Game.Level
 
         private sealed class CreateWorldLayersTask : ITask
         {
-            private LevelState mMainLevelState;
+            private LevelState mLevelState;
             /// <summary>
             /// An int is used instead of a bool so Interlocked can publish completion between
             /// threads.
             /// </summary>
             private int mIsDone;
 
-            public CreateWorldLayersTask(LevelState _mainLevelState)
+            public CreateWorldLayersTask(LevelState _levelState)
             {
-                mMainLevelState = _mainLevelState;
+                mLevelState = _levelState;
                 mIsDone = 0;
             }
 
@@ -59,12 +59,11 @@ namespace Game.Level
 
             void ITask.Execute()
             {
-                LevelState mainLevelState = mMainLevelState;
-                MainState mainState = mainLevelState.mParent;
+                MainState mainState = mLevelState.mParent;
 
-                mainLevelState.mGameplayContext.CreateWorldLayers(
+                mLevelState.mGameplayContext.CreateWorldLayers(
                     mainState.mGraphicsDevice, mainState.mThreadCoworker,
-                    mainLevelState.mAssetSession);
+                    mLevelState.mAssetSession);
 
                 SoundManager soundManager = mainState.mSoundManager;
                 soundManager.LoadInGameWaveBank();

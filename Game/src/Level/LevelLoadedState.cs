@@ -24,10 +24,10 @@ namespace Game.Level
         // ------------------------------------------------------------------
         public override GameState<LevelState> Update(ref float _deltaTime)
         {
-            bool currentPressingButtonA = mParent.mGameplayContext.Input.IsAnyInBuffer(GameInputs.A);
+            bool buttonAIsDown = mParent.mGameplayContext.Input.IsAnyInBuffer(GameInputs.A);
 
             // Starts only on a rising edge of A: held last frame means no start.
-            if (!mButtonAIsHeld && currentPressingButtonA)
+            if (!mButtonAIsHeld && buttonAIsDown)
             {
                 // --- start!
                 MainState mainState = mParent.mParent;
@@ -37,7 +37,7 @@ namespace Game.Level
                 return new LevelRunningState(mParent);
             }
 
-            mButtonAIsHeld = currentPressingButtonA;
+            mButtonAIsHeld = buttonAIsDown;
             return this;
         }
     }
