@@ -31,7 +31,7 @@ namespace Game.Level
             BELRAVEL.Framework.Worlds.World backgroundWorld = gameplayContext.GetWorld("Background");
 
             Player player = gameplayContext.GetManager<PlayerManager>().GetPlayer(PlayerTypes.Human);
-            // Three units of invisibility with a visual overlay after respawn; collision types and
+            // Three seconds of invisibility with a visual overlay after respawn; collision types and
             // materials are refreshed to match.
             player.mSceneModel.mRenderOptions = RenderOptions.ColorGrid | RenderOptions.ColorOverlay;
             player.mInvisibleTimeLeft = 3000.0f;
