@@ -75,18 +75,18 @@ namespace Game.Gameplay.NPCs
 					explosionManager.AddExplosion(ref displayTransform.mTranslation, ref displayTransform.mScale, 3);
 
 					World world = gameplayContext.GetWorld("Main");
-					GraphicsScene gs = world.mGraphicsScene;
+					GraphicsScene graphicsScene = world.mGraphicsScene;
 					// Removing the NPC from the graphics and dynamics scenes before it leaves the
 					// manager keeps nothing in the world pointing at it.
-					gs.Remove(_npc.mSceneModel as DynamicModel);
-					gs.Remove(_npc.mAnimation);
+					graphicsScene.Remove(_npc.mSceneModel as DynamicModel);
+					graphicsScene.Remove(_npc.mAnimation);
 
-					DynamicsScene ds = world.mDynamicsScene;
+					DynamicsScene dynamicsScene = world.mDynamicsScene;
 					// The collidable attachment is detached before the collidable and dynamic
 					// object are removed.
-					ds.DetachCollidable(_npc.mCollidableAttachment);
-					ds.Remove(_npc.mCollidable);
-					ds.Remove(_npc.mDynamicObject);
+					dynamicsScene.DetachCollidable(_npc.mCollidableAttachment);
+					dynamicsScene.Remove(_npc.mCollidable);
+					dynamicsScene.Remove(_npc.mDynamicObject);
 
 					gameplayContext.GetManager<NPCManager>().RemoveNPC(_npc);
 				}
