@@ -44,12 +44,11 @@ namespace Game.Gameplay.NPCs
         /// </summary>
         public void SetAnimationPlayState( bool _playing )
         {
-            var npcs = this.mNPCs;
             var objects = this.mNPCs.mObjects;
 
             for( int index=0; index<objects.Length; ++index )
                 {
-                if( npcs.mUsedList[ index ] != false )
+                if( this.mNPCs.mUsedList[ index ] != false )
                     {
                     var animation = objects[ index ].mAnimation;
 
@@ -62,12 +61,11 @@ namespace Game.Gameplay.NPCs
 
         public void Reset()
         {
-            var npcs = this.mNPCs;
             var objects = this.mNPCs.mObjects;
 
             for( int index=0; index<objects.Length; ++index )
                 {
-                if( npcs.mUsedList[ index ] != false )
+                if( this.mNPCs.mUsedList[ index ] != false )
                     {
                     RemoveNPC( objects[ index ] );
                     }
@@ -179,12 +177,11 @@ namespace Game.Gameplay.NPCs
         {
             float min = MathHelper.Min( _patrolTargetA, _patrolTargetB );
             float max = MathHelper.Max( _patrolTargetA, _patrolTargetB );
-            var npcs = this.mNPCs;
             var objects = this.mNPCs.mObjects;
 
             for( int index=0; index<objects.Length; ++index )
                 {
-                if( npcs.mUsedList[ index ] == false || objects[ index ].mCanBeDefeated == false )
+                if( this.mNPCs.mUsedList[ index ] == false || objects[ index ].mCanBeDefeated == false )
                     continue;
 
                 float x = objects[ index ].mDynamicObject.mInternalTransform.mTranslation.X;
