@@ -56,7 +56,7 @@ namespace Game.Gameplay.NPCs
                 GameplayContext lGameplayContext = _npc.mGameplayContext;
                 DynamicObject lDynamicObject = _npc.mDynamicObject;
 
-                // Zero or negative life points lead to death.
+                // Zero life points lead to death.
                 if (_npc.mLifePoints > 0)
                 {
                     // Per-state cleanup.
