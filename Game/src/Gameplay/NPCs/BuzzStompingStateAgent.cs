@@ -187,8 +187,8 @@ namespace Game.Gameplay.NPCs
             Animation animation = world.mGraphicsScene.AddAnimation();
             animation.SetAnimationData( rockSmashAnimationData );
             animation.PlayClip( "Smash", false, 0, 0 );
-            // Speeds the smash clip up threefold so it fits inside the 700-unit phase before the
-            // rock is removed.
+            // Speeds the smash clip up threefold so it fits inside the 700- and 300-unit phases
+            // before the rock is removed.
             animation.mMainClipState.mPlaySpeed = 3;
 
             DynamicModel dynamicModel = world.mGraphicsScene.AddDynamicModel( rockSmashModel.mModel, rockSmashModel.mMeshPartNames, rockSmashModel.mSkinned, RenderOptions.Default, transformedObject, ref rockSmashModel.mBoundingSphere );
