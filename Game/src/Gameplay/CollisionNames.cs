@@ -17,12 +17,4 @@ namespace Game.Gameplay
         public const ushort RedPlayerProjectile = (ushort)CollisionTypes.ProjectileRed;
         public const ushort BluePlayerProjectile = (ushort)CollisionTypes.ProjectileBlue;
     }
-
-    internal static class CollidableType
-    {
-        public const CollisionTypes Danger = CollisionTypes.EnemyAttack;
-        public const CollisionTypes Terrain = CollisionTypes.Environment;
-        public const CollisionTypes Player = CollisionTypes.PlayerNoColor;
-        public const CollisionTypes Revolving = CollisionTypes.UnsafeEnvironment;
-    }
 }

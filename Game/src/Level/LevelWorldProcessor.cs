@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using BELRAVEL.Content;
 using BELRAVEL.Framework.Graphics;
 using BELRAVEL.Framework.Worlds;
 using Game.Gameplay;
@@ -136,9 +137,9 @@ namespace Game.Level
             if (string.Equals(_functionName, "Ghost"))
             {
                 // The ghost collides only with danger and terrain, and its own type is set to
-                // Player so other collidables treat it like the player.
-                _dynamicModel.mCollidable.mCollidesWithTypes = (ushort) (CollidableType.Danger | CollidableType.Terrain);
-                _dynamicModel.mCollidable.mCollisionType = (ushort) CollidableType.Player;
+                // PlayerNoColor so other collidables treat it like the player.
+                _dynamicModel.mCollidable.mCollidesWithTypes = (ushort) (CollisionTypes.EnemyAttack | CollisionTypes.Environment);
+                _dynamicModel.mCollidable.mCollisionType = (ushort) CollisionTypes.PlayerNoColor;
 
                 context.GetManager<PlayerManager>()
                        .AddPlayer(PlayerTypes.Ghost, _dynamicModel.mDynamicModel, _dynamicModel.
@@ -260,9 +261,9 @@ namespace Game.Level
             }
             else if (string.Equals(_functionName, "RPlatform"))
             {
-                // The collision type is set before AddProp so the prop is registered as a
-                // Revolving collidable.
-                _dynamicModel.mCollidable.mCollisionType = (ushort) CollidableType.Revolving;
+                // The collision type is set before AddProp so the prop is registered as an
+                // UnsafeEnvironment collidable.
+                _dynamicModel.mCollidable.mCollisionType = (ushort) CollisionTypes.UnsafeEnvironment;
 
                 Prop platformProp = context.GetManager<PropManager>()
                                            .AddProp(_dynamicModel.mDynamicModel, _dynamicModel.mAnimation,
