@@ -81,7 +81,7 @@ namespace Game.Gameplay
 
             // Calculate intensities
 
-            Vector4 slightlyUsefulColor;
+            Vector4 chargedCellColor;
             float length = (float)energyCellModels.Length;
             // Amount runs from 0 with one cell to 7/8 at a full eight cells, e.g. 4 cells give 4/8
             // - 1/8 = 0.375. SmoothStep blends from the depleted colour toward the full-charge
@@ -89,7 +89,7 @@ namespace Game.Gameplay
             float interpolationAmount = (float)_energy / length - (1f / length);
             Vector4 fullyDepletedColor = new Vector4(0.65f, 0f, 0f, 1f);
             Vector4 fullChargeColor = new Vector4(0f, 0.8f, 0f, 1f);
-            Vector4.SmoothStep(ref fullyDepletedColor, ref fullChargeColor, interpolationAmount, out slightlyUsefulColor);
+            Vector4.SmoothStep(ref fullyDepletedColor, ref fullChargeColor, interpolationAmount, out chargedCellColor);
 
             // Charged cells
 
@@ -102,7 +102,7 @@ namespace Game.Gameplay
                 // Writes into the array the model returns, so the colour applies to that cell's
                 // material.
                 Vector4[] colors = cell.GetMaterialBindingInputs("Material", "BasicColoredOpaque");
-                colors[0] = slightlyUsefulColor;
+                colors[0] = chargedCellColor;
 
             }
 
