@@ -96,14 +96,13 @@ namespace Game.Gameplay
             }
 
             // Spawn first explosion sprite effect
-            GameplayContext context = mGameplayContext;
-            context.GetManager<SpriteEffectManager>().AddSpriteEffectRandomRoll("ExplosionWhite", ref _baseTranslation, ref _baseScale);
+            mGameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffectRandomRoll("ExplosionWhite", ref _baseTranslation, ref _baseScale);
 
             // Spawn first explosion sound
             Transform explosion;
             explosion = default(Transform);
             explosion.mTranslation = _baseTranslation;
-            context.Play3DCue(cueName, "Main", ref explosion);
+            mGameplayContext.Play3DCue(cueName, "Main", ref explosion);
 
         }
 
@@ -140,7 +139,6 @@ namespace Game.Gameplay
             SpriteEffectManager spriteEffectManager = context.GetManager<SpriteEffectManager>();
 
             PreAllocatedContainer<ExplosionEmitter> emitters = mEmitters;
-            Random random = mRandom;
 
             ExplosionEmitter[] emitterObjs = emitters.mObjects;
             unsafe
@@ -192,7 +190,7 @@ namespace Game.Gameplay
                                 {
 
                                     // The emitter still has particles that need to be exploded, setup.
-                                    InterpolateFloat((float)random.NextDouble(), NextEffectTimeStart, NextEffectTimeEnd, out curEmitter.mNextEffectTimeLeft);
+                                    InterpolateFloat((float)mRandom.NextDouble(), NextEffectTimeStart, NextEffectTimeEnd, out curEmitter.mNextEffectTimeLeft);
                                     cueName = "ExplosionShort";
 
                                 }

@@ -163,8 +163,7 @@ namespace Game.Gameplay
 
         public void RemoveTrinketFromScene( WorldStaticModel _trinket, string _spriteEffect )
         {
-            GameplayContext gameplayContext = mGameplayContext;
-            World mainWorld = gameplayContext.GetWorld( "Main" );
+            World mainWorld = mGameplayContext.GetWorld( "Main" );
             DynamicsScene dynamicsScene = mainWorld.mDynamicsScene;
             StaticModel staticModel = _trinket.mStaticModel;
 
@@ -181,7 +180,7 @@ namespace Game.Gameplay
             Transform.Combine( ref modelBoneSpace, ref staticModel.mTransform, ref finalTransform );
             
             float roll = 0.0f;
-            gameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffect( _spriteEffect, ref finalTransform.mTranslation,
+            mGameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffect( _spriteEffect, ref finalTransform.mTranslation,
                 ref finalTransform.mScale, ref roll );
 
             // Remove trinket's simulation and graphics.

@@ -69,11 +69,10 @@ namespace Game.Gameplay.Props
                 gameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffect( "SparkleWhite", ref translation, ref scale, ref roll );
 
                 // Remove prop.
-                World mainWorld = gameplayContext.GetWorld( "Main" );
-                GraphicsScene graphicsScene = mainWorld.mGraphicsScene;
+                GraphicsScene graphicsScene = world.mGraphicsScene;
                 graphicsScene.Remove( (StaticModel)_prop.mSceneModel );
                 graphicsScene.Remove( _prop.mAnimation );
-                mainWorld.mDynamicsScene.Remove( _prop.mCollidable );
+                world.mDynamicsScene.Remove( _prop.mCollidable );
                 gameplayContext.GetManager<PropManager>().RemoveProp( _prop );
             }
         }

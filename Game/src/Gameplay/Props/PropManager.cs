@@ -45,11 +45,10 @@ namespace Game.Gameplay.Props
 
 		public void Reset()
 		{
-			PreAllocatedContainer<Prop> props = mProps;
 			Prop[] objectBuffer = mProps.mObjects;
 			for(int i = 0; i < objectBuffer.Length; ++i)
 			{
-				if(props.mUsedList[i])
+				if(mProps.mUsedList[i])
 					RemoveProp(objectBuffer[i]);
 			}
 		}

@@ -36,8 +36,7 @@ namespace Game.Gameplay.Props
             _prop.mState.mTerminal.mIsTerminalActive = false;
             
             // Set starting animation.
-            Animation animation = _prop.mAnimation;
-            animation.PlayClip( "Idle", true, 0.0f, 0.0f );
+            _prop.mAnimation.PlayClip( "Idle", true, 0.0f, 0.0f );
         }
 
         void IStateAgent<Prop>.Update( Prop _prop, ref float _deltaTime )
