@@ -170,7 +170,7 @@ namespace Game.Gameplay
             // Create sparkle sprite effect.
             Transform offset;
             offset.mOrientation = Quaternion.Identity;
-            offset.mTranslation = new Vector3( 0.0f, 0.00f, 0.0f );
+            offset.mTranslation = Vector3.Zero;
             offset.mScale = 2.4f;
             Transform modelBoneSpace = new Transform();
             // Skinning transform at index 1 places the sparkle on that bone, so the model must

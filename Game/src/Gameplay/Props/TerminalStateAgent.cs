@@ -52,7 +52,7 @@ namespace Game.Gameplay.Props
             
             // Activates only when not already active, the level is available, it is not already
             // selected, and the player is on it.
-            if ( !isActive && gameplayContext.IsTerminalAvailable( _prop.mState.mTerminal.mLevelIndex ) && gameplayContext.mSelectedLevelGroupIndex != _prop.mState.mTerminal.mLevelIndex && steppingOn != false )
+            if ( !isActive && gameplayContext.IsTerminalAvailable( _prop.mState.mTerminal.mLevelIndex ) && gameplayContext.mSelectedLevelGroupIndex != _prop.mState.mTerminal.mLevelIndex && steppingOn )
             {
                 // Terminal is available and the player is stepping on it.
 
