@@ -163,15 +163,14 @@ namespace Game.Gameplay
 
         public void RemoveTrinketFromScene( WorldStaticModel _trinket, string _spriteEffect )
         {
-            GameplayContext gameplayContext = mGameplayContext;
-            World mainWorld = gameplayContext.GetWorld( "Main" );
+            World mainWorld = mGameplayContext.GetWorld( "Main" );
             DynamicsScene dynamicsScene = mainWorld.mDynamicsScene;
             StaticModel staticModel = _trinket.mStaticModel;
 
             // Create sparkle sprite effect.
             Transform offset;
             offset.mOrientation = Quaternion.Identity;
-            offset.mTranslation = new Vector3( 0.0f, 0.00f, 0.0f );
+            offset.mTranslation = Vector3.Zero;
             offset.mScale = 2.4f;
             Transform modelBoneSpace = new Transform();
             // Skinning transform at index 1 places the sparkle on that bone, so the model must
@@ -181,7 +180,7 @@ namespace Game.Gameplay
             Transform.Combine( ref modelBoneSpace, ref staticModel.mTransform, ref finalTransform );
             
             float roll = 0.0f;
-            gameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffect( _spriteEffect, ref finalTransform.mTranslation,
+            mGameplayContext.GetManager<SpriteEffectManager>().AddSpriteEffect( _spriteEffect, ref finalTransform.mTranslation,
                 ref finalTransform.mScale, ref roll );
 
             // Remove trinket's simulation and graphics.

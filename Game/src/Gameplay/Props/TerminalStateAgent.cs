@@ -36,8 +36,7 @@ namespace Game.Gameplay.Props
             _prop.mState.mTerminal.mIsTerminalActive = false;
             
             // Set starting animation.
-            Animation animation = _prop.mAnimation;
-            animation.PlayClip( "Idle", true, 0.0f, 0.0f );
+            _prop.mAnimation.PlayClip( "Idle", true, 0.0f, 0.0f );
         }
 
         void IStateAgent<Prop>.Update( Prop _prop, ref float _deltaTime )
@@ -53,7 +52,7 @@ namespace Game.Gameplay.Props
             
             // Activates only when not already active, the level is available, it is not already
             // selected, and the player is on it.
-            if ( !isActive && gameplayContext.IsTerminalAvailable( _prop.mState.mTerminal.mLevelIndex ) && gameplayContext.mSelectedLevelGroupIndex != _prop.mState.mTerminal.mLevelIndex && steppingOn != false )
+            if ( !isActive && gameplayContext.IsTerminalAvailable( _prop.mState.mTerminal.mLevelIndex ) && gameplayContext.mSelectedLevelGroupIndex != _prop.mState.mTerminal.mLevelIndex && steppingOn )
             {
                 // Terminal is available and the player is stepping on it.
 
