@@ -73,10 +73,9 @@ namespace BELRAVEL.Framework.Worlds
         // Find animation data definition from name.
         public AnimationDataDefinition GetAnimationDataDefinition(string _identifier)
         {
-            List<AnimationDataDefinition> animationDataDefinitions = mAnimationData;
-            for (int iAnimationDataDefinition = 0; iAnimationDataDefinition < animationDataDefinitions.Count; ++iAnimationDataDefinition)
+            for (int iAnimationDataDefinition = 0; iAnimationDataDefinition < mAnimationData.Count; ++iAnimationDataDefinition)
             {
-                AnimationDataDefinition animationDataDefinition = animationDataDefinitions[iAnimationDataDefinition];
+                AnimationDataDefinition animationDataDefinition = mAnimationData[iAnimationDataDefinition];
                 // Unlike the save sort, lookups here are case-sensitive.
                 if (string.Equals(animationDataDefinition.mIdentifier, _identifier))
                 {
@@ -91,10 +90,9 @@ namespace BELRAVEL.Framework.Worlds
         // Find static model definition from name.
         public StaticModelDefinition GetStaticModelDefinition(string _identifier)
         {
-            List<StaticModelDefinition> staticModelDefinitions = mStaticModels;
-            for (int iStaticModelDefinition = 0; iStaticModelDefinition < staticModelDefinitions.Count; ++iStaticModelDefinition)
+            for (int iStaticModelDefinition = 0; iStaticModelDefinition < mStaticModels.Count; ++iStaticModelDefinition)
             {
-                StaticModelDefinition staticModelDefinition = staticModelDefinitions[iStaticModelDefinition];
+                StaticModelDefinition staticModelDefinition = mStaticModels[iStaticModelDefinition];
                 if (string.Equals(staticModelDefinition.mIdentifier, _identifier))
                 {
                     return staticModelDefinition;
@@ -108,10 +106,9 @@ namespace BELRAVEL.Framework.Worlds
         // Find dynamic model definition from name.
         public DynamicModelDefinition GetDynamicModelDefinition(string _identifier)
         {
-            List<DynamicModelDefinition> dynamicModelDefinitions = mDynamicModels;
-            for (int iDynamicModelDefinition = 0; iDynamicModelDefinition < dynamicModelDefinitions.Count; ++iDynamicModelDefinition)
+            for (int iDynamicModelDefinition = 0; iDynamicModelDefinition < mDynamicModels.Count; ++iDynamicModelDefinition)
             {
-                DynamicModelDefinition dynamicModelDefinition = dynamicModelDefinitions[iDynamicModelDefinition];
+                DynamicModelDefinition dynamicModelDefinition = mDynamicModels[iDynamicModelDefinition];
                 if (string.Equals(dynamicModelDefinition.mIdentifier, _identifier))
                 {
                     return dynamicModelDefinition;
@@ -125,10 +122,9 @@ namespace BELRAVEL.Framework.Worlds
         // Find directional light definition from name.
         public DirectionalLightDefinition GetDirectionalLightDefinition(string _identifier)
         {
-            List<DirectionalLightDefinition> directionalLightDefinitions = mDirectionalLights;
-            for (int iDirectionalLightDefinition = 0; iDirectionalLightDefinition < directionalLightDefinitions.Count; ++iDirectionalLightDefinition)
+            for (int iDirectionalLightDefinition = 0; iDirectionalLightDefinition < mDirectionalLights.Count; ++iDirectionalLightDefinition)
             {
-                DirectionalLightDefinition directionalLightDefinition = directionalLightDefinitions[iDirectionalLightDefinition];
+                DirectionalLightDefinition directionalLightDefinition = mDirectionalLights[iDirectionalLightDefinition];
                 if (string.Equals(directionalLightDefinition.mIdentifier, _identifier))
                 {
                     return directionalLightDefinition;
