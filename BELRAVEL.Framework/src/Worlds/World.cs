@@ -383,8 +383,7 @@ namespace BELRAVEL.Framework.Worlds
 
                 WorldDynamicModel worldDynamicModel = new WorldDynamicModel();
 
-                World world = mWorld;
-                DynamicsScene dynamicsScene = world.mDynamicsScene;
+                DynamicsScene dynamicsScene = mWorld.mDynamicsScene;
 
                 DynamicModelDefinition modelDefinition = mDefinition;
                 // The dynamic object is made first because both the collidable attachment and the
@@ -413,7 +412,7 @@ namespace BELRAVEL.Framework.Worlds
 
                 // Graphics.
                 DynamicModel dynamicModel =
-                    world.mGraphicsScene.AddDynamicModel(
+                    mWorld.mGraphicsScene.AddDynamicModel(
                     asset.mModel,
                     asset.mMeshPartNames,
                     asset.mSkinned,
@@ -427,15 +426,15 @@ namespace BELRAVEL.Framework.Worlds
                 {
                     // The indexer throws if the named animation data has not been loaded and
                     // stored.
-                    AnimationData animationData = world.mWorldAnimationData[modelDefinition.mAnimationDataIdentifier];
-                    Graphics.Animation animation = mWorld.mGraphicsScene.AddAnimation();
+                    AnimationData animationData = mWorld.mWorldAnimationData[modelDefinition.mAnimationDataIdentifier];
+                    Animation animation = mWorld.mGraphicsScene.AddAnimation();
                     animation.SetAnimationData(animationData);
                     worldDynamicModel.mDynamicModel.SetAnimation(animation);
                     worldDynamicModel.mAnimation = animation;
                 }
 
                 // Store dynamic model.
-                world.mWorldDynamicModels.Add(modelDefinition.mIdentifier, worldDynamicModel);
+                mWorld.mWorldDynamicModels.Add(modelDefinition.mIdentifier, worldDynamicModel);
 
                 if (mCallback != null)
                 {
@@ -516,7 +515,6 @@ namespace BELRAVEL.Framework.Worlds
 
                 WorldStaticModel worldStaticModel = new WorldStaticModel();
 
-                World world = mWorld;
                 StaticModelDefinition modelDefinition = mDefinition;
 
                 // Attach collision if required.
@@ -531,7 +529,7 @@ namespace BELRAVEL.Framework.Worlds
 
                     // Static collidables always block, and unlike dynamic models are not attached
                     // to a moving physics object.
-                    worldStaticModel.mCollidable = world.mDynamicsScene.AddCollidable(
+                    worldStaticModel.mCollidable = mWorld.mDynamicsScene.AddCollidable(
                         modelDefinition.mCollisionType,
                         modelDefinition.mCollidesWithTypes,
                         CollisionResponseType.Block,
@@ -540,7 +538,7 @@ namespace BELRAVEL.Framework.Worlds
                 }
 
                 // Graphics.
-                StaticModel staticModel = world.mGraphicsScene.AddStaticModel(
+                StaticModel staticModel = mWorld.mGraphicsScene.AddStaticModel(
                     asset.mModel,
                     asset.mMeshPartNames,
                     asset.mSkinned,
@@ -552,15 +550,15 @@ namespace BELRAVEL.Framework.Worlds
                 worldStaticModel.mStaticModel = staticModel;
                 if (!string.IsNullOrEmpty(modelDefinition.mAnimationDataIdentifier))
                 {
-                    AnimationData animationData = world.mWorldAnimationData[modelDefinition.mAnimationDataIdentifier];
-                    Graphics.Animation animation = mWorld.mGraphicsScene.AddAnimation();
+                    AnimationData animationData = mWorld.mWorldAnimationData[modelDefinition.mAnimationDataIdentifier];
+                    Animation animation = mWorld.mGraphicsScene.AddAnimation();
                     animation.SetAnimationData(animationData);
                     worldStaticModel.mStaticModel.SetAnimation(animation);
                     worldStaticModel.mAnimation = animation;
                 }
 
                 // Store static model.
-                world.mWorldStaticModels.Add(modelDefinition.mIdentifier, worldStaticModel);
+                mWorld.mWorldStaticModels.Add(modelDefinition.mIdentifier, worldStaticModel);
 
                 if (mCallback != null)
                 {
