@@ -193,7 +193,7 @@ namespace BELRAVEL.Framework.Input
 		/// </summary>
 		private static GameInputs ResolveIntToInput( int _integer, GameInputs _gameInputs )
 		{
-			int mask = _integer * unchecked((int)0xFFFFFF);
+			int mask = _integer * 0xFFFFFF;
 			return (GameInputs)(mask & (int)_gameInputs);
 		}
 	}
