@@ -507,9 +507,9 @@ namespace BELRAVEL.Graphics
 
         int end;
         {
-          nint cmcIndex = (nint)(&casterModelCount),
-            cmnviIndex = (nint)(&casterModelNextViewportIndex);
-          end = *(int*)(cmcIndex * _cascadeViewPort + cmnviIndex * (1 - _cascadeViewPort));
+          nint countAddress = (nint)(&casterModelCount),
+            nextViewportIndexAddress = (nint)(&casterModelNextViewportIndex);
+          end = *(int*)(countAddress * _cascadeViewPort + nextViewportIndexAddress * (1 - _cascadeViewPort));
         }
 
         // Rigid casters are drawn first, then skinned ones, so each technique is set only once per
@@ -569,10 +569,10 @@ namespace BELRAVEL.Graphics
         pass.Apply();
 
         ModelMeshCollection mmc = cm.mModel.Meshes;
-        for (int j = mmc.Count, k = 0; k < j; k++)
+        for (int meshCount = mmc.Count, k = 0; k < meshCount; k++)
         {
           ModelMeshPartCollection mmpc = mmc[k].MeshParts;
-          for (int l = mmpc.Count, m = 0; m < l; m++)
+          for (int partCount = mmpc.Count, m = 0; m < partCount; m++)
           {
             ModelMeshPart mmp = mmpc[m];
 

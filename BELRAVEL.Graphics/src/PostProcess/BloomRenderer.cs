@@ -51,9 +51,9 @@ namespace BELRAVEL.Graphics.PostProcess
 
             mEffectParam_ColorMap = parameters["mColorMap"];
 
-            var techiques = mBloomEffect.Techniques;
-            mEffectTechnique_Combine = techiques["Combine"];
-            mEffectTechnique_ExtractBrights = techiques["ExtractBrights"];
+            var techniques = mBloomEffect.Techniques;
+            mEffectTechnique_Combine = techniques["Combine"];
+            mEffectTechnique_ExtractBrights = techniques["ExtractBrights"];
         }
 
 

@@ -114,15 +114,15 @@ namespace BELRAVEL.Graphics.PostProcess
                     // first pair gets exp(-1/4.5), about 0.80.
                     var exponent = -(weightIndex * weightIndex);
                     var delta = Math.Exp(exponent / twoThetaSquared);
-                    var weigth = (float)(alpha * delta);
+                    var weight = (float)(alpha * delta);
 
                     var arrayIndex = pairIndex * 2;
                     // Each pair fills two consecutive slots, matching the positive and negative
                     // offsets stored at the same indices.
-                    sampleWeightsPointer[arrayIndex + 1] = weigth;
-                    sampleWeightsPointer[arrayIndex + 2] = weigth;
+                    sampleWeightsPointer[arrayIndex + 1] = weight;
+                    sampleWeightsPointer[arrayIndex + 2] = weight;
                     // Both members of a pair count toward the total used for normalisation.
-                    totalWeight += weigth * 2.0f;
+                    totalWeight += weight * 2.0f;
                 }
 
                 // 整体缩放
