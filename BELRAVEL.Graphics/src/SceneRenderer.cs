@@ -47,7 +47,7 @@ namespace BELRAVEL.Graphics
         mRenderedModel = null;
         // Starts with room for three parts. The pile is reused across frames and is cleared when
         // the entry is handed out.
-        mModelMeshParts = PreAllocatedPileNoParameters<ModelMeshPartEntry>.Create(3);
+        mModelMeshParts = PreAllocatedPileNoParameters<ModelMeshPartEntry>.Create(BELRAVEL.Content.BELRAVELModel.MaxMeshPartsSupported);
       }
     }
 
