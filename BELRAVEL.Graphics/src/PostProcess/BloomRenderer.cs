@@ -68,7 +68,6 @@ namespace BELRAVEL.Graphics.PostProcess
         public void Render(Texture _sourceTexture, RenderTarget2D _renderTarget)
         {
             var blurRendererA = mBlurRendererA;
-            var blurRendererB = mBlurRendererB;
             var graphicsDevice = mGraphicsDevice;
             // Fullscreen passes need no depth test and must overwrite the target, hence no depth
             // and opaque blending.
@@ -92,7 +91,7 @@ namespace BELRAVEL.Graphics.PostProcess
             {
                 // Blur B must run first: blur A writes its result back into mBlurTargetA,
                 // overwriting the extracted brights B reads.
-                blurRendererB.Render(blurRendererA.mBlurTargetA);
+                mBlurRendererB.Render(blurRendererA.mBlurTargetA);
 
                 blurRendererA.Render(blurRendererA.mBlurTargetA);
             }
