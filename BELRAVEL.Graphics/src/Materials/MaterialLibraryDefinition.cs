@@ -19,8 +19,8 @@ namespace BELRAVEL.Graphics.Materials
 
         public void SaveToXml(Stream _stream)
         {
-            var xmlLoader = new XmlSerializer(typeof(MaterialLibraryDefinition));
-            xmlLoader.Serialize(_stream, this);
+            var serializer = new XmlSerializer(typeof(MaterialLibraryDefinition));
+            serializer.Serialize(_stream, this);
         }
 
 
@@ -31,8 +31,8 @@ namespace BELRAVEL.Graphics.Materials
         /// </summary>
         public static MaterialLibraryDefinition LoadFromXml(Stream _stream)
         {
-            var xmlLoader = new XmlSerializer(typeof(MaterialLibraryDefinition));
-            var libraryData = xmlLoader.Deserialize(_stream) as MaterialLibraryDefinition;
+            var serializer = new XmlSerializer(typeof(MaterialLibraryDefinition));
+            var libraryData = serializer.Deserialize(_stream) as MaterialLibraryDefinition;
             return libraryData;
         }
     }
