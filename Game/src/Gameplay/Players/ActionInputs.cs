@@ -11,7 +11,7 @@ namespace Game.Gameplay.Players
 		
 		private static FrameInput[][] CreateActionInputsList()
 		{
-			// ActionsEnd covers every Actions value used as an index; Absorb gets no input list
+			// ActionsEnd covers every Actions value used as an index; None gets no input list
 			// here, so GetInput returns null for it.
 			FrameInput[][] inputs = new FrameInput[(int)Actions.ActionsEnd][];
 			

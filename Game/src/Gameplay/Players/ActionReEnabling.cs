@@ -11,8 +11,8 @@ namespace Game.Gameplay.Players
 		
 		private static IActionReEnabler[] CreateReEnablers()
 		{
-			// ActionsEnd covers every Actions value used as an index; MoveLeft, MoveRight and
-			// Absorb get no re-enabler here.
+			// ActionsEnd covers every Actions value used as an index; None, MoveLeft and
+			// MoveRight get no re-enabler here.
 			IActionReEnabler[] reEnablers = new IActionReEnabler[(int)Actions.ActionsEnd];
 			
 			reEnablers[(int)Actions.Jump] = JumpActionReEnabler.mInstance;

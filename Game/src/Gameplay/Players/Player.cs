@@ -256,10 +256,10 @@ namespace Game.Gameplay.Players
 
 				collidable.mCollidesWithTypes = (ushort)((int)(CollisionTypes.EnemyRed | CollisionTypes.EnemyBlue | CollisionTypes.Environment |
 					CollisionTypes.UnsafeEnvironment | CollisionTypes.InteractiveObject | 
-					CollisionTypes.EnemyNoColor | CollisionTypes.EnemyAttack) | (1 << bitOffset));   //blue or red opposite enemy
+					CollisionTypes.EnemyNoColor | CollisionTypes.EnemyAttack) | (1 << bitOffset));   //blue or red opposite projectile
 
 				// The player's own type is bit PlayerColor + mode, giving 2 or 4.
-				collidable.mCollisionType = (ushort)(1 << ((int)mEnergyMode + CollisionTypeBases.PlayerColor));  // blue (2) or red (4) for now
+				collidable.mCollisionType = (ushort)(1 << ((int)mEnergyMode + CollisionTypeBases.PlayerColor));  // red (2) or blue (4) for now
 			}
 		}
 	}

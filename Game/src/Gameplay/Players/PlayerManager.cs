@@ -380,7 +380,7 @@ namespace Game.Gameplay.Players
             var closestPlayer = (Player)null;
             var closestDistanceSquared = float.MaxValue;
 
-            // update players
+            // find the closest player in range
             //
             var players = mPlayers;
             var playerArray = players.mObjects;
