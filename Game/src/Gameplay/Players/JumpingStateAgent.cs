@@ -71,7 +71,7 @@ namespace Game.Gameplay.Players
 			{
 				// The falling state is entered without its own clip because the jump-to-fall clip
 				// and the falling loop queued right after replace it.
-				FallingStateAgent.ControlPlayer(_player, IdlingStateAgent.DontPlayAnimation);
+				FallingStateAgent.ControlPlayer(_player, FallingStateAgent.DontPlayAnimation);
 				_player.mAnimation.PlayClip((int)PlayerAnimations.JumpToFall, false, 0.0f);
 				QueueAnimationController.Control(_player, (int)PlayerAnimations.Fall, true, 0.0f);
 				return;

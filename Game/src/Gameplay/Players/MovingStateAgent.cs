@@ -69,7 +69,7 @@ namespace Game.Gameplay.Players
 			{
 				// The falling state plays nothing itself; MoveToFallAnimationController supplies
 				// the transition.
-				FallingStateAgent.ControlPlayer(_player, QueueAnimationController.DontPlayAnimation);
+				FallingStateAgent.ControlPlayer(_player, FallingStateAgent.DontPlayAnimation);
 				MoveToFallAnimationController.Control(_player);
 				return;
 			}
@@ -125,7 +125,7 @@ namespace Game.Gameplay.Players
 					IdlingStateAgent.ControlPlayer(_player, IdlingStateAgent.DontPlayAnimation);
 				else
 				{
-					IdlingStateAgent.ControlPlayer(_player, QueueAnimationController.DontPlayAnimation);
+					IdlingStateAgent.ControlPlayer(_player, IdlingStateAgent.DontPlayAnimation);
 					MoveToIdleAnimationController.Control(_player);
 				}
 				return;
