@@ -87,10 +87,9 @@ namespace Game.Gameplay.Players
                 -1);
 
             var context = _player.mGameplayContext;
-            var inputDevice = context.Input;
             // Leaves the state when energy runs out or the absorb input is released.
             if (_player.mEnergyPoints == 0 ||
-                !inputDevice.IsActionInBuffer(Actions.Absorb, _player.mType))
+                !context.Input.IsActionInBuffer(Actions.Absorb, _player.mType))
             {
                 ExitState(_player);
                 FallingStateAgent.ControlPlayer(_player, 150);
@@ -99,8 +98,7 @@ namespace Game.Gameplay.Players
             }
 
             var world = context.GetWorld("Main");
-            var attachedModel = _player.mEnergySphere;
-            int orbCollidedTypes = world.mDynamicsScene.GetCollidedWithTypes(attachedModel.mCollidable);
+            int orbCollidedTypes = world.mDynamicsScene.GetCollidedWithTypes(_player.mEnergySphere.mCollidable);
 
             // Any contact of the sphere with energy of its colour fills the meter to 8 points and
             // restarts the drain timer.

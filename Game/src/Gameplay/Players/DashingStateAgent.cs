@@ -150,9 +150,8 @@ namespace Game.Gameplay.Players
                 //
                 // if the player is out of energy or decides to stop dashing
                 //
-                var inputDevice = context.Input;
                 if (_player.mEnergyPoints == 0 ||
-                    !inputDevice.IsActionInBuffer(_player.mState.mDashing.mDashAction, _player.mType))
+                    !context.Input.IsActionInBuffer(_player.mState.mDashing.mDashAction, _player.mType))
                 {
                     ExitState(_player);
                     // A blend time of -1 means DontPlayAnimation, so falling keeps the one-shot

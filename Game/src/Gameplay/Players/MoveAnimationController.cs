@@ -127,11 +127,10 @@ namespace Game.Gameplay.Players
 		private int ChooseIdleToRunStartAnimation(int _playerIndex)
 		{
 			// flip back and forth between start clip 1 and 2
-			int[] idleToRunAnimationFlags = mIdleToRunAnimationFlags;
-			int currentFlag = idleToRunAnimationFlags[_playerIndex];
+			int currentFlag = mIdleToRunAnimationFlags[_playerIndex];
 			// Alternates between 0 and 1, so a player's start clip swaps between 1 and 2 on each
 			// call.
-			idleToRunAnimationFlags[_playerIndex] = (currentFlag + 1) % 2;
+			mIdleToRunAnimationFlags[_playerIndex] = (currentFlag + 1) % 2;
 			if (currentFlag == 0)
 				return (int)PlayerAnimations.IdleToRunStartLeft;
 			else

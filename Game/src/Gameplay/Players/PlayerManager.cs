@@ -209,8 +209,6 @@ namespace Game.Gameplay.Players
         public void Update(
             ref float _deltaTime)
         {
-            var context = mGameplayContext;
-
             // update players
             //
             var players = mPlayers;
@@ -240,7 +238,7 @@ namespace Game.Gameplay.Players
                         // Keeps a looping cue positioned on the displayed body so it pans with the
                         // player.
                         if (cue != null)
-                            context.Apply3DToCue(
+                            mGameplayContext.Apply3DToCue(
                                 cue,
                                 "Main",
                                 ref player.mDynamicObject.mDisplayTransform);

@@ -26,7 +26,6 @@ namespace Game.Gameplay.Players
 		public static void ControlPlayer(Player _player, float _blendTime)
 		{
 			// Initialize variables
-			GameplayContext gameplayContext = _player.mGameplayContext;
 			DynamicObject dynamicObject = _player.mDynamicObject;
 
 			_player.mStateAgent = mInstance;
@@ -68,10 +67,10 @@ namespace Game.Gameplay.Players
 
 			Vector4 diffuseColor = new Vector4(2.0f, 2.0f, 1.0f, combinedGlowTransform.mScale*0.8f);
 			Vector4 specularColor = new Vector4(0.0f, 0.0f, 0.0f, combinedGlowTransform.mScale*0.8f);
-			gameplayContext.GetManager<LightEffectManager>().AddLightEffect(ref combinedGlowTransform, 400.0f, ref diffuseColor, ref specularColor);
+			_player.mGameplayContext.GetManager<LightEffectManager>().AddLightEffect(ref combinedGlowTransform, 400.0f, ref diffuseColor, ref specularColor);
 
 			// Vibrate
-			gameplayContext.Vibration.Vibrate(VibrateType.Contract, 1000.0f, 0.1f, 0.0f);
+			_player.mGameplayContext.Vibration.Vibrate(VibrateType.Contract, 1000.0f, 0.1f, 0.0f);
 
 			// Play hit sound
 			_player.Play3DCue("Hit");
@@ -102,7 +101,6 @@ namespace Game.Gameplay.Players
 					--_player.mLifePoints;
 
 				// Explode
-				GameplayContext gameplayContext = _player.mGameplayContext;
 				Transform transform;
 				transform.mOrientation = Quaternion.Identity;
 				transform.mTranslation = new Vector3(0.0f, 1.0f, 0.0f);
@@ -110,7 +108,7 @@ namespace Game.Gameplay.Players
 
 				Transform combinedTransform = default(Transform);
 				Transform.Combine(ref transform, ref _player.mDynamicObject.mDisplayTransform, ref combinedTransform);
-				gameplayContext.GetManager<ExplosionEffectManager>().AddExplosion(ref combinedTransform.mTranslation, ref combinedTransform.mScale, 5);
+				_player.mGameplayContext.GetManager<ExplosionEffectManager>().AddExplosion(ref combinedTransform.mTranslation, ref combinedTransform.mScale, 5);
 
 				// Initiate screen shake and flash
 				Vector3 shakeStrength = new Vector3(0.4f, 0.65f, 0.0f);
