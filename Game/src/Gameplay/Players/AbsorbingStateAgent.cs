@@ -130,12 +130,12 @@ namespace Game.Gameplay.Players
             if (_player.mState.mAbsorbing.mBlendIn == true)
             {
                 power = MathHelper.SmoothStep(materialInputs[0].W, 1.2f, 0.08f);
-                _player.mState.mAbsorbing.mBlendIn = power < 1.1f ? true : false;
+                _player.mState.mAbsorbing.mBlendIn = power < 1.1f;
             }
             else
             {
                 power = MathHelper.SmoothStep(materialInputs[0].W, 0.4f, 0.07f);
-                _player.mState.mAbsorbing.mBlendIn = power < 0.5f ? true : false;
+                _player.mState.mAbsorbing.mBlendIn = power < 0.5f;
             }
 
             // The ghost's shield has no colour and no collidable retargeting, so it never refills

@@ -97,13 +97,13 @@ namespace Game.Gameplay.Players
                 ref worldLightTransform);
 
             var lightColor = new Vector4(2.0f, 2.0f, 1.0f, worldLightTransform.mScale * 0.8f);
-            var addedLightColor = new Vector4(0, 0, 0, worldLightTransform.mScale * 0.8f);
+            var fadedLightColor = new Vector4(0, 0, 0, worldLightTransform.mScale * 0.8f);
 
             context.GetManager<LightEffectManager>().AddLightEffect(
                 ref worldLightTransform,
                 400.0f,
                 ref lightColor,
-                ref addedLightColor);
+                ref fadedLightColor);
 
             var amount = new Vector3(0.35f, 0f, 0f);
             context.mShakeCamera.Shake(2, 400.0f, ref amount);

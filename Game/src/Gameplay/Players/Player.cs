@@ -53,10 +53,10 @@ namespace Game.Gameplay.Players
 		public bool ShouldPerformAction(Actions _action)
 		{
 			// Each action's disabled bit is 1 shifted by the action's integer value.
-			ActionDisabledFlags flag = (ActionDisabledFlags)(1 << (int)_action);
+			ActionDisabledFlags actionDisabledFlag = (ActionDisabledFlags)(1 << (int)_action);
 			
 			// Check if the action is disabled or cannot be permormed
-			if ((mActionDisabledFlags & flag) != 0)
+			if ((mActionDisabledFlags & actionDisabledFlag) != 0)
 				return false;
 
 			// Check if enough energy exists for the action
@@ -188,9 +188,9 @@ namespace Game.Gameplay.Players
 			// The light radius is 0.8 of the combined display scale; scale 6 on a unit display
 			// scale gives 4.8.
 			lightEffectPointLightData.W = displayTransform.mScale * 0.8f;
-			Vector4 lightEffectSpotLightData = new Vector4(0, 0, 0, lightEffectPointLightData.W);
+			Vector4 lightEffectFadedData = new Vector4(0, 0, 0, lightEffectPointLightData.W);
 			LightEffectManager lightEffectManager = mGameplayContext.GetManager<LightEffectManager>();
-			lightEffectManager.AddLightEffect(ref displayTransform, 500.0f, ref lightEffectPointLightData, ref lightEffectSpotLightData);
+			lightEffectManager.AddLightEffect(ref displayTransform, 500.0f, ref lightEffectPointLightData, ref lightEffectFadedData);
 
 			// Collisions are updated before materials, so the new mode decides at once which
 			// hazards hurt.

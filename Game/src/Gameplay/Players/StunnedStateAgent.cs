@@ -66,8 +66,8 @@ namespace Game.Gameplay.Players
 			Transform.Combine(ref glowTransform, ref dynamicObject.mDisplayTransform, ref combinedGlowTransform);
 
 			Vector4 diffuseColor = new Vector4(2.0f, 2.0f, 1.0f, combinedGlowTransform.mScale*0.8f);
-			Vector4 specularColor = new Vector4(0.0f, 0.0f, 0.0f, combinedGlowTransform.mScale*0.8f);
-			_player.mGameplayContext.GetManager<LightEffectManager>().AddLightEffect(ref combinedGlowTransform, 400.0f, ref diffuseColor, ref specularColor);
+			Vector4 fadedColor = new Vector4(0.0f, 0.0f, 0.0f, combinedGlowTransform.mScale*0.8f);
+			_player.mGameplayContext.GetManager<LightEffectManager>().AddLightEffect(ref combinedGlowTransform, 400.0f, ref diffuseColor, ref fadedColor);
 
 			// Vibrate
 			_player.mGameplayContext.Vibration.Vibrate(VibrateType.Contract, 1000.0f, 0.1f, 0.0f);
