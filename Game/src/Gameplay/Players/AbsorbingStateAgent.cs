@@ -87,10 +87,9 @@ namespace Game.Gameplay.Players
                 -1);
 
             var context = _player.mGameplayContext;
-            var inputDevice = context.Input;
             // Leaves the state when energy runs out or the absorb input is released.
             if (_player.mEnergyPoints == 0 ||
-                !inputDevice.IsActionInBuffer(Actions.Absorb, _player.mType))
+                !context.Input.IsActionInBuffer(Actions.Absorb, _player.mType))
             {
                 ExitState(_player);
                 FallingStateAgent.ControlPlayer(_player, 150);
@@ -99,8 +98,7 @@ namespace Game.Gameplay.Players
             }
 
             var world = context.GetWorld("Main");
-            var attachedModel = _player.mEnergySphere;
-            int orbCollidedTypes = world.mDynamicsScene.GetCollidedWithTypes(attachedModel.mCollidable);
+            int orbCollidedTypes = world.mDynamicsScene.GetCollidedWithTypes(_player.mEnergySphere.mCollidable);
 
             // Any contact of the sphere with energy of its colour fills the meter to 8 points and
             // restarts the drain timer.
@@ -132,12 +130,12 @@ namespace Game.Gameplay.Players
             if (_player.mState.mAbsorbing.mBlendIn == true)
             {
                 power = MathHelper.SmoothStep(materialInputs[0].W, 1.2f, 0.08f);
-                _player.mState.mAbsorbing.mBlendIn = power < 1.1f ? true : false;
+                _player.mState.mAbsorbing.mBlendIn = power < 1.1f;
             }
             else
             {
                 power = MathHelper.SmoothStep(materialInputs[0].W, 0.4f, 0.07f);
-                _player.mState.mAbsorbing.mBlendIn = power < 0.5f ? true : false;
+                _player.mState.mAbsorbing.mBlendIn = power < 0.5f;
             }
 
             // The ghost's shield has no colour and no collidable retargeting, so it never refills
