@@ -4,8 +4,6 @@ namespace Game.Gameplay.Players
 {
 	internal sealed class QueueAnimationController : IAnimationController
 	{
-		public const float DontPlayAnimation = -1.0f;
-
 		private static QueueAnimationController mInstance = new QueueAnimationController();
 		
 		private QueueAnimationController()
