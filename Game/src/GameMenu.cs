@@ -144,24 +144,24 @@ namespace Game
 
                     // Cursor translation
 
-                    float translateBrakeSpeed = 20f;
-                    float translateSpeed = 5f;
+                    float translateMaxSpeed = 20f;
+                    float translateRange = 5f;
                     unsafe
                     {
                         BELRAVELUtil.Decelerate(
                             &distanceLeft.X,
-                            ref translateSpeed,
-                            ref translateBrakeSpeed,
+                            ref translateRange,
+                            ref translateMaxSpeed,
                             ref velocity.X);
                         BELRAVELUtil.Decelerate(
                            &distanceLeft.Y,
-                            ref translateSpeed,
-                            ref translateBrakeSpeed,
+                            ref translateRange,
+                            ref translateMaxSpeed,
                             ref velocity.Y);
                         BELRAVELUtil.Decelerate(
                            &distanceLeft.Z,
-                            ref translateSpeed,
-                            ref translateBrakeSpeed,
+                            ref translateRange,
+                            ref translateMaxSpeed,
                             ref velocity.Z);
                     }
                     selectorTransformedObject.mInternalTransform.mTranslation.X += velocity.X * deltaScale;
@@ -170,8 +170,8 @@ namespace Game
 
                     // Selected scale
 
-                    float scaleBrakeSpeed = 0.5f;
-                    float scaleSpeed = 0.1f;
+                    float scaleMaxSpeed = 0.5f;
+                    float scaleRange = 0.1f;
                     float scaleVelocity = 0f;
                     // The selected item eases toward scale 2 while the previous one eases back to
                     // 1.55, the resting scale also used on confirm and cancel.
@@ -180,8 +180,8 @@ namespace Game
                     {
                         BELRAVELUtil.Decelerate(
                             &distance,
-                            ref scaleSpeed,
-                            ref scaleBrakeSpeed,
+                            ref scaleRange,
+                            ref scaleMaxSpeed,
                             ref scaleVelocity);
                     }
 
@@ -192,8 +192,8 @@ namespace Game
                     if (previousTransformedObject != null)
                     {
 
-                        scaleBrakeSpeed = 1f;
-                        scaleSpeed = 0.1f;
+                        scaleMaxSpeed = 1f;
+                        scaleRange = 0.1f;
                         scaleVelocity = 0f;
                         distance = 1.55f - previousTransformedObject.mInternalTransform.mScale;
 
@@ -201,8 +201,8 @@ namespace Game
                         {
                             BELRAVELUtil.Decelerate(
                                 &distance,
-                                ref scaleSpeed,
-                                ref scaleBrakeSpeed,
+                                ref scaleRange,
+                                ref scaleMaxSpeed,
                                 ref scaleVelocity);
                         }
 

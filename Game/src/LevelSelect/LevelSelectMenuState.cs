@@ -239,22 +239,22 @@ namespace Game.LevelSelect
                 }
                 else
                 {
-                    float maxAcceleration = 0.5f;
-                    float initialSpeed = 0.1f;
+                    float maxSpeed = 0.5f;
+                    float decelerationRange = 0.1f;
                     float velocity = 0f;
 
                     // The velocities start at 0 each frame, so the step comes only from what
                     // Decelerate derives from the remaining distance.
-                    BELRAVELUtil.Decelerate(&distance, ref initialSpeed, ref maxAcceleration, ref velocity);
+                    BELRAVELUtil.Decelerate(&distance, ref decelerationRange, ref maxSpeed, ref velocity);
                     dynamicObject.mInternalTransform.mScale += velocity * deltaTime;
                     if(previousDynamicObject != null)
                     {
-                        float previousMaxAcceleration = 1f;
-                        float previousInitialSpeed = 0.1f;
+                        float previousMaxSpeed = 1f;
+                        float previousDecelerationRange = 0.1f;
                         float previousVelocity = 0f;
 
                         float previousDistance = 1f - previousDynamicObject.mInternalTransform.mScale;
-                        BELRAVELUtil.Decelerate(&previousDistance, ref previousInitialSpeed, ref previousMaxAcceleration, ref previousVelocity);
+                        BELRAVELUtil.Decelerate(&previousDistance, ref previousDecelerationRange, ref previousMaxSpeed, ref previousVelocity);
                         previousDynamicObject.mInternalTransform.mScale += previousVelocity * deltaTime;
                     }
                 }
