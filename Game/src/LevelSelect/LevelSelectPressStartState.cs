@@ -170,11 +170,11 @@ namespace Game.LevelSelect
             switch((SubState)mSubState)
             {
                 case SubState.CameraPanning:
-                    float distanceFromTarget = 0f;
-                    mParent.mGameplayContext.mFollowXCamera.GetDistanceFromTargetSquared(ref distanceFromTarget);
+                    float distanceSquared = 0f;
+                    mParent.mGameplayContext.mFollowXCamera.GetDistanceFromTargetSquared(ref distanceSquared);
                     // Compared against 1 because the distance is squared, which means within 1
                     // unit.
-                    if(distanceFromTarget < 1f)
+                    if(distanceSquared < 1f)
                         mSubState = (int)SubState.WaitingForUserInput;
                     break;
                 case SubState.WaitingForUserInput:
