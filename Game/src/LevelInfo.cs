@@ -19,7 +19,7 @@ namespace Game
         [XmlElement("GhostInputUrl")]
         public string mGhostInputUrl;
         [XmlElement("SoundCue")]
-        public string SoundCue;
+        public string mSoundCue;
         [XmlElement("Type")]
         public LevelType mType;
         [XmlElement("LevelIndex")]

@@ -26,7 +26,7 @@ namespace Game.Level
             : base(_parent)
         {
             mLevelInfo = _levelInfo;
-            mMusicCue = _parent.mSoundManager.mMusicBank.GetCue(_levelInfo.SoundCue);
+            mMusicCue = _parent.mSoundManager.mMusicBank.GetCue(_levelInfo.mSoundCue);
 
             mAssetSession = BELRAVEL.Singleton<AssetManager>.GetInstance().GetNewSession();
             LevelGameplayContext gameplayContext = new LevelGameplayContext(_controllerIndex, _levelInfo, _parent.mSoundManager, _playerInputUrl);
