@@ -37,8 +37,7 @@ namespace Game.LevelSelect
             const byte defaultRequirement = byte.MaxValue;
 
             byte requiredIotaCount = defaultRequirement;
-            List<LevelInfo> levelInfo = mLevelLibrary.mLevelInfo;
-            foreach(LevelInfo info in levelInfo)
+            foreach(LevelInfo info in mLevelLibrary.mLevelInfo)
             {
                 // The terminal opens when the cheapest level in the group is affordable.
                 if(info.mGroupIndex == _levelGroupIndex && info.mTrinketRequirement < requiredIotaCount)

@@ -51,10 +51,9 @@ namespace Game.LevelSelect
 
         public override GameState<LevelSelectState> Update(ref float _deltaTime)
         {
-            GameMenu gameMenu = this.mGameMenu;
             // The menu result is taken first so the scenes below still update on the frame a
             // choice is made.
-            GameMenuResult result = gameMenu.Update(ref _deltaTime);
+            GameMenuResult result = this.mGameMenu.Update(ref _deltaTime);
 
             LevelSelectState levelSelectState = this.mParent;
             GameplayContext gameplayContext = levelSelectState.mGameplayContext;
@@ -90,7 +89,7 @@ namespace Game.LevelSelect
                     AudioCategory defaultCategory = audioEngine.GetCategory("Default");
                     defaultCategory.SetVolume(1.0f);
 
-                    switch (gameMenu.Selection)
+                    switch (this.mGameMenu.Selection)
                     {
                         // Selection 1 leaves the hub: an exit state with no level makes the parent
                         // return a main exit state.

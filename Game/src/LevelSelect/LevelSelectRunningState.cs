@@ -213,8 +213,7 @@ namespace Game.LevelSelect
 
             gameplayContext.GetManager<LightEffectManager>().Update(ref _deltaTime);
 
-            FollowXCamera followXCamera = gameplayContext.mFollowXCamera;
-            followXCamera.Update(ref _deltaTime);
+            gameplayContext.mFollowXCamera.Update(ref _deltaTime);
             gameplayContext.mShakeCamera.Update(ref _deltaTime);
 
             World backgroundWorld = gameplayContext.GetWorld("Background");

@@ -32,9 +32,8 @@ namespace Game.LevelSelect
             this.mPlayerHidden = false;
 
             GameplayContext gameplayContext = _parent.mGameplayContext;
-            FollowXCamera followXCamera = gameplayContext.mFollowXCamera;
             // A closer offset than the default (0, 4, 16), so the camera moves in on the player.
-            followXCamera.mTargetOffset = new Vector3(
+            gameplayContext.mFollowXCamera.mTargetOffset = new Vector3(
                 4.0f,
                 2.0f,
                 8.0f);
