@@ -7,6 +7,5 @@ namespace Game.Gameplay
     {
         Red,
         Blue,
-        Type1 = Red,
     }
 }
